@@ -1,0 +1,176 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Gardezo;
+using Gardezo.IVACommon;
+using Mirotix.Platform;
+using Mirotix.Platform.Resources;
+
+namespace Gardezo.IVACore
+{
+    /// <summary>
+    /// Replays the loaded DUT sweep in chunks, with timing and multiplicative noise, in place of
+    /// hardware sweeps.
+    /// </summary>
+    public class SimulatedSweeper : AbstractSweeper
+    {
+        // Constants
+        private const int POINTS_PER_CHUNK = 52;
+        private const double TIME_PER_POINT_MS = 3;
+        /// <summary>
+        /// Written as a fraction: 0.1 scales each value by a random factor between 0.9 and 1.1.
+        /// </summary>
+        private const double NOISE_MARGIN_PERCENT = 0.1;
+
+        // Variable(s)
+        private SweepData m_rawSweep = null;
+        private SweepData m_sweep = null;
+
+        // Constructor(s)----------------------------------------------------------------------------------------------
+        public SimulatedSweeper(AbstractIVA iva) : base(iva)
+        {
+            m_rawSweep = new SweepData(iva.Identifier);
+            m_sweep = new SweepData(iva.Identifier);
+        }
+
+        // Overrides---------------------------------------------------------------------------------------------------
+        protected override void ConfigureSweep(InstrumentState state, LOInjectionSide injectionSide, double fixed_kHz)
+        {
+            // Rebuilds the replay grid on the first sweep range only. Further ranges, such as the
+            // split ranges from the spectrometer, are ignored.
+            m_sweep.Clear();
+
+            // Frequency-sweep recordings have four port readings per point; any other mode has
+            // one.
+            int numPorts = m_rawSweep.Mode == MeasurementMode.FrequencySweep ? 4 : 1;
+            foreach (double frequency_kHz in SweepRanges_kHz.First().GetValues())
+            {
+                double[] powers = new double[numPorts];
+                double[] adcs = new double[numPorts];
+
+                for (int port = 0; port < numPorts; port++)
+                {
+                    // The interpolated values are discarded, so the powers and adcs arrays added
+                    // below stay all zero.
+                    ComplexMath.Interpolate(frequency_kHz, m_rawSweep.Frequencies_kHz, m_rawSweep.RawADCValues, r => ((double[])r)[port]);
+                    ComplexMath.Interpolate(frequency_kHz, m_rawSweep.Frequencies_kHz, m_rawSweep.Powers_dBm, p => ((double[])p)[port]);
+                }
+
+                // Four injection-side entries per point, whatever the port count.
+                m_sweep.LOInjectionSide.Add(new LOInjectionSide[4]);
+                m_sweep.Frequencies_kHz.Add(frequency_kHz);
+                m_sweep.RawADCValues.Add(adcs);
+                m_sweep.Powers_dBm.Add(powers);
+            }
+        }
+
+        public override uint SetupTransometerTx(ushort startOffset_ms, byte pointDelay_ms)
+        {
+            return 0;
+        }
+
+        public override void SetupTransometerRx(uint start_ticks, ushort startOffset_ms, byte pointDelay_ms, float ifFilterOffset_kHz)
+        {
+
+        }
+
+        /// <summary>
+        /// m_rawSweep must be loaded before ConfigureSweep runs, or the interpolation works on an
+        /// empty sweep.
+        /// </summary>
+        public bool Load(IResourceProvider resourceProvider, string path)
+        {
+            try
+            {
+                using (Stream stream = resourceProvider.GetStream(path, FileMode.Open, FileAccess.Read))
+                {
+                    m_rawSweep.Read(stream);
+                }
+
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log("Failed to load simulated sweep:\n{0}", e);
+            }
+
+            return false;
+        }
+
+        protected async override Task Sweep(IObserver<SweepData> obs, System.Threading.CancellationToken cancellationToken, MeasurementMode mode)
+        {
+            // Uses m_sweep.Mode, which ConfigureSweep never sets; the port count comes from
+            // whatever mode that sweep object holds.
+            int numPorts = m_sweep.Mode == MeasurementMode.FrequencySweep ? 4 : 1;
+            Random random = new Random();
+            // NumberSweeps of 0 means repeat until cancelled; any other value runs the sweep once.
+            bool continuous = NumberSweeps == 0;
+            
+            uint sweepIteration = 0;
+            do
+            { 
+                DateTime start = DateTime.Now;
+
+                int fIndex = 0;
+                while ((fIndex < m_sweep.Count) && !cancellationToken.IsCancellationRequested)
+                {
+                    SweepData data = new SweepData(m_iva.Identifier); 
+
+                    int pIndex = 0;
+
+                    // The delay stands in for acquisition time and comes before the points are
+                    // produced, so even the first chunk is delayed.
+                    await Task.Delay((int)(POINTS_PER_CHUNK * TIME_PER_POINT_MS));
+
+                    while(pIndex < POINTS_PER_CHUNK && !cancellationToken.IsCancellationRequested && !data.Complete)
+                    {
+                        double frequency_kHz = m_sweep.Frequencies_kHz[fIndex];
+
+                        double[] powers = new double[numPorts];
+                        double[] adcs = new double[numPorts];
+                        for (int port = 0; port < numPorts; port++)
+                        {
+                            // Get some randomness
+                            double percent = (1 - NOISE_MARGIN_PERCENT) + (NOISE_MARGIN_PERCENT * 2 * random.NextDouble());
+
+                            // Add some randomness to the result
+                            double adc = m_sweep.RawADCValues[fIndex][port];
+                            adcs[port] = (adc * percent);
+
+                            double power_dBm = m_sweep.Powers_dBm[fIndex][port];
+                            // The noise multiplies dBm values. For a negative level, a factor
+                            // above 1 lowers the power, for example -50 dBm × 1.1 = -55 dBm.
+                            powers[port] = (power_dBm * percent);
+                        }
+
+                        data.Frequencies_kHz.Add(frequency_kHz);
+                        data.RawADCValues.Add(adcs);
+                        data.Powers_dBm.Add(powers);
+                        data.Mode = m_sweep.Mode;
+                        data.LOInjectionSide.Add(m_sweep.LOInjectionSide[fIndex]);
+                        data.SweepIteration = sweepIteration;
+                        data.SweepRange_kHz = new Range(FindCurrentRange(data));
+                        // Only the last point of the sweep marks a chunk Complete. The inner loop
+                        // then stops even if the chunk is not full.
+                        data.Complete = (fIndex == m_sweep.Count - 1);
+                        fIndex++;
+                        pIndex++;
+                    }
+
+
+                    // When cancelled mid-chunk, points already gathered are still sent. Empty
+                    // chunks are dropped.
+                    if (data.Count > 0 || data.Complete)
+                    {
+                                obs.OnNext(data);
+                    }
+                }
+
+                sweepIteration++;
+            }
+            while (continuous && !cancellationToken.IsCancellationRequested);
+        }
+            
+    }
+}

@@ -1,0 +1,1652 @@
+namespace IVAApp.Controls {
+    /// <summary>
+    /// SimpleTaskDialog
+    /// </summary>
+    public class SimpleTaskDialog : System.Windows.Window, System.Windows.Markup.IComponentConnector {
+        
+        
+        #line 42 "..\..\..\Controls\SimpleTaskDialog.xaml"
+        internal IVAApp.Controls.SimpleTaskDialog m_window;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 47 "..\..\..\Controls\SimpleTaskDialog.xaml"
+        internal System.Windows.Controls.ItemsControl m_commandButtonList;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 56 "..\..\..\Controls\SimpleTaskDialog.xaml"
+        internal System.Windows.Controls.StackPanel m_destructivePanel;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 59 "..\..\..\Controls\SimpleTaskDialog.xaml"
+        internal System.Windows.Controls.Button m_destructiveButton;
+        
+        #line default
+        #line hidden
+        
+        
+        #line 63 "..\..\..\Controls\SimpleTaskDialog.xaml"
+        internal System.Windows.Controls.Button m_cancelButton;
+        
+        #line default
+        #line hidden
+        
+        private bool _contentLoaded;
+        
+        public SimpleTaskDialog(string[] commands) {
+            if ((commands == null)) {
+                throw new System.ArgumentNullException();
+            }
+            if ((commands.Length == 0)) {
+                throw new System.ArgumentOutOfRangeException();
+            }
+            this.InitializeComponent();
+            this.m_commandButtonList.ItemsSource = commands;
+            this.ButtonCommand = new GalaSoft.MvvmLight.CommandWpf.RelayCommand<string>(
+                        delegate (string command) {
+                            this.TaskDialogResult = command;
+                            if ((this.Owner != null)) {
+                                this.Owner.Activate();
+                            }
+                            this.Close();
+                        });
+            this.CancelCommand = new GalaSoft.MvvmLight.CommandWpf.RelayCommand(
+                        delegate () {
+                            if ((this.Owner != null)) {
+                                this.Owner.Activate();
+                            }
+                            this.Close();
+                        });
+            this.m_cancelButton.Focus();
+        }
+        
+        public GalaSoft.MvvmLight.CommandWpf.RelayCommand<string> ButtonCommand {
+            get;
+            set;
+        }
+        
+        public string CancelText {
+            get {
+                return ((string)(this.m_cancelButton.Content));
+            }
+            set {
+                this.m_cancelButton.Content = value;
+            }
+        }
+        
+        public System.Windows.Input.ICommand CancelCommand {
+            get {
+                return this.m_cancelButton.Command;
+            }
+            set {
+                this.m_cancelButton.Command = value;
+            }
+        }
+        
+        public string DestructiveCommand {
+            get {
+                return ((string)(this.m_destructiveButton.Content));
+            }
+            set {
+                this.m_destructiveButton.Content = value;
+                this.m_destructivePanel.Visibility = (string.IsNullOrEmpty(value) ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible);
+            }
+        }
+        
+        public string TaskDialogResult {
+            get;
+            protected set;
+        }
+        
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+        public void InitializeComponent() {
+            if (_contentLoaded) {
+                return;
+            }
+            _contentLoaded = true;
+            System.Uri resourceLocater = new System.Uri("/IVAApp;component/controls/simpletaskdialog.xaml", System.UriKind.Relative);
+            
+            #line 1 "..\..\..\Controls\SimpleTaskDialog.xaml"
+            System.Windows.Application.LoadComponent(this, resourceLocater);
+            
+            #line default
+            #line hidden
+        }
+        
+        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "4.0.0.0")]
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
+            switch (connectionId)
+            {
+            case 1:
+            this.m_window = ((IVAApp.Controls.SimpleTaskDialog)(target));
+            return;
+            case 2:
+            this.m_commandButtonList = ((System.Windows.Controls.ItemsControl)(target));
+            return;
+            case 3:
+            this.m_destructivePanel = ((System.Windows.Controls.StackPanel)(target));
+            return;
+            case 4:
+            this.m_destructiveButton = ((System.Windows.Controls.Button)(target));
+            return;
+            case 5:
+            this.m_cancelButton = ((System.Windows.Controls.Button)(target));
+            return;
+            }
+            this._contentLoaded = true;
+        }
+    }
+}
+namespace IVAApp.Controls {
+    using System;
+    using System.ComponentModel;
+    using System.Windows.Input;
+    using System.Windows.Media.Animation;
+    using System.Windows.Controls;
+    using System.Windows.Media;
+    using System.Windows;
+    
+    /// <summary>
+    /// Implementation of a ToggleSwitch control
+    /// </summary>
+    public class ToggleSwitch : Control {
+        
+        /// <summary>
+        /// Occurs when user toggles switch to checked state
+        /// </summary>
+        [Category("Behavior")]
+        public event EventHandler Checked;
+        
+        /// <summary>
+        /// Occured when user toggles switch to unchecked state
+        /// </summary>
+        [Category("Behavior")]
+        public event EventHandler Unchecked;
+        
+        /// <summary>
+        /// DependencyProperty for retrieving and setting IsChecked property
+        /// </summary>
+        public static readonly DependencyProperty IsCheckedProperty;
+        
+        /// <summary>
+        /// DependencyProperty for retrieving and setting the background brush of the checked state
+        /// </summary>
+        public static readonly DependencyProperty CheckedBackgroundProperty;
+        
+        /// <summary>
+        /// Static constructor
+        /// </summary>
+        static ToggleSwitch() {
+            IsCheckedProperty = DependencyProperty.Register("IsChecked", typeof(bool), typeof(ToggleSwitch), new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, new PropertyChangedCallback(OnIsCheckedPropertyChanged)));
+            CheckedBackgroundProperty = DependencyProperty.Register("CheckedBackground", typeof(Brush), typeof(ToggleSwitch), new PropertyMetadata(Brushes.Blue));
+            // Overriding DefaultStyleKey property for ToggleSwitch
+            FrameworkElement.DefaultStyleKeyProperty.OverrideMetadata(typeof(ToggleSwitch), new FrameworkPropertyMetadata(typeof(ToggleSwitch)));
+        }
+        
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e) {
+            base.OnMouseLeftButtonUp(e);
+            // Retrieving current value of IsChecked and negating it.
+            IsChecked = (IsChecked == false);
+        }
+        
+        public override void OnApplyTemplate() {
+            base.OnApplyTemplate();
+            this.SizeChanged += new System.Windows.SizeChangedEventHandler(OnSizeChanged);
+        }
+        
+        private void OnSizeChanged(object sender, SizeChangedEventArgs e) {
+            Border handleBar = (GetTemplateChild("PART_HandleBar") as Border);
+            if ((handleBar != null)) {
+                if (IsChecked) {
+                    handleBar.RenderTransform = new TranslateTransform((this.ActualWidth - handleBar.ActualWidth), 0);
+                }
+                else {
+                    handleBar.RenderTransform = new TranslateTransform(0, 0);
+                }
+            }
+        }
+        
+        /// <summary>
+        /// Gets or sets IsChecked property
+        /// </summary>
+        public bool IsChecked {
+            get {
+                return ((bool)(this.GetValue(IsCheckedProperty)));
+            }
+            set {
+                this.SetValue(IsCheckedProperty, value);
+            }
+        }
+        
+        /// <summary>
+        /// Handles changes to the IsChecked property.
+        /// </summary>
+        private static void OnIsCheckedPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs args) {
+            ToggleSwitch ts = ((ToggleSwitch)(d));
+            // Raising Checked event, if NewValue is true, else raising Unchecked event
+            EventHandler eh = (((bool)(args.NewValue)) ? ts.Checked : ts.Unchecked);
+            if ((eh != null)) {
+                eh(ts, EventArgs.Empty);
+            }
+            Border handleBar = (ts.GetTemplateChild("PART_HandleBar") as Border);
+            if ((handleBar != null)) {
+                Storyboard sb = new Storyboard();
+                if (((bool)(args.NewValue))) {
+                    DoubleAnimation da = new DoubleAnimation();
+                    da.From = 0;
+                    da.To = (ts.ActualWidth - handleBar.ActualWidth);
+                    da.Duration = new Duration(System.TimeSpan.FromMilliseconds(60));
+                    Storyboard.SetTarget(da, handleBar);
+                    Storyboard.SetTargetProperty(da, new PropertyPath("RenderTransform.(TranslateTransform.X)"));
+                    sb.Children.Add(da);
+                    sb.Begin();
+                }
+                else {
+                    DoubleAnimation da = new DoubleAnimation();
+                    da.From = (ts.ActualWidth - handleBar.ActualWidth);
+                    da.To = 0;
+                    da.Duration = new Duration(System.TimeSpan.FromMilliseconds(60));
+                    Storyboard.SetTarget(da, handleBar);
+                    Storyboard.SetTargetProperty(da, new PropertyPath("RenderTransform.(TranslateTransform.X)"));
+                    sb.Children.Add(da);
+                    sb.Begin();
+                }
+            }
+        }
+        
+        /// <summary>
+        /// Gets or sets the background brush of the checked state
+        /// </summary>
+        public Brush CheckedBackground {
+            get {
+                return ((Brush)(this.GetValue(CheckedBackgroundProperty)));
+            }
+            set {
+                this.SetValue(CheckedBackgroundProperty, value);
+            }
+        }
+    }
+}
+namespace IVAApp.Behaviours {
+    using System.Windows;
+    using System;
+    using System.IO;
+    
+    
+    public static class ControlThemeBehaviour {
+        
+        public static readonly DependencyProperty IsLightProperty;
+        
+        static ControlThemeBehaviour() {
+            IsLightProperty = DependencyProperty.RegisterAttached("IsLight", typeof(bool), typeof(ControlThemeBehaviour), new UIPropertyMetadata(false, OnIsLightChanged));
+            LightTheme = new ResourceDictionary();
+            LightTheme.Source = new Uri("/Themes/Light.xaml", UriKind.Relative);
+            DarkTheme = new ResourceDictionary();
+            DarkTheme.Source = new Uri("/Themes/Dark.xaml", UriKind.Relative);
+        }
+        
+        private static ResourceDictionary LightTheme {
+            get;
+            set;
+        }
+        
+        private static ResourceDictionary DarkTheme {
+            get;
+            set;
+        }
+        
+        public static bool GetIsLight(DependencyObject obj) {
+            return ((bool)(obj.GetValue(IsLightProperty)));
+        }
+        
+        public static void SetIsLight(DependencyObject obj, bool value) {
+            obj.SetValue(IsLightProperty, value);
+        }
+        
+        private static void OnIsLightChanged(DependencyObject depObj, DependencyPropertyChangedEventArgs e) {
+            FrameworkElement target = ((FrameworkElement)(depObj));
+            bool newTheme = ((bool)(e.NewValue));
+            bool oldTheme = ((bool)(e.OldValue));
+            if ((target.Resources == null)) {
+                target.Resources = new ResourceDictionary();
+            }
+            target.Resources.MergedDictionaries.Remove((oldTheme ? LightTheme : DarkTheme));
+            target.Resources.MergedDictionaries.Add((newTheme ? LightTheme : DarkTheme));
+        }
+    }
+}
+namespace IVAApp {
+    using System.Runtime.CompilerServices;
+    using Mirotix.Platform;
+    
+    
+    [Preserve(AllMembers=true)]
+    public enum ChannelLayout {
+        
+        ONE,
+        
+        TWO_H,
+        
+        TWO_V,
+        
+        THREE_H,
+        
+        THREE_V,
+        
+        THREE_A,
+        
+        THREE_B,
+        
+        THREE_C,
+        
+        THREE_D,
+        
+        FOUR_Q,
+        
+        FOUR_H,
+        
+        FOUR_V,
+    }
+}
+namespace IVAApp {
+    using Mirotix.Platform;
+    
+    
+    [Preserve(AllMembers=true)]
+    public static class ChannelRange {
+        
+        public const double MIN_FREQ_kHz = 560000;
+        
+        public const double MAX_FREQ_kHz = 2750000;
+        
+        public const double SPECTRUM_MIN_FREQ_kHz = 560000;
+        
+        public const double SPECTRUM_MAX_FREQ_kHz = 2750000;
+        
+        public const double MIN_STEP_SIZE_kHz = 1;
+        
+        public const int MIN_NUM_POINTS = 1;
+        
+        public const int MAX_NUM_POINTS = 2151;
+        
+        public const double MIN_DTF_RANGE_m = 1;
+        
+        public const double MAX_DTF_RANGE_m = 1000;
+        
+        public const double DEFAULT_DTF_RANGE_m = 100;
+        
+        public const double MIN_VELOCITY_FACTOR = 0.01;
+        
+        public const double MAX_VELOCITY_FACTOR = 1;
+        
+        public const double DEFAULT_VELOCITY_FACTOR = 0.82;
+        
+        public const double MIN_CABLE_LOSS_dB_per_m = 0;
+        
+        public const double MAX_CABLE_LOSS_dB_per_m = 100;
+        
+        public const double DEFAULT_CABLE_LOSS_dB_per_m = 0;
+        
+        public const uint DECIMAL_PRECISION_DIGITS = 2;
+        
+        public const string DECIMAL_FORMAT_PADDED = "0.00";
+        
+        public const string DECIMAL_FORMAT_OPTIONAL = "0.##";
+        
+        public const string SPECTRUM_HIGH_POWER_LABEL = "-50 to +20";
+        
+        public const string SPECTRUM_LOW_POWER_LABEL = "-115 to -35";
+    }
+}
+namespace IVAApp {
+    
+    
+    public enum DeviceState {
+        
+        Disconnecting,
+        
+        Disconnected,
+        
+        Connecting,
+        
+        Connected,
+    }
+}
+namespace IVAApp {
+    
+    
+    public enum Feature {
+        
+        None,
+        
+        TraceMath,
+        
+        EditReportPlots,
+        
+        TransmissionMeasurement,
+    }
+}
+namespace IVAApp {
+    
+    
+    public interface IAudio {
+        
+        void Play(string fileName);
+    }
+}
+namespace IVAApp {
+    using System.Threading.Tasks;
+    
+    
+    public interface ICamera {
+        
+        Task<string> TakePhoto();
+        
+        Task<string> ChoosePhoto();
+    }
+}
+namespace IVAApp {
+    using System.ComponentModel;
+    using System.Collections.ObjectModel;
+    using System.Collections.Generic;
+    
+    
+    public interface IChannelParent : INotifyPropertyChanged {
+        
+        string Name {
+            get;
+            set;
+        }
+        
+        Trigger Trigger {
+            get;
+            set;
+        }
+        
+        bool IsContinuous {
+            get;
+        }
+        
+        bool Running {
+            get;
+        }
+        
+        AppStateModel AppState {
+            get;
+        }
+        
+        UserStateModel UserState {
+            get;
+        }
+        
+        ObservableCollection<string> Tags {
+            get;
+        }
+        
+        List<string> Groups {
+            get;
+        }
+    }
+}
+namespace IVAApp {
+    using System.Threading.Tasks;
+    
+    
+    public interface IDispatcher {
+        
+        Task Invoke(System.Action action);
+        
+        Task<T> Invoke<T>(System.Func<T> func);
+    }
+}
+namespace IVAApp {
+    
+    
+    public interface IFileSender {
+        
+        void Send(string type, string fileName, string title);
+    }
+}
+namespace IVAApp {
+    
+    
+    public interface IFileViewer {
+        
+        void View(string type, string fileName);
+    }
+}
+namespace IVAApp {
+    using Mirotix.Platform;
+    
+    
+    public interface ILocator {
+        
+        void StartListening(uint minTime_ms = 1000, double minDistance_m = 10);
+        
+        void StopListening();
+        
+        event System.EventHandler<EventArgs<Location>> LocationChanged;
+        
+        bool IsListening {
+            get;
+        }
+    }
+}
+namespace IVAApp {
+    
+    
+    public interface IMemoryManager {
+        
+        void FireLowMemory();
+        
+        event System.EventHandler LowMemory;
+    }
+}
+namespace IVAApp {
+    
+    
+    public interface IPermitter {
+        
+        bool RequestLocationPermission();
+        
+        bool RequestStoragePermission();
+    }
+}
+namespace IVAApp {
+    using System;
+    using System.Threading.Tasks;
+    
+    
+    public interface IPopupper {
+        
+        Task Alert(string title, string message, string cancel);
+        
+        Task<bool> Prompt(string title, string message, string accept, string cancel);
+        
+        Task<string> Action(string title, string cancel, string destruction, params string[] buttons);
+        
+        void ChooseFile(FileRequest request);
+    }
+}
+namespace IVAApp {
+    using System.Threading.Tasks;
+    
+    
+    /// <summary>
+    /// Interface allowing to handle scope changes on ViewModel.
+    /// </summary>
+    internal interface IScopedTagsViewModel {
+        
+        /// <summary>
+        /// Updates channel or trace tags.
+        /// </summary>
+        void UpdateTags();
+        
+        /// <summary>
+        /// Updates channel or trace tags based on scope.
+        /// </summary>
+        void UpdateScopes();
+    }
+}
+namespace IVAApp {
+    using GalaSoft.MvvmLight.Command;
+    
+    
+    /// <summary>
+    /// Interface, that allows to handle common operations with tags.
+    /// </summary>
+    internal interface ITagsViewModel {
+        
+        /// <summary>
+        /// Create tag command, that will be linked to UI.
+        /// </summary>
+        RelayCommand CreateTagCommand {
+            get;
+        }
+        
+        /// <summary>
+        /// Checks if tag scopes could be changed or not.
+        /// </summary>
+        bool IsScopable {
+            get;
+        }
+        
+        /// <summary>
+        /// Gets a value indicating whether tags pane should be shown or not.
+        /// </summary>
+        bool IsTagsPaneShowing {
+            get;
+        }
+    }
+}
+namespace IVAApp {
+    
+    
+    public enum SettingsPanelType {
+        
+        About,
+        
+        General,
+        
+        Units,
+        
+        Reports,
+    }
+}
+namespace IVAApp {
+    
+    
+    public enum Subscription {
+        
+        None,
+        
+        Tier1,
+        
+        Tier2,
+        
+        Tier3,
+        
+        Tier4,
+    }
+}
+namespace IVAApp {
+    
+    
+    public enum TagScope {
+        
+        Global,
+        
+        Mode,
+        
+        Channel,
+        
+        Trace,
+        
+        Port1,
+        
+        Port2,
+    }
+}
+namespace IVAApp {
+    
+    
+    public enum TraceHoldFunction {
+        
+        Max,
+        
+        Min,
+    }
+}
+namespace IVAApp {
+    
+    
+    public enum TraceMathOperation {
+        
+        Nop,
+        
+        Subtract,
+        
+        Add,
+    }
+}
+namespace IVAApp {
+    
+    
+    public enum Trigger {
+        
+        AllSingle,
+        
+        AllContinuous,
+        
+        SelectedSingle,
+        
+        SelectedContinuous,
+    }
+}
+namespace IVAApp {
+    
+    
+    public enum UserMode {
+        
+        Basic,
+        
+        Advanced,
+    }
+}
+namespace IVAApp {
+    
+    
+    public enum XAxisType {
+        
+        Frequency,
+        
+        Distance,
+        
+        Time,
+    }
+}
+namespace IVAApp.Notifications {
+    
+    
+    public enum NotificationType {
+        
+        BatteryCritical,
+        
+        BatteryWarning,
+        
+        ConfigurationError,
+        
+        ConfigurationFeatureError,
+        
+        ConfigurationWarning,
+        
+        OSLCalibrationExpired,
+        
+        OSLCalibrationInvalidTime,
+        
+        OSLCalibrationInvalidTemp,
+        
+        CalibrationError,
+        
+        Error,
+        
+        Message,
+        
+        Alarm,
+    }
+}
+namespace IVAApp.Validation {
+    using System;
+    using System.Collections.Generic;
+    
+    
+    /// <summary>
+    /// Interface allowing to retrieve and package validator informatione serially
+    /// </summary>
+    /// <remarks>
+    /// The interface abstractions allow us to completely define a validator's behavior
+    /// without actually invoking it.  Thus, validators can be declared, constructed,
+    /// serialized, and deserialized independently to actual effecting validation itself.
+    /// </remarks>
+    public interface IValidator {
+        
+        /// <summary>
+        /// Validation rule for this validator
+        /// </summary>
+        /// <remarks>
+        /// Defines the validation rule in the form of a delegate that takes a callback of
+        /// type System.Action(object) to notify the validation sytem of results.
+        /// </remarks>
+        Action<Action<object>> ValidationRule {
+            get;
+        }
+        
+        /// <summary>
+        /// Dependent validators for this validator
+        /// </summary>
+        /// <remarks>
+        /// Defines the dependent validators for this validator, such as validators on specific
+        /// databinding instances which may effect the validation context.
+        /// </remarks>
+        ICollection<IValidator> DependentValidators {
+            get;
+        }
+        
+        /// <summary>
+        /// Error associated with this validator
+        /// </summary>
+        /// <remarks>
+        /// Defines an abstraction to access and set a collection of errors associated with this validator.
+        /// </remarks>
+        IEnumerable<object> Errors {
+            get;
+            set;
+        }
+        
+        /// <summary>
+        /// Error associated with this validator
+        /// </summary>
+        /// <remarks>
+        /// Defines an abstraction to access and set a collection of errors associated with this validator.
+        /// </remarks>
+        IEnumerable<string> ErrorMessages {
+            get;
+        }
+        
+        /// <summary>
+        /// If the validator is in a valid state
+        /// </summary>
+        /// <remarks>
+        /// Indicates if the validator is in a valid state based on its validation rule and dependent validators.
+        /// The validator state may indicate invalid even if there are no error messages.  The state may be derived
+        /// from a dependent validator or externally defined code.
+        /// </remarks>
+        bool IsValid {
+            get;
+        }
+        
+        /// <summary>
+        /// Event fired, and value updated, when the validation context changes.
+        /// </summary>
+        event EventHandler Validated;
+        
+        /// <summary>
+        /// Validate the validator
+        /// </summary>
+        /// <remarks>
+        /// Will invoke the validation rule with a callback and update value the of IsValid and Errors respectively.
+        /// NOTE: The Errors result may be empty with IsValid returning false.  The result is then governed by
+        /// the state of the DependentValidators and/or external criteria.
+        /// </remarks>
+        IEnumerable<object> Validate();
+    }
+}
+namespace IVAApp.Validators {
+    using System.Windows.Controls;
+    
+    
+    /// <summary>
+    /// Base validator interface extension for WPF
+    /// </summary>
+    /// <remarks>
+    /// Currently adds no extensions, but simply provides an alternate namespace in which to
+    /// define extensions specific to WPF.
+    /// </remarks>
+    public interface IValidator {
+        
+        ValidationResult Validate(object value, System.Globalization.CultureInfo cultureInfo);
+    }
+}
+namespace Gardezo.IVACommon {
+    using System.ComponentModel;
+    
+    
+    public enum CalStatus {
+        
+        NotCalibrated,
+        
+        Calibrated,
+        
+        TempInvalid,
+        
+        TimeInvalid,
+        
+        Expired,
+    }
+}
+namespace Gardezo.IVACommon {
+    using System.ComponentModel;
+    
+    
+    public enum IVAState {
+        
+        Disconnecting,
+        
+        Disconnected,
+        
+        Connecting,
+        
+        Connected,
+        
+        VersionMismatch,
+        
+        UploadingFirmware,
+        
+        Rediscovering,
+        
+        DownloadingCalibration,
+        
+        NotConfigured,
+    }
+}
+namespace Gardezo.IVACommon {
+    
+    
+    public enum InstrumentState {
+        
+        Idle,
+        
+        ReturnLoss,
+        
+        ReceiveHigh,
+        
+        ReceiveLow,
+        
+        Transmit,
+        
+        ReturnLossCal,
+        
+        OverPowerCal,
+        
+        IFFilterAlignment,
+        
+        Load,
+        
+        FactoryCalPort,
+    }
+}
+namespace Gardezo.IVACommon {
+    
+    
+    public enum LOInjectionSide {
+        
+        Low,
+        
+        High,
+        
+        Alternating,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum ADCChannel : byte {
+        
+        RLPort3,
+        
+        RLPort4,
+        
+        RLPort5,
+        
+        RLPort6,
+        
+        AttenPort,
+        
+        OverPower,
+        
+        BatteryVoltage,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum ADCMode : byte {
+        
+        AllPorts = 0,
+        
+        AttnPort = 5,
+        
+        Port3 = 1,
+        
+        Port4 = 2,
+        
+        Port5 = 3,
+        
+        Port6 = 4,
+    }
+}
+namespace Gardezo.IVACore {
+    using System;
+    
+    
+    public enum AlarmFlags : byte {
+        
+        ChargeFault = 1,
+        
+        ShutDownButtonPress = 2,
+        
+        ShutDownLowBattery = 4,
+        
+        ShutDownNoInteraction = 8,
+        
+        OverTemperature = 16,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum ChargingMode : byte {
+        
+        Low,
+        
+        Standard,
+        
+        High,
+        
+        Unknown,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum CommunicationMode {
+        
+        Standard,
+        
+        Passthrough,
+        
+        iWRAPUpdate,
+        
+        iWRAPEcho,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public struct ConfigurationVersions {
+        
+        public string Core;
+        
+        public string State;
+        
+        public string Calibration;
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public interface ICalibrationData {
+        
+        bool IsValid {
+            get;
+        }
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum MeasurementMode {
+        
+        Idle,
+        
+        FrequencySweep,
+        
+        TimeSweep,
+        
+        Transometer,
+        
+        Stimulus,
+        
+        Calibration,
+        
+        Sync,
+        
+        Load,
+    }
+}
+namespace Gardezo.IVACore {
+    using System;
+    
+    
+    public enum ResetFlags : byte {
+        
+        BrownOutReset = 1,
+        
+        WDTTimedOut = 2,
+        
+        SWReset = 4,
+        
+        ExternalReset = 8,
+        
+        IllegalOpReset = 16,
+        
+        TrapReset = 32,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum SyncRole {
+        
+        Transmitter,
+        
+        Receiver,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum SynthAlgorithm : byte {
+        
+        Standard,
+        
+        MaxPhase,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum SynthMode : byte {
+        
+        Off,
+        
+        RfDisabled,
+        
+        RfEnabled,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum SynthOperation : byte {
+        
+        Off,
+        
+        Sweep,
+        
+        Fixed,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum SynthPower : byte {
+        
+        Neg4,
+        
+        Neg1,
+        
+        Pos2,
+        
+        Pos5,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum SynthType : byte {
+        
+        Stimulus,
+        
+        LocalOsc,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum TransometerCalState {
+        
+        Stopped,
+        
+        Syncing,
+        
+        VerifyingSync,
+        
+        Calibrating,
+    }
+}
+namespace Gardezo.IVACore {
+    
+    
+    public enum TransometerSyncState {
+        
+        Idle,
+        
+        Synced = 2,
+        
+        Syncing = 1,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum ADC_Channel : byte {
+        
+        RLPort3,
+        
+        RLPort4,
+        
+        RLPort5,
+        
+        RLPort6,
+        
+        AttenPort,
+        
+        OverPower,
+        
+        BatteryVoltage,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum ADC_Mode : byte {
+        
+        AllPorts,
+        
+        Port3,
+        
+        Port4,
+        
+        Port5,
+        
+        Port6,
+        
+        AttnPort,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum AlarmFlags : byte {
+        
+        ChargeFault = 1,
+        
+        ShutDownButtonPress = 2,
+        
+        ShutDownLowBattery = 4,
+        
+        ShutDownNoInteraction = 8,
+        
+        OverTemperature = 16,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum ChargingMode : byte {
+        
+        Low,
+        
+        Standard,
+        
+        High,
+        
+        Unknown,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum CommunicationMode : byte {
+        
+        Standard,
+        
+        Passthrough,
+        
+        iWRAPUpdate,
+        
+        iWRAPEcho,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum InstrumentState : byte {
+        
+        Idle,
+        
+        ReturnLoss,
+        
+        ReceiveHigh,
+        
+        ReceiveLow,
+        
+        Transmit,
+        
+        ReturnLossCal,
+        
+        OverPowerCal,
+        
+        IFFilterAlignment,
+        
+        Load,
+        
+        FactoryCalPort,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum LOInjectionSide : byte {
+        
+        Low,
+        
+        High,
+        
+        Alternating,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum MeasurementMode : byte {
+        
+        Idle,
+        
+        FrequencySweep,
+        
+        TimeSweep,
+        
+        Transometer,
+        
+        Stimulus,
+        
+        Calibration,
+        
+        Sync,
+        
+        Load,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum MemorySection : byte {
+        
+        IVTJump,
+        
+        Main,
+        
+        Calibration,
+        
+        BootData,
+        
+        Bootloader,
+        
+        Config,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum PowerMode : byte {
+        
+        Normal,
+        
+        Manual,
+        
+        Sleep,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    using System;
+    
+    
+    public enum ResetFlags : byte {
+        
+        BrownOutReset = 1,
+        
+        WDTTimedOut = 2,
+        
+        SWReset = 4,
+        
+        ExternalReset = 8,
+        
+        IllegalOpReset = 16,
+        
+        TrapReset = 32,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum StimSynthBand : byte {
+        
+        Band1,
+        
+        Band2,
+        
+        Band3,
+        
+        Band4,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum SweepError : byte {
+        
+        None,
+        
+        TransometerQueueFull,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum SweepState : byte {
+        
+        Idle,
+        
+        Sweeping,
+        
+        DataReady,
+        
+        Error,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum SyncRole : byte {
+        
+        Transmitter,
+        
+        Receiver,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum Synth : byte {
+        
+        Stimulus,
+        
+        LocalOsc,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum SynthAlgorithm : byte {
+        
+        Standard,
+        
+        MaxPhase,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum SynthMode : byte {
+        
+        Off,
+        
+        RfDisabled,
+        
+        RfEnabled,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum SynthOperation : byte {
+        
+        Off,
+        
+        Sweep,
+        
+        Fixed,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum SynthPower : byte {
+        
+        Neg4,
+        
+        Neg1,
+        
+        Pos2,
+        
+        Pos5,
+    }
+}
+namespace Gardezo.IVACore.ProtoMan {
+    
+    
+    public enum TransometerSyncState : byte {
+        
+        Idle,
+        
+        Syncing,
+        
+        Synced,
+    }
+}
+namespace Gardezo.Maths.SpectralAnalysis {
+    using System;
+    
+    
+    /// <summary>
+    /// Data type used to select which type of direct transfrom performed.
+    /// </summary>
+    public enum DataType {
+        
+        /// <summary>
+        /// Inter-Modulation Data Type.
+        /// </summary>
+        PIM,
+        
+        /// <summary>
+        /// Return Loss Data Type.
+        /// </summary>
+        RETURN_LOSS,
+    }
+    
+    
+    /// <summary>
+    /// Window function to use in the direct transform
+    /// </summary>
+    public enum WindowFunction {
+        
+        /// <summary>
+        /// Use None.
+        /// </summary>
+        NONE,
+        
+        /// <summary>
+        /// Use Rectangular.
+        /// </summary>
+        RECTANGULAR,
+        
+        /// <summary>
+        /// Use Blackman Window.
+        /// </summary>
+        BLACKMAN,
+        
+        /// <summary>
+        /// Use Hammings Window.
+        /// </summary>
+        HAMMING,
+        
+        /// <summary>
+        /// Use Hanning Window.
+        /// </summary>
+        HANN,
+        
+        /// <summary>
+        /// Use Chebichev window.
+        /// </summary>
+        CHEBYSHEV,
+    }
+}
+namespace Microsoft.Shell {
+    using System.Collections.Generic;
+    
+    
+    public interface ISingleInstanceApp {
+        
+        bool SignalExternalCommandLineArgs(IList<string> args);
+    }
+}
+namespace Org.BouncyCastle.Asn1 {
+    using System;
+    using System.IO;
+    
+    
+    public interface Asn1OctetStringParser : IAsn1Convertible {
+        
+        Stream GetOctetStream();
+    }
+    
+    public interface Asn1SequenceParser : IAsn1Convertible {
+        
+        IAsn1Convertible ReadObject();
+    }
+    
+    public interface Asn1SetParser : IAsn1Convertible {
+        
+        IAsn1Convertible ReadObject();
+    }
+    
+    public interface Asn1TaggedObjectParser : IAsn1Convertible {
+        
+        int TagNo {
+            get;
+        }
+        
+        IAsn1Convertible GetObjectParser(int tag, bool isExplicit);
+    }
+    
+    public interface IAsn1ApplicationSpecificParser : IAsn1Convertible {
+        
+        IAsn1Convertible ReadObject();
+    }
+    
+    public interface IAsn1Convertible {
+        
+        Asn1Object ToAsn1Object();
+    }
+    
+    public interface IAsn1String {
+        
+        string GetString();
+    }
+}
+namespace Org.BouncyCastle.Asn1.Cmp {
+    
+    
+    public enum PkiStatus {
+        
+        Granted,
+        
+        GrantedWithMods,
+        
+        Rejection,
+        
+        Waiting,
+        
+        RevocationWarning,
+        
+        RevocationNotification,
+    }
+}
+namespace Org.BouncyCastle.Bcpg {
+    using System;
+    
+    
+    public enum CompressionAlgorithmTag {
+        
+        Uncompressed,
+        
+        Zip,
+        
+        ZLib,
+        
+        BZip2,
+    }
+}
+namespace Org.BouncyCastle.Bcpg {
+    
+    
+    public interface IBcpgKey {
+        
+        string Format {
+            get;
+        }
+    }
+}

@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using Mirotix.Platform.Units;
+
+namespace Mirotix.Platform.Plots
+{
+    /// <summary>
+    /// One sweep of points keyed by X and held in a SortedList, so the keys stay in ascending
+    /// order.
+    /// </summary>
+    public class TraceData
+    {
+        public TraceData(double time_s, MeasurementType type, Unit xUnit, Unit? yUnit, SortedList<double, ComplexNumber> points, bool endOfSweep, bool completeSweep, double? p1_dBm = null, double? p2_dBm = null, double? ifbw_kHz = null, double? hpbw_kHz = null)
+        {
+            this.Time_s = time_s;
+            this.Type = type;
+            this.XUnit = xUnit;
+            this.YUnit = yUnit;
+            this.Points = points;
+            this.EndOfSweep = endOfSweep;
+            this.CompleteSweep = completeSweep;
+            this.P1_dBm = p1_dBm;
+            this.P2_dBm = p2_dBm;
+            this.IFBandwidth_kHz = ifbw_kHz;
+            this.HPBandwidth_kHz = hpbw_kHz;
+        }
+
+        public double Time_s { get; set; }
+
+        public MeasurementType Type { get; private set; }
+
+        public Unit XUnit { get; private set; }
+
+        public Unit? YUnit { get; private set; }
+
+        /// <summary>
+        /// A trace is scalar exactly when it has a Y unit. Complex traces have a null YUnit.
+        /// </summary>
+        public bool Scalar { get { return this.YUnit != null; } }
+
+        public SortedList<double, ComplexNumber> Points { get; private set; }
+
+        public bool EndOfSweep { get; set; }
+
+        public bool CompleteSweep { get; set; }
+
+        public double? P1_dBm { get; private set; }
+
+        public double? P2_dBm { get; private set; }
+
+        public double? IFBandwidth_kHz { get; set; }
+
+        public double? HPBandwidth_kHz { get; set; }
+
+        /// <summary>
+        /// Returns Range.Empty when there are no points. The step is the mean spacing of the
+        /// points, for example points at 100, 200 and 400 give a step of 300 / 2 = 150. A single
+        /// point gives a step of 0.
+        /// </summary>
+        public Range Range
+        {
+            get
+            {
+                if (this.Points == null || this.Points.Count == 0)
+                {
+                    return Platform.Range.Empty;
+                }
+                // Keys are sorted ascending, so index 0 is the lowest X and the last index the
+                // highest.
+                double start = this.Points.Keys[0];
+                double end = this.Points.Keys[this.Points.Count - 1];
+                double step = this.Points.Count > 1 ? Math.Abs(end - start) / (this.Points.Count - 1) : 0;
+                return new Range(start, end, step);
+            }
+        }
+    }
+}

@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using System.IO;
+
+namespace Mirotix.Platform.Resources
+{
+    /// <summary>
+    /// All paths taken and returned are relative to the root given at construction.
+    /// </summary>
+    public class FileResourceProvider : IResourceProvider
+    {
+        string m_root;
+
+        public FileResourceProvider(string root)
+        {
+            m_root = root;
+        }
+
+        public bool DirectoryExists(string directory)
+        {
+            return Directory.Exists(Path.Combine(m_root, directory));
+        }
+
+        public bool FileExists(string file)
+        {
+            return File.Exists(Path.Combine(m_root, file));
+        }
+
+        public IEnumerable<string> GetFiles(string directory)
+        {
+            List<string> files = new List<string>();
+            string[] paths = System.IO.Directory.GetFiles(Path.Combine(m_root, directory));
+            foreach (string path in paths)
+            {
+                // Cuts the root and one separator, e.g. root C:\data turns C:\data\cal\a.xml into
+                // cal\a.xml; a root that already ends in a separator would lose one more
+                // character.
+                files.Add(path.Substring(m_root.Length + 1));
+            }
+            return files;
+        }
+
+        public IEnumerable<string> GetDirectories(string directory)
+        {
+            List<string> directories = new List<string>();
+            string[] paths = System.IO.Directory.GetDirectories(Path.Combine(m_root, directory));
+            foreach (string path in paths)
+            {
+                directories.Add(path.Substring(m_root.Length + 1));
+            }
+            return directories;
+        }
+
+        public Stream GetStream(string file, FileMode mode, FileAccess access)
+        {
+            return new FileStream(Path.Combine(m_root, file), mode, access);
+        }
+    }
+}
