@@ -1,7 +1,7 @@
 using IVAApp.Notifications;
 using Gardezo.IVACommon;
 using Gardezo.IVACore;
-using Gardezo.IVACore.TransometerData;
+using Receiver = Gardezo.IVACore.TransometerData.Receiver;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -10,7 +10,6 @@ using OxyPlot.Axes;
 using Mirotix.Platform;
 using Mirotix.Platform.Plots;
 using Mirotix.Platform.Units;
-using Mirotix.VNATools;
 
 namespace IVAApp
 {
@@ -572,7 +571,7 @@ namespace IVAApp
 
             foreach (var trace in Traces)
             {
-                if (trace.Type == TraceType.DTF)
+                if (trace.Type == MeasurementType.DTF)
                 {
                     if (!distanceMax_m.HasValue)
                         distanceMax_m = trace.DTFRange_m;

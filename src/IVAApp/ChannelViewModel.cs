@@ -1,4 +1,3 @@
-using Mirotix.Platform.Instruments;
 using Mirotix.Platform;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight;
@@ -9,10 +8,7 @@ using IVAApp.Validation;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using IVAApp.View;
-using IVAApp.ViewModels;
 using System.Collections.ObjectModel;
-using Mirotix.Platform.Licensing;
 
 namespace IVAApp
 {

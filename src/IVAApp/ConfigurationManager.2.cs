@@ -6,9 +6,9 @@ using System.Xml.Linq;
 using Gardezo.IVACore;
 using IVAApp.Data;
 using IVAApp.Notifications;
-using IVAApp.Properties;
 using System.Collections.Generic;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Plots;
 using Mirotix.Platform.Units;
 
@@ -114,9 +114,9 @@ namespace IVAApp
 			// The previous version is captured before CheckAndUpdateVersion overwrites it, so
 			// FireSoftwareUpgraded is told which version the app is coming from.
 			AppStateModel.VersionChange change = AppState.CheckAndUpdateVersion();
-			// Only a relaunch of a bugfix build keeps the restored notifications; a new install,
+			// Only a relaunch of the same version keeps the restored notifications; a new install,
 			// upgrade or any other change clears them all.
-			if (change != AppStateModel.VersionChange.RelaunchBugfix)
+			if (change != AppStateModel.VersionChange.Unchanged)
 				m_notificationManager.ClearNotifications();
 			
 			if (change == AppStateModel.VersionChange.New || change == AppStateModel.VersionChange.Upgrade)

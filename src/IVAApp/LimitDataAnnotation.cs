@@ -24,7 +24,7 @@ namespace IVAApp
 
         public OxyColor Color { get; set; }
 
-        public int YPos { get; set; }
+        public double YPos { get; set; }
 
         /// <summary>
         /// The clone is tied to another plot, since placement depends on the plot passed in.
@@ -39,17 +39,16 @@ namespace IVAApp
             // measure size
             var size = rc.MeasureText(this.Text, this.ActualFont, this.ActualFontSize, this.ActualFontWeight);
             // Adds a 2 pixel margin on each side of the text.
-            size.Width += 4;
-            size.Height += 4;
+            size = new OxySize(size.Width + 4, size.Height + 4);
 
             // position is as screen center of plot area
             var fp = new ScreenPoint(this.m_plotModel.PlotArea.Right - 10 - size.Width, this.m_plotModel.PlotArea.Top + 10 + (size.Height * this.YPos));
 
             // draw rectangle
-            rc.FillRectangle(new OxyRect(fp, new OxySize(size.Width, size.Height)), this.Color);
+            rc.FillRectangle(new OxyRect(fp, new OxySize(size.Width, size.Height)), this.Color, this.EdgeRenderingMode);
 
             // draw text
-            rc.DrawMathText(fp + new ScreenVector(size.Width / 2, size.Height / 2), this.Text, OxyColors.Black, this.ActualFont, this.ActualFontSize, this.ActualFontWeight);
+            rc.DrawMathText(fp + new ScreenVector(size.Width / 2, size.Height / 2), this.Text, OxyColors.Black, this.ActualFont, this.ActualFontSize, this.ActualFontWeight, 0, HorizontalAlignment.Center, VerticalAlignment.Middle);
         }
     }
 }

@@ -85,14 +85,13 @@ namespace IVAApp
 				s += " ◀";
 			}
 			m_size = rc.MeasureText(s, ActualFont, ActualFontSize, ActualFontWeight);
-			m_size.Width += 4;
-			m_size.Height += 4;
+			m_size = new OxySize(m_size.Width + 4, m_size.Height + 4);
 			// Boxes are stacked by ChPos with ChPos 1 at the top. For example, with a box height
 			// of 20 and ChPos 3, the box's top is PlotArea.Top + 10 + 40.
 			m_position = new ScreenPoint(PlotModel.PlotArea.Left + 10, PlotModel.PlotArea.Top + 10 + m_size.Height * (m_chPos - 1));
 			// Color is an index into DefaultColors, so it must be within that list's range.
-			rc.FillRectangle(new OxyRect(m_position, new OxySize(m_size.Width, m_size.Height)), PlotModel.DefaultColors[m_color]);
-			rc.DrawMathText(m_position + new ScreenVector(m_size.Width / 2, m_size.Height / 2), s, OxyColors.Black, ActualFont, ActualFontSize, ActualFontWeight);
+			rc.FillRectangle(new OxyRect(m_position, new OxySize(m_size.Width, m_size.Height)), PlotModel.DefaultColors[m_color], EdgeRenderingMode);
+			rc.DrawMathText(m_position + new ScreenVector(m_size.Width / 2, m_size.Height / 2), s, OxyColors.Black, ActualFont, ActualFontSize, ActualFontWeight, 0, HorizontalAlignment.Center, VerticalAlignment.Middle);
 		}
 
 		protected override HitTestResult HitTestOverride(HitTestArguments args)

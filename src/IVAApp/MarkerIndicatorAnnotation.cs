@@ -99,13 +99,15 @@ namespace IVAApp
 			var points = CustomOutline.Select(o => new ScreenPoint(p.X + o.X * Size, p.Y + o.Y * Size)).ToList();
 			// The polygon is clipped to the plot area. The threshold is passed squared, so 16
 			// means 4 px.
-			rc.DrawClippedPolygon(PlotModel.PlotArea, points, MinimumSegmentLength * MinimumSegmentLength, Fill, Stroke, StrokeThickness, LineStyle.Solid, LineJoin.Miter);
+			rc.PushClip(PlotModel.PlotArea);
+			rc.DrawReducedPolygon(points, MinimumSegmentLength * MinimumSegmentLength, Fill, Stroke, StrokeThickness, EdgeRenderingMode, LineStyle.Solid, LineJoin.Miter);
 
 			var extents = rc.MeasureText(m_text, ActualFont, ActualFontSize, ActualFontWeight);
 			// The label sits above the box: 1.5 × Size plus the text height. With Size 10 and 12
 			// px text, that is 27 px above the point.
 			var textPos = Transform(new DataPoint(X, Y)) + new ScreenVector(0, -(1.5 * Size + extents.Height));
-			rc.DrawClippedMathText(PlotModel.PlotArea, textPos, m_text, Stroke, ActualFont, ActualFontSize, ActualFontWeight, 0, TextHorizontalAlignment, TextVerticalAlignment);
+			rc.DrawMathText(textPos, m_text, Stroke, ActualFont, ActualFontSize, ActualFontWeight, 0, TextHorizontalAlignment, TextVerticalAlignment);
+			rc.PopClip();
 		}
 		void FireSelected()
 		{

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Mirotix.Platform.Plots;
+using MarkerType = Mirotix.Platform.Plots.MarkerType;
 using Mirotix.Platform.Units;
 
 namespace IVAApp
@@ -434,7 +435,8 @@ namespace IVAApp
 		{
 			// The references are saved as ids first and resolved after every copy exists, so a
 			// marker can refer to one later in the list.
-			var markers = new List<Marker>(), refs = new List<String>();
+			var markers = new List<Marker>();
+			var refs = new List<String>();
 			foreach (var model in markerModels)
 			{
 				refs.Add(model.Reference == null ? null : model.Reference.Id);

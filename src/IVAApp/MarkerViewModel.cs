@@ -1,6 +1,7 @@
 namespace IVAApp
 {
     using Mirotix.Platform.Plots;
+    using MarkerType = Mirotix.Platform.Plots.MarkerType;
     using Mirotix.Platform.Units;
     using GalaSoft.MvvmLight;
     using OxyPlot;
@@ -11,7 +12,6 @@ namespace IVAApp
     using System.Linq;
     using System.Linq.Expressions;
     using System.Reactive.Linq;
-    using System.Windows;
 
     [Mirotix.Platform.Preserve(AllMembers = true)]
     public class MarkerViewModel : ViewModelBase, IDisposable

@@ -5,6 +5,7 @@ namespace IVAApp
     using System.Text;
     using SpectralAnalysis.Processing.Functions;
     using Mirotix.Platform;
+    using Range = Mirotix.Platform.Range;
     using GalaSoft.MvvmLight;
     using Mirotix.Platform.Plots;
     using Mirotix.Platform.Units;

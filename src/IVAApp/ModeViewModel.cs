@@ -4,10 +4,10 @@ using System.ComponentModel;
 using System.Collections.Generic;
 using System.Linq;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using OxyPlot.Axes;
-using Strings = Mirotix.Platform.Localized;
 using GalaSoft.MvvmLight.Messaging;
 
 namespace IVAApp

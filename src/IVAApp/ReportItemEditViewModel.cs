@@ -6,8 +6,7 @@ using OxyPlot.Axes;
 using Mirotix.Platform;
 using Mirotix.Platform.Plots;
 using Mirotix.Shared.Report.Version2;
-using DC = Mirotix.Shared.Devices.Common;
-using DI = Mirotix.Shared.Devices;
+using Mirotix.Shared;
 
 
 namespace IVAApp

@@ -5,9 +5,10 @@ using System.Linq;
 using IVAApp.Data;
 using IVAApp.Notifications;
 using Mirotix.Platform.Plots;
-using Mirotix.Platform.Report;
 using Mirotix.Platform.Units;
+using Mirotix.Shared;
 using Mirotix.Shared.Report.Version2;
+using Limit = Mirotix.Platform.Plots.Limit;
 using GalaSoft.MvvmLight;
 
 namespace IVAApp

@@ -11,7 +11,9 @@ using GalaSoft.MvvmLight;
 using Gardezo.IVACore;
 
 using Mirotix.Platform;
-using Mirotix.Shared.Extensions;
+using Range = Mirotix.Platform.Range;
+using MeasurementType = Mirotix.Platform.MeasurementType;
+using Mirotix.Shared;
 using Mirotix.Shared.Report.Version2;
 using Mirotix.Platform.Plots;
 using Mirotix.Platform.Units;

@@ -25,6 +25,8 @@ namespace IVAApp {
 		[Preserve(AllMembers = true)]
 		public class Point : ViewModelBase
 		{
+			private AppStateModel m_appState;
+
 			/// <summary>
 			/// Represents a validation error
 			/// </summary>

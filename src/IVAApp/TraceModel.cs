@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
-using System.Windows.Threading;
 using OxyPlot;
 using OxyPlot.Series;
 using OxyPlot.Axes;
@@ -14,12 +13,12 @@ using SpectralAnalysis.Processing.Functions;
 using Gardezo.Maths.SpectralAnalysis;
 using Gardezo.IVACommon;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Plots;
 using Mirotix.Platform.Configuration;
 using Mirotix.Platform.Units;
 using Mirotix.Platform.Calibration;
 using Mirotix.Platform.Extensions;
-using IVAApp.Glue;
 using IVAApp.Notifications;
 using IVAApp.Sources;
 
@@ -1528,8 +1527,8 @@ namespace IVAApp {
 			get {
 				var ans = new PlotData();
 				Range xZoom = null, yZoom = null;
-				var xAxis = m_plot.GetAxisOrDefault(XAxis.ToString());
-				var yAxis = m_plot.GetAxisOrDefault(YAxisKey);
+				var xAxis = m_plot.GetAxisOrDefault(XAxis.ToString(), null);
+				var yAxis = m_plot.GetAxisOrDefault(YAxisKey, null);
 
 				if (xAxis != null) {
 					xZoom = new Range(xAxis.ActualMinimum, xAxis.ActualMaximum);
@@ -1681,7 +1680,7 @@ namespace IVAApp {
 
 					// Scroll the time axis if we are looking at the leading edge.
 					if (XAxisType.Time == XAxis) {
-						var axis = Plot.GetAxisOrDefault(XAxisType.Time.ToString());
+						var axis = Plot.GetAxisOrDefault(XAxisType.Time.ToString(), null);
 
 						if (axis != null) {
 							if (m_outputBuffer.Value == null) {

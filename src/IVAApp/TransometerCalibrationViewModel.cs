@@ -4,13 +4,8 @@ using System.Threading;
 using Gardezo.IVACore;
 using Mirotix.Platform.Extensions;
 using GalaSoft.MvvmLight.Command;
-using IVAApp.Ports.Models.Peripherals;
-using IVAApp.TranslationHelpers;
 using Mirotix.Platform;
-using IVAApp.Services;
-using IVAApp.Controllers.Commands;
 using IVAApp.Notifications;
-using IVAApp.Ports.Models.Calibration;
 
 namespace IVAApp
 {

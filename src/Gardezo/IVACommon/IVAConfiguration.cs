@@ -6,6 +6,7 @@ using System.Xml;
 using System.Xml.Linq;
 
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 
 namespace Gardezo.IVACommon
 {

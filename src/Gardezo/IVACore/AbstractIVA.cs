@@ -7,6 +7,7 @@ using System.Xml.Linq;
 
 using Gardezo.IVACommon;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Resources;
 using Mirotix.Platform.ProtoMan;
 
@@ -249,7 +250,7 @@ namespace Gardezo.IVACore
                 configPath = coreConfigDir + Path.DirectorySeparatorChar + configModel + "-" + "0.xml";
             }
 
-            using(Stream configStream = provider.GetStream(configPath, FileMode.Open, FileAccess.Read))
+            using(System.IO.Stream configStream = provider.GetStream(configPath, FileMode.Open, FileAccess.Read))
             {
                 Configuration = IVAConfiguration.ReadXML(configStream, (includePath) =>
                 {

@@ -9,6 +9,7 @@ using System.Reactive.Disposables;
 using System.Reactive;
 using System.Threading;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Calibration;
 using Gardezo.IVACommon;
 

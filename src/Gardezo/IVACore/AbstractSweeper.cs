@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Threading;
 
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Gardezo.IVACommon;
 
 namespace Gardezo.IVACore
@@ -26,6 +27,9 @@ namespace Gardezo.IVACore
             m_iva = iva;
         }
         #endregion
+
+
+        protected AbstractIVA m_iva;
 
 
         #region Properties

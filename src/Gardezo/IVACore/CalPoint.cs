@@ -1,6 +1,6 @@
 using System;
 using Mirotix.Platform;
-using Mirotix.Platform.Serializer;
+using static Mirotix.Platform.Serializer;
 using System.Linq;
 using System.Collections.Generic;
 
@@ -19,6 +19,14 @@ namespace Gardezo.IVACore
 		internal double[] m_values = new double[Enum.GetValues(typeof(Property)).Length];
 
 		public enum Property { Raw, Power_dBm };
+
+		/// <summary>
+		/// The value of one property, as the interpolation in IVACalibration reads it.
+		/// </summary>
+		public double this[Property property]
+		{
+			get { return m_values[(int)property]; }
+		}
 
 		public CalPoint(double raw, double power_dBm)
 		{
@@ -54,8 +62,8 @@ namespace Gardezo.IVACore
 
 			// Raw is written as an unsigned 32-bit whole number, so fractions and negative values
 			// do not survive a round trip.
-			bytes.AddRange(Platform.Serializer.Serializer.Serialize(Raw, Precision.Unsigned_32bit_0DP));
-			bytes.AddRange(Platform.Serializer.Serializer.Serialize(Power_dBm, Precision.Single));
+			bytes.AddRange(Serializer.Serialize(Raw, Precision.Unsigned_32bit_0DP));
+			bytes.AddRange(Serializer.Serialize(Power_dBm, Precision.Single));
 
 			return bytes.ToArray();
 		}
@@ -65,8 +73,8 @@ namespace Gardezo.IVACore
 		{
 			// The read order and precisions must mirror Serialize exactly; the precision queue
 			// parameter is ignored.
-			Raw = Platform.Serializer.Serializer.Deserialize<double>(bytes, ref index, Precision.Unsigned_32bit_0DP, 0);
-			Power_dBm = Platform.Serializer.Serializer.Deserialize<double>(bytes, ref index, Precision.Single, 0);
+			Raw = Serializer.Deserialize<double>(bytes, ref index, Precision.Unsigned_32bit_0DP, 0);
+			Power_dBm = Serializer.Deserialize<double>(bytes, ref index, Precision.Single, 0);
 		}
 	}
 }

@@ -3,6 +3,7 @@ using System.Reactive.Linq;
 using System.Threading;
 using Gardezo.IVACommon;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using System.Collections.Generic;
 using System.Reactive.Concurrency;
 

@@ -1,5 +1,3 @@
-using Mirotix.Platform.Serializer;
-
 namespace Gardezo.IVACore
 {
 	/// <summary>

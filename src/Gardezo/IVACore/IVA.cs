@@ -455,7 +455,7 @@ namespace Gardezo.IVACore
                 m_info = new IVAInfo(Client.Poll());
 
                 // Poll synth state
-                foreach (SynthType synth in Enum.GetValues(typeof(SynthType)))
+                foreach (SynthType synth in m_synths.Keys)
                 {
                     m_synths[synth].PollInfo();
                 }
@@ -886,7 +886,7 @@ namespace Gardezo.IVACore
             FirmwareUpload(new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read), reconnect, false);
         }
 
-        public void FirmwareUpload(Stream stream, bool reconnect = false, bool updateBootloader = false)
+        public void FirmwareUpload(System.IO.Stream stream, bool reconnect = false, bool updateBootloader = false)
         {
             State = IVAState.UploadingFirmware;
 

@@ -84,6 +84,7 @@ namespace Gardezo.IVACore
             CalDate = null;
             // Cached constants derive from the data, so they must be dropped with it.
             ClearCache();
+            Validate(DateTime.UtcNow, Temperature);
         }
 
         public void ClearCache()

@@ -7,7 +7,7 @@ using Gardezo.IVACommon;
 using Mirotix.Platform;
 using Mirotix.Platform.Calibration;
 using Mirotix.Platform.Collections;
-using Mirotix.Platform.Serializer;
+using static Mirotix.Platform.Serializer;
 
 namespace Gardezo.IVACore
 {
@@ -214,16 +214,16 @@ namespace Gardezo.IVACore
 		{
 			List<byte> bytes = new List<byte>();
 			// The field order here is the wire format and must match Deserialize exactly.
-			bytes.AddRange(Platform.Serializer.Serializer.Serialize(m_calDate)); //ensures still compatible with version 1 Uses render value
-			bytes.AddRange(Platform.Serializer.Serializer.Serialize(m_calTemp, Precision.Single));
-			bytes.AddRange(Platform.Serializer.Serializer.Serialize (m_fpTemp, Precision.Single));
+			bytes.AddRange(Serializer.Serialize(m_calDate)); //ensures still compatible with version 1 Uses render value
+			bytes.AddRange(Serializer.Serialize(m_calTemp, Precision.Single));
+			bytes.AddRange(Serializer.Serialize (m_fpTemp, Precision.Single));
 
 
-			bytes.AddRange (Platform.Serializer.Serializer.Serialize (m_lowTemps,new Queue<Precision> (m_precisionsTemp)));
-			bytes.AddRange (Platform.Serializer.Serializer.Serialize (m_highTemps, new Queue<Precision> (m_precisionsTemp)));
+			bytes.AddRange (Serializer.Serialize (m_lowTemps,new Queue<Precision> (m_precisionsTemp)));
+			bytes.AddRange (Serializer.Serialize (m_highTemps, new Queue<Precision> (m_precisionsTemp)));
 
-			bytes.AddRange(Platform.Serializer.Serializer.Serialize(m_data[LOInjectionSide.Low], new Queue<Precision>(m_precisions)));
-			bytes.AddRange(Platform.Serializer.Serializer.Serialize(m_data[LOInjectionSide.High], new Queue<Precision>(m_precisions)));
+			bytes.AddRange(Serializer.Serialize(m_data[LOInjectionSide.Low], new Queue<Precision>(m_precisions)));
+			bytes.AddRange(Serializer.Serialize(m_data[LOInjectionSide.High], new Queue<Precision>(m_precisions)));
 
 			return bytes.ToArray();
 		}
@@ -234,7 +234,7 @@ namespace Gardezo.IVACore
 		{
 			// Defaults are set first so older versions, which lack some fields, still load with
 			// defined values.
-			m_calDate=Platform.Serializer.Serializer.Deserialize<DateTime>(bytes, ref index, 0);
+			m_calDate=Serializer.Deserialize<DateTime>(bytes, ref index, 0);
 			m_calTemp = 28;
 			m_fpTemp = 28;
 			m_lowTemps = new SerializableSortedList<double, double> ();
@@ -245,16 +245,16 @@ namespace Gardezo.IVACore
 			// version 5; reads must follow that order.
 			if(version>2)
 			{
-				m_calTemp=Platform.Serializer.Serializer.Deserialize<double>(bytes, ref index, Precision.Single, 0); 
-				m_fpTemp=Platform.Serializer.Serializer.Deserialize<double>(bytes, ref index, Precision.Single, 0); 
+				m_calTemp=Serializer.Deserialize<double>(bytes, ref index, Precision.Single, 0); 
+				m_fpTemp=Serializer.Deserialize<double>(bytes, ref index, Precision.Single, 0); 
 			}
 			if (version == 5) {
-				m_lowTemps=Platform.Serializer.Serializer.Deserialize<SerializableSortedList<double,double>>(bytes, ref index,new Queue<Precision> (m_precisionsTemp),0);
-				m_highTemps=Platform.Serializer.Serializer.Deserialize<SerializableSortedList<double,double>>(bytes, ref index,new Queue<Precision> (m_precisionsTemp),0);
+				m_lowTemps=Serializer.Deserialize<SerializableSortedList<double,double>>(bytes, ref index,new Queue<Precision> (m_precisionsTemp),0);
+				m_highTemps=Serializer.Deserialize<SerializableSortedList<double,double>>(bytes, ref index,new Queue<Precision> (m_precisionsTemp),0);
 			}
 
-			m_data[LOInjectionSide.Low] = Platform.Serializer.Serializer.Deserialize<SerializableSortedList<double, SixPortConstants>>(bytes, ref index, new Queue<Precision>(m_precisions), version);
-			m_data[LOInjectionSide.High] = Platform.Serializer.Serializer.Deserialize<SerializableSortedList<double, SixPortConstants>>(bytes, ref index, new Queue<Precision>(m_precisions), version);
+			m_data[LOInjectionSide.Low] = Serializer.Deserialize<SerializableSortedList<double, SixPortConstants>>(bytes, ref index, new Queue<Precision>(m_precisions), version);
+			m_data[LOInjectionSide.High] = Serializer.Deserialize<SerializableSortedList<double, SixPortConstants>>(bytes, ref index, new Queue<Precision>(m_precisions), version);
 
 			// Forward power is inferred from the loaded data rather than stored.
 			ForwardPowerAvailable = false;

@@ -81,10 +81,11 @@ namespace Gardezo.IVACore
                     {
                         // The client is only a placeholder so that code checking Client sees a
                         // connection. All configuration versions are "0".
-                        Client = new ProtoMan.Client(null, false);
+                        Client = new ProtoMan.Client(null, false, null);
                         ConfigurationVersions = new ConfigurationVersions() {Core = "0", Calibration = "0", State = "0" };
 
                         LoadConfiguration(IVAResources.APP_RESOURCE_PROVIDER);
+                        Poll();
 
                         State = IVAState.Connected;
                         FireConnected();
@@ -137,9 +138,23 @@ namespace Gardezo.IVACore
         public override InstrumentState InstrumentState
         { get; set; }
 
+        /// <summary>
+        /// The simulated instrument holds no state or filter bank definitions: the getters return
+        /// null and the setters do nothing.
+        /// </summary>
+        public override InstrumentStateDefinition GetInstrumentStateDefinition(InstrumentState instrumentState)
+        {
+            return null;
+        }
+
         public override void SetInstrumentStateDefinition(InstrumentStateDefinition instrumentStateDefinition)
         {
 
+        }
+
+        public override FilterBankDefinition GetFilterBankDefinition(byte location)
+        {
+            return null;
         }
 
         public override void SetFilterBankDefinition(byte location, FilterBankDefinition definition)
@@ -162,7 +177,30 @@ namespace Gardezo.IVACore
             }
         }
 
+        /// <summary>
+        /// Always returns 0 ticks, because the simulated instrument has no sync timer.
+        /// </summary>
+        public override uint SyncGetRxVerifyCount()
+        {
+            return 0;
+        }
+
+        public override uint GetTimerCount()
+        {
+            return 0;
+        }
+
         public override void SyncAdjustTimer(int count)
+        {
+
+        }
+
+        public override void BluetoothSync()
+        {
+
+        }
+
+        public override void GetPiconetClock()
         {
 
         }
@@ -224,11 +262,13 @@ namespace Gardezo.IVACore
         public override void StopPolling() { }
 
         /// <summary>
-        /// Both polls return null, so callers must allow for a missing poll result.
+        /// Poll reports a unit with no readings: no battery level, alarms or temperatures.
+        /// DiagnosticsPoll returns null.
         /// </summary>
         public override IVAInfo Poll()
         {
-            return null;
+            m_info = new IVAInfo(new ProtoMan.Info() { ControlBoardTemp_C = new ProtoMan.ValidatedInt16(), ReceiverTemp_C = new ProtoMan.ValidatedInt16() });
+            return m_info;
         }
 
         public override DiagnosticsInfo DiagnosticsPoll()
@@ -279,7 +319,7 @@ namespace Gardezo.IVACore
                 // the last path segment. A missing root gives no devices and no error.
                 if (m_resourceProvider.DirectoryExists(m_directory))
                 {
-                    string[] directories = m_resourceProvider.GetDirectories(m_directory);
+                    IEnumerable<string> directories = m_resourceProvider.GetDirectories(m_directory);
                     foreach (string directory in directories)
                     {
                         string parameters = string.Format("Stream={0};Directory={1}",

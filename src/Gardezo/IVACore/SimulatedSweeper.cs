@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Gardezo;
 using Gardezo.IVACommon;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Resources;
 
 namespace Gardezo.IVACore
@@ -40,10 +41,10 @@ namespace Gardezo.IVACore
             // Rebuilds the replay grid on the first sweep range only. Further ranges, such as the
             // split ranges from the spectrometer, are ignored.
             m_sweep.Clear();
+            m_sweep.Mode = m_rawSweep.Mode;
 
-            // Frequency-sweep recordings have four port readings per point; any other mode has
-            // one.
-            int numPorts = m_rawSweep.Mode == MeasurementMode.FrequencySweep ? 4 : 1;
+            // All-ports recordings have four port readings per point; any other mode has one.
+            int numPorts = m_rawSweep.Mode == ADCMode.AllPorts ? 4 : 1;
             foreach (double frequency_kHz in SweepRanges_kHz.First().GetValues())
             {
                 double[] powers = new double[numPorts];
@@ -51,14 +52,12 @@ namespace Gardezo.IVACore
 
                 for (int port = 0; port < numPorts; port++)
                 {
-                    // The interpolated values are discarded, so the powers and adcs arrays added
-                    // below stay all zero.
-                    ComplexMath.Interpolate(frequency_kHz, m_rawSweep.Frequencies_kHz, m_rawSweep.RawADCValues, r => ((double[])r)[port]);
-                    ComplexMath.Interpolate(frequency_kHz, m_rawSweep.Frequencies_kHz, m_rawSweep.Powers_dBm, p => ((double[])p)[port]);
+                    adcs[port] = ComplexMath.Interpolate(frequency_kHz, m_rawSweep.Frequencies_kHz, m_rawSweep.RawADCValues, r => ((double[])r)[port]);
+                    powers[port] = ComplexMath.Interpolate(frequency_kHz, m_rawSweep.Frequencies_kHz, m_rawSweep.Powers_dBm, p => ((double[])p)[port]);
                 }
 
-                // Four injection-side entries per point, whatever the port count.
-                m_sweep.LOInjectionSide.Add(new LOInjectionSide[4]);
+                // Four injection-side entries per point, whatever the port count, each the side asked for.
+                m_sweep.LOInjectionSide.Add(new LOInjectionSide[] { injectionSide, injectionSide, injectionSide, injectionSide });
                 m_sweep.Frequencies_kHz.Add(frequency_kHz);
                 m_sweep.RawADCValues.Add(adcs);
                 m_sweep.Powers_dBm.Add(powers);
@@ -100,11 +99,10 @@ namespace Gardezo.IVACore
 
         protected async override Task Sweep(IObserver<SweepData> obs, System.Threading.CancellationToken cancellationToken, MeasurementMode mode)
         {
-            // Uses m_sweep.Mode, which ConfigureSweep never sets; the port count comes from
-            // whatever mode that sweep object holds.
-            int numPorts = m_sweep.Mode == MeasurementMode.FrequencySweep ? 4 : 1;
+            // ConfigureSweep gives m_sweep the recording's mode, which sets the port count.
+            int numPorts = m_sweep.Mode == ADCMode.AllPorts ? 4 : 1;
             Random random = new Random();
-            // NumberSweeps of 0 means repeat until cancelled; any other value runs the sweep once.
+            // NumberSweeps of 0 means repeat until cancelled; any other value runs that many sweeps.
             bool continuous = NumberSweeps == 0;
             
             uint sweepIteration = 0;
@@ -169,7 +167,7 @@ namespace Gardezo.IVACore
 
                 sweepIteration++;
             }
-            while (continuous && !cancellationToken.IsCancellationRequested);
+            while ((continuous || sweepIteration < NumberSweeps) && !cancellationToken.IsCancellationRequested);
         }
             
     }

@@ -1,5 +1,3 @@
-using Gardezo.Extensions;
-
 namespace Gardezo.IVACore
 {
     /// <summary>

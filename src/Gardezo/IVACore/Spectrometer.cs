@@ -6,6 +6,8 @@ using System.Reactive.Linq;
 using System.Threading;
 using Gardezo.IVACommon;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
+using Mirotix.Platform.Plots;
 
 namespace Gardezo.IVACore
 {

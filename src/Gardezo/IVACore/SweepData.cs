@@ -7,6 +7,7 @@ namespace Gardezo.IVACore
     using System.Xml.Linq;
     using Gardezo.IVACommon;
     using Mirotix.Platform;
+    using Range = Mirotix.Platform.Range;
     using Mirotix.Platform.Collections;
 
     /// <summary>
@@ -285,13 +286,10 @@ namespace Gardezo.IVACore
             return power;
         }
 
-        /// <summary>
-        /// LOInjectionSide is not cleared here, so after Clear it can hold more entries than
-        /// Frequencies_kHz.
-        /// </summary>
         public void Clear()
         {
             this.SweepIteration = 0;
+            this.LOInjectionSide.Clear();
             this.Frequencies_kHz.Clear();
             this.RawADCValues.Clear();
             this.Powers_dBm.Clear();

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 
 using Gardezo.FTDISharp;
 using Gardezo.IVACommon;

@@ -64,7 +64,7 @@ namespace Gardezo.IVACore
                 }
 
                 var range = tx.Configuration.Transometer.CalRange_kHz;
-                tx.Transometer.SetupMeasurementSweep(false, range, new List<AbstractIVA>() { rx }, SweepSpeed_ms, false);
+                tx.Transometer.SetupMeasurementSweep(false, range, new List<AbstractIVA>() { rx }, SweepSpeed_ms);
 
                 var points = new SortedList<double, double>();
                 await tx.Transometer.Sweep(cancellationToken).Do(e =>

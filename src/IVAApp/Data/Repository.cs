@@ -5,9 +5,10 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
+using MeasurementType = Mirotix.Platform.MeasurementType;
 using Mirotix.Platform.Plots;
 using Mirotix.Platform.Units;
-using Mirotix.Shared.Report.Version2;
 
 namespace IVAApp.Data
 {
@@ -427,12 +428,12 @@ namespace IVAApp.Data
 			ModeModel mode = new ModeModel(appState, userState, id, (string)root["name"]);
 
 			// "trigger" is the current key. Older records carry a "continuous" flag instead: true
-			// maps to FREERUN and false to MANUAL. With neither key, the model's default trigger
+			// maps to AllContinuous and false to AllSingle. With neither key, the model's default trigger
 			// stays.
 			if (null != root["trigger"])
 				mode.Trigger = root["trigger"].ToEnum<Trigger>();
 			else if (null != root["continuous"])
-				mode.Trigger = (bool)root["continuous"] ? Trigger.FREERUN : Trigger.MANUAL;
+				mode.Trigger = (bool)root["continuous"] ? Trigger.AllContinuous : Trigger.AllSingle;
 
 			foreach (var t in root["tags"])
 			{

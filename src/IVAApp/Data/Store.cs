@@ -5,6 +5,7 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using SQLite;
 using Mirotix.Platform;
+using PreserveAttribute = Mirotix.Platform.PreserveAttribute;
 using JsonSerializer = Newtonsoft.Json.JsonSerializer;
 
 namespace IVAApp.Data

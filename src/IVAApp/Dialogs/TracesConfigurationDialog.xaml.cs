@@ -7,7 +7,6 @@ namespace IVAApp.Dialogs {
    using System.Windows.Data;
    using System.Windows.Media;
    using GalaSoft.MvvmLight.Command;
-   using Utils;
 
    /// <summary>
    /// Interaction logic for TracesConfigurationDialog.xaml

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Mirotix.Platform;
-using Gardezo.IVAAppAbstractions;
 
 namespace IVAApp.Notifications
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Mirotix.Platform;
-using Gardezo.IVAAppAbstractions;
 using Xamarin;
 
 namespace IVAApp.Notifications

@@ -12,9 +12,10 @@ using Gardezo.IVACore;
 
 using OxyPlot;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Plots;
-using Mirotix.Platform.Reactive;
 using Mirotix.Platform.Units;
+using Unit = Mirotix.Platform.Units.Unit;
 
 namespace IVAApp.Sources
 {
@@ -31,9 +32,9 @@ namespace IVAApp.Sources
             // A single-point trace is matched as a zero-width range at its start frequency, so it
             // can share a source that was built the same way.
             Range range_kHz = (1 == trace.NumPoints) ? new Range(trace.Range_kHz.Start, trace.Range_kHz.Start) : trace.Range_kHz;
-            // Return loss, cable return loss and cable loss all come from the same reflectometer
-            // sweep, so any of them may reuse this source.
-            if ((MeasurementType.CableReturnLoss == trace.Type) || (MeasurementType.ReturnLoss == trace.Type) || (MeasurementType.CableLoss == trace.Type))
+            // Return loss, cable return loss, cable loss and DTF all come from the same
+            // reflectometer sweep, so any of them may reuse this source.
+            if ((MeasurementType.CableReturnLoss == trace.Type) || (MeasurementType.ReturnLoss == trace.Type) || (MeasurementType.CableLoss == trace.Type) || (MeasurementType.DTF == trace.Type))
             {
                 if ((RxPorts.First().Key == trace.Port1) &&
                     (Range_kHz.Equals(range_kHz)) && (NumPoints == trace.NumPoints) && (Group == trace.Group))

@@ -12,9 +12,10 @@ using Gardezo.IVACore;
 
 using OxyPlot;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Plots;
-using Mirotix.Platform.Reactive;
 using Mirotix.Platform.Units;
+using Unit = Mirotix.Platform.Units.Unit;
 
 namespace IVAApp.Sources
 {

@@ -4,10 +4,10 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Gardezo.IVAAppAbstractions;
 using Gardezo.IVACommon;
 using Gardezo.IVACore;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Plots;
 using Mirotix.Platform.Units;
 

@@ -120,7 +120,7 @@ namespace Gardezo.Maths.SpectralAnalysis
         }
         public double GetLogMag(ComplexNumber c)
         {
-            if (m_measDataType == DataType.RETURN_LOSS)
+            if (m_measDataType != DataType.RETURN_LOSS)
                 return 10.0 * Math.Log10((1000 * ComplexMath.Norm(c)) / (2 * m_zo));
             else
                 return 20.0 * Math.Log10(ComplexMath.Mag(c));

@@ -16,14 +16,14 @@ namespace Gardezo.Maths.SpectralAnalysis
         }
 
         /// <summary>
-        /// Inverse of ToLogMag. For return loss, z0 must be positive; ToComplexRL passes 0.0, which
-        /// always gives a magnitude of zero.
+        /// Inverse of ToLogMag. For PIM the level is in dBm into z0, so z0 must be positive; return
+        /// loss is in dB and ignores z0.
         /// </summary>
         public static ComplexNumber ToComplex(DataType type, double z0, double logMag, double phase_deg)
         {
             double mag;
 
-            if (type == DataType.RETURN_LOSS)
+            if (type != DataType.RETURN_LOSS)
                 mag = Math.Sqrt((2 * z0 * Math.Pow(10.0, logMag / 10.0)) / 1000.0);
             else
                 mag = Math.Pow(10.0, logMag / 20.0);
@@ -36,7 +36,7 @@ namespace Gardezo.Maths.SpectralAnalysis
         /// </summary>
         public static double ToLogMag(DataType type, double z0, ComplexNumber cn)
         {
-            if (type == DataType.RETURN_LOSS)
+            if (type != DataType.RETURN_LOSS)
                 return 10.0 * Math.Log10((1000 * ComplexMath.Norm(cn)) / (2 * z0));
             else
                 return 20.0 * Math.Log10(ComplexMath.Mag(cn));

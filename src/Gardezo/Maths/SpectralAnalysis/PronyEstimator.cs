@@ -8,7 +8,6 @@ using System.Text;
 using Gardezo.Maths.CLAPACKDotNet;
 
 using Mirotix.Platform;
-using Mirotix.Platform.Controllers;
 
 namespace Gardezo.Maths.SpectralAnalysis
 {

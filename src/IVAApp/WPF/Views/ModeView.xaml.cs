@@ -144,7 +144,7 @@ namespace IVAApp.WPF.Views
             {
                 // The SelectedChannel passed here is replaced by the binding below, which tracks
                 // the last selected mode's channel.
-                MainWindow.TracesDialog = new TracesConfigurationDialog(m_vm.SelectedChannel, mainTracesTable: true);
+                MainWindow.TracesDialog = new TracesConfigurationDialog(m_vm.SelectedChannel, liveSource: true);
                 MainWindow.TracesDialog.Owner = Application.Current.MainWindow;
                 MainWindow.TracesDialog.Closed += (object s, EventArgs ev) =>
                     MainWindow.TracesDialog = null;

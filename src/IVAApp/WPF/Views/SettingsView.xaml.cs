@@ -53,7 +53,7 @@ namespace IVAApp.WPF.Views
                 var vm = new ImageSliderViewModel(resIds.ToList());
                 vm.Title = Strings.T("LatestFeatures");
 
-                var slider = new ImageSlider(vm);
+                var slider = new ImageSliderView() { DataContext = vm };
                 // The view model asks to close, and the view closes the window it created.
                 vm.CloseRequest += (a, b) =>
                 {

@@ -1,4 +1,3 @@
-using Serializer;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-using Serializer;
+using static Mirotix.Platform.Serializer;
 using System;
 using System.Collections.Generic;
 

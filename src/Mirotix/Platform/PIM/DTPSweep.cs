@@ -83,7 +83,7 @@ namespace Mirotix.Platform.PIM
             {
                 try
                 {
-                    double txFixed_kHz = measurement.Product.GetOptimalTxFixed_kHz(txID, txRange_kHz[TransmitterID.TxA], txRange_kHz[TransmitterID.TxB], rxRange_kHz);
+                    double txFixed_kHz = measurement.Product.GetOptimalTxFixed_kHz(txID, txRange_kHz[TransmitterID.Tx1], txRange_kHz[TransmitterID.Tx2], rxRange_kHz);
                 
                     // Round to nearest frequency resolution
                     txFixed_kHz = Math.Round(txFixed_kHz / frequencyResolution_kHz, 0) * frequencyResolution_kHz;

@@ -14,7 +14,7 @@ namespace Mirotix.Platform.Plots
         public readonly List<Marker> Markers;
         public readonly List<PowerMeasurement> PowerMeasurements;
 
-        public Trace(TraceData data, List<Marker> markers, List<PowerMeasurement> powerMeasurements)
+        public Trace(TraceData data, List<Marker> markers = null, List<PowerMeasurement> powerMeasurements = null)
         {
             this.Data = data;
             if (markers == null)

@@ -25,6 +25,18 @@ namespace Mirotix.Platform.Plots
             this.HPBandwidth_kHz = hpbw_kHz;
         }
 
+        // Named forms (startOffset ... markers) the report upgrade uses. Two overloads, because optional
+        // P1/P2 here would make the seven-argument calls ambiguous with the constructor above.
+        public TraceData(double startOffset, MeasurementType measurementType, Unit xUnit, Unit? yUnit, SortedList<double, ComplexNumber> points, bool downloaded = false, bool markers = false)
+            : this(startOffset, measurementType, xUnit, yUnit, points, downloaded, markers, null, null, null, null)
+        {
+        }
+
+        public TraceData(double startOffset, MeasurementType measurementType, Unit xUnit, Unit? yUnit, SortedList<double, ComplexNumber> points, bool downloaded, bool markers, double? p1_dBm, double? p2_dBm)
+            : this(startOffset, measurementType, xUnit, yUnit, points, downloaded, markers, p1_dBm, p2_dBm, null, null)
+        {
+        }
+
         public double Time_s { get; set; }
 
         public MeasurementType Type { get; private set; }
@@ -53,6 +65,14 @@ namespace Mirotix.Platform.Plots
         public double? HPBandwidth_kHz { get; set; }
 
         /// <summary>
+        /// The overlap of this trace's X range with another trace's, in this trace's X unit.
+        /// </summary>
+        public Range XIntersect(TraceData other)
+        {
+            return this.Range.Intersect(this.XUnit.Convert(other.Range, other.XUnit));
+        }
+
+        /// <summary>
         /// Returns Range.Empty when there are no points. The step is the mean spacing of the
         /// points, for example points at 100, 200 and 400 give a step of 300 / 2 = 150. A single
         /// point gives a step of 0.
@@ -72,6 +92,28 @@ namespace Mirotix.Platform.Plots
                 double step = this.Points.Count > 1 ? Math.Abs(end - start) / (this.Points.Count - 1) : 0;
                 return new Range(start, end, step);
             }
+        }
+
+        /// <summary>
+        /// The point with the highest Y (real part when scalar, magnitude otherwise); the first
+        /// of equal highs. Null when there are no points.
+        /// </summary>
+        public Tuple<double, ComplexNumber> Max()
+        {
+            Tuple<double, ComplexNumber> max = null;
+            if (this.Points == null)
+                return max;
+            foreach (var pt in this.Points)
+            {
+                if (max == null || this.ValueOf(pt.Value) > this.ValueOf(max.Item2))
+                    max = Tuple.Create(pt.Key, pt.Value);
+            }
+            return max;
+        }
+
+        private double ValueOf(ComplexNumber c)
+        {
+            return this.Scalar ? c.Real : ComplexMath.Mag(c);
         }
     }
 }

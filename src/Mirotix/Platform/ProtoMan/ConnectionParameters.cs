@@ -44,6 +44,14 @@ namespace Mirotix.Platform.ProtoMan
             }
         }
 
+        /// <summary>
+        /// A required string: a missing key throws ArgumentException.
+        /// </summary>
+        public string GetString(string key)
+        {
+            return GetString(key, false, null);
+        }
+
         public Int32 GetInt32(string key, bool isOptional, Int32 defaultValue)
         {
             if (!m_dictionary.ContainsKey(key))

@@ -94,6 +94,8 @@ namespace Mirotix.Platform.ProtoMan
 
         public override int Read(byte[] buffer, int offset, int count)
         {
+            // A server waiting in Accept has nothing to read until a client connects.
+            if (m_socket != null && !m_socket.Connected()) { return 0; }
             if (!IsOpen()) { throw new InvalidOperationException("Attempted to write to a closed connection."); }
 
             try

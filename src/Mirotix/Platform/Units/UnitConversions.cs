@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Mirotix.Platform.Numerics;
 
 namespace Mirotix.Platform.Units
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Plots;
 using Mirotix.Platform.Units;
 

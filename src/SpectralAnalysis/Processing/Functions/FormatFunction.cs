@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Plots;
 using Mirotix.Platform.Units;
 

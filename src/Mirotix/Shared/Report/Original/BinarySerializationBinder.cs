@@ -11,8 +11,8 @@ namespace Mirotix.Shared.Report.Original
         {
             if (typeName.Contains("Mirotix.iQAGUI.Controls.ReportControl+ReportData"))
             {
-                typeName = typeName.Replace("Mirotix.iQAGUI.Controls.ReportControl+ReportData", "Mirotix.Shared.BinaryIQAReportModel");
-                typeName = typeName.Replace("iQAGUI", "Report");
+                typeName = typeName.Replace("Mirotix.iQAGUI.Controls.ReportControl+ReportData", "Mirotix.Shared.Report.Original.BinaryIQAReportModel");
+                typeName = typeName.Replace("iQAGUI", typeof(BinaryIQAReportModel).Assembly.GetName().Name);
             }
 
             Type newType = Type.GetType(typeName);

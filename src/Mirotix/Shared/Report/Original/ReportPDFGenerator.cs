@@ -17,6 +17,12 @@ namespace Mirotix.Shared.Report.Original
         private static int IMAGE_JPEG_QUALITY = 90;
         private static int IMAGE_RESOLUTION_MULTIPLIER = 2;
 
+        static ReportPDFGenerator()
+        {
+            // Lets BaseFont find the fonts embedded in this assembly by their resource names.
+            BaseFont.AddToResourceSearch(typeof(ReportPDFGenerator).Assembly);
+        }
+
         /// <summary>
         /// The number of return-loss columns comes from the first result only, and every row of the
         /// test is then laid out with that count. A later result whose RL values differ from the
@@ -107,9 +113,9 @@ namespace Mirotix.Shared.Report.Original
                 throw new System.ArgumentException(string.Format("pimUnits must be either 'dBm' or 'dBc', not '{0}'", pimUnits), "pimUnits");
             }
 
-            // The font folder is the parent of the system folder plus "Fonts", which is the
-            // Windows layout. CreateFont throws if the TTF is not there.
-            var fontFolder = System.IO.Path.Combine(System.IO.Directory.GetParent(Environment.GetFolderPath(Environment.SpecialFolder.System)).FullName, "Fonts");
+            // The fonts are embedded in this assembly under this resource prefix, as PdfStyle
+            // uses them. CreateFont throws if the TTF is not there.
+            var fontFolder = "IVAApp.Report";
 
             BaseFont baseFont;
             Font titleFont, subtitleFont, heading1Font, heading2Font, heading2LightFont, heading1LightFont, tableContentsFont,
@@ -120,28 +126,28 @@ namespace Mirotix.Shared.Report.Original
             // render.
             if (culture.Name == "zh-CHS")
             {
-                baseFont = BaseFont.CreateFont(System.IO.Path.Combine(fontFolder, "msyh.ttf"), BaseFont.IDENTITY_H, BaseFont.EMBEDDED);
+                baseFont = BaseFont.CreateFont(fontFolder + ".msyh.ttf", BaseFont.IDENTITY_H, BaseFont.EMBEDDED);
 
                 titleFont = new Font(baseFont, 22);
                 subtitleFont = new Font(baseFont, 18);
                 heading1Font = new Font(baseFont, 12);
                 heading2Font = new Font(baseFont, 14);
-                heading2LightFont = new Font(baseFont, 14, 0, new iTextSharp.text.Color(164, 165, 167));
-                heading1LightFont = new Font(baseFont, 22, 0, new iTextSharp.text.Color(164, 165, 167));
+                heading2LightFont = new Font(baseFont, 14, 0, new iTextSharp.text.BaseColor(164, 165, 167));
+                heading1LightFont = new Font(baseFont, 22, 0, new iTextSharp.text.BaseColor(164, 165, 167));
                 tableContentsFont = new Font(baseFont, 12);
                 footerFont1 = new Font(baseFont, 12);
                 footerFont2 = new Font(baseFont, 8);
             }
             else
             {
-                baseFont = BaseFont.CreateFont(System.IO.Path.Combine(fontFolder, "CALIBRI.TTF"), BaseFont.IDENTITY_H, BaseFont.EMBEDDED);
+                baseFont = BaseFont.CreateFont(fontFolder + ".CALIBRI.TTF", BaseFont.IDENTITY_H, BaseFont.EMBEDDED);
 
                 titleFont = new Font(baseFont, 22, Font.BOLD);
                 subtitleFont = new Font(baseFont, 18, Font.ITALIC);
                 heading1Font = new Font(baseFont, 12, Font.ITALIC);
-                heading2Font = new Font(baseFont, 14, Font.BOLD, iTextSharp.text.Color.BLACK);
-                heading2LightFont = new Font(baseFont, 14, Font.BOLD, new iTextSharp.text.Color(164, 165, 167));
-                heading1LightFont = new Font(baseFont, 22, Font.BOLD, new iTextSharp.text.Color(164, 165, 167));
+                heading2Font = new Font(baseFont, 14, Font.BOLD, iTextSharp.text.BaseColor.Black);
+                heading2LightFont = new Font(baseFont, 14, Font.BOLD, new iTextSharp.text.BaseColor(164, 165, 167));
+                heading1LightFont = new Font(baseFont, 22, Font.BOLD, new iTextSharp.text.BaseColor(164, 165, 167));
                 tableContentsFont = new Font(baseFont, 12, Font.BOLD);
                 footerFont1 = new Font(baseFont, 12);
                 footerFont2 = new Font(baseFont, 8);
@@ -203,7 +209,7 @@ namespace Mirotix.Shared.Report.Original
                 table1 = new PdfPTable(new float[] { 40, 40 });
             }
             table1.DefaultCell.Padding = 2;
-            table1.DefaultCell.BorderColor = new iTextSharp.text.Color(164, 165, 167);
+            table1.DefaultCell.BorderColor = new iTextSharp.text.BaseColor(164, 165, 167);
             table1.DefaultCell.BorderWidth = 1;
             table1.DefaultCell.HorizontalAlignment = Element.ALIGN_CENTER;
 
@@ -270,7 +276,7 @@ namespace Mirotix.Shared.Report.Original
 
                     table2.DefaultCell.HorizontalAlignment = Element.ALIGN_CENTER; 
                     table2.DefaultCell.Padding = 2;
-                    table2.DefaultCell.BorderColor = new iTextSharp.text.Color(164, 165, 167);
+                    table2.DefaultCell.BorderColor = new iTextSharp.text.BaseColor(164, 165, 167);
                     table2.DefaultCell.BorderWidth = 1;
 
                     table2.AddCell(new Phrase(IVAApp.Strings.T("Tone1Frequency"), tableContentsFont));
@@ -321,7 +327,7 @@ namespace Mirotix.Shared.Report.Original
 
                     table3.DefaultCell.HorizontalAlignment = Element.ALIGN_CENTER;
                     table3.DefaultCell.Padding = 2;
-                    table3.DefaultCell.BorderColor = new iTextSharp.text.Color(164, 165, 167);
+                    table3.DefaultCell.BorderColor = new iTextSharp.text.BaseColor(164, 165, 167);
                     table3.DefaultCell.BorderWidth = 1;
 
                     table3.AddCell(new Phrase(IVAApp.Strings.T("TestPoint"), tableContentsFont));
@@ -431,12 +437,12 @@ namespace Mirotix.Shared.Report.Original
 
                 pdfContentByte.BeginText();
 
-                pdfContentByte.SetColorFill(new iTextSharp.text.Color(0, 0, 0));
+                pdfContentByte.SetColorFill(new iTextSharp.text.BaseColor(0, 0, 0));
                 pdfContentByte.SetFontAndSize(baseFont, 8);
                 pdfContentByte.SetTextMatrix(reader.GetPageSize(i).Width / 2 - 30, 85);
                 pdfContentByte.ShowText(string.Format(IVAApp.Strings.T("Report_PageNumber"), i,reader.NumberOfPages));
 
-                pdfContentByte.SetColorFill(new iTextSharp.text.Color(66,166,42));
+                pdfContentByte.SetColorFill(new iTextSharp.text.BaseColor(66,166,42));
                 pdfContentByte.SetFontAndSize(baseFont, 11);
                 pdfContentByte.SetTextMatrix(reader.GetPageSize(i).Width - 135, 85);
                 pdfContentByte.ShowText("www.gardezo.com");
@@ -452,7 +458,7 @@ namespace Mirotix.Shared.Report.Original
                 PdfPTable table3 = new PdfPTable(new float[] { 90f, 90, 160f, 110f });
                 table3.TotalWidth = 450f;
                 table3.DefaultCell.Padding = 2;
-                table3.DefaultCell.BorderColor = new iTextSharp.text.Color(164, 165, 167);
+                table3.DefaultCell.BorderColor = new iTextSharp.text.BaseColor(164, 165, 167);
                 table3.DefaultCell.BorderWidth = 1;
                 table3.DefaultCell.HorizontalAlignment = Element.ALIGN_CENTER;
 
@@ -473,7 +479,7 @@ namespace Mirotix.Shared.Report.Original
                     table3.AddCell(new Phrase(reportModel.SoftwareVersion, footerFont1));
                 }
 
-                pdfContentByte.SetColorFill(new iTextSharp.text.Color(0, 0, 0));
+                pdfContentByte.SetColorFill(new iTextSharp.text.BaseColor(0, 0, 0));
                 pdfContentByte.SetFontAndSize(baseFont, 12);
                 // Rows 0 to 2 are the header row and the value row, drawn with the top-left corner
                 // at x 80 and y 75, inside the bottom margin.

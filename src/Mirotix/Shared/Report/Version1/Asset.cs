@@ -1,7 +1,6 @@
 using System;
 using Mirotix.Shared.Report.Version1.Xmp;
 using Mirotix.Platform;
-using Mirotix.Platform.Extensions;
 
 namespace Mirotix.Shared.Report.Version1
 {

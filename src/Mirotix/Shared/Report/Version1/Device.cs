@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Mirotix.Platform;
-using Mirotix.Platform.Measure;
 using System.Xml.Serialization;
 
 namespace Mirotix.Shared.Report.Version1

@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 using Mirotix.Platform;
-using Mirotix.Platform.Measure;
 using Mirotix.Shared.Report.Version1.Plotting;
 using Mirotix.Shared.Report.Version1.Xmp;
 

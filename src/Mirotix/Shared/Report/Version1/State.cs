@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Serialization;
 using Mirotix.Platform;
-using Mirotix.Platform.Measure;
+using Range = Mirotix.Platform.Range;
 
 namespace Mirotix.Shared.Report.Version1
 {

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.PIM;
 using Mirotix.Platform.Units;
 using Mirotix.Platform.Plots;
@@ -157,8 +158,8 @@ namespace Mirotix.Shared.Report.Version2
                     Rx_kHz.Add(new Range(state.IMFrequency_kHz, state.IMFrequency_kHz));
                     // An intermodulation frequency below Tx1 gives the lower product, otherwise
                     // the upper one. For example, with Tx1 at 935000 kHz and IM at 890000 kHz the
-                    // side is Lower.
-                    Product = Product.ByOrderAndSide(state.Product, state.IMFrequency_kHz < state.Tx1Frequency_kHz ? ProductSide.Lower : ProductSide.Upper);
+                    // side is Low.
+                    Product = Product.ByOrderAndSide(state.Product, state.IMFrequency_kHz < state.Tx1Frequency_kHz ? ProductSide.Low : ProductSide.High);
                     Limits.Add(new Limit(LimitType.Maximum, Unit.dBm) { Reference = item.State.PIMThreshold_dBm });
                     break;
 
@@ -186,7 +187,7 @@ namespace Mirotix.Shared.Report.Version2
                         // Picks the product side by comparing the first receive range with the
                         // first F1 range; a receive band starting below F1 gives the lower
                         // product. Only the first entry of each list is used.
-                        var ps = Rx_kHz.First().Start < F1_kHz.First().Start ? ProductSide.Lower : ProductSide.Upper;
+                        var ps = Rx_kHz.First().Start < F1_kHz.First().Start ? ProductSide.Low : ProductSide.High;
                         Product = Product.ByOrderAndSide(state.Product, ps);
                     }
                     Limits.Add(new Limit(LimitType.Maximum, Unit.dBm) { Reference = item.State.PIMThreshold_dBm });

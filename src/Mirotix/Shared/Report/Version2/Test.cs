@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml.Linq;
 using NodaTime;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Plots;
 using Mirotix.Platform.Units;
 using Mirotix.Platform.Xml;

@@ -40,7 +40,7 @@ namespace Mirotix.Shared.Report.Version2 {
 			Deserialize(element);
 		}
 
-		public TestResult(TestPoint testPoint) {
+		public TestResult(Version1.TestPoint testPoint) {
 			// Only "Time" mode test points convert; any other mode throws rather than yielding a
 			// partial result.
 			if (testPoint.Mode != "Time") {

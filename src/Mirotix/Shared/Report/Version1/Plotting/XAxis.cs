@@ -1,6 +1,7 @@
 using System;
 
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 
 namespace Mirotix.Shared.Report.Version1.Plotting
 {

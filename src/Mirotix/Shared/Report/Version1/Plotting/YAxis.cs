@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Color = System.Drawing.Color;
 
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 
 namespace Mirotix.Shared.Report.Version1.Plotting
 {

@@ -14,7 +14,7 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 		/// Loads an image embedded under the m_resourceNamespace prefix; returns null on a blank
 		/// name or any failure, so callers must check for null.
 		/// </summary>
-		public static Image GetEmbeddedImage(string name) {
+		public static iTextSharp.text.Image GetEmbeddedImage(string name) {
 			if (string.IsNullOrWhiteSpace(name)) {
 				return null;
 			}
@@ -24,7 +24,7 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 				// A missing resource gives a null stream; Image.GetInstance then throws and the
 				// catch logs it and returns null.
 				using (var stream = asm.GetManifestResourceStream(path)) {
-					return Image.GetInstance(stream);
+					return iTextSharp.text.Image.GetInstance(stream);
 				}
 			} catch (Exception ex) {
 				Log("Failed to load {0}:\n{1}", name, ex);
@@ -36,12 +36,12 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 		/// Loads an image from a path or URL; a blank path or any load error returns null after
 		/// logging.
 		/// </summary>
-		public static Image GetImage(string path) {
+		public static iTextSharp.text.Image GetImage(string path) {
 			if (string.IsNullOrWhiteSpace(path)) {
 				return null;
 			}
 			try {
-				return Image.GetInstance(path);
+				return iTextSharp.text.Image.GetInstance(path);
 			} catch (Exception ex) {
 				Log("Failed to load {0}:\n{1}", path, ex);
 				return null;

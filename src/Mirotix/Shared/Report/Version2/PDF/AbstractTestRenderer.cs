@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Mirotix.Platform.Protocol.Version1;
 using Mirotix.Platform.Units;
 
 namespace Mirotix.Shared.Report.Version2.PDF
@@ -144,7 +143,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
                   for (int i = 1; i < testData.Count; i++)
                      rowSpan.Add(1);
 
-                  style.AddTableRow(testTable, testData.ToArray(), rowSpan: rowSpan.ToArray());
+                  style.AddTableRow(testTable, testData.ToArray(), rowSpans: rowSpan.ToArray());
 
                   if ((test.Assets.ContainsKey("Plot") && !String.IsNullOrEmpty(test.Assets["Plot"]) && File.Exists(Path.Combine(assetPath, test.Assets["Plot"]))) || m_showCalibrated)
                   {
@@ -163,7 +162,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
                         else
                            p.Add(new Chunk(image, 0, 0, true));
 
-                        p.Add(Chunk.NEWLINE);
+                        p.Add(Chunk.Newline);
                      }
 
                      var calibrated = new List<String>();
@@ -177,7 +176,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
 
                      // Spans every column except the location column, which is still occupied by
                      // the location cell's row span.
-                     style.AddTableRow(testTable, new PdfPCell[] { style.CreateCell(p) }, colSpan: new[] { testsHeaderData.Length - 1 });
+                     style.AddTableRow(testTable, new PdfPCell[] { style.CreateCell(p) }, colSpans: new[] { testsHeaderData.Length - 1 });
                   }
 
                   if (!String.IsNullOrWhiteSpace(test.Comment))
@@ -187,7 +186,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
                      testTable.AddCell(cell);
                   }
 
-                  style.AddTableRow(testPointTable, new PdfPTable[] { testTable }, colSpan: new[] { testsHeaderData.Length });
+                  style.AddTableRow(testPointTable, new PdfPTable[] { testTable }, colSpans: new[] { testsHeaderData.Length });
                }
                else
                {
@@ -226,7 +225,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
                         imageTable.AddCell(cc);
                      }
 
-                     style.AddTableRow(testPointTable, new PdfPTable[] { imageTable }, colSpan: new[] { testsHeaderData.Length });
+                     style.AddTableRow(testPointTable, new PdfPTable[] { imageTable }, colSpans: new[] { testsHeaderData.Length });
                   }
                   else
                   {
@@ -255,7 +254,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
                         else
                            p.Add(new Chunk(pi, 0, 0, true));
 
-                        style.AddTableRow(plotTable, new PdfPCell[] { style.CreateCell(p) }, colSpan: new[] { testsHeaderData.Length - 1 });
+                        style.AddTableRow(plotTable, new PdfPCell[] { style.CreateCell(p) }, colSpans: new[] { testsHeaderData.Length - 1 });
 
                         plotTable.AddCell(new PdfPCell(new Phrase(sf.FormatDateTime(testPoint.Time, " "), style.Subscript)) { Border = 0, Colspan = testsHeaderData.Length - 1, HorizontalAlignment = PdfPCell.ALIGN_CENTER, Padding = 0, PaddingBottom = 3 });
 
@@ -266,7 +265,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
                            plotTable.AddCell(cc);
                         }
 
-                        style.AddTableRow(testPointTable, new PdfPTable[] { plotTable }, colSpan: new[] { testsHeaderData.Length });
+                        style.AddTableRow(testPointTable, new PdfPTable[] { plotTable }, colSpans: new[] { testsHeaderData.Length });
                      }
                   }
                }

@@ -3,7 +3,6 @@ using iTextSharp.text.pdf;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Mirotix.Platform.Protocol.Version1;
 using Mirotix.Platform.Units;
 
 namespace Mirotix.Shared.Report.Version2.PDF

@@ -26,8 +26,8 @@ namespace Mirotix.Shared.Report.Version2.PDF
     public float TableCellPadding;
     public float TableBorderWidth;
 
-    public Color BorderColor;
-    public Color FooterColor;
+    public BaseColor BorderColor;
+    public BaseColor FooterColor;
 
     public BaseFont BaseFont;
 
@@ -56,6 +56,12 @@ namespace Mirotix.Shared.Report.Version2.PDF
 
     TableHeaderStamper m_tableStamper = new TableHeaderStamper();
 
+    static PdfStyle()
+    {
+      // Lets BaseFont find the fonts embedded in this assembly by their resource names.
+      BaseFont.AddToResourceSearch(typeof(PdfStyle).Assembly);
+    }
+
     /// <summary>
     /// Paints the title band of a titled table: a filled green rectangle with a thin outline behind
     /// the first row, spanning the full table width.
@@ -76,11 +82,11 @@ namespace Mirotix.Shared.Report.Version2.PDF
         float w = widths.First().Last() - x;
         float h = 20;
         cb.Rectangle(x, y, w, h);
-        cb.SetRGBColorFill(88, 172, 37);
+        cb.SetRgbColorFill(88, 172, 37);
         cb.Fill();
         cb.Rectangle(x, y, w, h);
         cb.SetLineWidth(0.5f);
-        cb.SetRGBColorFill(0, 0, 0);
+        cb.SetRgbColorFill(0, 0, 0);
         cb.Stroke();
         cb.RestoreState();
       }
@@ -99,8 +105,8 @@ namespace Mirotix.Shared.Report.Version2.PDF
 
       this.TableCellPadding = 2;
       this.TableBorderWidth = 0.5f;
-      this.BorderColor = Color.BLACK;
-      FooterColor = new Color(66, 166, 42);
+      this.BorderColor = BaseColor.Black;
+      FooterColor = new BaseColor(66, 166, 42);
 
       CultureInfo language = culture;
 
@@ -121,7 +127,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
         this.Header = new Font(BaseFont, 14);
         this.Footer = new Font(BaseFont, 14);
         this.H1 = new Font(BaseFont, 22);
-        this.H2 = new Font(BaseFont, 14, Font.NORMAL, Color.WHITE);
+        this.H2 = new Font(BaseFont, 14, Font.NORMAL, BaseColor.White);
         this.P = new Font(BaseFont, 12);
         this.I = new Font(BaseFont, 12);
         this.TH = new Font(BaseFont, 12);
@@ -140,7 +146,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
       this.Header = new Font(BaseFont, 14, Font.ITALIC);
       this.Footer = new Font(BaseFont, 14, Font.ITALIC);
       this.H1 = new Font(BaseFont, 22, Font.BOLD);
-      this.H2 = new Font(BaseFont, 14, Font.BOLD, Color.WHITE);
+      this.H2 = new Font(BaseFont, 14, Font.BOLD, BaseColor.White);
       this.P = new Font(BaseFont, 12);
       this.I = new Font(BaseFont, 12, Font.ITALIC);
       this.TH = new Font(BaseFont, 12, Font.BOLD);
@@ -264,7 +270,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
         }
 
         PdfPCell cell = CreateCell(phrase);
-        cell.BackgroundColor = new Color(220, 220, 220);
+        cell.BackgroundColor = new BaseColor(220, 220, 220);
         table.AddCell(cell);
       }
 
@@ -289,10 +295,10 @@ namespace Mirotix.Shared.Report.Version2.PDF
       {
         cell = contents as PdfPCell;
       }
-      else if (contents is Image)
+      else if (contents is iTextSharp.text.Image)
       {
         // The true flag scales the image to fit the cell.
-        cell = new PdfPCell(contents as Image, true);
+        cell = new PdfPCell(contents as iTextSharp.text.Image, true);
       }
       else if (contents is PdfPTable)
       {
@@ -428,7 +434,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
 
       if (location != null)
       {
-        phrase.Add(Chunk.NEWLINE);
+        phrase.Add(Chunk.Newline);
 
         // The shown coordinates use the N6 format with the document culture, but the map query
         // uses plain ToString, so the two may be formatted differently.
@@ -445,15 +451,15 @@ namespace Mirotix.Shared.Report.Version2.PDF
     /// Returns an inline image whose annotation attaches the file at the given path; every
     /// appearance state uses an empty appearance the size of the scaled image.
     /// </summary>
-    public Chunk EmbedAndAnnotateImage(Image image, PdfWriter writer, string path)
+    public Chunk EmbedAndAnnotateImage(iTextSharp.text.Image image, PdfWriter writer, string path)
     {
       Chunk result = new Chunk(image, 0, 0, true) { Font = P };
 
       PdfAnnotation annotation = PdfAnnotation.CreateFileAttachment(writer, null, null, null, path, Path.GetFileName(path));
       PdfAppearance appearance = writer.DirectContent.CreateAppearance(image.ScaledWidth, image.ScaledHeight);
-      annotation.SetAppearance(PdfAnnotation.APPEARANCE_NORMAL, appearance);
-      annotation.SetAppearance(PdfAnnotation.APPEARANCE_DOWN, appearance);
-      annotation.SetAppearance(PdfAnnotation.APPEARANCE_ROLLOVER, appearance);
+      annotation.SetAppearance(PdfAnnotation.AppearanceNormal, appearance);
+      annotation.SetAppearance(PdfAnnotation.AppearanceDown, appearance);
+      annotation.SetAppearance(PdfAnnotation.AppearanceRollover, appearance);
 
       result.SetAnnotation(annotation);
 
@@ -466,7 +472,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
       p = new Phrase(super, P);
       if (!string.IsNullOrWhiteSpace(sub))
       {
-        p.Add(Chunk.NEWLINE);
+        p.Add(Chunk.Newline);
         Chunk c = new Chunk(sub.ToString(), Subscript);
         p.Add(c);
       }
@@ -489,14 +495,14 @@ namespace Mirotix.Shared.Report.Version2.PDF
         {
           Chunk c = new Chunk(super[i], P);
           p.Add(c);
-          p.Add(Chunk.NEWLINE);
+          p.Add(Chunk.Newline);
         }
 
         if (i < sub.Length && !string.IsNullOrWhiteSpace(sub[i]))
         {
           Chunk c = new Chunk(sub[i], Subscript);
           p.Add(c);
-          p.Add(Chunk.NEWLINE);
+          p.Add(Chunk.Newline);
         }
       }
 
@@ -508,7 +514,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
       // The 11.5 sets the line leading.
       Paragraph p = new Paragraph(11.5f); 
       p.Add(new Phrase(comment, I));
-      p.Add(Chunk.NEWLINE);
+      p.Add(Chunk.Newline);
       p.IndentationLeft = 60;
       p.IndentationRight = 60;
       p.SpacingBefore = 5;

@@ -75,7 +75,7 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 			}
 
 			over.BeginText();
-			over.SetColorFill(Color.BLACK);
+			over.SetColorFill(BaseColor.Black);
 			over.SetFontAndSize(m_style.BaseFont, 8);
 			if (totalPages > 0) {
 				// Offsets roughly centre the text: wider for "x of y", narrower for a lone number.

@@ -4,7 +4,6 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;
-	using Util;
 
 	using iTextSharp.text;
 	using iTextSharp.text.pdf;
@@ -31,7 +30,7 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 			return new Tuple<object[], float[]>(headings.ToArray(), null);
 		}
 
-		protected override object[] GetStateData(Shared.State state, PdfStyle style, StringFormatter sf, Shared.Limit limit, HashSet<Unit> limitUnits, object[] columns) {
+		protected override object[] GetStateData(State state, PdfStyle style, StringFormatter sf, Limit limit, HashSet<Unit> limitUnits, object[] columns) {
 			var data = new List<object>();
 
 			// Without limits a single sweep-range cell is produced, with neither band nor
@@ -63,7 +62,7 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 			return new Tuple<object[], float[]>(headings.ToArray(), widths);
 		}
 
-		protected override object[] GetTestData(State state, PdfStyle style, StringFormatter sf, Shared.Test test, object[] columns) {
+		protected override object[] GetTestData(State state, PdfStyle style, StringFormatter sf, Test test, object[] columns) {
 			var data = new List<object>() { sf.FormatDateTime(test.Time, " "), state.Points };
 
 			if (state.Limits.Count == 0) {
@@ -110,15 +109,15 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 			return data.ToArray();
 		}
 
-		private bool ShowThresholdsColumn(Shared.State state) {
+		private bool ShowThresholdsColumn(State state) {
 			return state.Limits.Count > 0;
 		}
 
-		private bool ShowBandColumn(Shared.State state) {
+		private bool ShowBandColumn(State state) {
 			return state.Limits.Find(limit => !string.IsNullOrWhiteSpace(limit.Name)) != null || !string.IsNullOrWhiteSpace(state.Band);
 		}
 
-		private bool ShowResultsColumn(Shared.State state) {
+		private bool ShowResultsColumn(State state) {
 			return state.Limits.Count > 0;
 		}
 

@@ -18,7 +18,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
 
         protected override string GetStateTitle(State state, PdfStyle style, StringFormatter sf)
         {
-            return sf.T(Mirotix.Shared.Report.Report.TestTypeName[TestType.RTF]).ToUpper(sf.Culture);
+            return sf.T(Report.TestTypeName[TestType.RTF]).ToUpper(sf.Culture);
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
 
         protected override string GetStateTitle(State state, PdfStyle style, StringFormatter sf)
         {
-            return sf.T(Mirotix.Shared.Report.Report.TestTypeName[TestType.Rx]).ToUpper(sf.Culture);
+            return sf.T(Report.TestTypeName[TestType.Rx]).ToUpper(sf.Culture);
         }
 
         protected override Tuple<object[], float[]> GetStateColumns(State state, PdfStyle style, StringFormatter sf)

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using NodaTime;
 using Mirotix.Platform;
+using Range = Mirotix.Platform.Range;
 using Mirotix.Platform.Extensions;
 using Mirotix.Platform.Units;
 using Mirotix.Shared.Report.Version2;
@@ -289,7 +290,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
             {
                 return FormatPim(value.Value.Y, inputUnit, state, tx1Enabled, tx2Enabled, requestedUnit, allowForcedUnit);
             }
-            return FormatPim(null, inputUnit, state, tx1Enabled, tx2Enabled, requestedUnit, allowForcedUnit);
+            return FormatPim((double?)null, inputUnit, state, tx1Enabled, tx2Enabled, requestedUnit, allowForcedUnit);
         }
 
         public string FormatPim(double? value, Unit inputUnit, State state, Unit? requestedUnit, bool allowForcedUnit, TestResult testResult)
@@ -307,7 +308,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
             {
                 return FormatPim(value.Value.Y, inputUnit, state, requestedUnit, allowForcedUnit, testResult);
             }
-            return FormatPim(null, inputUnit, state, requestedUnit, allowForcedUnit, testResult);
+            return FormatPim((double?)null, inputUnit, state, requestedUnit, allowForcedUnit, testResult);
         }
 
         public string FormatPimThreshold(State state, Limit limit, Unit requestedUnit)
@@ -623,9 +624,9 @@ namespace Mirotix.Shared.Report.Version2.PDF
 
         public String FormatLastCalibrated(Test test)
         {
-            if (test.Calibrated is DateTime) {
+            if (test.Calibrated is TimeSpan) {
                 // Gives a relative phrase such as "... Prior" rather than an absolute date.
-                return string.Format("{0}: {1} {2}", T("LastCalibrated"), ((DateTime)(test.Calibrated)).GetColloquialPhrase(T), T("Prior"));
+                return string.Format("{0}: {1} {2}", T("LastCalibrated"), ((TimeSpan)(test.Calibrated)).GetColloquialPhrase(T), T("Prior"));
             }
             return string.Format("{0}: {1}", T("LastCalibrated"), T("Uncalibrated"));
         }

@@ -244,7 +244,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
     {
         private PdfStyle m_style;
         private StringFormatter m_sf;
-        public Image ContractorLogo { get; set; }
+        public iTextSharp.text.Image ContractorLogo { get; set; }
         public string ContractorName { get; set; }
         public string ContractorDetails { get; set; }
 
@@ -301,7 +301,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
             // on the same content.
             over.SaveState();
 
-            Image img = AbstractPdfReport.GetEmbeddedImage("smiths_hires_logo.png");
+            iTextSharp.text.Image img = AbstractPdfReport.GetEmbeddedImage("smiths_hires_logo.png");
             img.ScaleToFit(127, 20);
             // The bottom-left logo sits under the footer rule: its top is 5 points below
             // MarginBottom.
@@ -324,7 +324,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
 
             over.BeginText();
 
-            over.SetColorFill(Color.BLACK);
+            over.SetColorFill(BaseColor.Black);
             over.SetFontAndSize(m_style.BaseFont, 8);
             if (totalPages > 0)
             {

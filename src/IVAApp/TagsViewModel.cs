@@ -1,0 +1,402 @@
+using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.Command;
+using GalaSoft.MvvmLight.Messaging;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Linq;
+using Mirotix.Platform;
+
+namespace IVAApp
+{
+    /// <summary>
+    /// Tags of a mode's selected trace, gathered from each scope it belongs to (user state, mode,
+    /// channel, trace and ports), and the user's tagset to pick them from.
+    /// </summary>
+    [Preserve(AllMembers = true)]
+    public class TagsViewModel : ViewModelBase, ITagsViewModel, IScopedTagsViewModel, IDisposable
+    {
+        // Public Properties
+        private TagViewModel m_selectedTag;
+        private string m_newTagText;
+        private TagScope m_selectedScope;
+
+        // Commands
+        private RelayCommand m_editTagCommand;
+        private RelayCommand m_removeTagCommand;
+        private RelayCommand m_toggleTagsPaneCommand;
+        private RelayCommand m_createTagCommand;
+        private RelayCommand m_clearTagsetCommand;
+        private RelayCommand<object> m_addTagCommand;
+
+        // Private Properties
+        private bool m_isTagsPaneShowing;
+        private readonly ModeViewModel m_mode;
+        private List<ObservableCollection<string>> m_scopeTags = new List<ObservableCollection<string>>();
+        private UserStateModel State { get; set; }
+
+        ////
+        /// Constructor: Follow the tags of the given mode's selected trace
+        ///
+        public TagsViewModel(ModeViewModel mode)
+        {
+            m_mode = mode;
+            Tags = new ObservableCollection<TagViewModel>();
+            Tagset = new ObservableCollection<TagViewModel>();
+            Scopes = new ObservableCollection<TagScope>();
+            m_selectedScope = TagScope.Global;
+
+            ToggleTagsPaneCommand = new RelayCommand(() => IsTagsPaneShowing = !IsTagsPaneShowing);
+
+            // Create a new Tag in the tagset and add it to the selected scope
+            CreateTagCommand = new RelayCommand(
+                () =>
+                {
+                    var text = NewTagText.Trim();
+                    // Tagset picks up the new tag through OnTagsetTagAdded, Tags through the
+                    // scope's collection.
+                    State.AddTagsetTag(text);
+                    GetScopeTags(SelectedScope).Add(text);
+                    NewTagText = string.Empty;
+                },
+                () => !string.IsNullOrWhiteSpace(NewTagText));
+
+            // Add a Tag of the tagset to the selected scope
+            AddTagCommand = new RelayCommand<object>(
+                vm =>
+                {
+                    var tagVM = vm as TagViewModel;
+                    GetScopeTags(SelectedScope).Add(tagVM.Tag);
+                });
+
+            ClearTagsetCommand = new RelayCommand(
+                async () =>
+                {
+                    var result = await AppResources.Popupper.Prompt("Tags_ConfirmRemoveAll_Title",
+                        "Tags_ConfirmRemoveAll_Message", "Yes", "No");
+                    // Clearing the tagset also strips its tags from every scope.
+                    if (result)
+                        State.ClearTagset();
+                },
+                () => { return Tagset.Count > 0; });
+
+            Tagset.CollectionChanged += OnTagsetChanged;
+
+            State = m_mode.Model.UserState;
+            State.TagsetTagAdded += OnTagsetTagAdded;
+            State.TagsetTagRemoved += OnTagsetTagRemoved;
+            State.TagsetCleared += OnTagsetCleared;
+            foreach (var t in State.Tagset.Select(tag => InitTagsetTagViewModel(tag)))
+                Tagset.Add(t);
+
+            UpdateScopes();
+        }
+
+        public bool IsScopable { get { return true; } }
+
+        public ObservableCollection<TagViewModel> Tagset { get; protected set; }
+        public ObservableCollection<TagViewModel> Tags { get; protected set; }
+
+        ////
+        /// Scopes the selected trace has, in order from broadest to narrowest
+        ///
+        public ObservableCollection<TagScope> Scopes { get; protected set; }
+
+        ////
+        /// Scope that created and added Tags go to
+        ///
+        public TagScope SelectedScope
+        {
+            get { return m_selectedScope; }
+            set { Set(() => SelectedScope, ref m_selectedScope, value); }
+        }
+
+        /// <summary>
+        /// The tag collection of a scope of the selected trace, or null where the trace has no
+        /// such scope. Port 2 counts only for transmission, as when recording.
+        /// </summary>
+        private ObservableCollection<string> GetScopeTags(TagScope scope)
+        {
+            var channel = m_mode.SelectedChannel;
+            var trace = (channel != null && channel.SelectedTrace != null) ? channel.SelectedTrace.Model : null;
+            switch (scope)
+            {
+                case TagScope.Global:
+                    return m_mode.Model.UserState.Tags;
+                case TagScope.Mode:
+                    return m_mode.Model.Tags;
+                case TagScope.Channel:
+                    return channel != null ? channel.Model.Tags : null;
+                case TagScope.Trace:
+                    return trace != null ? trace.Tags : null;
+                case TagScope.Port1:
+                    return (trace != null && trace.Port1 != null) ? trace.Port1.Tags : null;
+                case TagScope.Port2:
+                    return (trace != null && trace.Port2 != null && trace.Type == MeasurementType.Transmission) ? trace.Port2.Tags : null;
+                default:
+                    return null;
+            }
+        }
+
+        private TagViewModel InitTagViewModel(string tag, TagScope scope)
+        {
+            return new TagViewModel(tag, scope)
+            {
+                // Removes the tag from its own scope only; the tagset keeps it.
+                RemoveTagCommand = new RelayCommand<TagViewModel>(
+                    tvm =>
+                    {
+                        var tags = GetScopeTags(tvm.Scope);
+                        if (tags != null)
+                            tags.Remove(tvm.Tag);
+                    }),
+            };
+        }
+
+        private TagViewModel InitTagsetTagViewModel(string tag)
+        {
+            return new TagViewModel(tag, TagScope.Global)
+            {
+                // Removes by text from the stored tagset, which strips it from every scope too.
+                RemoveTagCommand = new RelayCommand<TagViewModel>(tvm => State.RemoveTagsetTag(tvm.Tag)),
+            };
+        }
+
+        #region IScopedTagsViewModel
+        /// <summary>
+        /// Rebuilds Tags from the scopes of the selected trace.
+        /// </summary>
+        public void UpdateTags()
+        {
+            Tags.Clear();
+            foreach (var scope in Scopes)
+            {
+                foreach (var tag in GetScopeTags(scope))
+                    Tags.Add(InitTagViewModel(tag, scope));
+            }
+            // The selected view model is gone after a rebuild.
+            m_selectedTag = null;
+            RaisePropertyChanged(() => SelectedTag);
+        }
+
+        /// <summary>
+        /// Works out the scopes of the selected trace, follows their tag collections and rebuilds
+        /// Tags.
+        /// </summary>
+        public void UpdateScopes()
+        {
+            foreach (var tags in m_scopeTags)
+                tags.CollectionChanged -= OnScopeTagsChanged;
+
+            Scopes.Clear();
+            m_scopeTags.Clear();
+            foreach (TagScope scope in Enum.GetValues(typeof(TagScope)))
+            {
+                var tags = GetScopeTags(scope);
+                if (tags != null)
+                {
+                    Scopes.Add(scope);
+                    // The same port may serve both ends; it is followed once.
+                    if (!m_scopeTags.Contains(tags))
+                    {
+                        m_scopeTags.Add(tags);
+                        tags.CollectionChanged += OnScopeTagsChanged;
+                    }
+                }
+            }
+
+            if (!Scopes.Contains(SelectedScope))
+                SelectedScope = TagScope.Global;
+
+            UpdateTags();
+        }
+        #endregion
+
+        private void OnScopeTagsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            UpdateTags();
+        }
+
+        private void OnTagsetTagAdded(object sender, TagEventArgs e)
+        {
+            Tagset.Add(InitTagsetTagViewModel(e.Tag));
+        }
+
+        private void OnTagsetTagRemoved(object sender, TagEventArgs e)
+        {
+            var tag = Tagset.Where(t => (t.Tag == e.Tag)).FirstOrDefault();
+            if (tag != null)
+                Tagset.Remove(tag);
+        }
+
+        private void OnTagsetCleared(object sender, TagEventArgs e)
+        {
+            Tagset.Clear();
+        }
+
+        private void OnTagsetChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            ClearTagsetCommand.RaiseCanExecuteChanged();
+        }
+
+        ////
+        /// Tag Selection - Mostly to support Reordering within a scope
+        ///
+        public TagViewModel SelectedTag
+        {
+            get { return m_selectedTag; }
+            set
+            {
+                // Reorder Tag: only within the scope it belongs to
+                if ((SelectedTag != null) && (value != null) && (SelectedTag.Scope == value.Scope))
+                {
+                    var tags = GetScopeTags(value.Scope);
+                    var fromIndex = tags.IndexOf(SelectedTag.Tag);
+                    var toIndex = tags.IndexOf(value.Tag);
+
+                    // When moving earlier than selected tag, compensate for removal
+                    if (fromIndex < toIndex)
+                        toIndex--;
+
+                    // Tags is rebuilt from the moved collection, which drops the selection.
+                    tags.Move(fromIndex, toIndex);
+                }
+                else
+                {
+                    Set(() => SelectedTag, ref m_selectedTag, value);
+                }
+            }
+        }
+
+        ////
+        /// Add New Tags
+        ///
+        public string NewTagText
+        {
+            get { return m_newTagText; }
+            set
+            {
+                if (Set(() => NewTagText, ref m_newTagText, value))
+                    CreateTagCommand.RaiseCanExecuteChanged();
+            }
+        }
+
+        // Edit an Existing Tag: the answer holds the new name and whether the report's items
+        // follow the rename.
+        public event EventHandler<NotificationMessageAction<Tuple<string, bool>>> EditTagRequest;
+        public RelayCommand EditTagCommand
+        {
+            get
+            {
+                return m_editTagCommand ??
+                    (m_editTagCommand = new RelayCommand(() =>
+                    {
+                        var handler = EditTagRequest;
+                        if ((handler != null) && (SelectedTag != null))
+                        {
+                            string original = SelectedTag.Tag;
+                            handler(this,
+                                new NotificationMessageAction<Tuple<string, bool>>(
+                                    original,
+                                    result =>
+                                    {
+                                        // Renames the tag in the tagset and in every scope.
+                                        State.RenameTagsetTag(original, result.Item1);
+
+                                        if (result.Item2)
+                                            AppResources.ReportModel.RenameTag(original, result.Item1);
+
+                                        SelectedTag = null;
+                                    }));
+                        }
+                    }));
+            }
+        }
+
+        ////
+        /// Remove the selected Tag from its scope
+        ///
+        public RelayCommand RemoveTagCommand
+        {
+            get
+            {
+                return m_removeTagCommand ??
+                    (m_removeTagCommand = new RelayCommand(() =>
+                    {
+                        if (SelectedTag != null)
+                        {
+                            var tags = GetScopeTags(SelectedTag.Scope);
+                            var tag = SelectedTag.Tag;
+                            SelectedTag = null;
+                            if (tags != null)
+                                tags.Remove(tag);
+                        }
+                    }));
+            }
+        }
+
+        ////
+        /// Toggle the Full-size Tag Editor Pane
+        ///
+        public RelayCommand ToggleTagsPaneCommand
+        {
+            get { return m_toggleTagsPaneCommand; }
+            set { Set(() => ToggleTagsPaneCommand, ref m_toggleTagsPaneCommand, value); }
+        }
+
+        ////
+        /// Create a Tag
+        ///
+        public RelayCommand CreateTagCommand
+        {
+            get { return m_createTagCommand; }
+            set { Set(() => CreateTagCommand, ref m_createTagCommand, value); }
+        }
+
+        ////
+        /// Clear the Tagset
+        ///
+        public RelayCommand ClearTagsetCommand
+        {
+            get { return m_clearTagsetCommand; }
+            set { Set(() => ClearTagsetCommand, ref m_clearTagsetCommand, value); }
+        }
+
+        ////
+        /// Add a Tag
+        ///
+        public RelayCommand<object> AddTagCommand
+        {
+            get { return m_addTagCommand; }
+            set { Set(() => AddTagCommand, ref m_addTagCommand, value); }
+        }
+
+        ////
+        /// Show the Tag Editor
+        ///
+        public bool IsTagsPaneShowing
+        {
+            get { return m_isTagsPaneShowing; }
+            set { Set(() => IsTagsPaneShowing, ref m_isTagsPaneShowing, value); }
+        }
+
+        #region IDisposable
+        public void Dispose()
+        {
+            foreach (var tags in m_scopeTags)
+                tags.CollectionChanged -= OnScopeTagsChanged;
+            m_scopeTags.Clear();
+
+            if (State != null)
+            {
+                State.TagsetTagAdded -= OnTagsetTagAdded;
+                State.TagsetTagRemoved -= OnTagsetTagRemoved;
+                State.TagsetCleared -= OnTagsetCleared;
+
+                State = null;
+            }
+        }
+        #endregion
+    }
+}
