@@ -208,8 +208,9 @@ namespace IVAApp
                 {
                     // In OxyPlot a factor below 1 zooms out around the centre, which leaves a
                     // margin around the data on the vertical axis. A fitted span of 0..10 becomes
-                    // 12.5 wide, about -1.25..11.25.
-                    axis.ZoomAtCenter(0.8);
+                    // 12.5 wide, about -1.25..11.25. The centre is given, as ZoomAtCenter takes it
+                    // from the range last drawn.
+                    axis.ZoomAt(0.8, (range.Start + range.End) / 2);
                 }
             }
             else

@@ -1017,6 +1017,8 @@ namespace IVAApp {
 				if (value.Scalar) {
 					Type = value.Type;
 					Format = value.YUnit.Value;
+					// A change of type above clears the input, which marks the data live again.
+					DataIsSideLoaded = true;
 					m_outputBuffer.OnNext(value);
 				} else {
 					throw new InvalidOperationException("Cannot load a output buffer with complex data");

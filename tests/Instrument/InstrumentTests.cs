@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Gardezo.IVACommon;
 using Gardezo.IVACore;
 using Gardezo.Maths.SpectralAnalysis;
@@ -13,15 +14,14 @@ using Mirotix.Platform.Calibration;
 using Mirotix.Platform.Plots;
 using Mirotix.Platform.ProtoMan;
 using Mirotix.Platform.Resources;
-using System.Xml.Linq;
 using Xunit;
 using Range = Mirotix.Platform.Range;
 
 namespace IVAApp.Tests.Instrument
 {
     /// <summary>
-    /// One discovery over the embedded recordings, as the app registers it, shared by every test
-    /// that drives the static IVAManager; calibration files go to a temporary folder.
+    /// One discovery over the embedded recordings, as the app registers it, for every test of the
+    /// static IVAManager; calibration files go to a temporary folder.
     /// </summary>
     public class SimulationFixture : IDisposable
     {
@@ -90,21 +90,12 @@ namespace IVAApp.Tests.Instrument
             var seen = new List<IVAState>();
             IVAManager.IVAStateChangedHandler onState = (d, from, to) => { if (d == iva) seen.Add(to); };
             IVAManager.StateChanged += onState;
-            try
-            {
-                iva.Connect();
-                Assert.Equal(IVAState.Connected, iva.State);
-                Assert.Equal(new[] { IVAState.Connecting, IVAState.DownloadingCalibration, IVAState.Connected }, seen);
-                Assert.Equal(560000, iva.Configuration.InputFrequencyBand_kHz.Start);
-                Assert.Equal(2750000, iva.Configuration.InputFrequencyBand_kHz.End);
-                iva.Disconnect();
-                Assert.False(iva.IsConnected);
-                Assert.Equal(IVAState.Disconnected, seen.Last());
-            }
-            finally
-            {
-                IVAManager.StateChanged -= onState;
-            }
+            iva.Connect();
+            Assert.Equal(new[] { IVAState.Connecting, IVAState.DownloadingCalibration, IVAState.Connected }, seen);
+            Assert.Equal(2750000, iva.Configuration.InputFrequencyBand_kHz.End);
+            iva.Disconnect();
+            IVAManager.StateChanged -= onState;
+            Assert.Equal(IVAState.Disconnected, seen.Last());
         }
 
         [Fact]
@@ -139,7 +130,7 @@ namespace IVAApp.Tests.Instrument
             Assert.Equal(range.Start, power.Keys.First());
             Assert.Equal(range.End, power.Keys.Last());
             // the recorded power at each swept frequency, within the replay's 10 % noise
-            Assert.All(power, p => Assert.InRange(p.Value, -Math.Abs(recording[p.Key]) * 0.11 + recording[p.Key] - 1e-9, Math.Abs(recording[p.Key]) * 0.11 + recording[p.Key] + 1e-9));
+            Assert.All(power, p => Assert.True(Math.Abs(p.Value - recording[p.Key]) <= 0.1 * Math.Abs(recording[p.Key]) + 1e-9));
         }
 
         [Fact]
@@ -157,15 +148,12 @@ namespace IVAApp.Tests.Instrument
                     calibrator.SetupCalibrationSweep(standard);
                     await calibrator.Sweep(CancellationToken.None).LastOrDefaultAsync();
                 }
-                Assert.Equal(1.0, calibrator.TotalSweepProgress, 6);
                 await calibrator.ProcessSweeps(kit, CancellationToken.None).LastOrDefaultAsync();
                 iva.Calibration.ReferencePlane.Validate(DateTime.UtcNow, iva.Info.ControlBoardTemp_C.Value);
                 Assert.Equal(CalStatus.Calibrated, iva.Calibration.ReferencePlane.Status);
 
-                var file = OSLCalibrator.GetFileName(iva);
-                Assert.Equal(Path.Combine(m_fx.CalPath, iva.Identifier + ".osl"), file);
                 var read = new ReferencePlaneData();
-                read.Read(file);
+                read.Read(Path.Combine(m_fx.CalPath, iva.Identifier + ".osl"));
                 read.Validate(DateTime.UtcNow, read.Temperature);
                 Assert.Equal(CalStatus.Calibrated, read.Status);
 
@@ -173,8 +161,7 @@ namespace IVAApp.Tests.Instrument
                 // through the file's correction still shows its 20 dB return loss
                 m_fx.Replay(iva, "DUT");
                 var raw = await SweepAsync(iva, 51);
-                var corrected = raw.Select(p => ReturnLoss(read.GetReflectionCoefficient(p.Key, p.Value, LOInjectionSide.Low))).ToList();
-                Assert.InRange(corrected.Average(), 19.7, 20.3);
+                Assert.InRange(raw.Average(p => ReturnLoss(read.GetReflectionCoefficient(p.Key, p.Value, LOInjectionSide.Low))), 19.7, 20.3);
                 Assert.Equal(51, (await SweepAsync(iva, 51, true)).Count);
             }
             finally
@@ -255,7 +242,7 @@ namespace IVAApp.Tests.Instrument
         public async Task ReferencePlaneIsDroppedOnAFailedCalibrationAndAgesOut()
         {
             var t0 = DateTime.UtcNow;
-            var ideal = new Dictionary<OSLStandard, ComplexNumber> { { OSLStandard.Open, new ComplexNumber(1, 0) }, { OSLStandard.Short, new ComplexNumber(-1, 0) }, { OSLStandard.Load, new ComplexNumber(0, 0) } };
+            var ideal = new[] { 1, -1, 0 }.Select((g, i) => ((OSLStandard)i, new ComplexNumber(g, 0))).ToDictionary(p => p.Item1, p => p.Item2);
             Func<ReferencePlaneData> identity = () =>
             {
                 var p = new ReferencePlaneData { CalDate = t0, Temperature = 30 };

@@ -1,0 +1,332 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Gardezo.IVACommon;
+using Gardezo.IVACore;
+using IVAApp.Data;
+using IVAApp.Notifications;
+using Mirotix.Platform;
+using Mirotix.Platform.Calibration;
+using Mirotix.Platform.Units;
+using Xunit;
+using static IVAApp.Tests.TestHost;
+
+namespace IVAApp.Tests.App
+{
+    /// <summary>Issue 8's jobs through the view models: states, calibration, stimulus, reports, tags, settings.</summary>
+    public class StatesCalibrationReportTests
+    {
+        const string Cable = "SM0000000001", Jumper = "SM0000000002";
+        static ConfigurationManager Cm => AppResources.ConfigurationManager;
+        static ReportViewModel Report => AppResources.ReportViewModel;
+
+        public StatesCalibrationReportTests() { Start(); }
+
+        static DeviceViewModel Connect(string serial, string port)
+        {
+            Assert.True(WaitFor(() => AppResources.DevicesViewModel.Devices.Any(d => d.SerialNumber == serial)));
+            var dvm = AppResources.DevicesViewModel.Devices.First(d => d.SerialNumber == serial);
+            if (!dvm.IsConnected) dvm.ToggleConnectionCommand.Execute(null);
+            Assert.True(WaitFor(() => dvm.IsConnected && dvm.Port != null), serial + " connects");
+            dvm.Port = port;
+            return dvm;
+        }
+
+        static void Disconnect(params string[] serials)
+        {
+            foreach (var s in serials) AppResources.DeviceManager.Disconnect(s);
+            Assert.True(WaitFor(() => serials.All(s => AppResources.DeviceManager.Devices[s].State == DeviceState.Disconnected)));
+        }
+
+        static void ReportRequest(Action run, string file)
+        {
+            EventHandler<FileRequest> h = (s, r) => r.Execute(new FileResponse { FileName = file });
+            Report.FileRequest += h; run(); Report.FileRequest -= h;
+        }
+
+        static string Photo()
+        {
+            var file = Path.Combine(Home, "photo.png");
+            if (!File.Exists(file))
+                using (var s = Provider.GetStream("Report/gardezo_hires_logo.png", FileMode.Open, FileAccess.Read))
+                using (var f = File.Create(file)) s.CopyTo(f);
+            return file;
+        }
+
+        /// <summary>A return loss mode, swept once with the cable on its port, into a fresh report.</summary>
+        static ModeViewModel SweptIntoReport()
+        {
+            Report.Model.Clear();
+            var mvm = new ModeViewModel(Cm.UserState.Modes.First(m => m.Channels[0].Traces[0].Type == MeasurementType.ReturnLoss));
+            var trace = mvm.SelectedChannel.SelectedTrace.Model;
+            Connect(Cable, trace.Port1.Name);
+            mvm.ToggleTriggerStateCommand.Execute(null);
+            Assert.True(WaitFor(() => trace.Points != null && trace.Points.Count > 0, 60000), "swept");
+            mvm.Model.Stop();
+            Assert.True(WaitFor(() => !mvm.Model.Running, 30000));
+            mvm.RecordCommand.Execute(null);
+            Assert.True(WaitFor(() => Report.Items.Count == 1), "trace recorded");
+            Report.Model.RecordPhoto(Photo(), new List<string> { "photo" });
+            return mvm;
+        }
+
+        [Fact]
+        public void States_SaveResetOpen_GetsTheModesBack_AndADroppedFileImportsOnYes()
+        {
+            var states = new StatesViewModel();
+            string answer = "site";
+            states.FileRequest += (s, r) => r.Execute(new FileResponse { FileName = answer });
+            Cm.UserState.Modes[0].Name = "Site A";
+            states.SaveState();
+            states.ResetState();
+            Assert.NotEqual("Site A", Cm.UserState.Modes[0].Name);
+            answer = "site.ivs";
+            states.OpenState();
+            Assert.Equal("Site A", Cm.UserState.Modes[0].Name);
+
+            Cm.UserState.Modes[0].Name = "changed";
+            string asked = null;
+            AppResources.FileReceiver.ImportState = (name, yes) => { asked = name; yes(); };
+            Assert.True(AppResources.FileReceiver.Receive(Path.Combine(AppResources.StatesDirectory, "site.ivs")));
+            Assert.Equal("site.ivs", asked);
+            Assert.Equal("Site A", Cm.UserState.Modes[0].Name);
+            states.ResetState();
+        }
+
+        [Fact]
+        public void Calibration_ListsEachPort_AndOSLOnASimulatorMarksItCalibrated()
+        {
+            var calVM = AppResources.CalibrationViewModel;
+            var reflectionPorts = Cm.UserState.Modes.SelectMany(m => m.Channels).SelectMany(c => c.Traces)
+                .Where(t => t.Type != MeasurementType.Transmission && t.Type != MeasurementType.Spectrum).Select(t => t.Port1.Name).Distinct();
+            Assert.Subset(new HashSet<string>(calVM.Cals.OfType<CalibrationModel.OSLCal>().Select(c => c.Label)), new HashSet<string>(reflectionPorts));
+            var dvm = Connect(Cable, reflectionPorts.First());
+            var started = DateTime.UtcNow.AddSeconds(-1);
+            calVM.SelectedCal = calVM.Cals.OfType<CalibrationModel.OSLCal>().First(c => c.Label == dvm.Port);
+            var osl = calVM.OSLCalibrationViewModel;
+            Assert.False(osl.CalibrateCommand.CanExecute(null));
+            foreach (OSLStandard std in Enum.GetValues(typeof(OSLStandard)))
+            {
+                osl.SweepCommand.Execute(std);
+                Assert.True(WaitFor(() => !osl.IsCalibrating, 60000) && osl.IsSwept(std), "swept " + std);
+            }
+            osl.CalibrateCommand.Execute(null);
+            Assert.True(WaitFor(() => !osl.IsCalibrating, 60000));
+            Assert.Equal(CalStatus.Calibrated, osl.Cal.Status);
+            Assert.True(osl.Cal.Date >= started, "calibrated now: " + osl.Cal.Date);
+            Disconnect(Cable);
+        }
+
+        [Fact]
+        public void Calibration_TransmissionOnTwoSimulators_MarksThePairCalibrated()
+        {
+            Connect(Cable, "Port 1");
+            Connect(Jumper, "Port 2");
+            var trace = new TraceModel(Cm.UserState.Modes[0].Channels[0], MeasurementType.Transmission, Unit.dB,
+                Cm.UserState.GetPortByName("Port 1"), Cm.UserState.GetPortByName("Port 2"));
+            try
+            {
+                var calVM = AppResources.CalibrationViewModel;
+                var cal = calVM.Cals.OfType<CalibrationModel.TransometerCal>().Single(c => c.Label == "Port 1 / Port 2");
+                calVM.SelectedCal = cal;
+                var vm = calVM.TransometerCalibrationViewModel;
+                int errors = AppResources.NotificationManager.Notifications.Length;
+                vm.CalibrateCommand.Execute(null);
+                WaitFor(() => cal.Status == CalStatus.Calibrated || AppResources.NotificationManager.Notifications.Length > errors, 120000);
+                Assert.True(cal.Status == CalStatus.Calibrated, string.Join("; ", AppResources.NotificationManager.Notifications
+                    .Where(n => n.Type == NotificationType.CalibrationError).Select(n => n.Summary)));
+                Assert.True(WaitFor(() => !vm.IsCalibrating));
+            }
+            finally
+            {
+                trace.Dispose();
+                Disconnect(Cable, Jumper);
+            }
+        }
+
+        [Fact]
+        public void Stimulus_AddRemove_BadPointRefused_StartSendsThePoints()
+        {
+            var vm = AppResources.StimulusViewModel;
+            vm.Port = Connect(Cable, "Port 1").Port;
+            foreach (var x in vm.Model.Points.ToList()) vm.Model.RemovePoint(x);
+            vm.AddPointCommand.Execute(null);
+            vm.AddPointCommand.Execute(null);
+            Assert.Equal(2, vm.Model.Points.Count);
+            var p = vm.Points[1];
+            p.Frequency = Units.Convert(p.FrequencyUnit, 3e6, Unit.kHz);
+            Assert.False(p.FrequencyValidator.IsValid);
+            Assert.Equal(1e6, p.Model.Frequency_kHz);
+            p.Frequency = Units.Convert(p.FrequencyUnit, 1.8e6, Unit.kHz);
+            p.Time = 0;
+            Assert.False(p.TimeValidator.IsValid);
+            p.Time = 0.2;
+            vm.SelectedPoint = vm.Points[0];
+            vm.RemovePointCommand.Execute(null);
+            Assert.Equal(new[] { 1.8e6 }, vm.Model.Points.Select(x => x.Frequency_kHz));
+            vm.AddPointCommand.Execute(null);
+            vm.Points[1].Frequency = Units.Convert(p.FrequencyUnit, 9e5, Unit.kHz);
+            vm.Points[1].Time = 0.2;
+
+            var seen = new HashSet<double>();
+            vm.ToggleTriggerStateCommand.Execute(null);
+            WaitFor(() => { if (vm.Model.IsRunning) seen.Add(vm.Model.Port.IVA.Transmitter.Frequency_kHz); return seen.Count == 2; }, 5000);
+            vm.ToggleTriggerStateCommand.Execute(null);
+            Assert.True(WaitFor(() => !vm.Model.IsRunning));
+            Assert.Equal(new[] { 9e5, 1.8e6 }, seen.OrderBy(f => f));
+            foreach (var x in vm.Model.Points.ToList()) vm.Model.RemovePoint(x);
+            Disconnect(Cable);
+        }
+
+        [Fact]
+        public void Reports_RecordTraceAndPhoto_FromTheModeAndTheCamera()
+        {
+            using (SweptIntoReport())
+            {
+                Assert.Equal(new[] { Report.Model.Bundle.Report.Items[0].ID, Report.Model.Bundle.Report.Items[1].ID }, Report.Items.Select(i => i.Model.Item.ID));
+                Assert.Equal("Image", Report.Items[1].Model.TypeDescriptor);
+                Assert.True(File.Exists(Report.Items[0].Model.ImageFileName) && File.Exists(Report.Items[1].Model.ImageFileName));
+            }
+            Disconnect(Cable);
+        }
+
+        [Fact]
+        public void Reports_EditItemCommentTagsAndPlot_Saved()
+        {
+            using (SweptIntoReport())
+            {
+                var item = Report.Items[0];
+                Report.EditCommand.Execute(item);
+                Assert.True(WaitFor(() => item.EditViewModel != null));
+                Assert.False(Report.DeleteCommand.CanExecute(item));
+                var edit = item.EditViewModel;
+                edit.Comment = "checked";
+                edit.TagsViewModel.NewTagText = "Antenna";
+                edit.TagsViewModel.CreateTagCommand.Execute(null);
+                edit.ToggleEditPlotCommand.Execute(null);
+                Assert.True(WaitFor(() => edit.EditingPlot));
+                var oldPlot = File.ReadAllBytes(item.Model.ImageFileName);
+                var axis = edit.Channel.Model.Plot.Axes.First();
+                axis.Zoom(axis.ActualMinimum, (axis.ActualMinimum + axis.ActualMaximum) / 2);
+                edit.PlotIsModified = true;
+                edit.SaveCommand.Execute(null);
+                Assert.False(item.IsEditing);
+                Assert.Equal("checked", ((Mirotix.Shared.Report.Version2.TestPoint)item.Model.Item).Comment);
+                Assert.Contains("Antenna", item.Model.Tags);
+                Assert.NotEqual(oldPlot, File.ReadAllBytes(item.Model.ImageFileName));
+            }
+            Disconnect(Cable);
+        }
+
+        [Fact]
+        public void Reports_ReorderSaveOpenMerge_AndTheSitePdf()
+        {
+            using (SweptIntoReport())
+            {
+                var first = Report.Items[0].Model.Item.ID;
+                Report.ReorderCommand.Execute(new ReorderArgs(0, 1));
+                Assert.Equal(first, Report.Items[1].Model.Item.ID);
+                Assert.Equal(first, Report.Model.Bundle.Report.Items[1].ID);
+                ReportRequest(() => Report.SaveCommand.Execute(null), "site report");
+                var zip = Path.Combine(AppResources.ReportsDirectory, "site report.zip");
+                Report.ClearCommand.Execute(null);
+                Assert.Empty(Report.Items);
+                ReportRequest(() => Report.OpenCommand.Execute(null), "site report.zip");
+                Assert.True(WaitFor(() => Report.Items.Count == 2), "opened");
+                Assert.Equal(first, Report.Items[1].Model.Item.ID);
+                AppResources.FileReceiver.ImportReport = (name, merge) => merge(true);
+                Assert.True(AppResources.FileReceiver.Receive(zip));
+                Assert.True(WaitFor(() => Report.Items.Count == 4), "merged");
+
+                Report.Model.Bundle.Report.Site = "Site A";
+                ReportRequest(() => Report.GenerateReportCommand.Execute(null), "site test");
+                var pdf = File.ReadAllBytes(Path.Combine(AppResources.ReportsDirectory, "site test.pdf"));
+                Assert.Equal("%PDF-", System.Text.Encoding.ASCII.GetString(pdf, 0, 5));
+            }
+            Disconnect(Cable);
+        }
+
+        [Fact]
+        public void Tags_AddRenameRemove_InTheTagsetAndScopes_RenameFollowsTheReport()
+        {
+            var mode = Cm.UserState.Modes[0];
+            using (var mvm = new ModeViewModel(mode))
+            {
+                var tags = mvm.TagsViewModel;
+                var trace = mvm.SelectedChannel.SelectedTrace.Model;
+                foreach (var scope in new[] { TagScope.Mode, TagScope.Channel, TagScope.Trace, TagScope.Port1 })
+                {
+                    tags.SelectedScope = scope;
+                    tags.NewTagText = "T-" + scope;
+                    tags.CreateTagCommand.Execute(null);
+                }
+                Assert.Equal(new[] { "T-Mode", "T-Channel", "T-Trace", "T-Port1" }, new[] { mode.Tags, mvm.SelectedChannel.Model.Tags, trace.Tags, trace.Port1.Tags }.Select(t => t.Single()));
+                Assert.Subset(Cm.UserState.Tagset, new HashSet<string> { "T-Mode", "T-Channel", "T-Trace", "T-Port1" });
+
+                Report.Model.Clear();
+                Report.Model.RecordPhoto(Photo(), new List<string> { "T-Trace" });
+                tags.EditTagRequest += (s, e) => e.Execute(Tuple.Create("T-Renamed", true));
+                tags.SelectedTag = tags.Tags.First(t => t.Tag == "T-Trace");
+                tags.EditTagCommand.Execute(null);
+                Assert.Equal("T-Renamed", trace.Tags.Single());
+                Assert.DoesNotContain("T-Trace", Cm.UserState.Tagset);
+                Assert.Equal("T-Renamed", Report.Items.Single().Tags.Single().Tag);
+
+                tags.SelectedTag = tags.Tags.First(t => t.Tag == "T-Channel");
+                tags.RemoveTagCommand.Execute(null);
+                Assert.Empty(mvm.SelectedChannel.Model.Tags);
+                Assert.Contains("T-Channel", Cm.UserState.Tagset);
+                foreach (var t in tags.Tagset.ToList()) t.RemoveTagCommand.Execute(t);
+                Assert.Empty(mode.Tags.Concat(trace.Tags).Concat(trace.Port1.Tags).Concat(Cm.UserState.Tagset));
+            }
+        }
+
+        [Fact]
+        public void Notifications_Share_SendsTheSavedList()
+        {
+            string message = "share " + Guid.NewGuid();
+            AppResources.NotificationManager.AddSystemExceptonNotification(new InvalidOperationException(message));
+            var sender = (TestFileSender)AppResources.FileSender;
+            AppResources.NotificationsViewModel.ShareCommand.Execute(null);
+            var file = Path.Combine(AppResources.ExternalTmpDirectory, "notifications.txt");
+            Assert.Equal(file, sender.Sent.Last());
+            Assert.Contains(message, File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void Settings_UnitsUserModeContractorAndLayout_PersistInTheStore()
+        {
+            var app = Cm.AppState;
+            var reports = AppResources.SettingsViewModel.Reports;
+            var before = (app.FrequencyUnit, app.DistanceUnit, app.UserMode, app.ContractorName, app.ContractorDetails, app.ContractorLogo, reports.Layout);
+            var logo = new Base64File("image", ".png", File.ReadAllBytes(Photo())).Encode();
+            var set = (Unit.GHz, Unit.ft, UserMode.Advanced, "Acme Towers", "1 Mast Road", logo, reports.Layout == Orientation.Portrait ? Orientation.Landscape : Orientation.Portrait);
+            try
+            {
+                (app.FrequencyUnit, app.DistanceUnit, app.UserMode, app.ContractorName, app.ContractorDetails, app.ContractorLogo, reports.Layout) = set;
+                using (var store = new Repository(Path.Combine(IVAResources.DATA_PATH, "Store.db"), true))
+                {
+                    var saved = store.GetAppState(store.AppState);
+                    Assert.Equal(set, (saved.FrequencyUnit, saved.DistanceUnit, saved.UserMode, saved.ContractorName, saved.ContractorDetails, saved.ContractorLogo, saved.ReportLayout));
+                }
+                Assert.Equal(Unit.GHz, Report.FormatOptions.FrequencyUnit);
+            }
+            finally
+            {
+                (app.FrequencyUnit, app.DistanceUnit, app.UserMode, app.ContractorName, app.ContractorDetails, app.ContractorLogo, reports.Layout) = before;
+            }
+        }
+
+        [Fact]
+        public void WhatsNew_ListsTheFeaturesNewerThanTheLastVersionSeen()
+        {
+            var features = new FeatureManager();
+            features.FireSoftwareUpgraded("1.5.2");
+            Assert.Equal(FeatureInfo.All.Keys.Where(f => f.GetInfo().FirstVersion > new Version(1, 5, 2)), features.UnseenFeatures);
+            Assert.NotEmpty(features.UnseenFeatures);
+            features.FireSoftwareUpgraded("1.6.0");
+            Assert.Empty(features.UnseenFeatures);
+        }
+    }
+}
