@@ -96,7 +96,9 @@ namespace IVAApp.Tests
         public Task Alert(string title, string message, string cancel) { lock (m_alerts) m_alerts.Add(title + ": " + message); return Task.CompletedTask; }
         public Task<bool> Prompt(string title, string message, string accept, string cancel) => Task.FromResult(PromptAnswer);
         public Task<string> Action(string title, string cancel, string destruction, params string[] buttons) => Task.FromResult(cancel);
-        public void ChooseFile(FileRequest request) { }
+        /// <summary>The file a file chooser answers with; null leaves the request unanswered.</summary>
+        public string ChooseFileAnswer { get; set; }
+        public void ChooseFile(FileRequest request) { if (ChooseFileAnswer != null) request.Execute(new FileResponse { FileName = ChooseFileAnswer }); }
     }
 
     /// <summary>Records the files it was asked to send.</summary>

@@ -45,7 +45,7 @@ namespace IVAApp.Tests.App
         static TraceModel SetTraceMath(UserStateModel state)
         {
             var channel = state.Modes[0].Channels[0];
-            var operand = ConfigurationManager.CreateReturnLossTrace(channel);
+            var operand = channel.Traces.Count > 1 ? channel.Traces[1] : ConfigurationManager.CreateReturnLossTrace(channel);
             var trace = channel.Traces[0];
             trace.TraceMath = trace.TraceMathOptions.First(m => m.Operation == TraceMathOperation.Subtract && m.Operand == operand);
             return trace;

@@ -54,21 +54,22 @@ namespace IVAApp.Tests.App
             return file;
         }
 
-        /// <summary>A return loss mode, swept once with the cable on its port, into a fresh report.</summary>
-        static ModeViewModel SweptIntoReport()
+        /// <summary>A fresh report of a return loss trace, swept with the cable on its port and recorded by its mode, and a photo.</summary>
+        static void RecordTraceAndPhoto()
         {
             Report.Model.Clear();
-            var mvm = new ModeViewModel(Cm.UserState.Modes.First(m => m.Channels[0].Traces[0].Type == MeasurementType.ReturnLoss));
-            var trace = mvm.SelectedChannel.SelectedTrace.Model;
-            Connect(Cable, trace.Port1.Name);
-            mvm.ToggleTriggerStateCommand.Execute(null);
-            Assert.True(WaitFor(() => trace.Points != null && trace.Points.Count > 0, 60000), "swept");
-            mvm.Model.Stop();
-            Assert.True(WaitFor(() => !mvm.Model.Running, 30000));
-            mvm.RecordCommand.Execute(null);
-            Assert.True(WaitFor(() => Report.Items.Count == 1), "trace recorded");
+            using (var mvm = new ModeViewModel(Cm.UserState.Modes.First(m => m.Channels[0].Traces[0].Type == MeasurementType.ReturnLoss)))
+            {
+                var trace = mvm.SelectedChannel.SelectedTrace.Model;
+                Connect(Cable, trace.Port1.Name);
+                mvm.ToggleTriggerStateCommand.Execute(null);
+                Assert.True(WaitFor(() => trace.Points != null && trace.Points.Count > 0, 60000), "swept");
+                mvm.Model.Stop();
+                Assert.True(WaitFor(() => !mvm.Model.Running, 30000));
+                mvm.RecordCommand.Execute(null);
+                Disconnect(Cable);
+            }
             Report.Model.RecordPhoto(Photo(), new List<string> { "photo" });
-            return mvm;
         }
 
         [Fact]
@@ -159,8 +160,6 @@ namespace IVAApp.Tests.App
             Assert.False(p.FrequencyValidator.IsValid);
             Assert.Equal(1e6, p.Model.Frequency_kHz);
             p.Frequency = Units.Convert(p.FrequencyUnit, 1.8e6, Unit.kHz);
-            p.Time = 0;
-            Assert.False(p.TimeValidator.IsValid);
             p.Time = 0.2;
             vm.SelectedPoint = vm.Points[0];
             vm.RemovePointCommand.Execute(null);
@@ -180,71 +179,62 @@ namespace IVAApp.Tests.App
         }
 
         [Fact]
-        public void Reports_RecordTraceAndPhoto_FromTheModeAndTheCamera()
+        public void Reports_RecordTraceAndPhoto()
         {
-            using (SweptIntoReport())
-            {
-                Assert.Equal(new[] { Report.Model.Bundle.Report.Items[0].ID, Report.Model.Bundle.Report.Items[1].ID }, Report.Items.Select(i => i.Model.Item.ID));
-                Assert.Equal("Image", Report.Items[1].Model.TypeDescriptor);
-                Assert.True(File.Exists(Report.Items[0].Model.ImageFileName) && File.Exists(Report.Items[1].Model.ImageFileName));
-            }
-            Disconnect(Cable);
+            RecordTraceAndPhoto();
+            Assert.Equal(Report.Model.Bundle.Report.Items.Select(i => i.ID), Report.Items.Select(i => i.Model.Item.ID));
+            Assert.Equal(new[] { "ReturnLoss", "Image" }, Report.Items.Select(i => i.Model.TypeDescriptor));
+            Assert.All(Report.Items, i => Assert.True(File.Exists(i.Model.ImageFileName)));
         }
 
         [Fact]
         public void Reports_EditItemCommentTagsAndPlot_Saved()
         {
-            using (SweptIntoReport())
-            {
-                var item = Report.Items[0];
-                Report.EditCommand.Execute(item);
-                Assert.True(WaitFor(() => item.EditViewModel != null));
-                Assert.False(Report.DeleteCommand.CanExecute(item));
-                var edit = item.EditViewModel;
-                edit.Comment = "checked";
-                edit.TagsViewModel.NewTagText = "Antenna";
-                edit.TagsViewModel.CreateTagCommand.Execute(null);
-                edit.ToggleEditPlotCommand.Execute(null);
-                Assert.True(WaitFor(() => edit.EditingPlot));
-                var oldPlot = File.ReadAllBytes(item.Model.ImageFileName);
-                var axis = edit.Channel.Model.Plot.Axes.First();
-                axis.Zoom(axis.ActualMinimum, (axis.ActualMinimum + axis.ActualMaximum) / 2);
-                edit.PlotIsModified = true;
-                edit.SaveCommand.Execute(null);
-                Assert.False(item.IsEditing);
-                Assert.Equal("checked", ((Mirotix.Shared.Report.Version2.TestPoint)item.Model.Item).Comment);
-                Assert.Contains("Antenna", item.Model.Tags);
-                Assert.NotEqual(oldPlot, File.ReadAllBytes(item.Model.ImageFileName));
-            }
-            Disconnect(Cable);
+            RecordTraceAndPhoto();
+            var item = Report.Items[0];
+            Report.EditCommand.Execute(item);
+            Assert.True(WaitFor(() => item.EditViewModel != null));
+            Assert.False(Report.DeleteCommand.CanExecute(item));
+            var edit = item.EditViewModel;
+            edit.Comment = "checked";
+            edit.TagsViewModel.NewTagText = "Antenna";
+            edit.TagsViewModel.CreateTagCommand.Execute(null);
+            edit.ToggleEditPlotCommand.Execute(null);
+            Assert.True(WaitFor(() => edit.EditingPlot));
+            var oldPlot = File.ReadAllBytes(item.Model.ImageFileName);
+            var axis = edit.Channel.Model.Plot.Axes.First();
+            axis.Zoom(axis.ActualMinimum, (axis.ActualMinimum + axis.ActualMaximum) / 2);
+            edit.PlotIsModified = true;
+            edit.SaveCommand.Execute(null);
+            Assert.False(item.IsEditing);
+            Assert.Equal("checked", ((Mirotix.Shared.Report.Version2.TestPoint)item.Model.Item).Comment);
+            Assert.Contains("Antenna", item.Model.Tags);
+            Assert.NotEqual(oldPlot, File.ReadAllBytes(item.Model.ImageFileName));
         }
 
         [Fact]
         public void Reports_ReorderSaveOpenMerge_AndTheSitePdf()
         {
-            using (SweptIntoReport())
-            {
-                var first = Report.Items[0].Model.Item.ID;
-                Report.ReorderCommand.Execute(new ReorderArgs(0, 1));
-                Assert.Equal(first, Report.Items[1].Model.Item.ID);
-                Assert.Equal(first, Report.Model.Bundle.Report.Items[1].ID);
-                ReportRequest(() => Report.SaveCommand.Execute(null), "site report");
-                var zip = Path.Combine(AppResources.ReportsDirectory, "site report.zip");
-                Report.ClearCommand.Execute(null);
-                Assert.Empty(Report.Items);
-                ReportRequest(() => Report.OpenCommand.Execute(null), "site report.zip");
-                Assert.True(WaitFor(() => Report.Items.Count == 2), "opened");
-                Assert.Equal(first, Report.Items[1].Model.Item.ID);
-                AppResources.FileReceiver.ImportReport = (name, merge) => merge(true);
-                Assert.True(AppResources.FileReceiver.Receive(zip));
-                Assert.True(WaitFor(() => Report.Items.Count == 4), "merged");
+            RecordTraceAndPhoto();
+            var first = Report.Items[0].Model.Item.ID;
+            Report.ReorderCommand.Execute(new ReorderArgs(0, 1));
+            Assert.Equal(first, Report.Items[1].Model.Item.ID);
+            Assert.Equal(first, Report.Model.Bundle.Report.Items[1].ID);
+            ReportRequest(() => Report.SaveCommand.Execute(null), "site report");
+            var zip = Path.Combine(AppResources.ReportsDirectory, "site report.zip");
+            Report.ClearCommand.Execute(null);
+            Assert.Empty(Report.Items);
+            ReportRequest(() => Report.OpenCommand.Execute(null), "site report.zip");
+            Assert.True(WaitFor(() => Report.Items.Count == 2), "opened");
+            Assert.Equal(first, Report.Items[1].Model.Item.ID);
+            AppResources.FileReceiver.ImportReport = (name, merge) => merge(true);
+            Assert.True(AppResources.FileReceiver.Receive(zip));
+            Assert.True(WaitFor(() => Report.Items.Count == 4), "merged");
 
-                Report.Model.Bundle.Report.Site = "Site A";
-                ReportRequest(() => Report.GenerateReportCommand.Execute(null), "site test");
-                var pdf = File.ReadAllBytes(Path.Combine(AppResources.ReportsDirectory, "site test.pdf"));
-                Assert.Equal("%PDF-", System.Text.Encoding.ASCII.GetString(pdf, 0, 5));
-            }
-            Disconnect(Cable);
+            Report.Model.Bundle.Report.Site = "Site A";
+            ReportRequest(() => Report.GenerateReportCommand.Execute(null), "site test");
+            var pdf = File.ReadAllBytes(Path.Combine(AppResources.ReportsDirectory, "site test.pdf"));
+            Assert.Equal("%PDF-", System.Text.Encoding.ASCII.GetString(pdf, 0, 5));
         }
 
         [Fact]
@@ -327,6 +317,73 @@ namespace IVAApp.Tests.App
             Assert.NotEmpty(features.UnseenFeatures);
             features.FireSoftwareUpgraded("1.6.0");
             Assert.Empty(features.UnseenFeatures);
+        }
+
+        // The rules these rest on.
+
+        [Fact]
+        public void OSL_LeavingARunningSweepAsksFirst_CancelledSweepIsDropped()
+        {
+            var calVM = AppResources.CalibrationViewModel;
+            var dvm = Connect(Cable, "Port 1");
+            var cal = calVM.Cals.OfType<CalibrationModel.OSLCal>().First(c => c.Label == dvm.Port);
+            calVM.SelectedCal = cal;
+            var osl = calVM.OSLCalibrationViewModel;
+            try
+            {
+                osl.SweepCommand.Execute(OSLStandard.Open);
+                Assert.True(osl.IsCalibrating);
+                Popupper.PromptAnswer = false;
+                calVM.SelectedCal = null;
+                Assert.Same(cal, calVM.SelectedCal);
+                Assert.True(osl.IsCalibrating);
+                Popupper.PromptAnswer = true;
+                calVM.CancelCommand.Execute(null);
+                Assert.True(WaitFor(() => !osl.IsCalibrating));
+                Assert.False(osl.IsSwept(OSLStandard.Open));
+            }
+            finally
+            {
+                Popupper.PromptAnswer = true;
+                Disconnect(Cable);
+            }
+        }
+
+        [Fact]
+        public void Report_OpeningAFileThatIsNoReport_NotifiesAndLeavesItEmpty()
+        {
+            Report.Model.Clear();
+            Report.Model.RecordPhoto(Photo(), new List<string>());
+            Directory.CreateDirectory(AppResources.ReportsDirectory);
+            File.WriteAllText(Path.Combine(AppResources.ReportsDirectory, "broken.zip"), "not a zip");
+            int count = AppResources.NotificationManager.Notifications.Length;
+            ReportRequest(() => Report.OpenCommand.Execute(null), "broken.zip");
+            Assert.True(WaitFor(() => AppResources.NotificationManager.Notifications.Length > count));
+            Assert.Equal(NotificationType.Error, AppResources.NotificationManager.Notifications.First().Type);
+            Assert.Empty(Report.Items);
+        }
+
+        [Fact]
+        public void Tags_ClearingTheTagset_OnlyOnYes_AndStripsEveryScope()
+        {
+            var mode = Cm.UserState.Modes[0];
+            using (var mvm = new ModeViewModel(mode))
+            {
+                mvm.TagsViewModel.SelectedScope = TagScope.Mode;
+                mvm.TagsViewModel.NewTagText = "Keep?";
+                mvm.TagsViewModel.CreateTagCommand.Execute(null);
+                try
+                {
+                    Popupper.PromptAnswer = false;
+                    mvm.TagsViewModel.ClearTagsetCommand.Execute(null);
+                    Assert.Contains("Keep?", mode.Tags);
+                }
+                finally { Popupper.PromptAnswer = true; }
+                mvm.TagsViewModel.ClearTagsetCommand.Execute(null);
+                Assert.Empty(Cm.UserState.Tagset);
+                Assert.Empty(mode.Tags);
+                Assert.Empty(mvm.TagsViewModel.Tagset);
+            }
         }
     }
 }

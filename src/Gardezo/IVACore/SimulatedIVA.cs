@@ -75,8 +75,8 @@ namespace Gardezo.IVACore
                     State = IVAState.DownloadingCalibration;
 
                     // Load reads the five standard sweeps, reads the cal kit, calibrates, and then
-                    // loads DUT.xml into the sweeper. It returns false at the first step that
-                    // fails.
+                    // loads DUT.xml and IFFilter.xml into the sweeper. It returns false at the first
+                    // step that fails.
                     if (simReflectometer.Load(streamFactory.ResourceProvider, directory, calKit))
                     {
                         // The client is only a placeholder so that code checking Client sees a

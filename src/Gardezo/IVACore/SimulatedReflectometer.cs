@@ -24,7 +24,7 @@ namespace Gardezo.IVACore
         public bool Load(IResourceProvider resourceProvider, string name, string calKit)
         {
             // name is the simulation directory. It must hold one "<standard>.xml" per
-            // FiveCalStandard value, plus DUT.xml.
+            // FiveCalStandard value, plus DUT.xml and IFFilter.xml.
             if (!resourceProvider.DirectoryExists(name))
             {
                 Log("Simulation directory '{0}' does not exist", name);
@@ -79,10 +79,10 @@ namespace Gardezo.IVACore
                 return false;
             }
 
-            // The DUT sweep loads only after calibration succeeds, and its result becomes the
-            // result of the whole load.
+            // The DUT sweep and IF filter response load only after calibration succeeds, and their
+            // result becomes the result of the whole load.
             SimulatedSweeper sweeper = m_iva.Sweeper as SimulatedSweeper;
-            return sweeper.Load(resourceProvider, Path.Combine(name, "DUT.xml"));
+            return sweeper.Load(resourceProvider, Path.Combine(name, "DUT.xml")) && sweeper.Load(resourceProvider, Path.Combine(name, "IFFilter.xml"), true);
         }
 
         // Private Method(s)-------------------------------------------------------------------------------------------

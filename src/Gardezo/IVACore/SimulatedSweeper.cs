@@ -11,13 +11,15 @@ using Mirotix.Platform.Resources;
 namespace Gardezo.IVACore
 {
     /// <summary>
-    /// Replays the loaded DUT sweep in chunks, with timing and multiplicative noise, in place of
-    /// hardware sweeps.
+    /// Replays the loaded DUT sweep, or for IF filter alignment the loaded IF filter response, in
+    /// chunks, with timing and multiplicative noise, in place of hardware sweeps.
     /// </summary>
     public class SimulatedSweeper : AbstractSweeper
     {
         // Constants
-        private const int POINTS_PER_CHUNK = 52;
+        // A chunk holds 208 values, as the device's sweep section does: 52 points of four ports, or
+        // 208 points of one.
+        private const int VALUES_PER_CHUNK = 208;
         private const double TIME_PER_POINT_MS = 3;
         /// <summary>
         /// Written as a fraction: 0.1 scales each value by a random factor between 0.9 and 1.1.
@@ -26,12 +28,14 @@ namespace Gardezo.IVACore
 
         // Variable(s)
         private SweepData m_rawSweep = null;
+        private SweepData m_ifFilter = null;
         private SweepData m_sweep = null;
 
         // Constructor(s)----------------------------------------------------------------------------------------------
         public SimulatedSweeper(AbstractIVA iva) : base(iva)
         {
             m_rawSweep = new SweepData(iva.Identifier);
+            m_ifFilter = new SweepData(iva.Identifier);
             m_sweep = new SweepData(iva.Identifier);
         }
 
@@ -41,10 +45,18 @@ namespace Gardezo.IVACore
             // Rebuilds the replay grid on the first sweep range only. Further ranges, such as the
             // split ranges from the spectrometer, are ignored.
             m_sweep.Clear();
-            m_sweep.Mode = m_rawSweep.Mode;
+
+            // A receive sweep with the mixer held at a fixed frequency steps the LO across a tone,
+            // so it sees the IF filter response, recorded as offsets from the tone. The tone is
+            // fixed_kHz, or in a multistatic receive (fixed_kHz 0) the transmitting instrument's.
+            SynthOperation mixer;
+            bool ifFilter = (state == InstrumentState.Receive || state == InstrumentState.MultistaticReceive) && SynthOperations.TryGetValue(SynthType.Mixer, out mixer) && mixer == SynthOperation.Frequency;
+            double tone_kHz = !ifFilter ? 0 : fixed_kHz != 0 ? fixed_kHz : IVAManager.Devices.OfType<SimulatedIVA>().Where(d => d.IsConnected && d.InstrumentState == InstrumentState.Transmit).Select(d => d.Transmitter.Frequency_kHz).FirstOrDefault();
+            SweepData recording = ifFilter ? m_ifFilter : m_rawSweep;
+            m_sweep.Mode = recording.Mode;
 
             // All-ports recordings have four port readings per point; any other mode has one.
-            int numPorts = m_rawSweep.Mode == ADCMode.AllPorts ? 4 : 1;
+            int numPorts = recording.Mode == ADCMode.AllPorts ? 4 : 1;
             foreach (double frequency_kHz in SweepRanges_kHz.First().GetValues())
             {
                 double[] powers = new double[numPorts];
@@ -52,8 +64,8 @@ namespace Gardezo.IVACore
 
                 for (int port = 0; port < numPorts; port++)
                 {
-                    adcs[port] = ComplexMath.Interpolate(frequency_kHz, m_rawSweep.Frequencies_kHz, m_rawSweep.RawADCValues, r => ((double[])r)[port]);
-                    powers[port] = ComplexMath.Interpolate(frequency_kHz, m_rawSweep.Frequencies_kHz, m_rawSweep.Powers_dBm, p => ((double[])p)[port]);
+                    adcs[port] = ComplexMath.Interpolate(frequency_kHz - tone_kHz, recording.Frequencies_kHz, recording.RawADCValues, r => ((double[])r)[port]);
+                    powers[port] = ComplexMath.Interpolate(frequency_kHz - tone_kHz, recording.Frequencies_kHz, recording.Powers_dBm, p => ((double[])p)[port]);
                 }
 
                 // Four injection-side entries per point, whatever the port count, each the side asked for.
@@ -75,16 +87,16 @@ namespace Gardezo.IVACore
         }
 
         /// <summary>
-        /// m_rawSweep must be loaded before ConfigureSweep runs, or the interpolation works on an
-        /// empty sweep.
+        /// Loads the DUT sweep, or with ifFilter the IF filter response. Both must be loaded
+        /// before ConfigureSweep runs, or the interpolation works on an empty sweep.
         /// </summary>
-        public bool Load(IResourceProvider resourceProvider, string path)
+        public bool Load(IResourceProvider resourceProvider, string path, bool ifFilter = false)
         {
             try
             {
                 using (Stream stream = resourceProvider.GetStream(path, FileMode.Open, FileAccess.Read))
                 {
-                    m_rawSweep.Read(stream);
+                    (ifFilter ? m_ifFilter : m_rawSweep).Read(stream);
                 }
 
                 return true;
@@ -101,6 +113,7 @@ namespace Gardezo.IVACore
         {
             // ConfigureSweep gives m_sweep the recording's mode, which sets the port count.
             int numPorts = m_sweep.Mode == ADCMode.AllPorts ? 4 : 1;
+            int pointsPerChunk = VALUES_PER_CHUNK / numPorts;
             Random random = new Random();
             // NumberSweeps of 0 means repeat until cancelled; any other value runs that many sweeps.
             bool continuous = NumberSweeps == 0;
@@ -119,9 +132,9 @@ namespace Gardezo.IVACore
 
                     // The delay stands in for acquisition time and comes before the points are
                     // produced, so even the first chunk is delayed.
-                    await Task.Delay((int)(POINTS_PER_CHUNK * TIME_PER_POINT_MS));
+                    await Task.Delay((int)(pointsPerChunk * TIME_PER_POINT_MS));
 
-                    while(pIndex < POINTS_PER_CHUNK && !cancellationToken.IsCancellationRequested && !data.Complete)
+                    while(pIndex < pointsPerChunk && !cancellationToken.IsCancellationRequested && !data.Complete)
                     {
                         double frequency_kHz = m_sweep.Frequencies_kHz[fIndex];
 
