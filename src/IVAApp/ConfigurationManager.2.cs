@@ -144,9 +144,9 @@ namespace IVAApp
 			}
 			private set
 			{
-				// Replacing the state moves every connected device: devices are released from the
-				// old state's ports first, then reassigned on the new state, so no port keeps
-				// pointing at a device from a disposed state.
+				// Replacing the state moves every device: devices (a port keeps a disconnected one
+				// too) are released from the old state's ports first, then the connected ones are
+				// reassigned on the new state, so no port keeps pointing at a device from a disposed state.
 				if (m_userState != value)
 				{
 					// If there is a connected device...
@@ -156,8 +156,7 @@ namespace IVAApp
 						foreach (KeyValuePair<string, DeviceModel> pair in m_deviceManager.Devices)
 						{
 							DeviceModel device = pair.Value;
-							if (device.State == DeviceState.Connected)
-								RemoveDevice(device);
+							RemoveDevice(device);
 						}
 						
 						// Dispose old object.

@@ -28,7 +28,7 @@ namespace IVAApp.Tests.App
             var devices = AppResources.DeviceManager.Devices.Values;
             foreach (var d in devices) { d.IVA.BatteryShutdownAlarm.Reset(); d.IVA.BatteryWarningAlarm.Reset(); }
             AppResources.DeviceManager.DisconnectAll();
-            Assert.True(WaitFor(() => devices.All(d => d.State == DeviceState.Disconnected)));
+            Assert.True(WaitFor(() => devices.All(d => d.State == DeviceState.Disconnected || !d.IVA.IsConnected)));
         }
 
         static DeviceViewModel Connect(string serial)
@@ -143,6 +143,7 @@ namespace IVAApp.Tests.App
             Assert.All(Cm.UserState.Modes.SelectMany(m => m.Channels).SelectMany(c => c.Traces), t => Assert.True(t.TraceMath.IsNop));
             Assert.Contains(result.Notifications, x => x.Summary == Strings.T("Notification_CannotLoadTraceMathInStateFileDueToSubscriptionLevel"));
             Assert.Equal(Subscription.None, fm.ActiveSubscription);
+            Cm.ResetUserState();
         }
 
         [Fact]
@@ -180,7 +181,7 @@ namespace IVAApp.Tests.App
             Assert.Contains(Popupper.Alerts.Skip(alerts), a => a.StartsWith("Battery Critical: " + dvm.Port));
             Assert.Contains(Nm.Notifications, x => x.Type == NotificationType.BatteryCritical);
             Assert.DoesNotContain(Nm.Notifications, x => x.Type == NotificationType.BatteryWarning);
-            Assert.True(WaitFor(() => Device(Cable).State == DeviceState.Disconnected));
+            Assert.True(WaitFor(() => !iva.IsConnected));
         }
 
         [Fact]

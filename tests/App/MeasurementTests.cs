@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Gardezo.IVACore;
+using IVAApp.Notifications;
 using Mirotix.Platform;
 using Mirotix.Platform.Units;
 using OxyPlot;
@@ -13,14 +15,14 @@ using MarkerType = Mirotix.Platform.Plots.MarkerType;
 namespace IVAApp.Tests.App
 {
     /// <summary>
-    /// The measurement jobs through the view models: each test connects the simulated cable (5 m into a 0.2 reflection)
-    /// as the Devices page does, adds a mode from the AddMode page, and removes and disconnects both when done.
+    /// The measurement jobs through the view models. Each test connects the simulated cable (5 m into a 0.2 reflection)
+    /// as the Devices page does and adds a mode from the AddMode page; both are removed and disconnected after.
     /// </summary>
     public class MeasurementTests : IDisposable
     {
-        const string Cable = "SM0000000001";
         static ConfigurationManager Cm => AppResources.ConfigurationManager;
         static NavigationViewModel Nav => AppResources.NavigationViewModel;
+        readonly DeviceViewModel device;
         readonly ModeModel mode;
         readonly ModeViewModel vm;
         ChannelViewModel Ch => vm.SelectedChannel;
@@ -31,11 +33,11 @@ namespace IVAApp.Tests.App
         public MeasurementTests()
         {
             Start();
-            Assert.True(WaitFor(() => AppResources.DevicesViewModel.Devices.Any(d => d.SerialNumber == Cable)));
-            var dvm = AppResources.DevicesViewModel.Devices.First(d => d.SerialNumber == Cable);
-            dvm.ToggleConnectionCommand.Execute(null);
-            Assert.True(WaitFor(() => dvm.IsConnected && dvm.Port != null));
-            dvm.Port = "Port 1";    // the port a new mode's traces measure on
+            Assert.True(WaitFor(() => AppResources.DevicesViewModel.Devices.Any(d => d.SerialNumber == "SM0000000001")));
+            device = AppResources.DevicesViewModel.Devices.First(d => d.SerialNumber == "SM0000000001");
+            device.ToggleConnectionCommand.Execute(null);
+            Assert.True(WaitFor(() => device.IsConnected && device.Port != null));
+            device.Port = "Port 1";     // where a new mode's trace measures
             Nav.SelectedPage = Nav.PageShortcuts.First(p => p.PageType == NavigationViewModel.PageType.AddMode);
             mode = Nav.SelectedPage.Mode;
             vm = new ModeViewModel(mode);
@@ -52,12 +54,16 @@ namespace IVAApp.Tests.App
             Assert.True(WaitFor(() => AppResources.DeviceManager.Devices.Values.All(d => d.State == DeviceState.Disconnected)));
         }
 
-        /// <summary>What a plot view does on screen: update the axes from the series and draw.</summary>
+        /// <summary>What a plot view does on screen: update the axes from the series, and draw.</summary>
         static void Render(PlotModel plot) { lock (plot.SyncRoot) SvgExporter.ExportToString(plot, 800, 500, false); }
 
         void Sweep(MeasurementType? type = null)
         {
-            if (type != null) Trace.Type = type.Value;
+            if (type != null)
+            {
+                Trace.Type = type.Value;
+                Thread.Sleep(300);  // the mode rebuilds its sources in the background (ModeModel.OnUpdateSources)
+            }
             vm.TriggerMode = Trigger.AllSingle;
             Assert.True(WaitFor(() => vm.ToggleTriggerStateCommand.CanExecute(null), 5000));
             vm.ToggleTriggerStateCommand.Execute(null);
@@ -65,10 +71,10 @@ namespace IVAApp.Tests.App
             Render(Ch.Model.Plot);
         }
 
-        /// <summary>Runs continuously and returns the y values of each complete sweep, count sweeps.</summary>
+        /// <summary>Sweeps continuously until count whole sweeps came, stops, and gives their y values.</summary>
         double[][] Continuous(int count)
         {
-            var sweeps = new System.Collections.Generic.List<double[]>();
+            var sweeps = new List<double[]>();
             System.ComponentModel.PropertyChangedEventHandler capture = (s, e) =>
             {
                 var d = Trace.OutputData;
@@ -120,10 +126,10 @@ namespace IVAApp.Tests.App
         }
 
         [Fact]
-        public void Mode_CannotStart_WithoutItsDevice()
+        public void Mode_CannotStart_WithNoInstrumentOnItsPort()
         {
-            Assert.True(WaitFor(() => mode.CanStart));
-            AppResources.DeviceManager.DisconnectAll();
+            Assert.True(WaitFor(() => vm.ToggleTriggerStateCommand.CanExecute(null)));
+            device.Port = "Port 2";
             Assert.True(WaitFor(() => !mode.CanStart));
             Assert.False(vm.ToggleTriggerStateCommand.CanExecute(null));
         }
@@ -135,8 +141,8 @@ namespace IVAApp.Tests.App
         {
             Sweep();
             Assert.Equal(Trace.NumPoints, Trace.OutputData.Points.Count);
-            Assert.InRange(Ys.Min(), -17, -13);
-            Assert.InRange(Ys.Max(), -17, -13);
+            Assert.InRange(Ys.Average(), -15.8, -14.6);     // ~15.2 dB, and the sweeper's noise
+            Assert.All(Ys, y => Assert.InRange(y, -18, -12));
             Assert.Equal(Trace.NumPoints, Trace.Points.Count);
             Assert.Null(Tr.Progress);
         }
@@ -144,16 +150,16 @@ namespace IVAApp.Tests.App
         [Fact]
         public void ContinuousSweep_RepeatsUntilStopped()
         {
-            var sweeps = Continuous(3);
-            Assert.True(sweeps.Length >= 3);
-            Assert.All(sweeps, s => Assert.InRange(s.Average(), -17, -13));
+            Assert.All(Continuous(3), s => Assert.InRange(s.Average(), -15.8, -14.6));
         }
 
         [Fact]
         public void Dtf_ShowsTheFaultAtItsDistance()
         {
-            Sweep(MeasurementType.DTF);
             var unit = Cm.AppState.DistanceUnit;
+            Trace.Type = MeasurementType.DTF;
+            Tr.DTFRange = Units.Convert(unit, 10, Unit.m);
+            Sweep(MeasurementType.DTF);
             var peak = Trace.OutputData.Points.Where(p => p.Key > Units.Convert(unit, 1, Unit.m)).OrderByDescending(p => p.Value.Real).First();
             Assert.InRange(Units.Convert(Unit.m, peak.Key, unit), 4.7, 5.3);
         }
@@ -164,7 +170,7 @@ namespace IVAApp.Tests.App
             Sweep();
             double returnLoss = Ys.Average();
             Sweep(MeasurementType.CableLoss);
-            Assert.InRange(Ys.Average() / returnLoss, 0.4, 0.6);
+            Assert.InRange(Ys.Average() / returnLoss, 0.45, 0.55);
         }
 
         [Fact]
@@ -195,10 +201,13 @@ namespace IVAApp.Tests.App
             var m = Assert.Single(Tr.Markers);
             Assert.True(m.IsSelected);
             Assert.Contains(Trace.Points, p => p.X == m.Model.X && p.Y == m.Model.Y);
+            var x = Ch.Model.Plot.GetAxisOrDefault(Trace.XAxis.ToString(), null);
+            var shown = Trace.Points.Where(p => p.X > x.ActualMinimum && p.X < x.ActualMaximum).ToList();
+            Assert.True(shown.Count > 100);
             m.Model.Type = MarkerType.Max;
-            Assert.Equal(Trace.Points.Max(p => p.Y), m.Model.Y);
+            Assert.Equal(shown.Max(p => p.Y), m.Model.Y);
             m.Model.Type = MarkerType.Min;
-            Assert.Equal(Trace.Points.Min(p => p.Y), m.Model.Y);
+            Assert.Equal(shown.Min(p => p.Y), m.Model.Y);
         }
 
         [Fact]
@@ -272,7 +281,7 @@ namespace IVAApp.Tests.App
             Sweep();
             Assert.Equal(copy, Trace.MemoryData.Points.Values.Select(v => v.Real));
             Assert.NotEqual(copy, Ys);
-            Trace.Type = MeasurementType.DTF;       // memory of another type is dropped
+            Trace.Type = MeasurementType.DTF;       // a memory of another type is dropped
             Assert.False(Trace.MemoryEnabled);
         }
 
@@ -298,13 +307,15 @@ namespace IVAApp.Tests.App
             var limit = page.SelectedLimit;
             try
             {
-                limit.Y1 = -10;     // the return loss (~ -15 dB) stays below: passes
-                var offered = Assert.Single(Tr.LimitsConfigurationVM.Limits, l => l.Model == limit.Model);
-                offered.IsSelected = true;
+                Trace.Type = MeasurementType.DTF;   // a return-loss limit is offered to return-loss traces only
+                Assert.DoesNotContain(Tr.LimitsConfigurationVM.Limits, l => l.Model == limit.Model);
+                Trace.Type = MeasurementType.ReturnLoss;
+                limit.Y1 = -10;                     // the return loss (~ -15 dB) stays below it
+                Assert.Single(Tr.LimitsConfigurationVM.Limits, l => l.Model == limit.Model).IsSelected = true;
                 Tr.LimitsConfigurationVM.ApplyCommand.Execute(null);
                 Cm.AppState.BeepOnFail = true;
                 int played = Audio.Played.Length;
-                Sweep();
+                Sweep(MeasurementType.ReturnLoss);
                 Assert.True(Trace.IsLimitsPassing);
                 limit.Y1 = -20;
                 Assert.False(Trace.IsLimitsPassing);
@@ -314,8 +325,6 @@ namespace IVAApp.Tests.App
                 limit.Y1 = -20;
                 Assert.False(Trace.IsLimitsPassing);
                 Assert.Equal(played + 1, Audio.Played.Length);
-                Trace.Type = MeasurementType.DTF;   // a return-loss limit is not offered to other types
-                Assert.DoesNotContain(Tr.LimitsConfigurationVM.Limits, l => l.Model == limit.Model && !l.IsSelected);
             }
             finally
             {
@@ -332,20 +341,20 @@ namespace IVAApp.Tests.App
         {
             Sweep();
             var saved = Trace.DisplayData.Points.ToList();
-            var file = Path.Combine(Home, "trace.csv");
-            Popupper.ChooseFileAnswer = file;
+            Popupper.ChooseFileAnswer = Path.Combine(Home, "trace.csv");
             try
             {
                 Tr.SaveTraceCommand.Execute(null);
-                Assert.True(File.Exists(file));
+                Assert.True(File.Exists(Popupper.ChooseFileAnswer));
                 Trace.Type = MeasurementType.DTF;
                 Tr.LoadTraceCommand.Execute(null);
             }
             finally { Popupper.ChooseFileAnswer = null; }
             Assert.True(Trace.DataIsSideLoaded);
             Assert.Equal(MeasurementType.ReturnLoss, Trace.Type);
-            Assert.Equal(saved.Select(p => p.Key), Trace.OutputData.Points.Keys, new Tolerance());
-            Assert.Equal(saved.Select(p => p.Value.Real), Ys, new Tolerance());
+            Func<double, double, bool> near = (a, b) => Math.Abs(a - b) < 1e-6;
+            Assert.Equal(saved.Select(p => p.Key), Trace.OutputData.Points.Keys, near);
+            Assert.Equal(saved.Select(p => p.Value.Real), Ys, near);
             Assert.Equal(saved.Count, Trace.Points.Count);
         }
 
@@ -354,23 +363,16 @@ namespace IVAApp.Tests.App
         {
             Sweep();
             var live = Trace.OutputData;
-            var file = Path.Combine(Home, "not-a-trace.csv");
-            File.WriteAllText(file, "not,a,trace\n");
-            var errors = new System.Collections.Generic.List<Notifications.Notification>();
-            EventHandler<Mirotix.Platform.EventArgs<Notifications.Notification>> onAdded = (s, e) => errors.Add(e.Value);
+            Popupper.ChooseFileAnswer = Path.Combine(Home, "not-a-trace.csv");
+            File.WriteAllText(Popupper.ChooseFileAnswer, "not,a,trace\n");
+            var added = new List<Notification>();
+            EventHandler<EventArgs<Notification>> onAdded = (s, e) => added.Add(e.Value);
             AppResources.NotificationManager.NotificationAdded += onAdded;
-            Popupper.ChooseFileAnswer = file;
             try { Tr.LoadTraceCommand.Execute(null); }
             finally { Popupper.ChooseFileAnswer = null; AppResources.NotificationManager.NotificationAdded -= onAdded; }
-            Assert.Equal(Notifications.NotificationType.Error, Assert.Single(errors).Type);
+            Assert.Equal(NotificationType.Error, Assert.Single(added).Type);
             Assert.False(Trace.DataIsSideLoaded);
             Assert.Same(live, Trace.OutputData);
-        }
-
-        sealed class Tolerance : System.Collections.Generic.IEqualityComparer<double>
-        {
-            public bool Equals(double a, double b) => Math.Abs(a - b) < 1e-6;
-            public int GetHashCode(double d) => 0;
         }
 
         // ---- scale

@@ -113,10 +113,18 @@ namespace IVAApp.Tests.App
                 Assert.True(WaitFor(() => !osl.IsCalibrating, 60000) && osl.IsSwept(std), "swept " + std);
             }
             osl.CalibrateCommand.Execute(null);
-            Assert.True(WaitFor(() => !osl.IsCalibrating, 60000));
-            Assert.Equal(CalStatus.Calibrated, osl.Cal.Status);
-            Assert.True(osl.Cal.Date >= started, "calibrated now: " + osl.Cal.Date);
-            Disconnect(Cable);
+            try
+            {
+                Assert.True(WaitFor(() => !osl.IsCalibrating, 60000));
+                Assert.Equal(CalStatus.Calibrated, osl.Cal.Status);
+                Assert.True(osl.Cal.Date >= started, "calibrated now: " + osl.Cal.Date);
+            }
+            finally
+            {
+                // The simulator's standards are all one recording: later sweeps want the instrument as it was.
+                new OSLCalibrator(osl.Cal.Port.IVA).ClearCal();
+                Disconnect(Cable);
+            }
         }
 
         [Fact]

@@ -20,22 +20,20 @@ using Range = Mirotix.Platform.Range;
 namespace IVAApp.Tests.Instrument
 {
     /// <summary>
-    /// One discovery over the embedded recordings, as the app registers it, for every test of the
-    /// static IVAManager; calibration files go to a temporary folder.
+    /// The program's start (TestHost), whose discovery over the embedded recordings every test of
+    /// the static IVAManager shares.
     /// </summary>
     public class SimulationFixture : IDisposable
     {
         // SM0000000001: 5.0 m cable into Gamma 0.2 (RL 13.98 + sqrt(f/GHz) dB); SM0000000002: 0.3 m into Gamma 0.1.
         public const string Cable = "SM0000000001", Jumper = "SM0000000002";
-        public readonly IResourceProvider Provider = new EmbeddedResourceProvider(typeof(SimulatedIVA).Assembly, "IVAApp");
-        public readonly string CalPath = Path.Combine(Path.GetTempPath(), "iva-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly IResourceProvider Provider = TestHost.Provider;
+        public string CalPath => IVAResources.CALIBRATION_PATH;
 
         public SimulationFixture()
         {
-            IVAResources.APP_RESOURCE_PROVIDER = Provider;
-            IVAResources.CALIBRATION_PATH = CalPath;
-            IVAManager.AddStreamFactory(new SimulatedIVA.StreamFactory(Provider, "Simulation", "simulatedivaembedded"));
-            IVAManager.StartDiscovery("simulatedivaembedded");
+            TestHost.Start();
+            Assert.True(TestHost.WaitFor(() => IVAManager.Devices.Count() >= 2));
         }
 
         public AbstractIVA Connect(string id)
@@ -54,8 +52,6 @@ namespace IVAApp.Tests.Instrument
         {
             foreach (var iva in IVAManager.Devices)
                 iva.Disconnect();
-            if (Directory.Exists(CalPath))
-                Directory.Delete(CalPath, true);
         }
     }
 
