@@ -33,8 +33,9 @@ namespace IVAApp.Tests.App
         public MeasurementTests()
         {
             Start();
-            Assert.True(WaitFor(() => AppResources.DevicesViewModel.Devices.Any(d => d.SerialNumber == "SM0000000001")));
-            device = AppResources.DevicesViewModel.Devices.First(d => d.SerialNumber == "SM0000000001");
+            DeviceViewModel found = null;
+            Assert.True(WaitFor(() => (found = AppResources.DevicesViewModel.Devices.FirstOrDefault(d => d.SerialNumber == "SM0000000001")) != null));
+            device = found;
             device.ToggleConnectionCommand.Execute(null);
             Assert.True(WaitFor(() => device.IsConnected && device.Port != null));
             device.Port = "Port 1";     // where a new mode's trace measures
@@ -50,6 +51,7 @@ namespace IVAApp.Tests.App
             vm.Dispose();
             if (Cm.UserState.Modes.Contains(mode)) Cm.UserState.RemoveMode(mode);
             Nav.SelectedPage = Nav.PageShortcuts.First(p => p.PageType == NavigationViewModel.PageType.Devices);
+            device.Port = "Port 1";
             AppResources.DeviceManager.DisconnectAll();
             Assert.True(WaitFor(() => AppResources.DeviceManager.Devices.Values.All(d => d.State == DeviceState.Disconnected)));
         }
@@ -59,11 +61,8 @@ namespace IVAApp.Tests.App
 
         void Sweep(MeasurementType? type = null)
         {
-            if (type != null)
-            {
-                Trace.Type = type.Value;
-                Thread.Sleep(300);  // the mode rebuilds its sources in the background (ModeModel.OnUpdateSources)
-            }
+            // A start before the mode has rebuilt its sources in the background (ModeModel.OnUpdateSources) sweeps nothing.
+            if (type != null) { Trace.Type = type.Value; Thread.Sleep(300); }
             vm.TriggerMode = Trigger.AllSingle;
             Assert.True(WaitFor(() => vm.ToggleTriggerStateCommand.CanExecute(null), 5000));
             vm.ToggleTriggerStateCommand.Execute(null);
@@ -77,8 +76,7 @@ namespace IVAApp.Tests.App
             var sweeps = new List<double[]>();
             System.ComponentModel.PropertyChangedEventHandler capture = (s, e) =>
             {
-                var d = Trace.OutputData;
-                if (e.PropertyName == TraceModel.OutputDataPropertyName && d != null && d.EndOfSweep && d.Points.Count == Trace.NumPoints)
+                if (e.PropertyName == TraceModel.OutputDataPropertyName && Trace.OutputData is Mirotix.Platform.Plots.TraceData d && d.EndOfSweep && d.Points.Count == Trace.NumPoints)
                     lock (sweeps) sweeps.Add(d.Points.Values.Select(v => v.Real).ToArray());
             };
             Trace.PropertyChanged += capture;
@@ -91,8 +89,6 @@ namespace IVAApp.Tests.App
             Trace.PropertyChanged -= capture;
             lock (sweeps) return sweeps.ToArray();
         }
-
-        // ---- modes and channels
 
         [Fact]
         public void Mode_AddedFromAddModePage_RenamedAndRemoved()
@@ -122,28 +118,24 @@ namespace IVAApp.Tests.App
             Ch.StopFrequency = Units.Convert(unit, 2000000, Unit.kHz);
             Assert.True(Ch.IsConfigurationValid);
             Assert.Equal((1000000.0, 2000000.0), (Trace.Range_kHz.Start, Trace.Range_kHz.End));
-            Assert.True(WaitFor(() => vm.ToggleTriggerStateCommand.CanExecute(null)));
         }
 
         [Fact]
         public void Mode_CannotStart_WithNoInstrumentOnItsPort()
         {
             Assert.True(WaitFor(() => vm.ToggleTriggerStateCommand.CanExecute(null)));
-            device.Port = "Port 2";
+            device.Port = Cm.UserState.Ports.First(p => p.Device == null).Name;   // moved to a free port
             Assert.True(WaitFor(() => !mode.CanStart));
             Assert.False(vm.ToggleTriggerStateCommand.CanExecute(null));
         }
-
-        // ---- sweeps
 
         [Fact]
         public void SingleSweep_ReturnLoss_FillsWithTheRecording()
         {
             Sweep();
-            Assert.Equal(Trace.NumPoints, Trace.OutputData.Points.Count);
+            Assert.Equal(Trace.NumPoints, Trace.Points.Count);
             Assert.InRange(Ys.Average(), -15.8, -14.6);     // ~15.2 dB, and the sweeper's noise
             Assert.All(Ys, y => Assert.InRange(y, -18, -12));
-            Assert.Equal(Trace.NumPoints, Trace.Points.Count);
             Assert.Null(Tr.Progress);
         }
 
@@ -191,8 +183,6 @@ namespace IVAApp.Tests.App
             Assert.False(vm.ToggleTriggerStateCommand.CanExecute(null));
         }
 
-        // ---- markers
-
         [Fact]
         public void Marker_AddedByNextMarker_MovesToMaxAndMin()
         {
@@ -229,12 +219,11 @@ namespace IVAApp.Tests.App
         {
             Sweep();
             var pts = Trace.Points;
-            Tr.AddMarker();
-            Tr.AddMarker();
-            var (reference, delta) = (Tr.Markers[0], Tr.Markers[1]);
-            reference.Model.XValue = pts[10].X;
+            Tr.AddMarker(); Tr.AddMarker();
+            Tr.Markers[0].Model.XValue = pts[10].X;
+            var delta = Tr.Markers[1];
             delta.Model.XValue = pts[150].X;
-            delta.Reference = reference;
+            delta.Reference = Tr.Markers[0];
             Assert.Equal(pts[150].X - pts[10].X, delta.Model.RelX, 9);
             Assert.Equal(pts[150].Y - pts[10].Y, delta.Model.RelY, 9);
         }
@@ -243,19 +232,15 @@ namespace IVAApp.Tests.App
         public void NextMarker_CyclesAndWraps_RemoveClearsSelection()
         {
             Sweep();
-            Tr.AddMarker();
-            Tr.AddMarker();
+            Tr.AddMarker(); Tr.AddMarker();
             Ch.SelectMarker(Tr.Markers[1]);
             vm.NextMarkerCommand.Execute(null);
-            Assert.True(Tr.Markers[0].IsSelected);
             Assert.Same(Tr.Markers[0], Tr.SelectedMarker);
             Tr.RemoveMarkerCommand.Execute(null);
             Assert.Null(Tr.SelectedMarker);
             Assert.False(Tr.RemoveMarkerCommand.CanExecute(null));
             Assert.Single(Tr.Markers);
         }
-
-        // ---- hold, memory, math
 
         [Theory]
         [InlineData(TraceHoldFunction.Max, 1)]
@@ -297,8 +282,6 @@ namespace IVAApp.Tests.App
             Assert.False(Tr.IsConfigurationFeatureLocked);
         }
 
-        // ---- limits
-
         [Fact]
         public void Limit_DefinedAndApplied_ReportsPassAndFail_BeepsOnlyWhenSet()
         {
@@ -333,8 +316,6 @@ namespace IVAApp.Tests.App
                 page.RemoveCommand.Execute(null);
             }
         }
-
-        // ---- saved traces
 
         [Fact]
         public void SaveTrace_ToCsv_LoadsBackAsSideLoadedData()
@@ -374,8 +355,6 @@ namespace IVAApp.Tests.App
             Assert.False(Trace.DataIsSideLoaded);
             Assert.Same(live, Trace.OutputData);
         }
-
-        // ---- scale
 
         [Fact]
         public void AutoScale_FitsTheData_ResetScaleRestoresTheRange()

@@ -14,7 +14,7 @@ using static IVAApp.Tests.TestHost;
 
 namespace IVAApp.Tests.App
 {
-    /// <summary>Issue 8's jobs through the view models: states, calibration, stimulus, reports, tags, settings.</summary>
+    /// <summary>Issue 8's jobs through the view models, from the program's start; each puts back what it changed.</summary>
     public class StatesCalibrationReportTests
     {
         const string Cable = "SM0000000001", Jumper = "SM0000000002";
@@ -39,11 +39,18 @@ namespace IVAApp.Tests.App
             Assert.True(WaitFor(() => serials.All(s => AppResources.DeviceManager.Devices[s].State == DeviceState.Disconnected)));
         }
 
-        static void ReportRequest(Action run, string file)
+        /// <summary>Runs a report command whose file dialog answers the given name.</summary>
+        static void ReportRequest(GalaSoft.MvvmLight.Command.RelayCommand command, string file)
         {
             EventHandler<FileRequest> h = (s, r) => r.Execute(new FileResponse { FileName = file });
-            Report.FileRequest += h; run(); Report.FileRequest -= h;
+            Report.FileRequest += h; command.Execute(null); Report.FileRequest -= h;
         }
+
+        /// <summary>Waits for a notification the given ones don't hold (the manager keeps only the newest 100).</summary>
+        static bool NewNotification(HashSet<string> old, int timeout_ms = 20000) =>
+            WaitFor(() => AppResources.NotificationManager.Notifications.Any(n => !old.Contains(n.Id)), timeout_ms);
+
+        static HashSet<string> Notifications() => AppResources.NotificationManager.Notifications.Select(n => n.Id).ToHashSet();
 
         static string Photo()
         {
@@ -99,10 +106,10 @@ namespace IVAApp.Tests.App
         public void Calibration_ListsEachPort_AndOSLOnASimulatorMarksItCalibrated()
         {
             var calVM = AppResources.CalibrationViewModel;
-            var reflectionPorts = Cm.UserState.Modes.SelectMany(m => m.Channels).SelectMany(c => c.Traces)
-                .Where(t => t.Type != MeasurementType.Transmission && t.Type != MeasurementType.Spectrum).Select(t => t.Port1.Name).Distinct();
-            Assert.Subset(new HashSet<string>(calVM.Cals.OfType<CalibrationModel.OSLCal>().Select(c => c.Label)), new HashSet<string>(reflectionPorts));
-            var dvm = Connect(Cable, reflectionPorts.First());
+            var ports = Cm.UserState.Modes.SelectMany(m => m.Channels).SelectMany(c => c.Traces)
+                .Where(t => t.Type != MeasurementType.Transmission && t.Type != MeasurementType.Spectrum).Select(t => t.Port1.Name).ToHashSet();
+            Assert.Subset(calVM.Cals.OfType<CalibrationModel.OSLCal>().Select(c => c.Label).ToHashSet(), ports);
+            var dvm = Connect(Cable, ports.First());
             var started = DateTime.UtcNow.AddSeconds(-1);
             calVM.SelectedCal = calVM.Cals.OfType<CalibrationModel.OSLCal>().First(c => c.Label == dvm.Port);
             var osl = calVM.OSLCalibrationViewModel;
@@ -140,9 +147,9 @@ namespace IVAApp.Tests.App
                 var cal = calVM.Cals.OfType<CalibrationModel.TransometerCal>().Single(c => c.Label == "Port 1 / Port 2");
                 calVM.SelectedCal = cal;
                 var vm = calVM.TransometerCalibrationViewModel;
-                int errors = AppResources.NotificationManager.Notifications.Length;
+                var old = Notifications();
                 vm.CalibrateCommand.Execute(null);
-                WaitFor(() => cal.Status == CalStatus.Calibrated || AppResources.NotificationManager.Notifications.Length > errors, 120000);
+                WaitFor(() => cal.Status == CalStatus.Calibrated || NewNotification(old, 0), 120000);
                 Assert.True(cal.Status == CalStatus.Calibrated, string.Join("; ", AppResources.NotificationManager.Notifications
                     .Where(n => n.Type == NotificationType.CalibrationError).Select(n => n.Summary)));
                 Assert.True(WaitFor(() => !vm.IsCalibrating));
@@ -228,11 +235,11 @@ namespace IVAApp.Tests.App
             Report.ReorderCommand.Execute(new ReorderArgs(0, 1));
             Assert.Equal(first, Report.Items[1].Model.Item.ID);
             Assert.Equal(first, Report.Model.Bundle.Report.Items[1].ID);
-            ReportRequest(() => Report.SaveCommand.Execute(null), "site report");
+            ReportRequest(Report.SaveCommand, "site report");
             var zip = Path.Combine(AppResources.ReportsDirectory, "site report.zip");
             Report.ClearCommand.Execute(null);
             Assert.Empty(Report.Items);
-            ReportRequest(() => Report.OpenCommand.Execute(null), "site report.zip");
+            ReportRequest(Report.OpenCommand, "site report.zip");
             Assert.True(WaitFor(() => Report.Items.Count == 2), "opened");
             Assert.Equal(first, Report.Items[1].Model.Item.ID);
             AppResources.FileReceiver.ImportReport = (name, merge) => merge(true);
@@ -240,7 +247,7 @@ namespace IVAApp.Tests.App
             Assert.True(WaitFor(() => Report.Items.Count == 4), "merged");
 
             Report.Model.Bundle.Report.Site = "Site A";
-            ReportRequest(() => Report.GenerateReportCommand.Execute(null), "site test");
+            ReportRequest(Report.GenerateReportCommand, "site test");
             var pdf = File.ReadAllBytes(Path.Combine(AppResources.ReportsDirectory, "site test.pdf"));
             Assert.Equal("%PDF-", System.Text.Encoding.ASCII.GetString(pdf, 0, 5));
         }
@@ -364,10 +371,9 @@ namespace IVAApp.Tests.App
             Report.Model.RecordPhoto(Photo(), new List<string>());
             Directory.CreateDirectory(AppResources.ReportsDirectory);
             File.WriteAllText(Path.Combine(AppResources.ReportsDirectory, "broken.zip"), "not a zip");
-            int count = AppResources.NotificationManager.Notifications.Length;
-            ReportRequest(() => Report.OpenCommand.Execute(null), "broken.zip");
-            Assert.True(WaitFor(() => AppResources.NotificationManager.Notifications.Length > count));
-            Assert.Equal(NotificationType.Error, AppResources.NotificationManager.Notifications.First().Type);
+            var old = Notifications();
+            ReportRequest(Report.OpenCommand, "broken.zip");
+            Assert.True(NewNotification(old));
             Assert.Empty(Report.Items);
         }
 

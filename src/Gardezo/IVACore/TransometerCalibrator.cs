@@ -135,6 +135,9 @@ namespace Gardezo.IVACore
                         devices = IVAManager.Devices.Where((iva) => { return iva.IsConnected && (iva.ConnType == ConnectionType.USB); }).ToList();
                         if (devices.Count > 1)
                             await AbstractTransometer.SyncAsync(devices, cancellationToken, 10);
+                        devices = IVAManager.Devices.Where((iva) => { return iva.IsConnected && (iva.ConnType == ConnectionType.Simulation); }).ToList();
+                        if (devices.Count > 1)
+                            await AbstractTransometer.SyncAsync(devices, cancellationToken, 10);
                     }
 
                     State = TransometerCalState.VerifyingSync;
