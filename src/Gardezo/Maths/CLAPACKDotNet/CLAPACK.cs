@@ -49,16 +49,7 @@ namespace Gardezo.Maths.CLAPACKDotNet
             if (job != 'A' && job != 'a')
                 throw new NotSupportedException("SingularValueDecomposition:  Only job 'A' is supported.");
 
-            MathNet.Numerics.LinearAlgebra.Factorization.Svd<Complex> svd;
-
-            try
-            {
-                svd = ToMatrix(A).Svd(true);
-            }
-            catch (NonConvergenceException e)
-            {
-                throw new CLAPACKException("SingularValueDecomposition:  The SVD did not converge.", e);
-            }
+            var svd = Svd(A, "SingularValueDecomposition");
 
             int k = Math.Min(A.NumRows, A.NumCols);
 
@@ -92,16 +83,7 @@ namespace Gardezo.Maths.CLAPACKDotNet
         /// </summary>
         public static ComplexMatrix SolveLinearLeastSquares(ComplexMatrix A, ComplexMatrix B, double rcond)
         {
-            MathNet.Numerics.LinearAlgebra.Factorization.Svd<Complex> svd;
-
-            try
-            {
-                svd = ToMatrix(A).Svd(true);
-            }
-            catch (NonConvergenceException e)
-            {
-                throw new CLAPACKException("SolveLinearLeastSquares:  The SVD did not converge.", e);
-            }
+            var svd = Svd(A, "SolveLinearLeastSquares");
 
             int k = Math.Min(A.NumRows, A.NumCols);
             double threshold = (rcond < 0 ? Precision.DoublePrecision : rcond) * (k > 0 ? svd.S[0].Real : 0.0);
@@ -191,6 +173,21 @@ namespace Gardezo.Maths.CLAPACKDotNet
         private static ComplexNumber ToComplexNumber(Complex c)
         {
             return new ComplexNumber(c.Real, c.Imaginary);
+        }
+
+        /// <summary>
+        /// The full SVD of A; MathNet's non-convergence is reported as the named routine's failure.
+        /// </summary>
+        private static MathNet.Numerics.LinearAlgebra.Factorization.Svd<Complex> Svd(ComplexMatrix A, string routine)
+        {
+            try
+            {
+                return ToMatrix(A).Svd(true);
+            }
+            catch (NonConvergenceException e)
+            {
+                throw new CLAPACKException(routine + ":  The SVD did not converge.", e);
+            }
         }
 
         private static Matrix<Complex> ToMatrix(ComplexMatrix X)
