@@ -481,10 +481,15 @@ namespace IVAApp
 				m_updatingSources = true;
 				Pause().ContinueWith(t =>
 				{
-					UpdateSources();
-					UpdateCanStart();
-					if (m_state == ModeState.Paused) Start();
-					m_updatingSources = false;
+					lock (m_lock)
+					{
+						// Cleared before the channels are read: a request made during this rebuild,
+						// such as a trace still being added, waits for the lock and runs another.
+						m_updatingSources = false;
+						UpdateSources();
+						UpdateCanStart();
+						if (m_state == ModeState.Paused) Start();
+					}
 				});
 			}
 		}

@@ -50,6 +50,9 @@ namespace IVAApp.Tests.App
         static bool NewNotification(HashSet<string> old, int timeout_ms = 20000) =>
             WaitFor(() => AppResources.NotificationManager.Notifications.Any(n => !old.Contains(n.Id)), timeout_ms);
 
+        /// <summary>The newest notifications, for a failure's message.</summary>
+        static string Seen() => string.Join("; ", AppResources.NotificationManager.Notifications.Take(3).Select(n => n.Summary + ": " + n.Details));
+
         static HashSet<string> Notifications() => AppResources.NotificationManager.Notifications.Select(n => n.Id).ToHashSet();
 
         static string Photo()
@@ -69,10 +72,13 @@ namespace IVAApp.Tests.App
             {
                 var trace = mvm.SelectedChannel.SelectedTrace.Model;
                 Connect(Cable, trace.Port1.Name);
+                // The mode builds its sources in the background: it is started once it can be.
+                Assert.True(WaitFor(() => mvm.ToggleTriggerStateCommand.CanExecute(null)), "startable: " + mvm.Model.CanStart + ", " + mvm.ModeConfigurationState + "; " + Seen());
                 mvm.ToggleTriggerStateCommand.Execute(null);
-                Assert.True(WaitFor(() => trace.Points != null && trace.Points.Count > 0, 60000), "swept");
+                bool swept = WaitFor(() => trace.Points != null && trace.Points.Count > 0, 60000);
                 mvm.Model.Stop();
                 Assert.True(WaitFor(() => !mvm.Model.Running, 30000));
+                Assert.True(swept, "swept; " + Seen());
                 mvm.RecordCommand.Execute(null);
                 Disconnect(Cable);
             }
@@ -215,7 +221,7 @@ namespace IVAApp.Tests.App
             edit.TagsViewModel.NewTagText = "Antenna";
             edit.TagsViewModel.CreateTagCommand.Execute(null);
             edit.ToggleEditPlotCommand.Execute(null);
-            Assert.True(WaitFor(() => edit.EditingPlot));
+            Assert.True(WaitFor(() => edit.EditingPlot), "plot loaded; " + Seen());
             var oldPlot = File.ReadAllBytes(item.Model.ImageFileName);
             var axis = edit.Channel.Model.Plot.Axes.First();
             axis.Zoom(axis.ActualMinimum, (axis.ActualMinimum + axis.ActualMaximum) / 2);
