@@ -31,18 +31,7 @@ namespace IVAApp
                     ImportState(fileInfo.Name, 
                         delegate
                         {
-                            try
-                            {
-                                var result = AppResources.ConfigurationManager.ImportUserState(fileName);
-                                foreach (var notification in result.Notifications)
-                                {
-                                    AppResources.NotificationManager.AddNotification(notification);
-                                }
-                            }
-                            catch (Exception e)
-                            {
-                                AppResources.NotificationManager.AddSystemExceptonNotification(e, false);
-                            }
+                            ImportUserState(fileName);
                         });
                     break;
                 case ".rpt":
@@ -56,6 +45,26 @@ namespace IVAApp
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Imports a state file in place of the current state; what the upgrade of an older file
+        /// changed or refused, or a failure, becomes a notification.
+        /// </summary>
+        public static void ImportUserState(string fileName)
+        {
+            try
+            {
+                var result = AppResources.ConfigurationManager.ImportUserState(fileName);
+                foreach (var notification in result.Notifications)
+                {
+                    AppResources.NotificationManager.AddNotification(notification);
+                }
+            }
+            catch (Exception e)
+            {
+                AppResources.NotificationManager.AddSystemExceptonNotification(e, false);
+            }
         }
 
     }

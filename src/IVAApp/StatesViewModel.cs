@@ -35,21 +35,7 @@ namespace IVAApp
                 true,
                 (FileResponse fileResponse) =>
                 {
-                    string path = Path.Combine(AppResources.StatesDirectory, fileResponse.FileName);
-                    try
-                    {
-                        // Notifications tell of anything the upgrade of an older file changed or
-                        // refused.
-                        var result = AppResources.ConfigurationManager.ImportUserState(path);
-                        foreach (var notification in result.Notifications)
-                        {
-                            AppResources.NotificationManager.AddNotification(notification);
-                        }
-                    }
-                    catch (Exception e)
-                    {
-                        AppResources.NotificationManager.AddSystemExceptonNotification(e, false);
-                    }
+                    FileReceiver.ImportUserState(Path.Combine(AppResources.StatesDirectory, fileResponse.FileName));
                 })
                 {
                     FileExtension = AppResources.StateFileExtension,
