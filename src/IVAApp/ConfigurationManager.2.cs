@@ -46,6 +46,11 @@ namespace IVAApp
 			// Open the store
 			m_repository = new Repository(Path.Combine(IVAResources.DATA_PATH, "Store.db"), false);
 
+			// Restoring the stored notifications (InsertNotification) raises none of these.
+			m_notificationManager.NotificationAdded += OnNotificationAdded;
+			m_notificationManager.NotificationRemoved += OnNotificationRemoved;
+			m_notificationManager.NotificationsCleared += OnNotificationsCleared;
+
 			if (!m_repository.UpgradeResult.Success)
 			{
 				m_repository.Clear();
@@ -67,10 +72,6 @@ namespace IVAApp
 					else
 						m_notificationManager.InsertNotification(notification);
 				}
-
-				m_notificationManager.NotificationAdded += OnNotificationAdded;
-				m_notificationManager.NotificationRemoved += OnNotificationRemoved;
-				m_notificationManager.NotificationsCleared += OnNotificationsCleared;
 
 				// Read persistent state 
 				if (m_repository.AppState == null)

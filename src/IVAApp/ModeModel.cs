@@ -227,12 +227,19 @@ namespace IVAApp
 
 		public void Start()
 		{
-			// The sources are picked outside the lock, so a source whose CanStart changes after
-			// this point still follows this snapshot.
-			var queuedSources = m_sources.Where(s => s.CanStart).ToList();
+			List<Sources.Source> queuedSources;
 			lock (m_lock)
 			{
 				if (m_state == ModeState.Running) return;
+				// A start while the sources are rebuilt waits for them: OnUpdateSources starts a paused mode.
+				if (m_updatingSources)
+				{
+					m_state = ModeState.Paused;
+					Running = true;
+					return;
+				}
+				// A source whose CanStart changes after this point still follows this snapshot.
+				queuedSources = m_sources.Where(s => s.CanStart).ToList();
 				m_state = ModeState.Running;
 				Running = true;
 				foreach(var source in queuedSources)
@@ -552,12 +559,14 @@ namespace IVAApp
 					newSources.Add(source);
 				}
 			}
+			// Set first: a source losing its ports here tells UpdateCanStart, which must read the new
+			// sources, or it stops a mode that is paused for this rebuild.
+			m_sources = newSources;
 			foreach (var oldSource in oldSources)
 			{
 				oldSource.EndUpdate();
 				if (!newSources.Contains(oldSource)) oldSource.Dispose();
 			}
-			m_sources = newSources;
 		}
 
 		private Sources.Source CreateSource(TraceModel trace)

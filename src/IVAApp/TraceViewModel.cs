@@ -24,7 +24,7 @@ namespace IVAApp
         /// <summary>
         /// Embedded sound played when a limit test fails and the user asked for a beep.
         /// </summary>
-        public const string LimitFailSound = "Sounds/LimitFail.wav";
+        public static readonly string LimitFailSound = Path.Combine("Sounds", "LimitFail.wav");
 
         public TraceViewModel(TraceModel model, ChannelViewModel channel)
         {

@@ -118,6 +118,9 @@ namespace IVAApp.Tests.App
             string message = "boom " + Guid.NewGuid();
             Nm.AddSystemExceptonNotification(new InvalidOperationException(message));
             Assert.Equal("Unexpected Error", nvm.Notifications.Single(x => x.Summary == message).Title);
+            // Stored, though the test host's store was new when the app started (a first run).
+            using (var store = new Repository(Path.Combine(IVAResources.DATA_PATH, "Store.db"), true))
+                Assert.Contains(store.Notifications.Select(store.GetNotification), x => x.Summary == message);
             FileRequest request = null;
             EventHandler<FileRequest> onRequest = (s, r) => request = r;
             nvm.FileRequest += onRequest;

@@ -61,8 +61,7 @@ namespace IVAApp.Tests.App
 
         void Sweep(MeasurementType? type = null)
         {
-            // A start before the mode has rebuilt its sources in the background (ModeModel.OnUpdateSources) sweeps nothing.
-            if (type != null) { Trace.Type = type.Value; Thread.Sleep(300); }
+            if (type != null) Trace.Type = type.Value;
             vm.TriggerMode = Trigger.AllSingle;
             Assert.True(WaitFor(() => vm.ToggleTriggerStateCommand.CanExecute(null), 5000));
             vm.ToggleTriggerStateCommand.Execute(null);
@@ -137,6 +136,21 @@ namespace IVAApp.Tests.App
             Assert.InRange(Ys.Average(), -15.8, -14.6);     // ~15.2 dB, and the sweeper's noise
             Assert.All(Ys, y => Assert.InRange(y, -18, -12));
             Assert.Null(Tr.Progress);
+        }
+
+        [Fact]
+        public void Start_DuringASourcesRebuild_SweepsOnceItIsDone()
+        {
+            Assert.True(WaitFor(() => vm.ToggleTriggerStateCommand.CanExecute(null), 5000));
+            vm.TriggerMode = Trigger.AllSingle;
+            // The mode's lock, held here, keeps the rebuild that a new number of points asks for waiting until the start is in.
+            lock (typeof(ModeModel).GetField("m_lock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(mode))
+            {
+                Ch.NumPoints = Trace.NumPoints / 2;
+                vm.ToggleTriggerStateCommand.Execute(null);
+            }
+            Assert.True(WaitFor(() => !vm.TriggerStateIsRunning && Trace.OutputData != null, 60000));
+            Assert.Equal(Trace.NumPoints, Trace.Points.Count);
         }
 
         [Fact]

@@ -198,6 +198,9 @@ namespace IVAApp.Tests.Reports
             Assert.Equal(TestType.Rx, b.FindState(rx.StateId).TestType);
             Assert.Equal(-115, rx.Results[0].Maximum.Value.Y);
             Assert.Equal(5, b.FindPlotData(b.Report, rx.ID).Traces[0].Data.Points.Count);
+            // The plot's 905-909 MHz are kept in kHz, the base unit.
+            Assert.Equal(905000, b.FindState(rx.StateId).Rx_kHz[0].Start);
+            Assert.Equal(909000, b.FindPlotData(b.Report, rx.ID).Traces[0].Data.Points.Keys.Last());
         }
 
         [Fact]

@@ -147,9 +147,10 @@ namespace Microsoft.Shell
                     client.Connect(ConnectTimeout_ms);
                     using (var writer = new StreamWriter(client))
                     {
+                        // A file is handed on by its full path: the first instance runs in another folder.
                         foreach (string arg in args)
                         {
-                            writer.WriteLine(arg);
+                            writer.WriteLine(File.Exists(arg) ? Path.GetFullPath(arg) : arg);
                         }
                     }
                 }

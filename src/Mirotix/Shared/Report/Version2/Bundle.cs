@@ -457,6 +457,17 @@ namespace Mirotix.Shared.Report.Version2
             var plotData = UpgradeUtils.ReadCsv(encoding.GetString(bytes), testType, Unit.dBm, state.RTFRange_m,
                 state.Tx1Enabled ? state.PowerSetpoint1_dBm : (double?)null,
                 state.Tx2Enabled ? state.PowerSetpoint2_dBm : (double?)null);
+            // Version 1 wrote frequencies in MHz (ReadCsv keeps the unit it finds): the bundle's are in kHz.
+            foreach (var trace in plotData.Traces.Where(t => t.Data.XUnit.GetCategory() == "Frequency"))
+            {
+                var data = trace.Data;
+                var points = new SortedList<double, ComplexNumber>();
+                foreach (var point in data.Points)
+                {
+                    points.Add(Unit.kHz.Convert(point.Key, data.XUnit), point.Value);
+                }
+                trace.Data = new TraceData(data.Time_s, data.Type, Unit.kHz, data.YUnit, points, data.EndOfSweep, data.CompleteSweep, data.P1_dBm, data.P2_dBm);
+            }
             File.WriteAllText(path, plotData.ToCsv());
             return plotData;
         }
