@@ -113,6 +113,51 @@ namespace IVAApp.Dialogs {
          Close();
       }
 
+      /// <summary>
+      /// Sets the port the user picked on the selected trace. The Port1/Port2 setters release the
+      /// old port's reference but take none for the new one, so the new port is taken through
+      /// UserState.GetPortByName as the loaders do; binding SelectedItem two-way to the model
+      /// would unbalance the reference counts.
+      /// </summary>
+      void OnPortSelectionChanged(object sender, SelectionChangedEventArgs e) {
+         var combo = (ComboBox)sender;
+         // Only a choice made by the user counts; a selection the bindings make (another trace
+         // selected, the list refreshed) is ignored.
+         if (!combo.IsDropDownOpen && !combo.IsKeyboardFocusWithin) {
+            return;
+         }
+
+         var name = combo.SelectedItem as string;
+         TraceModel trace = (m_vm != null && m_vm.SelectedTrace != null) ? m_vm.SelectedTrace.Model : null;
+         if (name == null || trace == null) {
+            return;
+         }
+
+         bool isPort1 = combo == m_port1Ctl;
+         PortModel current = isPort1 ? trace.Port1 : trace.Port2;
+         if (current != null && current.Name == name) {
+            return;
+         }
+
+         PortModel port = trace.Channel.Mode.UserState.GetPortByName(name, true);
+         if (isPort1) {
+            trace.Port1 = port;
+         } else {
+            trace.Port2 = port;
+         }
+      }
+
+      /// <summary>
+      /// UserState.PortNames is a copy without change notification, so it is read again each time
+      /// a port list opens.
+      /// </summary>
+      void OnPortDropDownOpened(object sender, EventArgs e) {
+         BindingExpression items = ((ComboBox)sender).GetBindingExpression(ItemsControl.ItemsSourceProperty);
+         if (items != null) {
+            items.UpdateTarget();
+         }
+      }
+
       void OnLimitSelectedChanged(object sender, EventArgs e) {
          // Assumes a selected trace; with none, SelectedTrace is null and this throws.
          RelayCommand applyCmd = m_vm.SelectedTrace.LimitsConfigurationVM.ApplyCommand;
