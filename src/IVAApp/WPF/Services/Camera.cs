@@ -29,7 +29,8 @@ namespace IVAApp.WPF.Services
                 var dlg = new OpenFileDialog();
                 dlg.Title = Strings.T("ChoosePhoto");
                 dlg.Multiselect = false;
-                dlg.Filter = string.Format("{0} (*.jpg;*.jpeg;*.png;*.bmp)|*.jpg;*.jpeg;*.png;*.bmp|{1} (*.*)|*.*", Strings.T("ChoosePhoto"), Strings.T("AllFiles"));
+                // Only the formats a report bundle takes (Bundle.AddImage: jpg, jpeg, png).
+                dlg.Filter = string.Format("{0} (*.jpg;*.jpeg;*.png)|*.jpg;*.jpeg;*.png", Strings.T("ChoosePhoto"));
                 return dlg.ShowDialog(Application.Current.MainWindow) == true ? dlg.FileName : null;
             }).Task;
         }
