@@ -1,7 +1,9 @@
 using GalaSoft.MvvmLight;
+using GalaSoft.MvvmLight.Command;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using Mirotix.Platform;
 using Mirotix.Platform.Units;
 
@@ -14,6 +16,14 @@ namespace IVAApp
     [Preserve(AllMembers = true)]
     public class SettingsViewModel : ViewModelBase
     {
+        /// <summary>
+        /// The program's legal text, an embedded resource under Resources.
+        /// </summary>
+        private static readonly string LegalTextFile = Path.Combine("Legal", "Legal.txt");
+
+        private RelayCommand m_viewWhatsNewCommand;
+        private RelayCommand m_viewLicensingCommand;
+
         /// <summary>
         /// Created by <see cref="AppResources.Init"/> after the configuration manager.
         /// </summary>
@@ -31,6 +41,50 @@ namespace IVAApp
         /// Asks the view to show the given features.
         /// </summary>
         public event EventHandler<List<Feature>> ViewWhatsNewRequest;
+
+        /// <summary>
+        /// Asks the view to show the features of this version.
+        /// </summary>
+        public RelayCommand ViewWhatsNewCommand
+        {
+            get
+            {
+                return m_viewWhatsNewCommand ?? (m_viewWhatsNewCommand = new RelayCommand(() =>
+                {
+                    EventHandler<List<Feature>> handler = ViewWhatsNewRequest;
+
+                    if (handler != null)
+                    {
+                        handler(this, AppResources.FeatureManager.LatestFeatures);
+                    }
+                }));
+            }
+        }
+
+        /// <summary>
+        /// Asks the view to show the program's legal text.
+        /// </summary>
+        public RelayCommand ViewLicensingCommand
+        {
+            get
+            {
+                return m_viewLicensingCommand ?? (m_viewLicensingCommand = new RelayCommand(() =>
+                {
+                    string legalText;
+                    using (StreamReader reader = new StreamReader(AppResources.EmbeddedResourceProvider.GetStream(LegalTextFile, FileMode.Open, FileAccess.Read)))
+                    {
+                        legalText = reader.ReadToEnd();
+                    }
+
+                    EventHandler<string> handler = ViewLicensingRequest;
+
+                    if (handler != null)
+                    {
+                        handler(this, legalText);
+                    }
+                }));
+            }
+        }
 
         /// <summary>
         /// Gets the report settings.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.IO;
@@ -237,6 +238,30 @@ namespace IVAApp.Tests.App
             tier1.CoerceUserState(state, result);
             Assert.False(trace.TraceMath.IsNop);
             Assert.Empty(result.Notifications);
+        }
+
+        [Fact]
+        public void Settings_WhatsNewAndLegal_RaiseTheLatestFeaturesAndTheLegalText()
+        {
+            var settings = AppResources.SettingsViewModel;
+            List<Feature> features = null;
+            string legal = null;
+            EventHandler<List<Feature>> onWhatsNew = (s, e) => features = e;
+            EventHandler<string> onLegal = (s, e) => legal = e;
+            settings.ViewWhatsNewRequest += onWhatsNew;
+            settings.ViewLicensingRequest += onLegal;
+            try
+            {
+                settings.ViewWhatsNewCommand.Execute(null);
+                settings.ViewLicensingCommand.Execute(null);
+            }
+            finally
+            {
+                settings.ViewWhatsNewRequest -= onWhatsNew;
+                settings.ViewLicensingRequest -= onLegal;
+            }
+            Assert.Equal(AppResources.FeatureManager.LatestFeatures, features);
+            Assert.Contains("Newtonsoft.Json", legal);
         }
     }
 }
