@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
+using IVAApp.Data;
 using IVAApp.Dialogs;
 
 namespace IVAApp.WPF.Views
@@ -66,6 +68,16 @@ namespace IVAApp.WPF.Views
                 // Modeless, so the user can keep working while the slider is open.
                 slider.Owner = Application.Current.MainWindow;
                 slider.Show();
+            }
+        }
+
+        private async void OnChooseLogoClick(object sender, RoutedEventArgs e)
+        {
+            // Kept as a data URI, which the site test report decodes (ReportModel).
+            string file = await AppResources.Camera.ChoosePhoto();
+            if (file != null)
+            {
+                AppResources.ConfigurationManager.AppState.ContractorLogo = new Base64File("image", Path.GetExtension(file), File.ReadAllBytes(file)).Encode();
             }
         }
 
