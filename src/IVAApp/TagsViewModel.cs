@@ -25,10 +25,8 @@ namespace IVAApp
         // Commands
         private RelayCommand m_editTagCommand;
         private RelayCommand m_removeTagCommand;
-        private RelayCommand m_toggleTagsPaneCommand;
         private RelayCommand m_createTagCommand;
         private RelayCommand m_clearTagsetCommand;
-        private RelayCommand<object> m_addTagCommand;
 
         // Private Properties
         private bool m_isTagsPaneShowing;
@@ -47,8 +45,6 @@ namespace IVAApp
             Scopes = new ObservableCollection<TagScope>();
             m_selectedScope = TagScope.Global;
 
-            ToggleTagsPaneCommand = new RelayCommand(() => IsTagsPaneShowing = !IsTagsPaneShowing);
-
             // Create a new Tag in the tagset and add it to the selected scope
             CreateTagCommand = new RelayCommand(
                 () =>
@@ -61,14 +57,6 @@ namespace IVAApp
                     NewTagText = string.Empty;
                 },
                 () => !string.IsNullOrWhiteSpace(NewTagText));
-
-            // Add a Tag of the tagset to the selected scope
-            AddTagCommand = new RelayCommand<object>(
-                vm =>
-                {
-                    var tagVM = vm as TagViewModel;
-                    GetScopeTags(SelectedScope).Add(tagVM.Tag);
-                });
 
             ClearTagsetCommand = new RelayCommand(
                 async () =>
@@ -139,21 +127,6 @@ namespace IVAApp
             }
         }
 
-        private TagViewModel InitTagViewModel(string tag, TagScope scope)
-        {
-            return new TagViewModel(tag, scope)
-            {
-                // Removes the tag from its own scope only; the tagset keeps it.
-                RemoveTagCommand = new RelayCommand<TagViewModel>(
-                    tvm =>
-                    {
-                        var tags = GetScopeTags(tvm.Scope);
-                        if (tags != null)
-                            tags.Remove(tvm.Tag);
-                    }),
-            };
-        }
-
         private TagViewModel InitTagsetTagViewModel(string tag)
         {
             return new TagViewModel(tag, TagScope.Global)
@@ -173,7 +146,7 @@ namespace IVAApp
             foreach (var scope in Scopes)
             {
                 foreach (var tag in GetScopeTags(scope))
-                    Tags.Add(InitTagViewModel(tag, scope));
+                    Tags.Add(new TagViewModel(tag, scope));
             }
             // The selected view model is gone after a rebuild.
             m_selectedTag = null;
@@ -337,15 +310,6 @@ namespace IVAApp
         }
 
         ////
-        /// Toggle the Full-size Tag Editor Pane
-        ///
-        public RelayCommand ToggleTagsPaneCommand
-        {
-            get { return m_toggleTagsPaneCommand; }
-            set { Set(() => ToggleTagsPaneCommand, ref m_toggleTagsPaneCommand, value); }
-        }
-
-        ////
         /// Create a Tag
         ///
         public RelayCommand CreateTagCommand
@@ -361,15 +325,6 @@ namespace IVAApp
         {
             get { return m_clearTagsetCommand; }
             set { Set(() => ClearTagsetCommand, ref m_clearTagsetCommand, value); }
-        }
-
-        ////
-        /// Add a Tag
-        ///
-        public RelayCommand<object> AddTagCommand
-        {
-            get { return m_addTagCommand; }
-            set { Set(() => AddTagCommand, ref m_addTagCommand, value); }
         }
 
         ////

@@ -143,25 +143,9 @@ namespace IVAApp
         }
 
         /// <summary>
-        /// Run by SelectCommand; the channel sets it to select this trace.
+        /// The channel sets it to select this trace.
         /// </summary>
         public Action SelectCommandAction { get; set; }
-
-        private RelayCommand m_selectCommand;
-        public RelayCommand SelectCommand
-        {
-            get
-            {
-                return m_selectCommand ?? (m_selectCommand = new RelayCommand(() =>
-                {
-                    var action = SelectCommandAction;
-                    if (action != null)
-                    {
-                        action();
-                    }
-                }));
-            }
-        }
 
         #region Markers
 
