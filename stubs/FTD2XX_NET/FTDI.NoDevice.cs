@@ -41,8 +41,6 @@ namespace FTD2XX_NET
         public class FT_EVENTS
         {
             public const uint FT_EVENT_RXCHAR = 0x00000001;
-            public const uint FT_EVENT_MODEM_STATUS = 0x00000002;
-            public const uint FT_EVENT_LINE_STATUS = 0x00000004;
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
-// Replacement for GettextSharp (not served): a CatalogManager that loads gettext `.po` catalogs embedded
-// in the given assembly under <path>/<culture>.<name>.po and answers GetString and IsSupportedCulture.
+// Stands in for GettextSharp, which can't be had here: a CatalogManager that loads gettext `.po`
+// catalogs embedded in the given assembly under <path>/<culture>.<name>.po and answers GetString and
+// IsSupportedCulture.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

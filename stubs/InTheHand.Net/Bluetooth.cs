@@ -10,15 +10,12 @@ namespace InTheHand.Net.Bluetooth
 {
     public class DiscoverDevicesEventArgs : EventArgs
     {
-        public DiscoverDevicesEventArgs(BluetoothDeviceInfo[] devices, object userState)
+        public DiscoverDevicesEventArgs(BluetoothDeviceInfo[] devices)
         {
             this.Devices = devices;
-            this.UserState = userState;
         }
 
-        public BluetoothDeviceInfo[] Devices { get; private set; }
-
-        public object UserState { get; private set; }
+        public BluetoothDeviceInfo[] Devices { get; }
     }
 
     /// <summary>
@@ -45,7 +42,7 @@ namespace InTheHand.Net.Bluetooth
         {
             Task.Delay(this.m_client.InquiryLength).ContinueWith(t =>
             {
-                this.DiscoverDevicesComplete?.Invoke(this, new DiscoverDevicesEventArgs(new BluetoothDeviceInfo[0], state));
+                this.DiscoverDevicesComplete?.Invoke(this, new DiscoverDevicesEventArgs(new BluetoothDeviceInfo[0]));
             });
         }
     }
@@ -63,12 +60,7 @@ namespace InTheHand.Net.Bluetooth
 
     public class BluetoothWin32AuthenticationEventArgs : EventArgs
     {
-        public BluetoothWin32AuthenticationEventArgs(BluetoothDeviceInfo device)
-        {
-            this.Device = device;
-        }
-
-        public BluetoothDeviceInfo Device { get; private set; }
+        public BluetoothDeviceInfo Device { get; }
 
         /// <summary>
         /// Set by the handler to accept the pairing request.
@@ -77,20 +69,12 @@ namespace InTheHand.Net.Bluetooth
     }
 
     /// <summary>
-    /// Passes pairing requests to the handler while it is not disposed.
+    /// Registers a handler for pairing requests, which never arrive here.
     /// </summary>
-    public class BluetoothWin32Authentication : IDisposable
+    public class BluetoothWin32Authentication
     {
-        private EventHandler<BluetoothWin32AuthenticationEventArgs> m_handler;
-
         public BluetoothWin32Authentication(EventHandler<BluetoothWin32AuthenticationEventArgs> handler)
         {
-            this.m_handler = handler;
-        }
-
-        public void Dispose()
-        {
-            this.m_handler = null;
         }
     }
 }

@@ -37,11 +37,6 @@ namespace InTheHand.Net
             return new BluetoothAddress(address);
         }
 
-        public long ToInt64()
-        {
-            return this.m_address;
-        }
-
         /// <summary>
         /// Twelve upper-case hex digits with no separators, which Parse reads back.
         /// </summary>
@@ -73,12 +68,6 @@ namespace InTheHand.Net
     {
         public BluetoothEndPoint(BluetoothAddress address, Guid service)
         {
-            this.Address = address;
-            this.Service = service;
         }
-
-        public BluetoothAddress Address { get; private set; }
-
-        public Guid Service { get; private set; }
     }
 }

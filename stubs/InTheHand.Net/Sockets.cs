@@ -6,17 +6,14 @@ using System.Net.Sockets;
 
 namespace InTheHand.Net.Sockets
 {
+    /// <summary>
+    /// A device an inquiry found; with no radio none is ever found, so none is made.
+    /// </summary>
     public class BluetoothDeviceInfo
     {
-        public BluetoothDeviceInfo(BluetoothAddress address)
-        {
-            this.DeviceAddress = address;
-            this.DeviceName = address.ToString();
-        }
+        public BluetoothAddress DeviceAddress { get; }
 
-        public BluetoothAddress DeviceAddress { get; private set; }
-
-        public string DeviceName { get; set; }
+        public string DeviceName { get; }
     }
 
     public class BluetoothClient : IDisposable

@@ -1,4 +1,4 @@
-// Stand-in for Xamarin Insights, an analytics service that can't be had here: the members the app calls
+// Stands in for Xamarin Insights, an analytics service that can't be had here: the members the app calls
 // (Report, Track, Severity). It records nothing.
 using System;
 
@@ -8,7 +8,6 @@ namespace Xamarin
     {
         public enum Severity
         {
-            Warning,
             Error,
             Critical
         }

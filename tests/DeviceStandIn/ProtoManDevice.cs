@@ -1,8 +1,10 @@
 // Stands in for the instrument's side of the ProtoMan link: the iVA firmware that answers a Client.
 // It keeps the state the firmware keeps (identity, configuration versions, calibration storage,
-// instrument and synth settings) and runs sweeps over a device under test given as raw ADC readings
-// by frequency. Requests outside connecting, polling, calibration storage and sweeping (firmware
-// update, transometer sync, Bluetooth clock) get the protocol's error reply.
+// instrument and synth settings, the sync timer) and runs sweeps over a device under test given as
+// raw ADC readings by frequency. Its sync timer counts tenths of a millisecond, as the core's
+// transometers (AbstractTransometer) take the units' timers to, and its transometer sync state is
+// always Idle. Firmware update, the Bluetooth clock, synth register reads, transometer sweep setup,
+// RF sync and sync verification get the protocol's error reply.
 // Open it through the "simulated" stream factory:
 //     var device = ProtoManFactory.CreateServer<ProtoManDevice>("Stream=simulated;Host=<name>");
 //     Task.Run(() => device.Accept());   // Accept waits for the client
@@ -26,7 +28,10 @@ namespace IVAApp.Tests.DeviceStandIn
         /// Values per sweep section: the 208 words of PortSweepData, four ports a point.
         /// </summary>
         private const int SECTION_WORDS = 208;
-        private const double TICKS_PER_MS = 32.768;
+        /// <summary>
+        /// Sync timer ticks per millisecond: AbstractTransometer's TICKS_PER_MS, which is private to it.
+        /// </summary>
+        private const double TICKS_PER_MS = 10;
 
         private readonly object m_lock = new object();
         private readonly Stopwatch m_clock = Stopwatch.StartNew();
@@ -340,7 +345,7 @@ namespace IVAApp.Tests.DeviceStandIn
         protected override void GetSyncGUID() { GetSyncGUIDReturn(m_syncGuid); }
         protected override void SetSyncGUID(Byte[] guid) { m_syncGuid = guid; SetSyncGUIDReturn(); }
 
-        // The sync timer counts ticks of a 32.768 kHz clock.
+        // The sync timer counts tenths of a millisecond (TICKS_PER_MS).
         protected override void SyncGetTimer() { SyncGetTimerReturn(Ticks()); }
         protected override void SyncSetTimer(UInt32 count) { Interlocked.Add(ref m_timerOffset, (long)count - Ticks()); SyncSetTimerReturn(); }
         protected override void SyncAdjustTimer(Int32 count) { Interlocked.Add(ref m_timerOffset, count); SyncAdjustTimerReturn(); }
