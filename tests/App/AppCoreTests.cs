@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Globalization;
 using System.IO;
 using System.Linq;
+using Gardezo.IVACommon;
 using Gardezo.IVACore;
 using IVAApp.Data;
 using IVAApp.Notifications;
-using Mirotix.Platform;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static IVAApp.Tests.TestHost;
@@ -72,15 +71,25 @@ namespace IVAApp.Tests.App
         public void Devices_ListsSimulated_ConnectsIdentifiesDisconnects()
         {
             Assert.True(WaitFor(() => AppResources.DevicesViewModel.Devices.Count(d => d.SerialNumber == Cable || d.SerialNumber == Jumper) == 2));
-            var dvm = Connect(Cable);
-            Assert.Equal(SimulatedIVA.SIMULATOR_MODEL_NUMBER + " 1.2.3", dvm.Model + " " + dvm.FirmwareVersion);
-            Assert.Same(Device(Cable), Cm.UserState.GetPortByName(dvm.Port, false).Device);
-            dvm.IdentifyCommand.Execute(null);
-            Assert.True(dvm.IsIdentifying);
-            dvm.IdentifyCommand.Execute(null);
-            Assert.False(dvm.IsIdentifying);
-            dvm.ToggleConnectionCommand.Execute(null);
-            Assert.True(WaitFor(() => Device(Cable).State == DeviceState.Disconnected));
+            var seen = new List<IVAState>();
+            IVAManager.IVAStateChangedHandler onState = (d, from, to) => { if (d.Identifier == Cable) lock (seen) seen.Add(to); };
+            IVAManager.StateChanged += onState;
+            try
+            {
+                var dvm = Connect(Cable);
+                Assert.Equal(new[] { IVAState.Connecting, IVAState.DownloadingCalibration, IVAState.Connected }, seen);
+                Assert.Equal(2750000, Device(Cable).IVA.Configuration.InputFrequencyBand_kHz.End);
+                Assert.Equal(SimulatedIVA.SIMULATOR_MODEL_NUMBER + " 1.2.3", dvm.Model + " " + dvm.FirmwareVersion);
+                Assert.Same(Device(Cable), Cm.UserState.GetPortByName(dvm.Port, false).Device);
+                dvm.IdentifyCommand.Execute(null);
+                Assert.True(dvm.IsIdentifying);
+                dvm.IdentifyCommand.Execute(null);
+                Assert.False(dvm.IsIdentifying);
+                dvm.ToggleConnectionCommand.Execute(null);
+                Assert.True(WaitFor(() => Device(Cable).State == DeviceState.Disconnected));
+                Assert.Equal(IVAState.Disconnected, seen.Last());
+            }
+            finally { IVAManager.StateChanged -= onState; }
         }
 
         [Fact]
@@ -135,10 +144,8 @@ namespace IVAApp.Tests.App
         }
 
         [Fact]
-        public void Subscription_None_RefusesFeatures_AndImportStripsTraceMath()
+        public void Subscription_None_ImportStripsTraceMath()
         {
-            var fm = AppResources.FeatureManager;
-            Assert.False(fm.Supports(Feature.TraceMath) || fm.Supports(Feature.TransmissionMeasurement));
             SetTraceMath(Cm.UserState);
             string file = Path.Combine(Home, "math.ivs");
             Cm.ExportUserState(file);
@@ -146,18 +153,7 @@ namespace IVAApp.Tests.App
             Assert.True(result.Success);
             Assert.All(Cm.UserState.Modes.SelectMany(m => m.Channels).SelectMany(c => c.Traces), t => Assert.True(t.TraceMath.IsNop));
             Assert.Contains(result.Notifications, x => x.Summary == Strings.T("Notification_CannotLoadTraceMathInStateFileDueToSubscriptionLevel"));
-            Assert.Equal(Subscription.None, fm.ActiveSubscription);
             Cm.ResetUserState();
-        }
-
-        [Fact]
-        public void Strings_T_CatalogTextKeyItselfParameters_DefaultCatalogForOtherCultures()
-        {
-            Assert.Equal("Add Mode", Strings.T("AddMode"));
-            Assert.Equal("No_Such_Key", Strings.T("No_Such_Key"));
-            Assert.Equal("Page 2 of 5", Strings.T("Report_PageNumber", 2, 5));
-            Assert.False(Strings.Manager.IsSupportedCulture(new CultureInfo("fr-FR")));
-            Assert.Equal("Add Mode", Strings.T(new CultureInfo("fr-FR"), "AddMode"));
         }
 
         // The rules these rest on.

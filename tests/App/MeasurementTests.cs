@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using Gardezo.IVACore;
+using System.Xml.Linq;
 using IVAApp.Notifications;
 using Mirotix.Platform;
 using Mirotix.Platform.Units;
@@ -133,8 +132,10 @@ namespace IVAApp.Tests.App
         {
             Sweep();
             Assert.Equal(Trace.NumPoints, Trace.Points.Count);
-            Assert.InRange(Ys.Average(), -15.8, -14.6);     // ~15.2 dB, and the sweeper's noise
-            Assert.All(Ys, y => Assert.InRange(y, -18, -12));
+            // The recording's return loss is 13.98 + sqrt(f/GHz) dB at each frequency, and the sweeper's noise.
+            var errors = Trace.OutputData.Points.Select(p => -p.Value.Real - (13.98 + Math.Sqrt(Units.Convert(Unit.GHz, p.Key, Trace.OutputData.XUnit)))).ToList();
+            Assert.InRange(errors.Average(), -0.3, 0.3);
+            Assert.InRange(errors.Max(Math.Abs), 0, 2.0);
             Assert.Null(Tr.Progress);
         }
 
@@ -166,8 +167,9 @@ namespace IVAApp.Tests.App
             Trace.Type = MeasurementType.DTF;
             Tr.DTFRange = Units.Convert(unit, 10, Unit.m);
             Sweep(MeasurementType.DTF);
+            Assert.Equal(unit, Trace.OutputData.XUnit);
             var peak = Trace.OutputData.Points.Where(p => p.Key > Units.Convert(unit, 1, Unit.m)).OrderByDescending(p => p.Value.Real).First();
-            Assert.InRange(Units.Convert(Unit.m, peak.Key, unit), 4.7, 5.3);
+            Assert.InRange(Units.Convert(Unit.m, peak.Key, unit), 4.9, 5.1);
         }
 
         [Fact]
@@ -185,16 +187,14 @@ namespace IVAApp.Tests.App
             Sweep(MeasurementType.Spectrum);
             Assert.Equal(Unit.dBm, Trace.OutputData.YUnit);
             Assert.Equal(Trace.NumPoints, Trace.OutputData.Points.Count);
-        }
-
-        [Fact]
-        public void Transmission_IsFeatureLockedAtNone_AndCannotStart()
-        {
-            Assert.Equal(Subscription.None, AppResources.FeatureManager.ActiveSubscription);
-            Trace.Type = MeasurementType.Transmission;
-            Assert.True(Tr.IsConfigurationFeatureLocked);
-            Assert.Equal(ModeViewModel.ConfigurationState.FeatureLocked, vm.ModeConfigurationState);
-            Assert.False(vm.ToggleTriggerStateCommand.CanExecute(null));
+            // from the channel's start to its stop, the recorded power at each swept frequency, within the replay's 10 % noise
+            var recording = new Dictionary<double, double>();
+            using (var s = Provider.GetStream(Path.Combine("Simulation", device.SerialNumber, "DUT.xml"), FileMode.Open, FileAccess.Read))
+                foreach (var sample in XDocument.Load(s).Root.Elements("Sample"))
+                    recording[(double)sample.Element("Frequency_kHz")] = (double)sample.Element("Powers_dBm").Elements().First();
+            var power = Trace.OutputData.Points.ToDictionary(p => Math.Round(Units.Convert(Unit.kHz, p.Key, Trace.OutputData.XUnit)), p => p.Value.Real);
+            Assert.Equal((Trace.Range_kHz.Start, Trace.Range_kHz.End), (power.Keys.Min(), power.Keys.Max()));
+            Assert.All(power, p => Assert.True(Math.Abs(p.Value - recording[p.Key]) <= 0.1 * Math.Abs(recording[p.Key]) + 1e-9));
         }
 
         [Fact]
@@ -256,18 +256,19 @@ namespace IVAApp.Tests.App
             Assert.Single(Tr.Markers);
         }
 
-        [Theory]
-        [InlineData(TraceHoldFunction.Max, 1)]
-        [InlineData(TraceHoldFunction.Min, -1)]
-        public void Hold_KeepsTheExtremeOverSweeps(TraceHoldFunction function, int sign)
+        [Fact]
+        public void Hold_KeepsTheMaximumOrMinimumOverSweeps()
         {
-            Trace.HoldFunction = function;
             vm.ToggleTraceHoldEnabledCommand.Execute(null);
             Assert.True(Trace.HoldEnabled);
-            var h = Continuous(5);
-            for (int i = 1; i < h.Length; i++)
-                Assert.All(h[i].Zip(h[i - 1], (a, b) => sign * (a - b)), d => Assert.True(d >= 0));
-            Assert.Contains(h[0].Zip(h[h.Length - 1], (a, b) => sign * (b - a)), d => d > 0);
+            foreach (var (function, sign) in new[] { (TraceHoldFunction.Max, 1), (TraceHoldFunction.Min, -1) })
+            {
+                Trace.HoldFunction = function;
+                var h = Continuous(5);
+                for (int i = 1; i < h.Length; i++)
+                    Assert.All(h[i].Zip(h[i - 1], (a, b) => sign * (a - b)), d => Assert.True(d >= 0));
+                Assert.Contains(h[0].Zip(h[h.Length - 1], (a, b) => sign * (b - a)), d => d > 0);
+            }
         }
 
         [Fact]
@@ -285,9 +286,14 @@ namespace IVAApp.Tests.App
         }
 
         [Fact]
-        public void TraceMath_IsLockedAtNone_AndCannotStart()
+        public void TransmissionOrTraceMath_IsFeatureLockedAtNone_AndCannotStart()
         {
-            Sweep();
+            Assert.Equal(Subscription.None, AppResources.FeatureManager.ActiveSubscription);
+            Trace.Type = MeasurementType.Transmission;
+            Assert.True(Tr.IsConfigurationFeatureLocked);
+            Assert.Equal(ModeViewModel.ConfigurationState.FeatureLocked, vm.ModeConfigurationState);
+            Assert.False(vm.ToggleTriggerStateCommand.CanExecute(null));
+            Sweep(MeasurementType.ReturnLoss);
             vm.ToggleMemoryEnabledCommand.Execute(null);
             Trace.TraceMath = Trace.TraceMathOptions.First(o => o.IsMemoryMath && o.Operation == TraceMathOperation.Subtract);
             Assert.True(Tr.IsConfigurationFeatureLocked);

@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Gardezo.IVACommon;
 using Gardezo.IVACore;
 using IVAApp.Data;
@@ -9,6 +12,9 @@ using IVAApp.Notifications;
 using Mirotix.Platform;
 using Mirotix.Platform.Calibration;
 using Mirotix.Platform.Units;
+using Mirotix.Shared.Report;
+using Bundle = Mirotix.Shared.Report.Version2.Bundle;
+using Test = Mirotix.Shared.Report.Version2.Test;
 using Xunit;
 using static IVAApp.Tests.TestHost;
 
@@ -109,42 +115,57 @@ namespace IVAApp.Tests.App
         }
 
         [Fact]
-        public void Calibration_ListsEachPort_AndOSLOnASimulatorMarksItCalibrated()
+        public async Task Calibration_ListsEachPort_AndOSLOnASimulatorMarksItCalibrated()
         {
             var calVM = AppResources.CalibrationViewModel;
             var ports = Cm.UserState.Modes.SelectMany(m => m.Channels).SelectMany(c => c.Traces)
                 .Where(t => t.Type != MeasurementType.Transmission && t.Type != MeasurementType.Spectrum).Select(t => t.Port1.Name).ToHashSet();
             Assert.Subset(calVM.Cals.OfType<CalibrationModel.OSLCal>().Select(c => c.Label).ToHashSet(), ports);
-            var dvm = Connect(Cable, ports.First());
+            var dvm = Connect(Jumper, ports.First());
             var started = DateTime.UtcNow.AddSeconds(-1);
             calVM.SelectedCal = calVM.Cals.OfType<CalibrationModel.OSLCal>().First(c => c.Label == dvm.Port);
             var osl = calVM.OSLCalibrationViewModel;
+            var iva = osl.Cal.Port.IVA;
+            // The simulator replays each standard's recording while it is swept, and the DUT's after.
+            Action<string> replay = name => Assert.True(((SimulatedSweeper)iva.Sweeper).Load(Provider, Path.Combine("Simulation", iva.Identifier, name + ".xml")));
             Assert.False(osl.CalibrateCommand.CanExecute(null));
-            foreach (OSLStandard std in Enum.GetValues(typeof(OSLStandard)))
-            {
-                osl.SweepCommand.Execute(std);
-                Assert.True(WaitFor(() => !osl.IsCalibrating, 60000) && osl.IsSwept(std), "swept " + std);
-            }
-            osl.CalibrateCommand.Execute(null);
             try
             {
+                foreach (OSLStandard std in Enum.GetValues(typeof(OSLStandard)))
+                {
+                    replay(std.ToString());
+                    osl.SweepCommand.Execute(std);
+                    Assert.True(WaitFor(() => !osl.IsCalibrating, 60000) && osl.IsSwept(std), "swept " + std);
+                }
+                osl.CalibrateCommand.Execute(null);
                 Assert.True(WaitFor(() => !osl.IsCalibrating, 60000));
                 Assert.Equal(CalStatus.Calibrated, osl.Cal.Status);
                 Assert.True(osl.Cal.Date >= started, "calibrated now: " + osl.Cal.Date);
+
+                // The file written is read back calibrated, and its correction of the DUT shows its 20 dB return loss.
+                var read = new ReferencePlaneData();
+                read.Read(OSLCalibrator.GetFileName(iva));
+                read.Validate(DateTime.UtcNow, read.Temperature);
+                Assert.Equal(CalStatus.Calibrated, read.Status);
+                replay("DUT");
+                var raw = await Instrument.SimulatedInstrumentTests.SweepAsync(iva, 51);
+                Assert.InRange(raw.Average(p => -20 * Math.Log10(ComplexMath.Mag(read.GetReflectionCoefficient(p.Key, p.Value, LOInjectionSide.Low)))), 19.7, 20.3);
+                Assert.Equal(51, (await Instrument.SimulatedInstrumentTests.SweepAsync(iva, 51, true)).Count);
             }
             finally
             {
-                // The simulator's standards are all one recording: later sweeps want the instrument as it was.
-                new OSLCalibrator(osl.Cal.Port.IVA).ClearCal();
-                Disconnect(Cable);
+                // Later sweeps want the instrument as it was.
+                replay("DUT");
+                new OSLCalibrator(iva).ClearCal();
+                Disconnect(Jumper);
             }
         }
 
         [Fact]
-        public void Calibration_TransmissionOnTwoSimulators_MarksThePairCalibrated()
+        public async Task Calibration_TransmissionOnTwoSimulators_MarksThePairCalibrated()
         {
-            Connect(Cable, "Port 1");
-            Connect(Jumper, "Port 2");
+            var tx = AppResources.DeviceManager.Devices[Connect(Cable, "Port 1").SerialNumber].IVA;
+            var rx = AppResources.DeviceManager.Devices[Connect(Jumper, "Port 2").SerialNumber].IVA;
             var trace = new TraceModel(Cm.UserState.Modes[0].Channels[0], MeasurementType.Transmission, Unit.dB,
                 Cm.UserState.GetPortByName("Port 1"), Cm.UserState.GetPortByName("Port 2"));
             try
@@ -159,10 +180,22 @@ namespace IVAApp.Tests.App
                 Assert.True(cal.Status == CalStatus.Calibrated, string.Join("; ", AppResources.NotificationManager.Notifications
                     .Where(n => n.Type == NotificationType.CalibrationError).Select(n => n.Summary)));
                 Assert.True(WaitFor(() => !vm.IsCalibrating));
+                var written = new TransometerData();
+                written.Read(TransometerCalibrator.GetFileName(tx));
+                Assert.Equal(tx.Calibration.Transometer.GetOrAddReceiver(rx.Identifier).Points, written.GetOrAddReceiver(rx.Identifier).Points);
+
+                // normalised against the same path, the sweep reads about 0 dB over the range
+                tx.Transometer.SetupMeasurementSweep(false, tx.Configuration.Transometer.CalRange_kHz, new List<AbstractIVA> { rx }, 15, 101);
+                var loss = new SortedList<double, double>();
+                await tx.Transometer.Sweep(CancellationToken.None).Do(r => { foreach (var p in r.CalibratedResults) loss.Add(p.Key, p.Value); }).DefaultIfEmpty();
+                Assert.Equal(101, loss.Count);
+                Assert.InRange(loss.Values.Average(), -0.1, 0.1);
+                Assert.All(loss.Values, v => Assert.InRange(v, -0.5, 0.5));
             }
             finally
             {
                 trace.Dispose();
+                await AbstractTransometer.SetDriftCompensation(false);
                 Disconnect(Cable, Jumper);
             }
         }
@@ -251,6 +284,16 @@ namespace IVAApp.Tests.App
             AppResources.FileReceiver.ImportReport = (name, merge) => merge(true);
             Assert.True(AppResources.FileReceiver.Receive(zip));
             Assert.True(WaitFor(() => Report.Items.Count == 4), "merged");
+            // The merged items are new, share the state and devices of those they copy, and have their own plot files.
+            var bundle = Report.Model.Bundle;
+            Assert.Equal(4, bundle.Report.Items.Select(i => i.ID).Distinct().Count());
+            Test trace = (Test)bundle.Report.Items[1], merged = (Test)bundle.Report.Items[3];
+            Assert.Equal(trace.StateId, merged.StateId);
+            Assert.Equal(trace.DeviceIds, merged.DeviceIds);
+            Assert.NotEqual(trace.Assets["Plot"], merged.Assets["Plot"]);
+            Assert.True(File.Exists(Path.Combine(bundle.Root, merged.Assets["Plot"])));
+            Report.Model.MoveItem(merged.ID, 100);
+            Assert.Equal(merged.ID, bundle.Report.Items.Last().ID);
 
             Report.Model.Bundle.Report.Site = "Site A";
             ReportRequest(Report.GenerateReportCommand, "site test");
@@ -371,16 +414,25 @@ namespace IVAApp.Tests.App
         }
 
         [Fact]
-        public void Report_OpeningAFileThatIsNoReport_NotifiesAndLeavesItEmpty()
+        public void Report_MergingANewerVersionKeepsIt_OpeningAFileThatIsNoReportLeavesItEmpty_BothNotify()
         {
             Report.Model.Clear();
             Report.Model.RecordPhoto(Photo(), new List<string>());
+            var newer = Directory.CreateDirectory(Path.Combine(Home, "newer")).FullName;
+            File.WriteAllText(Path.Combine(newer, Bundle.BUNDLE_FILE), "<Bundle Version=\"3\"><Devices/><States/><Reports/></Bundle>");
             Directory.CreateDirectory(AppResources.ReportsDirectory);
-            File.WriteAllText(Path.Combine(AppResources.ReportsDirectory, "broken.zip"), "not a zip");
+            Zipper.CreateZip(Path.Combine(AppResources.ReportsDirectory, "newer.zip"), newer);
             var old = Notifications();
-            ReportRequest(Report.OpenCommand, "broken.zip");
+            ReportRequest(Report.MergeCommand, "newer.zip");
+            Assert.True(WaitFor(() => AppResources.NotificationManager.Notifications.Any(n => !old.Contains(n.Id) && n.Summary == "Reports_NewerVersion_Summary")), Seen());
+            Assert.Single(Report.Items);
+
+            File.Move(Path.Combine(newer, Bundle.BUNDLE_FILE), Path.Combine(newer, "other.xml"));
+            Zipper.CreateZip(Path.Combine(AppResources.ReportsDirectory, "none.zip"), newer);
+            old = Notifications();
+            ReportRequest(Report.OpenCommand, "none.zip");
             Assert.True(NewNotification(old));
-            Assert.Empty(Report.Items);
+            Assert.True(WaitFor(() => Report.Items.Count == 0));
         }
 
         [Fact]

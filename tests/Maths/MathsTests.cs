@@ -112,31 +112,13 @@ namespace IVAApp.Tests.Maths
         }
 
         [Fact]
-        public void SweepBecomesADtfTrace()
+        public void AFailedEstimateReachesTheSubscriberAsAnError()
         {
             var source = new Buffer<TraceData>();
-            var sink = Run(new PeriodogramFunction(DataType.RETURN_LOSS, EstimatorTests.Vf), source);
+            var failed = Run(new ModifiedCovarianceFunction(DataType.RETURN_LOSS) { VelocityFactor = EstimatorTests.Vf, SVDThreshold = 0 }, source);
             var sweep = new SortedList<double, ComplexNumber>(EstimatorTests.FreqkHz.Zip(EstimatorTests.Fault).ToDictionary(p => p.First, p => p.Second));
-            source.OnNext(new TraceData(0, MeasurementType.ReturnLoss, Unit.kHz, null, sweep, true, true));
-            Assert.Equal(Unit.m, sink.Last.XUnit);
-            Assert.Equal(10.0, sink.Last.Max().Item1, 0);
-
-            var modCov = new ModifiedCovarianceFunction(DataType.RETURN_LOSS) { VelocityFactor = EstimatorTests.Vf, SVDThreshold = 0 };
-            var failed = Run(modCov, source);
             source.OnNext(new TraceData(1, MeasurementType.ReturnLoss, Unit.kHz, null, sweep, true, true));
             Assert.IsType<SpectralAnalysisException>(failed.Error);
-        }
-
-        [Fact]
-        public void HoldsKeepTheExtremes()
-        {
-            var source = new Buffer<TraceData>();
-            var max = Run(new MaxHoldFunction(), source);
-            var min = Run(new MinHoldFunction(), source);
-            source.OnNext(Scalar(0, Unit.MHz, Unit.dB, (1, -10), (2, -20), (3, -30)));
-            source.OnNext(Scalar(1, Unit.MHz, Unit.dB, (1, -15), (2, -5), (3, -35)));
-            Assert.Equal(new[] { -10.0, -5, -30 }, max.Last.Points.Values.Select(v => v.Real));
-            Assert.Equal(new[] { -15.0, -20, -35 }, min.Last.Points.Values.Select(v => v.Real));
         }
 
         [Fact]

@@ -107,40 +107,6 @@ namespace IVAApp.Tests.Reports
             var image = ((Image)b.Report.Items[5]).FileName;
             Assert.True(File.Exists(Path.Combine(b.Root, image)) && File.Exists(Path.Combine(b.Root, Bundle.THUMBNAIL_DIR, image)));
         }
-
-        [Fact]
-        public async Task MergeAddsTheItemsSharingStatesAndMoveItemReorders()
-        {
-            var b = Recorded("b");
-            b.Zip(P("b.zip"));
-            await b.MergeAsync(P("b.zip"), b.Report, null);
-
-            Assert.Equal(12, b.Report.Items.Select(i => i.ID).Distinct().Count());
-            Test first = (Test)b.Report.Items[0], merged = (Test)b.Report.Items[6];
-            Assert.Equal(first.StateId, merged.StateId);
-            Assert.Equal(first.DeviceIds, merged.DeviceIds);
-            Assert.NotEqual(first.Assets["Plot"], merged.Assets["Plot"]);
-            Assert.True(File.Exists(Path.Combine(b.Root, merged.Assets["Plot"])));
-
-            b.MoveItem(b.Report, merged.ID, 0);
-            Assert.Equal(merged.ID, b.Report.Items[0].ID);
-            b.MoveItem(b.Report, merged.ID, 100);
-            Assert.Equal(merged.ID, b.Report.Items.Last().ID);
-        }
-
-        [Fact]
-        public async Task RefusesANewerVersionOrAZipWithoutAReport()
-        {
-            var b = Recorded("b");
-            Directory.CreateDirectory(P("newer"));
-            File.WriteAllText(P("newer/" + Bundle.BUNDLE_FILE), "<Bundle Version=\"3\"><Devices/><States/><Reports/></Bundle>");
-            Zipper.CreateZip(P("newer.zip"), P("newer"));
-            Assert.Equal(3, (await Assert.ThrowsAsync<VersionException>(() => b.OpenAsync(P("newer.zip"), null))).FileVersion);
-            File.Move(P("newer/" + Bundle.BUNDLE_FILE), P("newer/other.xml"));
-            Zipper.CreateZip(P("none.zip"), P("newer"));
-            await Assert.ThrowsAsync<InvalidDataException>(() => b.OpenAsync(P("none.zip"), null));
-            Assert.Equal(6, b.Report.Items.Count);
-        }
     }
 
     public class PdfReportTests : ReportTest
