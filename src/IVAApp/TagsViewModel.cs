@@ -12,7 +12,7 @@ namespace IVAApp
 {
     /// <summary>
     /// Tags of a mode's selected trace, gathered from each scope it belongs to (user state, mode,
-    /// channel, trace and ports), and the user's tagset to pick them from.
+    /// channel, trace and ports); a tag created here joins the user's tagset too.
     /// </summary>
     [Preserve(AllMembers = true)]
     public class TagsViewModel : ViewModelBase, ITagsViewModel, IScopedTagsViewModel, IDisposable
@@ -26,7 +26,6 @@ namespace IVAApp
         private RelayCommand m_editTagCommand;
         private RelayCommand m_removeTagCommand;
         private RelayCommand m_createTagCommand;
-        private RelayCommand m_clearTagsetCommand;
 
         // Private Properties
         private bool m_isTagsPaneShowing;
@@ -41,7 +40,6 @@ namespace IVAApp
         {
             m_mode = mode;
             Tags = new ObservableCollection<TagViewModel>();
-            Tagset = new ObservableCollection<TagViewModel>();
             Scopes = new ObservableCollection<TagScope>();
             m_selectedScope = TagScope.Global;
 
@@ -50,40 +48,20 @@ namespace IVAApp
                 () =>
                 {
                     var text = NewTagText.Trim();
-                    // Tagset picks up the new tag through OnTagsetTagAdded, Tags through the
-                    // scope's collection.
+                    // Tags picks up the new tag through the scope's collection.
                     State.AddTagsetTag(text);
                     GetScopeTags(SelectedScope).Add(text);
                     NewTagText = string.Empty;
                 },
                 () => !string.IsNullOrWhiteSpace(NewTagText));
 
-            ClearTagsetCommand = new RelayCommand(
-                async () =>
-                {
-                    var result = await AppResources.Popupper.Prompt("Tags_ConfirmRemoveAll_Title",
-                        "Tags_ConfirmRemoveAll_Message", "Yes", "No");
-                    // Clearing the tagset also strips its tags from every scope.
-                    if (result)
-                        State.ClearTagset();
-                },
-                () => { return Tagset.Count > 0; });
-
-            Tagset.CollectionChanged += OnTagsetChanged;
-
             State = m_mode.Model.UserState;
-            State.TagsetTagAdded += OnTagsetTagAdded;
-            State.TagsetTagRemoved += OnTagsetTagRemoved;
-            State.TagsetCleared += OnTagsetCleared;
-            foreach (var t in State.Tagset.Select(tag => InitTagsetTagViewModel(tag)))
-                Tagset.Add(t);
 
             UpdateScopes();
         }
 
         public bool IsScopable { get { return true; } }
 
-        public ObservableCollection<TagViewModel> Tagset { get; protected set; }
         public ObservableCollection<TagViewModel> Tags { get; protected set; }
 
         ////
@@ -125,15 +103,6 @@ namespace IVAApp
                 default:
                     return null;
             }
-        }
-
-        private TagViewModel InitTagsetTagViewModel(string tag)
-        {
-            return new TagViewModel(tag, TagScope.Global)
-            {
-                // Removes by text from the stored tagset, which strips it from every scope too.
-                RemoveTagCommand = new RelayCommand<TagViewModel>(tvm => State.RemoveTagsetTag(tvm.Tag)),
-            };
         }
 
         #region IScopedTagsViewModel
@@ -189,28 +158,6 @@ namespace IVAApp
         private void OnScopeTagsChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             UpdateTags();
-        }
-
-        private void OnTagsetTagAdded(object sender, TagEventArgs e)
-        {
-            Tagset.Add(InitTagsetTagViewModel(e.Tag));
-        }
-
-        private void OnTagsetTagRemoved(object sender, TagEventArgs e)
-        {
-            var tag = Tagset.Where(t => (t.Tag == e.Tag)).FirstOrDefault();
-            if (tag != null)
-                Tagset.Remove(tag);
-        }
-
-        private void OnTagsetCleared(object sender, TagEventArgs e)
-        {
-            Tagset.Clear();
-        }
-
-        private void OnTagsetChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            ClearTagsetCommand.RaiseCanExecuteChanged();
         }
 
         ////
@@ -319,15 +266,6 @@ namespace IVAApp
         }
 
         ////
-        /// Clear the Tagset
-        ///
-        public RelayCommand ClearTagsetCommand
-        {
-            get { return m_clearTagsetCommand; }
-            set { Set(() => ClearTagsetCommand, ref m_clearTagsetCommand, value); }
-        }
-
-        ////
         /// Show the Tag Editor
         ///
         public bool IsTagsPaneShowing
@@ -343,14 +281,7 @@ namespace IVAApp
                 tags.CollectionChanged -= OnScopeTagsChanged;
             m_scopeTags.Clear();
 
-            if (State != null)
-            {
-                State.TagsetTagAdded -= OnTagsetTagAdded;
-                State.TagsetTagRemoved -= OnTagsetTagRemoved;
-                State.TagsetCleared -= OnTagsetCleared;
-
-                State = null;
-            }
+            State = null;
         }
         #endregion
     }

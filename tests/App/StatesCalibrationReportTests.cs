@@ -331,7 +331,7 @@ namespace IVAApp.Tests.App
                 tags.RemoveTagCommand.Execute(null);
                 Assert.Empty(mvm.SelectedChannel.Model.Tags);
                 Assert.Contains("T-Channel", Cm.UserState.Tagset);
-                foreach (var t in tags.Tagset.ToList()) t.RemoveTagCommand.Execute(t);
+                foreach (var t in Cm.UserState.Tagset.ToList()) Cm.UserState.RemoveTagsetTag(t);
                 Assert.Empty(mode.Tags.Concat(trace.Tags).Concat(trace.Port1.Tags).Concat(Cm.UserState.Tagset));
             }
         }
@@ -433,29 +433,6 @@ namespace IVAApp.Tests.App
             ReportRequest(Report.OpenCommand, "none.zip");
             Assert.True(NewNotification(old));
             Assert.True(WaitFor(() => Report.Items.Count == 0));
-        }
-
-        [Fact]
-        public void Tags_ClearingTheTagset_OnlyOnYes_AndStripsEveryScope()
-        {
-            var mode = Cm.UserState.Modes[0];
-            using (var mvm = new ModeViewModel(mode))
-            {
-                mvm.TagsViewModel.SelectedScope = TagScope.Mode;
-                mvm.TagsViewModel.NewTagText = "Keep?";
-                mvm.TagsViewModel.CreateTagCommand.Execute(null);
-                try
-                {
-                    Popupper.PromptAnswer = false;
-                    mvm.TagsViewModel.ClearTagsetCommand.Execute(null);
-                    Assert.Contains("Keep?", mode.Tags);
-                }
-                finally { Popupper.PromptAnswer = true; }
-                mvm.TagsViewModel.ClearTagsetCommand.Execute(null);
-                Assert.Empty(Cm.UserState.Tagset);
-                Assert.Empty(mode.Tags);
-                Assert.Empty(mvm.TagsViewModel.Tagset);
-            }
         }
     }
 }
