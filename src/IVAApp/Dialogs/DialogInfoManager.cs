@@ -35,6 +35,25 @@ namespace IVAApp.Dialogs
         }
 
         /// <summary>
+        /// Places a window at its saved position, kept on the screen with its title bar in reach,
+        /// or centred on its owner when nothing is saved.
+        /// </summary>
+        /// <param name="window">The window, not yet shown.</param>
+        /// <param name="info">The saved information, or null.</param>
+        public static void ApplyPosition(Window window, DialogInfo info)
+        {
+            if (info != null)
+            {
+                window.Left = Math.Max(0, Math.Min(info.X, SystemParameters.VirtualScreenWidth - window.Width));
+                window.Top = Math.Max(0, Math.Min(info.Y, SystemParameters.VirtualScreenHeight - 64));
+            }
+            else
+            {
+                window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            }
+        }
+
+        /// <summary>
         /// Occurs when the window's information changes.
         /// </summary>
         public event EventHandler<DialogInfo> Changed;

@@ -21,22 +21,9 @@ namespace IVAApp.Dialogs
             this.DataContext = vm;
 
             // Restored before the manager exists, so applying it raises no Changed event.
-            this.ApplyDialogInfo(AppResources.ConfigurationManager.AppState.MarkersConfigurationDialogInfo);
+            DialogInfoManager.ApplyPosition(this, AppResources.ConfigurationManager.AppState.MarkersConfigurationDialogInfo);
             this.m_dialogInfoManager = new DialogInfoManager(this);
             this.m_dialogInfoManager.Changed += this.OnDialogInfoChanged;
-        }
-
-        void ApplyDialogInfo(DialogInfo info)
-        {
-            if (info != null)
-            {
-                this.Left = Math.Max(0, Math.Min(info.X, SystemParameters.VirtualScreenWidth - this.Width));
-                this.Top = Math.Max(0, Math.Min(info.Y, SystemParameters.VirtualScreenHeight - 64));
-            }
-            else
-            {
-                this.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            }
         }
 
         void OnDialogInfoChanged(object sender, DialogInfo e)
