@@ -544,8 +544,11 @@ namespace IVAApp
 					if (source != null)
 					{
 						source.CanStartChanged += OnSourceCanStartChanged;
-						source.TryAttach(trace);
 						oldSources.Add(source);
+						// A trace changed on another thread since the source was made from it, such as
+						// one still being added, is left to the rebuild its change asks for: the source
+						// is ended and disposed with the unused ones, not kept without its port.
+						if (!source.TryAttach(trace)) source = null;
 					}
 				}
 				// A trace with no source, such as a transmission trace without two distinct ports,

@@ -173,6 +173,18 @@ namespace IVAApp.Tests.App
         }
 
         [Fact]
+        public void CableType_SetsTheVelocityFactorAndTheLossAtTheSweepsCentre()
+        {
+            var unit = Cm.AppState.FrequencyUnit;
+            Trace.Type = MeasurementType.DTF;
+            Ch.StartFrequency = Units.Convert(unit, 800000, Unit.kHz);
+            Ch.StopFrequency = Units.Convert(unit, 1000000, Unit.kHz);
+            Trace.CableType = "LMR-400";        // as the traces dialog's cable list sets it
+            Assert.Equal(0.85, Trace.DTFVelocityFactor);
+            Assert.InRange(Trace.DTFCableLoss_dB_per_m, 0.127, 0.129);     // 12.8 dB per 100 m at 900 MHz
+        }
+
+        [Fact]
         public void CableLoss_IsHalfTheReturnLoss()
         {
             Sweep();

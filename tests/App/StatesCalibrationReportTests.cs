@@ -381,6 +381,10 @@ namespace IVAApp.Tests.App
             Assert.NotEmpty(features.UnseenFeatures);
             features.FireSoftwareUpgraded("1.6.0");
             Assert.Empty(features.UnseenFeatures);
+            // the core stores the program's version, so a start after 1.5.2 is an upgrade
+            var app = new AppStateModel { LastRunVersion = "1.5.2" };
+            Assert.Equal(AppStateModel.VersionChange.Upgrade, app.CheckAndUpdateVersion());
+            Assert.Equal("1.6.0.0", app.LastRunVersion);
         }
 
         // The rules these rest on.

@@ -11,10 +11,18 @@ namespace Mirotix.Platform.Configuration
     public class CableSpecification
     {
         /// <summary>
-        /// The known cable types, looked up by Id. No catalogue ships with the program, so the list
-        /// starts empty.
+        /// The known cable types, looked up by Id: published velocity factors, with k1 and k2 fitted
+        /// to two published attenuation figures in dB per 100 m (RG-58, RG-213 and the LDF lines at
+        /// 150 and 850 MHz; LMR-400 at 900 and 2500 MHz).
         /// </summary>
-        public static readonly List<CableSpecification> All = new List<CableSpecification>();
+        public static readonly List<CableSpecification> All = new List<CableSpecification>
+        {
+            new CableSpecification("RG-58", 0.66, 0.01370, 2.148e-4),      // 20.0, 58.2
+            new CableSpecification("RG-213", 0.66, 0.006394, 7.128e-5),    // 8.9, 24.7
+            new CableSpecification("LMR-400", 0.85, 0.003977, 9.667e-6),   // 12.8, 22.3
+            new CableSpecification("LDF4-50A", 0.88, 0.002253, 2.732e-6),  // 2.8, 6.8
+            new CableSpecification("LDF5-50A", 0.89, 0.001052, 7.452e-6),  // 1.4, 3.7
+        };
 
         /// <param name="k1">Conductor loss in dB per metre at 1 MHz.</param>
         /// <param name="k2">Dielectric loss in dB per metre per MHz.</param>
