@@ -604,6 +604,7 @@ namespace IVAApp
                 if (value != old_value)
                 {
                     m_channelModel.SetRangeByCenterFrequency_kHz(Mirotix.Platform.Units.Units.Convert(Unit.kHz, value, FrequencyUnit));
+                    FollowModelRange();
                 }
             }
         }
@@ -620,8 +621,21 @@ namespace IVAApp
                 if (value != old_value)
                 {
                     m_channelModel.SetRangeBySpan_kHz(Mirotix.Platform.Units.Units.Convert(Unit.kHz, value, FrequencyUnit));
+                    FollowModelRange();
                 }
             }
+        }
+
+        /// <summary>
+        /// Start, stop and the traces that follow the channel take the range the model set from a
+        /// center or a span, as they take a start or a stop.
+        /// </summary>
+        private void FollowModelRange()
+        {
+            // Read first: the start written back sets the model's range with the old stop.
+            var range_kHz = m_channelModel.Range_kHz;
+            StartFrequency = Mirotix.Platform.Units.Units.Convert(FrequencyUnit, range_kHz.Start, Unit.kHz);
+            StopFrequency = Mirotix.Platform.Units.Units.Convert(FrequencyUnit, range_kHz.End, Unit.kHz);
         }
 
         public bool ShowCalStatus

@@ -116,6 +116,10 @@ namespace IVAApp.Tests.App
             Ch.StopFrequency = Units.Convert(unit, 2000000, Unit.kHz);
             Assert.True(Ch.IsConfigurationValid);
             Assert.Equal((1000000.0, 2000000.0), (Trace.Range_kHz.Start, Trace.Range_kHz.End));
+            Ch.CenterFrequency = Units.Convert(unit, 1600000, Unit.kHz);     // the same span about another centre
+            Assert.Equal(1100000.0, Trace.Range_kHz.Start, 3);
+            Assert.Equal(2100000.0, Trace.Range_kHz.End, 3);
+            Assert.Equal(Units.Convert(unit, 1100000, Unit.kHz), Ch.StartFrequency, 6);
         }
 
         [Fact]

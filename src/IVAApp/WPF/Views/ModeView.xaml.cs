@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
 using GalaSoft.MvvmLight.CommandWpf;
 using Microsoft.Win32;
 using IVAApp.Dialogs;
@@ -326,6 +327,16 @@ namespace IVAApp.WPF.Views
             
             // Blocks until the dialog closes; the field is overwritten by the next request.
             m_editTagDialog.ShowDialog();
+        }
+
+        private void OnPlotMouseWheel(object sender, MouseWheelEventArgs e)
+        {
+            // One notch over the channel's plot moves the selected marker one step.
+            if (m_vm.SelectedChannel != null && m_vm.SelectedChannel.SelectedTrace != null)
+            {
+                m_vm.WheelCommand.Execute(e.Delta / 120.0);
+                e.Handled = true;
+            }
         }
         #endregion
         #region Data
