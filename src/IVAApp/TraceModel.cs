@@ -804,8 +804,8 @@ namespace IVAApp {
 					// Set
 					m_cableSpecification = CableSpecification.All.First(c => c.Id == value);
 					// Values are written through Set on the fields, not the properties, so the
-					// property setters do not clear CableType again. The periodogram and loss
-					// stages are not updated on this path.
+					// property setters do not clear CableType again; a DTF trace's stages take them
+					// below, as those setters would.
 					Set(DTFVelocityFactorPropertyName, ref m_dtfVelocityFactor, m_cableSpecification.VelocityFactor);
 
 					// Attenuation is evaluated at the centre of the sweep. Example: 1–3 GHz uses 2
@@ -814,6 +814,16 @@ namespace IVAApp {
 						double f = (m_range_kHz.Start + m_range_kHz.End) / 2d;
 						double alpha = m_cableSpecification.CalculateAttenuation(f);
 						Set(DTFCableLossPropertyName, ref m_dtfCableLoss_dB_per_m, alpha);
+					}
+
+					if (MeasurementType.DTF == Type) {
+						RaisePropertyChanged(NumPointsPropertyName);
+						FireUpdateSources();
+
+						m_periodogramFunction.VelocityFactor = m_dtfVelocityFactor;
+						m_periodogramFunction.Process();
+						m_timeDomainCableLossFunction.CableLoss_dB_per_m = m_dtfCableLoss_dB_per_m;
+						m_timeDomainCableLossFunction.Process();
 					}
 
 					RaisePropertyChanged(CableTypePropertyName);
@@ -855,8 +865,11 @@ namespace IVAApp {
 				if (Set(RangePropertyName, ref m_range_kHz, value)) {
 					if (MeasurementType.DTF == Type) {
 						if (m_cableSpecification != null) {
+							// Past the property setter, which would clear the chosen cable.
 							double f = (m_range_kHz.Start + m_range_kHz.End) / 2d;
-							DTFCableLoss_dB_per_m = m_cableSpecification.CalculateAttenuation(f);
+							Set(DTFCableLossPropertyName, ref m_dtfCableLoss_dB_per_m, m_cableSpecification.CalculateAttenuation(f));
+							m_timeDomainCableLossFunction.CableLoss_dB_per_m = m_dtfCableLoss_dB_per_m;
+							m_timeDomainCableLossFunction.Process();
 						}
 
 						RaisePropertyChanged(NumPointsPropertyName);

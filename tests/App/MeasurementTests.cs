@@ -177,15 +177,24 @@ namespace IVAApp.Tests.App
         }
 
         [Fact]
-        public void CableType_SetsTheVelocityFactorAndTheLossAtTheSweepsCentre()
+        public void CableType_SetsTheVelocityFactorAndTheLossAtTheSweepsCentre_TheDtfUsesThem()
         {
             var unit = Cm.AppState.FrequencyUnit;
             Trace.Type = MeasurementType.DTF;
+            Tr.DTFRange = Units.Convert(Cm.AppState.DistanceUnit, 10, Unit.m);
             Ch.StartFrequency = Units.Convert(unit, 800000, Unit.kHz);
             Ch.StopFrequency = Units.Convert(unit, 1000000, Unit.kHz);
             Trace.CableType = "LMR-400";        // as the traces dialog's cable list sets it
             Assert.Equal(0.85, Trace.DTFVelocityFactor);
             Assert.InRange(Trace.DTFCableLoss_dB_per_m, 0.127, 0.129);     // 12.8 dB per 100 m at 900 MHz
+            Trace.CableType = "RG-58";
+            Ch.StopFrequency = Units.Convert(unit, 2000000, Unit.kHz);    // the cable stays chosen, its loss follows the centre
+            Assert.Equal("RG-58", Trace.CableType);
+            Assert.Equal(Mirotix.Platform.Configuration.CableSpecification.All.Single(c => c.Id == "RG-58").CalculateAttenuation(1400000), Trace.DTFCableLoss_dB_per_m, 9);
+            Sweep(MeasurementType.DTF);
+            // the fault 5.0 m down the recording's 0.82 cable reads 5.0 * 0.66 / 0.82 m down RG-58
+            var peak = Trace.OutputData.Points.Where(p => p.Key > Units.Convert(Cm.AppState.DistanceUnit, 1, Unit.m)).OrderByDescending(p => p.Value.Real).First();
+            Assert.InRange(Units.Convert(Unit.m, peak.Key, Cm.AppState.DistanceUnit), 3.92, 4.12);
         }
 
         [Fact]
