@@ -47,7 +47,11 @@ namespace Gardezo.Communication
                 Discovering = true;
                 // StartDiscovery does not take m_lock, unlike the other state changes, so the
                 // Discovering check and set here are not atomic against the handlers.
-                m_bluetooth.DiscoverDevicesAsync(255, true, false, true, true, null);
+                if (!m_inquiryRunning)
+                {
+                    m_bluetooth.DiscoverDevicesAsync(255, true, false, true, true, null);
+                    m_inquiryRunning = true;
+                }
             }
         }
 
@@ -87,7 +91,11 @@ namespace Gardezo.Communication
             lock (m_lock)
             {
                 Discovering = true;
-                m_bluetooth.DiscoverDevicesAsync(255, true, false, true, true, null);
+                if (!m_inquiryRunning)
+                {
+                    m_bluetooth.DiscoverDevicesAsync(255, true, false, true, true, null);
+                    m_inquiryRunning = true;
+                }
             }
         }
 
@@ -167,6 +175,7 @@ namespace Gardezo.Communication
         {
             lock (m_lock)
             {
+                m_inquiryRunning = false;
                 if (!Discovering)
                     return;
 
@@ -182,8 +191,11 @@ namespace Gardezo.Communication
                 {
                     lock (m_lock)
                     {
-                        if (Discovering)
+                        if (Discovering && !m_inquiryRunning)
+                        {
                             m_bluetooth.DiscoverDevicesAsync(255, true, false, true, true, null);
+                            m_inquiryRunning = true;
+                        }
                     }
                 });
             }
@@ -196,5 +208,6 @@ namespace Gardezo.Communication
         private string m_deviceNameRegex;
         private Dictionary<string, string> m_discovered = new Dictionary<string, string>();
         private object m_lock = new object();
+        private bool m_inquiryRunning;
     }
 }
