@@ -19,7 +19,7 @@ namespace Gardezo.Communication
             // Compute write size based on timeout.  Otherwise, the writes are handled
             // one byte at a time.  The 2 makes for conservative estimate of the number
             // of bytes that can be shifted out over the USB during the timeout.
-            m_writeSize = m_baudRate * m_writeTimeout / 8000 / 2;
+            m_writeSize = Math.Max(1, m_baudRate * m_writeTimeout / 8000 / 2);
 
             // Ensure FTDI device exists.
             m_ftusb = FTUSB.CreateBySerialNumber(m_serialNumber);
@@ -101,8 +101,8 @@ namespace Gardezo.Communication
             // Write data.
             byte[] temp = new byte[Math.Min(m_writeSize, count)];
             uint written = 0;
-            // A zero m_writeSize would make every chunk zero bytes; this loop would then never
-            // progress, because 9600 baud with a timeout under 2 ms truncates to 0.
+            // m_writeSize is at least one byte, so every chunk makes progress even when 9600 baud
+            // with a timeout under 2 ms truncates the computed size to 0.
             while (written < count)
             {
                 UInt32 chunk = (UInt32)Math.Min((long)m_writeSize, (long)(count - written));
@@ -120,7 +120,8 @@ namespace Gardezo.Communication
                 }
                 catch (Exception)
                 {
-                    // A driver exception abandons the remaining bytes without telling the caller.
+                    // A driver exception abandons the remaining bytes without telling the caller;
+                    // the link resends what was not acknowledged.
                     break;
                 }
 
