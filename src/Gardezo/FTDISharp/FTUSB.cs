@@ -291,7 +291,7 @@ namespace Gardezo.FTDISharp
 		public void Close()
 		{
 			// A second Close returns at once. Close before any Open, with m_stop still false,
-			// reaches the thread join while m_thread is null.
+			// skips the thread join because m_thread is null.
 			if (m_stop) {
 				return;
 			}
@@ -313,7 +313,7 @@ namespace Gardezo.FTDISharp
 			}
 
 			// Waits up to 10 seconds, then aborts the thread.
-			if (!m_thread.Join(10000))
+			if (m_thread != null && !m_thread.Join(10000))
 			{
 				m_thread.Abort();
 			}
