@@ -243,7 +243,7 @@ namespace Gardezo.IVACore
             }
 
             // if this config doesn't exist, use the base config
-            if (!IVAResources.APP_RESOURCE_PROVIDER.FileExists(configPath))
+            if (!provider.FileExists(configPath))
             {
                 // Falls back to the version-0 file for this model; that file is not checked for
                 // existence here.
