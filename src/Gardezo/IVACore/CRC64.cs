@@ -33,7 +33,7 @@ namespace Gardezo.IVACore
 				{
 					// Takes the low nibble first (j = 0), then the high nibble (j = 1).
 					byte c=(byte)(p[i]>>(4*j));
-					CRC = (CRC >> 4) ^ (TABLE[((byte)CRC >> (4*j) ^ c) & 0x0F]);
+					CRC = (CRC >> 4) ^ (TABLE[((byte)CRC ^ c) & 0x0F]);
 				}
 			}
 			return CRC;
