@@ -83,7 +83,7 @@ namespace Gardezo.IVACore
 
 			sweepingIVA.StopPolling ();
 
-			// This value is read but never put back after the sweep.
+			// This value is read here and put back when the sweep ends.
 			ADCParams oldADCParams = sweepingIVA.ADCParams;
 
 
@@ -123,7 +123,10 @@ namespace Gardezo.IVACore
 						m_iva.InstrumentState = InstrumentState.Idle;
 					}
 				})
-				.Select(data => Process(data));
+				.Select(data => Process(data))
+				// Put back before the end or error is passed on, so the caller's next step finds
+				// the old settings.
+				.Do(_ => { }, _ => sweepingIVA.ADCParams = oldADCParams, () => sweepingIVA.ADCParams = oldADCParams);
 
 		}
 
@@ -136,12 +139,12 @@ namespace Gardezo.IVACore
 			m_currentOffset = Gardezo.IVACore.Receiver.CalculateIFFilterOffset(data, StimulationFrequency_kHz);
 			} catch(Exception e)
 			{
-				// In the single-instrument case the error is swallowed and the previous offset is
-				// reused.
+				// In the two-instrument case the transmitter is returned to Idle before the
+				// error is passed on.
 				if (m_rxIVA != null) {
 					m_iva.InstrumentState = InstrumentState.Idle;
-					throw e;
 				}
+				throw e;
 				
 			}
 
