@@ -231,7 +231,11 @@ namespace Gardezo.IVACore
 			// The loop stops at Count - 1 at most, so upper is always a valid index from 1 up. A
 			// frequency below the first key uses the first two columns, and one above the last key
 			// uses the last two. In both cases the line through them is extended past the ends.
-			// With a single frequency column, upper stays 1 and indexing data.Keys[1] throws.
+			// A single frequency column applies at every frequency.
+			if (data.Count == 1)
+			{
+				return GetValueFromPoints(outProperty, inProperty, inValue, data.Values[0]);
+			}
 			int upper = 1;
 			for (; upper < data.Count - 1; upper++)
 			{
@@ -454,11 +458,15 @@ namespace Gardezo.IVACore
 			{
 				m_iva.StartPolling();
 			}
-			// Failures are passed only to the callback. With no callback, an error from Store is
-			// dropped silently, whereas Load rethrows it.
+			// Failures are passed to the callback. With no callback, an error from Store is
+			// rethrown, as Load does.
 			if (callback != null)
 			{
 				callback(this, TransferMode.Store, exception);
+			}
+			else if (exception != null)
+			{
+				throw exception;
 			}
 		}
 
