@@ -1865,19 +1865,20 @@ namespace Gardezo.IVACore.ProtoMan
 		/// </summary>
 		private void _Core_MessageReceived()
 		{
+			int expected = _ResponseID;
 			try
 			{
 				Byte messageID = _Core.ReadMessageBegin();
 				// Message id 0 is an error reply while a request is outstanding; its next byte is
 				// the error type, turned into a ProtoManException that the waiting caller will
 				// throw.
-				if ((_ResponseID != -1) && (messageID == 0))
+				if ((expected != -1) && (messageID == 0))
 				{
 					_Exception = new ProtoManException((ProtoManException.ExceptionType)(_Core.ReadByte()));
 				}
-				else if (_ResponseID != messageID)
+				else if (expected != messageID)
 				{
-					_Exception = new Exception(string.Format("Received message id {0}, expecting {1}", messageID, _ResponseID));
+					_Exception = new Exception(string.Format("Received message id {0}, expecting {1}", messageID, expected));
 				}
 			}
 			catch (Exception e) 
@@ -1886,9 +1887,13 @@ namespace Gardezo.IVACore.ProtoMan
 			}
 
 			// Clearing the expected id before releasing the waiter means a late or duplicate reply
-			// is reported as an unexpected message on the next request.
-			_ResponseID = -1;
-			_Event.Set();
+			// is reported as an unexpected message on the next request. Only the id that was
+			// expected is cleared, and only its waiter released, so a stray message neither
+			// releases nor clears a request sent meanwhile.
+			if (expected != -1 && Interlocked.CompareExchange(ref _ResponseID, -1, expected) == expected)
+			{
+				_Event.Set();
+			}
 		}
 
 		/// <summary>
