@@ -336,17 +336,23 @@ namespace Gardezo.IVACore.ProtoMan
             }
             else
             {
-                CloseConnection("Connection aborted");
+                lock (_Lock)
+                {
+                    CloseConnection("Connection aborted");
+                }
             }
 
             Log("Joining Main Thread");
-            _MainThread.Join();
+            _MainThread?.Join();
             _MainThread = null;
         }
 
         public void Terminate(string message)
         {
-            CloseConnection(message);
+            lock (_Lock)
+            {
+                CloseConnection(message);
+            }
         }
 
         private void CloseConnection(string message)
