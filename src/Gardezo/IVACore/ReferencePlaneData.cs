@@ -189,7 +189,8 @@ namespace Gardezo.IVACore
 
         public void Write(string fileName)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+            var directory = Path.GetDirectoryName(fileName);
+            if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
             new XDocument(new XDeclaration("1.0", "utf-8", "yes"),
                 new XElement("ReferencePlaneData",
                     new XAttribute("version", Version),
