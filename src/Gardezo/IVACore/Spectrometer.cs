@@ -64,7 +64,7 @@ namespace Gardezo.IVACore
                 // Each CW measurement range is cut out of the main grid and swept at a step equal
                 // to the half power bandwidth rounded to kHz. The loop indexes powerMeasurements
                 // in order, so it relies on them being sorted by start.
-                if (powerMeasurements.All(p => p.Type == PowerMeasurementType.CW) && numPoints > 1)
+                if (powerMeasurements.All(p => p.Type == PowerMeasurementType.CW) && numPoints > 1 && sweepRange_kHz.Step > 0)
                 {
                     sweeps = new List<Range>();
 
@@ -111,7 +111,7 @@ namespace Gardezo.IVACore
                             sweepFrequency_kHz += sweepRange_kHz.Step;
                         }
                 }
-                else if (powerMeasurements.Any(p => p.Type == PowerMeasurementType.CW) && numPoints > 1)
+                else if (!powerMeasurements.All(p => p.Type == PowerMeasurementType.CW) && powerMeasurements.Any(p => p.Type == PowerMeasurementType.CW) && numPoints > 1)
                 {
                        throw new Exception("Currently not supporting both CW and Modulated power measurements in the same sweep");
                 }
