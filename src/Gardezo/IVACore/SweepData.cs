@@ -319,11 +319,11 @@ namespace Gardezo.IVACore
         {
             if (data != null)
             {
-                // The mode may only change while nothing is held, so rows of four values and rows
-                // of one value never mix.
+                // The mode may only change while nothing is held or a new iteration discards what is
+                // held, so rows of four values and rows of one value never mix.
                 if (this.Mode != data.Mode)
                 {
-                    if (this.Count > 0)
+                    if (this.Count > 0 && data.SweepIteration != this.SweepIteration + 1)
                     {
                         throw new IVAException("Cannot merge sweep data with different ADC modes");
                     }
@@ -339,6 +339,7 @@ namespace Gardezo.IVACore
                     this.Frequencies_kHz.Clear();
                     this.RawADCValues.Clear();
                     this.Powers_dBm.Clear();
+                    this.LOInjectionSide.Clear();
                     this.OutOfSync = false;
                 }
                 else if (data.SweepIteration != this.SweepIteration)
@@ -357,6 +358,10 @@ namespace Gardezo.IVACore
                 foreach (var x in data.Powers_dBm)
                 {
                     this.Powers_dBm.Add(x);
+                }
+                foreach (var x in data.LOInjectionSide)
+                {
+                    this.LOInjectionSide.Add(x);
                 }
 
                 this.Complete = data.Complete;
