@@ -152,7 +152,11 @@ namespace Gardezo.IVACore
         {
             // Creates the target folder first, because XDocument.Save does not create missing
             // directories.
-            Directory.CreateDirectory(Path.GetDirectoryName(fileName));
+            string directory = Path.GetDirectoryName(fileName);
+            if (!string.IsNullOrEmpty(directory))
+            {
+                Directory.CreateDirectory(directory);
+            }
 
             XDocument doc = new XDocument(
                 new XDeclaration("1.0", "utf-8", "yes"),
