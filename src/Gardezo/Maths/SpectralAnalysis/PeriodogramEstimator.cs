@@ -447,7 +447,7 @@ namespace Gardezo.Maths.SpectralAnalysis
                     pos = i + 1 > Results.NumPts - 1 ? 0 : i + 1;                // positive shift (forward finite differencing)
                     if ((logmag[i] - logmag[neg] >= 0) && (logmag[pos] - logmag[i] < 0))
                     {
-                        if (!Settings.InterpolatePeaks)
+                        if (!Settings.InterpolatePeaks || i == 0 || i == Results.NumPts - 1)
                         {
                             // Note that we are not doing any interpolation between the points here.
                             peak_dist[index2] = points[i];    // get the distance value corresponding to the peak point
