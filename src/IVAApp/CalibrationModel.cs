@@ -173,6 +173,8 @@ namespace IVAApp
             public override void Dispose()
             {
                 Port.DeviceChanged -= OnDeviceChanged;
+                if (m_iva != null)
+                    m_iva.Calibration.ReferencePlaneStatusChanged -= OnStatusChanged;
             }
 
             public PortModel Port { get; private set; }
@@ -262,7 +264,13 @@ namespace IVAApp
             public override void Dispose()
             {
                 foreach (var port in Ports)
+                {
                     port.DeviceChanged -= OnDeviceChanged;
+                    if (port.Device != null)
+                        port.Device.IVA.Calibration.Transometer.ReceiversChanged -= OnReceiversChanged;
+                }
+                if (m_rx0 != null) m_rx0.StatusChanged -= OnStatusChanged;
+                if (m_rx1 != null) m_rx1.StatusChanged -= OnStatusChanged;
             }
 
             public List<PortModel> Ports { get; private set; }
