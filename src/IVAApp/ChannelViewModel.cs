@@ -110,6 +110,8 @@ namespace IVAApp
 
             m_channelModel.Mode.AppState.PropertyChanged -= OnAppStatePropertyChanged;
             m_channelModel.PropertyChanged -= OnChannelModelPropertyChanged;
+            m_channelModel.TraceAdded -= OnTraceAdded;
+            m_channelModel.TraceRemoved -= OnTraceRemoved;
         }
 
         /// <summary>
@@ -695,7 +697,8 @@ namespace IVAApp
                         double stop_kHz = StopFrequencyValidator.IsValid ? m_stopFrequency_kHz : Model.Range_kHz.End;
                         // An invalid start never reaches the model, so the model's range only ever
                         // holds checked values.
-                        Model.Range_kHz = new Mirotix.Platform.Range(value_kHz, stop_kHz);
+                        if (value_kHz < stop_kHz)
+                            Model.Range_kHz = new Mirotix.Platform.Range(value_kHz, stop_kHz);
                     }
                 }
 
@@ -731,7 +734,8 @@ namespace IVAApp
                         // An invalid start is not sent to the model; the model's current start is
                         // kept in its place.
                         double start_kHz = StartFrequencyValidator.IsValid ? m_startFrequency_kHz : Model.Range_kHz.Start;
-                        Model.Range_kHz = new Mirotix.Platform.Range(start_kHz, value_kHz);
+                        if (start_kHz < value_kHz)
+                            Model.Range_kHz = new Mirotix.Platform.Range(start_kHz, value_kHz);
                     }
                 }
 
@@ -881,12 +885,25 @@ namespace IVAApp
                 || e.PropertyName == "FrequencyUnit")
             {
                 // The validators are dropped so the getters create them again; the old instances
-                // stay subscribed from the constructor, and the new ones are not linked to each
-                // other or to OnConfigurationValidated.
+                // are detached first, and the new ones are linked and subscribed like in the
+                // constructor.
+                StartFrequencyValidator.Validated -= OnConfigurationValidated;
+                StopFrequencyValidator.Validated -= OnConfigurationValidated;
+                SpanFrequencyValidator.Validated -= OnConfigurationValidated;
+                CenterFrequencyValidator.Validated -= OnConfigurationValidated;
                 m_startFrequencyValidator = null;
                 m_stopFrequencyValidator = null;
                 m_spanFrequencyValidator = null;
                 m_centerFrequencyValidator = null;
+                StartFrequencyValidator.DependentValidators.Add(StopFrequencyValidator);
+                StopFrequencyValidator.DependentValidators.Add(StartFrequencyValidator);
+                StartFrequencyValidator.Validated += OnConfigurationValidated;
+                StopFrequencyValidator.Validated += OnConfigurationValidated;
+                SpanFrequencyValidator.Validated += OnConfigurationValidated;
+                CenterFrequencyValidator.Validated += OnConfigurationValidated;
+                // The new validators check the typed values again (start runs stop as its
+                // dependent), so a value that is still wrong keeps its error.
+                StartFrequencyValidator.Validate();
 
                 RaisePropertyChanged(() => FrequencyUnit);
                 RaisePropertyChanged(() => StartFrequencyValidator);
