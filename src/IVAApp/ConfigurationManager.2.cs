@@ -43,6 +43,9 @@ namespace IVAApp
 			m_deviceManager = deviceManager;
 			m_featureManager = featureManager;
 
+			// read in port assignment file
+			ReadPortAssignment();
+
 			// Open the store
 			m_repository = new Repository(Path.Combine(IVAResources.DATA_PATH, "Store.db"), false);
 
@@ -98,9 +101,6 @@ namespace IVAApp
 
 			// Monitor state change
 			AppState.PropertyChanged += OnAppStatePropertyChanged;
-
-			// read in port assignment file
-			ReadPortAssignment();
 
 			// Handlers are attached before replaying the existing devices, so a device that
 			// arrives during the loop is not missed; already known devices are fed through
@@ -827,7 +827,7 @@ namespace IVAApp
 					PortModel otherPort = UserState.GetUnassignedPort();
 
 					lock (m_portAssignment)
-						m_portAssignment[newPort.Identifier] = otherPort.Name;
+						m_portAssignment[newPort.Device.Identifier] = otherPort.Name;
 
 					DeviceModel otherDevice = newPort.Device;
 					newPort.Device = null;
