@@ -228,6 +228,10 @@ namespace IVAApp
                     // for features for that dev version.
                     version = new System.Version(version.Major, version.Minor + 1, 0);
                 }
+                else
+                {
+                    version = new System.Version(version.Major, version.Minor, version.Build);
+                }
 
                 // Features match only when FirstVersion is equal, so newer or older features are
                 // never listed.
