@@ -39,7 +39,7 @@ namespace IVAApp.Data
 		public static Base64File Decode(string data)
 		{
 			// Strings not in data-URI form are read as plain base64.
-			var match = Regex.Matches(data, "^data:(\\w*)/(\\w*);base64,(.*)$");
+			var match = Regex.Matches(data, "^data:(\\w*)/([\\w.+-]*);base64,(.*)$");
 			if (match.Count == 0)
 				return new Base64File(Convert.FromBase64String(data));
 
