@@ -193,7 +193,10 @@ namespace IVAApp.Data
 				if (Version < 3)
 				{
 					if (LimitType.Maximum == limit.Type || LimitType.Point == limit.Type)
+					{
 						limit.Y2 = limit.Y1;
+						PutLimit(limit);
+					}
 				}
 
 				userState.AddLimit(limit);
