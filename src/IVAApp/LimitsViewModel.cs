@@ -255,7 +255,8 @@ namespace IVAApp
             // reapplied in that case too.
             if (String.IsNullOrEmpty(e.PropertyName) || e.PropertyName == "DistanceUnit" || e.PropertyName == "FrequencyUnit") {
                 foreach (LimitViewModel limitViewModel in Limits) {
-                    limitViewModel.XUnit = limitViewModel.MeasurementType == MeasurementType.DTF ? AppState.DistanceUnit : AppState.FrequencyUnit;
+                    limitViewModel.XUnit = (limitViewModel.MeasurementType == MeasurementType.DTF || limitViewModel.MeasurementType == MeasurementType.DTP) ? AppState.DistanceUnit
+                        : limitViewModel.MeasurementType == MeasurementType.PIM ? AppState.TimeUnit : AppState.FrequencyUnit;
                 }
             }
         }
