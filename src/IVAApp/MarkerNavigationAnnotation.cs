@@ -169,9 +169,14 @@ namespace IVAApp
 
         public void Dispose()
         {
-            // Dispose only detaches the plot, and after that the annotation list is no longer
-            // changed. The timer and the marker subscription are kept.
+            // Dispose detaches the plot, and after that the annotation list is no longer
+            // changed. The timer is released and the marker subscription is removed.
             m_plot = null;
+            m_timer.Dispose();
+            if (m_marker != null)
+            {
+                m_marker.Model.PropertyChanged -= OnMarkerPropertyChanged;
+            }
         }
     }
 }
