@@ -99,6 +99,12 @@ namespace IVAApp
             // removed.
             Plot = null;
 
+            if (m_plotXAxis != null)
+            {
+                m_plotXAxis.AxisChanged -= OnPlotXAxisChanged;
+                m_plotXAxis = null;
+            }
+
             Model.PropertyChanged -= OnPropertyChanged;
 
             if (Trace != null)
@@ -276,7 +282,8 @@ namespace IVAApp
             if (allProps || e.PropertyName == "Type")
             {
                 // Update the model
-                Model.Update(Trace.Model);
+                if (Trace != null)
+                    Model.Update(Trace.Model);
 
                 // Update this VM
                 FireUpdate();
@@ -295,7 +302,7 @@ namespace IVAApp
                 }
 
                 // Start again
-                m_plotXAxis = Plot.GetAxisOrDefault(Model.XAxis.ToString(), null);
+                m_plotXAxis = Plot?.GetAxisOrDefault(Model.XAxis.ToString(), null);
 
                 // Register
                 if(m_plotXAxis != null)
