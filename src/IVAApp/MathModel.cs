@@ -140,7 +140,7 @@ namespace IVAApp
             get; private set;
         }
 
-        public const string TraceCompatibilityPropertyName = "TraceCompatibility";
+        public const string TraceCompatibilityPropertyName = "SourceCompatibility";
         BinarySourceCompatibility m_traceCompatibility;
         public BinarySourceCompatibility SourceCompatibility
         {
