@@ -344,6 +344,7 @@ namespace IVAApp
                     {
                         string[] buttons = new string[]
                         {
+                            Strings.T("TakePhoto"),
                             Strings.T("ChoosePhoto"),
                             Strings.T("RecordSelectedTrace"),
                         };
