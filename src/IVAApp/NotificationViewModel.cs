@@ -63,7 +63,7 @@ namespace IVAApp
                     // Fallback to UTC on error
 
                     string timeFormat = "{0} (UTC)";
-                    instant = NodaTime.Instant.FromDateTimeUtc(m_notification.Created);
+                    instant = NodaTime.Instant.FromDateTimeUtc(DateTime.SpecifyKind(m_notification.Created, DateTimeKind.Utc));
 
                     zoned = instant.InUtc();
 
