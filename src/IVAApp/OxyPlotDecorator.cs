@@ -111,8 +111,10 @@ namespace IVAApp
 
     public void Dispose()
     {
-      // Only the plot reference is dropped. Later redraw requests then become no-ops in
-      // InvalidatePlot.
+      // Every bound limit result is unbound first, then the plot reference is dropped. Later
+      // redraw requests then become no-ops in InvalidatePlot.
+      foreach (var limitResult in LimitDecorations.Keys.ToList())
+        UnbindLimitResult(limitResult);
       PlotModel = null;
     }
 
