@@ -158,6 +158,13 @@ namespace IVAApp
         {
             Item = item;
             Bundle = bundle;
+            Devices = null;
+            State = null;
+            IsPassing = false;
+            HasLimits = false;
+            ImageFileName = null;
+            ThumbnailFileName = null;
+            TypeDescriptor = string.Empty;
             if (item is Test)
             {
                 var test = (Test)item;
@@ -197,6 +204,11 @@ namespace IVAApp
                 var point = (TestPoint)item;
                 Tags = point.Tags;
                 Comment = point.Comment;
+            }
+            else
+            {
+                Tags = null;
+                Comment = null;
             }
 
             // A thumbnail path is set only when the file exists in the bundle's thumbnail folder
@@ -253,10 +265,13 @@ namespace IVAApp
                             // leave Range_kHz untouched.
                             if (Frequency.Units.Contains(trace.Data.XUnit))
                                 traceModel.Range_kHz = Unit.kHz.Convert(trace.Data.Range, trace.Data.XUnit);
-                            // Uses State, which is only set for Test items, so plot data on other
-                            // item types ends in the catch block.
-                            traceModel.PowerSetpoint1_dBm = State.P1SP_dBm;
-                            traceModel.PowerSetpoint2_dBm = State.P2SP_dBm;
+                            // Uses State, which is only set for Test items; without it the power
+                            // setpoints keep their defaults.
+                            if (State != null)
+                            {
+                                traceModel.PowerSetpoint1_dBm = State.P1SP_dBm;
+                                traceModel.PowerSetpoint2_dBm = State.P2SP_dBm;
+                            }
                             traceModel.ProcessedData = trace.Data;
 
                             foreach (var marker in MarkerModelExtensions.Wrap(trace.Markers))
@@ -277,7 +292,7 @@ namespace IVAApp
                             yRanges.Add(trace.ZoomY);
 
                             // For RTF multimetry plots, only the last plot in a given domain is visible.
-                            if (State.TestType == TestType.RTF)
+                            if (State != null && State.TestType == TestType.RTF)
                             {
                                 var plotsInDomain = plotData.Traces.Where(x => x.Data != null && x.Data.Type == trace.Data.Type);
                                 // Only the last trace sharing this data type stays visible.
