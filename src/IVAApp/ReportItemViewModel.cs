@@ -126,12 +126,13 @@ namespace IVAApp
 
         public async void InitEditViewModel()
         {
-            await Task.Run(() =>
+            var editViewModel = await Task.Run(() =>
             {
-                // The edit view model is built on a worker thread, so its PropertyChanged is
-                // raised off the UI thread.
-                EditViewModel = new ReportItemEditViewModel(Model, FormatOptions);
+                // The edit view model is built on a worker thread and assigned back on the
+                // calling context, so its PropertyChanged is raised there.
+                return new ReportItemEditViewModel(Model, FormatOptions);
             });
+            EditViewModel = editViewModel;
         }
 
         public void Dispose()
