@@ -77,9 +77,10 @@ namespace IVAApp
             protected set 
             { 
                 var handler = ItemModelsChanged;
+                var oldItems = m_itemModels;
                 Set (() => ItemModels, ref m_itemModels, value);
                 if (handler != null)
-                    handler (this, m_itemModels, value);
+                    handler (this, oldItems, value);
             }
         }
         private ObservableCollection<ReportItemModel> m_itemModels = new ObservableCollection<ReportItemModel> ();
@@ -339,11 +340,11 @@ namespace IVAApp
                             {
                                 case Mirotix.Platform.Plots.LimitType.Maximum:
                                     limit = new Limit (Mirotix.Shared.Report.Version2.LimitType.Maximum, trace.Format, 
-                                        null, null, null, null) { Reference = trace.Format.Convert (def.Y1, trace.Format) };
+                                        null, null, null, null) { Reference = trace.Format.Convert (def.Y1, def.YUnit, trace.PowerSetpoint1_dBm, trace.PowerSetpoint2_dBm) };
                                     break;
                                 case Mirotix.Platform.Plots.LimitType.Minimum:
                                     limit = new Limit (Mirotix.Shared.Report.Version2.LimitType.Minimum, trace.Format, 
-                                        null, null, null, null) { Reference = trace.Format.Convert (def.Y1, trace.Format) };
+                                        null, null, null, null) { Reference = trace.Format.Convert (def.Y1, def.YUnit, trace.PowerSetpoint1_dBm, trace.PowerSetpoint2_dBm) };
                                     break;
                                 case Mirotix.Platform.Plots.LimitType.Tolerance:
                                     limit = new Limit (Mirotix.Shared.Report.Version2.LimitType.Tolerance, def.YUnit, 
@@ -512,7 +513,7 @@ namespace IVAApp
                 var index = -1;
                 // Each occurrence is replaced at its own position, so tag order is kept. For
                 // example, [a, b, a] renamed a to c gives [c, b, c].
-                while ((index = im.Tags.IndexOf (original)) >= 0)
+                while (original != tag && (index = im.Tags.IndexOf (original)) >= 0)
                 {
                     im.Tags.Remove (original);
                     im.Tags.Insert (index, tag);
