@@ -50,7 +50,8 @@ namespace IVAApp
                     var text = NewTagText.Trim();
                     // Only the stored tagset is changed here. Tagset picks up the new tag through
                     // OnTagsetTagAdded, while Tags gets it directly below.
-                    State.AddTagsetTag(text);
+                    if (State != null)
+                        State.AddTagsetTag(text);
                     Tags.Add(InitTagViewModel(text, TagScope.Global));
                     // Clearing the text goes through the setter, which disables the command again.
                     NewTagText = string.Empty;
@@ -74,7 +75,7 @@ namespace IVAApp
                         "Tags_ConfirmRemoveAll_Message", "Yes", "No");
                     // The stored tagset is cleared only after the user confirms. Tagset then
                     // empties through OnTagsetCleared, which disables this command.
-                    if (result)
+                    if (result && State != null)
                         State.ClearTagset();
                 },
                 () => { return Tagset.Count > 0; });
@@ -104,7 +105,8 @@ namespace IVAApp
                     {
                         // Removes by text from the stored tagset only. Tagset follows through
                         // OnTagsetTagRemoved, and Tags is left untouched.
-                        State.RemoveTagsetTag(tvm.Tag);
+                        if (State != null)
+                            State.RemoveTagsetTag(tvm.Tag);
                     }),
             };
         }
