@@ -192,13 +192,17 @@ namespace IVAApp {
 			{
 				// if all properties changed, then notify of all the specific ones too
 				if (string.IsNullOrEmpty(e.PropertyName)) {
+					m_frequency_kHz = Model.Frequency_kHz;
+					m_time_s = Model.Time_s;
 					RaisePropertyChanged(() => Frequency);
 					RaisePropertyChanged(() => Time);
 				}
 				else if(e.PropertyName == "Frequency_kHz") {
+					m_frequency_kHz = Model.Frequency_kHz;
 					RaisePropertyChanged(() => Frequency);
 				}
 				else if (e.PropertyName == "Time_s") {
+					m_time_s = Model.Time_s;
 					RaisePropertyChanged(() => Time);
 				}
 			}
