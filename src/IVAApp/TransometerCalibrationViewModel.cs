@@ -39,7 +39,7 @@ namespace IVAApp
                    // Nothing runs unless the user confirms the prompt; a declined prompt leaves
                    // all state untouched.
                    bool doCal = await AppResources.Popupper.Prompt("TransmissionCalibration_Title", "TransmissionCalibration_Message", "Continue", "Cancel");
-                   if (doCal)
+                   if (doCal && m_cal != null)
                    {
                        m_cal.Identify(0);
                        // A new token source is made for every run, so Cancel only affects the run
@@ -51,7 +51,7 @@ namespace IVAApp
                },
                 () =>
                {
-                   return Calibrator != null && Calibrator.CanCalibrate && !IsCalibrating;
+                   return m_cal != null && Calibrator != null && Calibrator.CanCalibrate && !IsCalibrating;
                });
            
             CancelCommand = new RelayCommand(
@@ -297,7 +297,7 @@ namespace IVAApp
                     NotificationType.CalibrationError, 
                     String.Format("{0} ({1})", 
                         Strings.T("Error_IVACalibrationFailed"), 
-                        String.Join(" / ", m_cal.Ports.Select((pm) => pm.Name))),
+                        String.Join(" / ", m_cal != null ? m_cal.Ports.Select((pm) => pm.Name) : Enumerable.Empty<string>())),
                     e.Exception.Message,
                     e.Exception.StackTrace));
         }
