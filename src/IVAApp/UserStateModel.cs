@@ -324,6 +324,8 @@ namespace IVAApp
 		/// </summary>
 		public void RenameTagsetTag(string original, string tag)
 		{
+			if (original == tag) return;
+
 			int index;
 
 			foreach (PortModel port in Ports)
