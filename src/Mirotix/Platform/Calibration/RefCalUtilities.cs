@@ -88,7 +88,7 @@ namespace Mirotix.Platform.Calibration
                             yy[1] = yv[i + 1];
                             yy[2] = yv[i + 2];
                         }
-                        else
+                        else if (i > 0)
                         {	// Last frequency interval, so use the last three points
                             xx[0] = xv[i - 1];
                             xx[1] = xv[i];
@@ -100,7 +100,7 @@ namespace Mirotix.Platform.Calibration
                         // Checks the ratio of the neighbouring spacings. With xx = 1, 2, 12 the
                         // ratio is 10, so a straight line between the two bracketing points is
                         // used instead of the quadratic.
-                        if (Math.Abs((xx[2] - xx[1]) / (xx[1] - xx[0])) < 0.2 || Math.Abs((xx[2] - xx[1]) / (xx[1] - xx[0])) > 5.0)
+                        if (nd == 2 || Math.Abs((xx[2] - xx[1]) / (xx[1] - xx[0])) < 0.2 || Math.Abs((xx[2] - xx[1]) / (xx[1] - xx[0])) > 5.0)
                         {
                             double weight = (xpt - xv[i]) / (xv[i + 1] - xv[i]);
                             yv_value.A = weight * (yv[i + 1].A - yv[i].A) + yv[i].A;
