@@ -86,7 +86,7 @@ namespace Mirotix.Platform.Calibration
                             yy[1] = yv[i + 1];
                             yy[2] = yv[i + 2];
                         }
-                        else
+                        else if (i > 0)
                         {	// Last frequency interval, so use the last three points
                             xx[0] = xv[i - 1];
                             xx[1] = xv[i];
@@ -97,7 +97,7 @@ namespace Mirotix.Platform.Calibration
                         }
                         // Quadratic only when the neighbouring spacings are within a factor of 5
                         // of each other; otherwise linear between the bracketing points.
-                        if (Math.Abs((xx[2] - xx[1]) / (xx[1] - xx[0])) < 0.2 || Math.Abs((xx[2] - xx[1]) / (xx[1] - xx[0])) > 5.0)
+                        if (nd == 2 || Math.Abs((xx[2] - xx[1]) / (xx[1] - xx[0])) < 0.2 || Math.Abs((xx[2] - xx[1]) / (xx[1] - xx[0])) > 5.0)
                         {
                             double w = (xpt - xv[i]) / (xv[i + 1] - xv[i]);  // weighting factor
 
