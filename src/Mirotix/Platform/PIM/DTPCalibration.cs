@@ -95,7 +95,7 @@ namespace Mirotix.Platform.PIM
             doc.AppendChild(root);
 
             XmlElement versionNode = doc.CreateElement("Version");
-            versionNode.InnerText = Convert.ToString(Version);
+            versionNode.InnerText = Convert.ToString(LATEST_VERSION);
             root.AppendChild(versionNode);
             
             XmlElement sweepsNode = doc.CreateElement("SweepCals");
