@@ -241,7 +241,7 @@ namespace Mirotix.Platform.PIM
 			{
 				TxStep_kHz = 0.0;
 				RxStep_kHz = 0.0;
-				TxRange_kHz = new Range(TxRange_kHz.Start, TxRange_kHz.Start);
+				TxRange_kHz = TxRange_kHz == null ? null : new Range(TxRange_kHz.Start, TxRange_kHz.Start);
 				RxRange_kHz = new Range(rxStart_kHz, rxStart_kHz);
 			}
 			else
@@ -268,7 +268,7 @@ namespace Mirotix.Platform.PIM
 				// extend swept range to match
 				rxStart_kHz = Measurement.Product.GetRxFrequency_kHz(TxSweepID, TxFixed_kHz, txStart_kHz);
 				// calculate the number of receive steps
-				rxEnd_kHz = (double)((decimal)rxStart_kHz + Math.Floor((decimal)(rxEnd_kHz - rxStart_kHz) / (decimal)rxStep_kHz) * (decimal)rxStep_kHz);
+				rxEnd_kHz = (double)((decimal)rxStart_kHz + Math.Floor((decimal)(rxEnd_kHz - rxStart_kHz) / (decimal)RxStep_kHz) * (decimal)RxStep_kHz);
 				// calculate the end swept frequency for the sweep
 				double txEnd_kHz = Measurement.Product.GetTxSweptFrequency_kHz(TxSweepID, TxFixed_kHz, rxEnd_kHz);
 				// With a negative coefficient the swept Tx moves opposite to Rx, so the ends may
@@ -299,7 +299,7 @@ namespace Mirotix.Platform.PIM
 				if (TxFixed_kHz - TxRange_kHz.Start < TxRange_kHz.End - TxFixed_kHz)
 				{
 					// the swept range starts closest to the fixed freq - adjust it
-					while (TxFixed_kHz > sweptRange.Start - guardBand_kHz && sweptRange.Start <= sweptRange.End)
+					while (TxStep_kHz != 0.0 && TxFixed_kHz > sweptRange.Start - guardBand_kHz && sweptRange.Start <= sweptRange.End)
 					{
 						// make the swept range one step narrower
 						sweptRange.Start += TxStep_kHz;
@@ -307,15 +307,16 @@ namespace Mirotix.Platform.PIM
 				}
 				else
 				{
-					while (TxFixed_kHz < sweptRange.End + guardBand_kHz && sweptRange.End >= sweptRange.Start)
+					while (TxStep_kHz != 0.0 && TxFixed_kHz < sweptRange.End + guardBand_kHz && sweptRange.End >= sweptRange.Start)
 					{
 						// make the swept range one step narrower
 						sweptRange.End -= TxStep_kHz;
 					}
 				}
-				// The range is only left empty when no collision-free point remains; the exception
-				// carries that empty range.
-				if (sweptRange.Start > sweptRange.End)
+				// The exception is thrown when no collision-free point remains, including a
+				// single-point sweep with a zero step that lies within the guard band; it carries
+				// the resulting range.
+				if (sweptRange.Start > sweptRange.End || (TxStep_kHz == 0.0 && TxFixed_kHz > sweptRange.Start - guardBand_kHz && TxFixed_kHz < sweptRange.End + guardBand_kHz))
 				{
 					throw new TxRangeException(
 						string.Format("The tx range calculated ({0}) to avoid tx collisions with a guard band of {1} kHz from specified txFixed_kHz ({2}) and txRange_kHz ({3}) produces an empty sweep.",
@@ -712,8 +713,11 @@ namespace Mirotix.Platform.PIM
 			get
 			{
 				// Span divided by step counts the intervals, and the +1 counts both ends. A zero
-				// step divides by zero here, so single-point sweeps rely on an explicit point list
-				// or another override.
+				// span counts as a single point whatever the step.
+				if (this.Range_kHz.Span == 0)
+				{
+					return 1;
+				}
 				return (int)Math.Abs(this.Range_kHz.Span / this.Step_kHz) + 1;
 			}
 		}
