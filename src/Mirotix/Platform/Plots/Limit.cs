@@ -365,10 +365,10 @@ namespace Mirotix.Platform.Plots
 					if (!currentResult.Maximum.HasValue || !currentResult.Minimum.HasValue)
 						return null;
 
-					// Unlike the minimum and maximum cases, the RX powers are not passed to the
+					// As in the minimum and maximum cases, the RX powers are passed to the
 					// conversion here.
-					double maximum = UnitExtensions.Convert(YUnit, currentResult.Maximum.Value.Y, resultYUnit);
-					double minimum = UnitExtensions.Convert(YUnit, currentResult.Minimum.Value.Y, resultYUnit);
+					double maximum = UnitExtensions.Convert(YUnit, currentResult.Maximum.Value.Y, resultYUnit, p1_dBm, p2_dBm);
+					double minimum = UnitExtensions.Convert(YUnit, currentResult.Minimum.Value.Y, resultYUnit, p1_dBm, p2_dBm);
 
 					// Math.Abs makes a negative Tolerance give the same band. For example, Y1 = 10
 					// with Tolerance = -2 gives 8..12, so a trace from 9 to 11.5 passes.
@@ -385,8 +385,8 @@ namespace Mirotix.Platform.Plots
 					if (!currentResult.Maximum.HasValue || !currentResult.Minimum.HasValue)
 						return null;
 
-					double maximum = UnitExtensions.Convert(YUnit, currentResult.Maximum.Value.Y, resultYUnit);
-					double minimum = UnitExtensions.Convert(YUnit, currentResult.Minimum.Value.Y, resultYUnit);
+					double maximum = UnitExtensions.Convert(YUnit, currentResult.Maximum.Value.Y, resultYUnit, p1_dBm, p2_dBm);
+					double minimum = UnitExtensions.Convert(YUnit, currentResult.Minimum.Value.Y, resultYUnit, p1_dBm, p2_dBm);
 
 					// The comparison is strict, so a peak-to-peak span equal to Ripple fails. For
 					// example, max 3 and min 1 with Ripple 2 gives 2 < 2, which is false.
