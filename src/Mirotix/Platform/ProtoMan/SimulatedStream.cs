@@ -87,7 +87,21 @@ namespace Mirotix.Platform.ProtoMan
             {
                 m_connecting = false;
             }
-            m_socket.GetReadStream(m_mode).DataReceived -= OnDataReceived;
+            if (m_socket != null)
+            {
+                m_socket.GetReadStream(m_mode).DataReceived -= OnDataReceived;
+                if (m_mode == Mode.Server)
+                {
+                    lock (m_discoverable)
+                    {
+                        Socket waiting;
+                        if (m_discoverable.TryGetValue(m_host, out waiting) && waiting == m_socket)
+                        {
+                            m_discoverable.Remove(m_host);
+                        }
+                    }
+                }
+            }
             m_socket = null;
             OnClosed(EventArgs.Empty);
         }
