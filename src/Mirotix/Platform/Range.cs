@@ -234,7 +234,7 @@ namespace Mirotix.Platform
                 return m_end;
 
             if (m_step != 0)
-                return Math.Round((value - m_start)/m_step)*m_step + m_start;
+                return Math.Min(Math.Round((value - m_start)/m_step)*m_step + m_start, m_end);
 
             return value;
         }
