@@ -32,9 +32,9 @@ namespace Mirotix.Platform.Resources
             foreach (string path in paths)
             {
                 // Cuts the root and one separator, e.g. root C:\data turns C:\data\cal\a.xml into
-                // cal\a.xml; a root that already ends in a separator would lose one more
-                // character.
-                files.Add(path.Substring(m_root.Length + 1));
+                // cal\a.xml; a root that already ends in a separator, or an empty root, has
+                // nothing more cut.
+                files.Add(RelativePath(path));
             }
             return files;
         }
@@ -45,9 +45,21 @@ namespace Mirotix.Platform.Resources
             string[] paths = System.IO.Directory.GetDirectories(Path.Combine(m_root, directory));
             foreach (string path in paths)
             {
-                directories.Add(path.Substring(m_root.Length + 1));
+                directories.Add(RelativePath(path));
             }
             return directories;
+        }
+
+        private string RelativePath(string path)
+        {
+            int start = m_root.Length;
+            if (start > 0)
+            {
+                char last = m_root[start - 1];
+                if (last != Path.DirectorySeparatorChar && last != Path.AltDirectorySeparatorChar && last != Path.VolumeSeparatorChar)
+                    start++;
+            }
+            return path.Substring(start);
         }
 
         public Stream GetStream(string file, FileMode mode, FileAccess access)
