@@ -33,7 +33,7 @@ namespace Mirotix.Platform
             public byte wReserved;
         }
 
-        private static Regex InvalidFilenameChars = new Regex("[\\/:*?\"<>|]");
+        private static Regex InvalidFilenameChars = new Regex("[\\\\/:*?\"<>|]");
 
         private static int VER_SUITE_BACKOFFICE = 4;
         private static int VER_SUITE_BLADE = 1024;
