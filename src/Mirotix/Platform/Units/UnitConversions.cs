@@ -622,6 +622,10 @@ namespace Mirotix.Platform.Units
         }
       }
 
+      //A scalar value can't become a complex value
+      if (outputUnit == null)
+        return false;
+
       //Scalar units can convert within the same category
       if (outputUnit != null)
       {
