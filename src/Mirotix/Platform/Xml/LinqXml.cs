@@ -31,9 +31,9 @@ namespace Mirotix.Platform.Xml
           typeof(T) == typeof(DateTime?))
       {
         // Parsed with DateTimeStyles.RoundtripKind so a trailing "Z" or offset keeps its
-        // DateTimeKind rather than being shifted to local time. The null format provider means the
-        // current culture is used.
-        return (T)(object)DateTime.Parse(attribute.Value.Trim(), null, DateTimeStyles.RoundtripKind);
+        // DateTimeKind rather than being shifted to local time. The invariant culture is used as the
+        // format provider.
+        return (T)(object)DateTime.Parse(attribute.Value.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
       }
       else if (typeof(T) == typeof(TimeSpan) ||
                typeof(T) == typeof(TimeSpan?))
@@ -44,9 +44,10 @@ namespace Mirotix.Platform.Xml
       }
       else
       {
-        // Any other type goes through its TypeDescriptor converter on the trimmed text. A failed
-        // parse throws; TryConvert catches that and returns false.
-        return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFrom(attribute.Value.Trim());
+        // Any other type goes through its TypeDescriptor converter on the trimmed text, in the
+        // invariant culture that XAttribute writes numbers in. A failed parse throws; TryConvert
+        // catches that and returns false.
+        return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(attribute.Value.Trim());
       }
     }
 
@@ -120,7 +121,7 @@ namespace Mirotix.Platform.Xml
       {
         throw new ArgumentNullException("XML element value does not exist");
       }
-      return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFrom(element.Value.Trim());
+      return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(element.Value.Trim());
     }
 
     public static bool TryConvert<T>(this XElement element, out T t)
