@@ -79,6 +79,10 @@ namespace Mirotix.Shared.Report.Original
                     {
                         order = 9;
                     }
+                    else
+                    {
+                        order = 3;
+                    }
                 }
 
                 Test test = new Test(
