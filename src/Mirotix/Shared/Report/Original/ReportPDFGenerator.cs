@@ -362,7 +362,7 @@ namespace Mirotix.Shared.Report.Original
                             Chunk chunkLocation = new Chunk(string.Format("\n{0}\n{1}", result.Location.Latitude, result.Location.Longitude), footerFont2);
                             // The coordinates are joined with an encoded comma (%2C) as a single
                             // query value.
-                            chunkLocation.SetAction(new PdfAction(string.Format("http://maps.google.com/?q={0}%2C{1}", result.Location.Latitude, result.Location.Longitude)));
+                            chunkLocation.SetAction(new PdfAction(string.Format(CultureInfo.InvariantCulture, "http://maps.google.com/?q={0}%2C{1}", result.Location.Latitude, result.Location.Longitude)));
                             phraseDescription.Add(chunkLocation);
                         }
 
