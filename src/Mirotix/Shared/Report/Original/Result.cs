@@ -20,6 +20,7 @@ namespace Mirotix.Shared.Report.Original
         {
             Tx1Enabled = true;
             Tx2Enabled = true;
+            Tags = new List<String>();
         }
 
         /// <summary>
