@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Globalization;
 
 using System.Text;
 
@@ -25,11 +26,12 @@ namespace Mirotix.Shared.Report.Version1.Plotting
 
                     foreach (PointD point in trace.Points)
                     {
-                        csvString.Append(String.Format("{0:0.00},{1:0.00}\n", point.X, point.Y));
+                        csvString.Append(String.Format(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00}\n", point.X, point.Y));
                     }
                 }
             }
 
+            if (plot.RightYAxis != null)
             foreach (Trace trace in plot.RightYAxis.Traces)
             {
                 if (trace.Points.Count > 0)
@@ -38,7 +40,7 @@ namespace Mirotix.Shared.Report.Version1.Plotting
 
                     foreach (PointD point in trace.Points)
                     {
-                        csvString.Append(String.Format("{0:0.00},{1:0.00}\n", point.X, point.Y));
+                        csvString.Append(String.Format(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00}\n", point.X, point.Y));
                     }
                 }
             }
