@@ -24,8 +24,8 @@ namespace Mirotix.Shared.Report.Version1
 		internal const string LOGO_FILENAME = "ContractorLogo.png";
 
 		/// <summary>
-		/// Asset names carry a one-second timestamp with a single-letter AM/PM marker, so two
-		/// assets of the same kind made within one second get the same name.
+		/// Asset names carry a one-second timestamp with a single-letter AM/PM marker; when two
+		/// assets of the same kind are made within one second, a numbered suffix keeps them apart.
 		/// </summary>
 		internal const string AssetFilenameFormat = "{0}_{1:yyyyMMMdd_hhmmsst}.{2}";
 
@@ -116,10 +116,10 @@ namespace Mirotix.Shared.Report.Version1
 			{
 				throw new DirectoryNotFoundException(string.Format("Reports: Could not find open directory \"{0}\"", OpenDirectory ?? ""));
 			}
-			string assetFilename = string.Format(AssetFilenameFormat, "image", DateTime.Now, extension);
+			string assetFilename = GetFreeAssetBase("image", DateTime.Now, extension) + "." + extension;
 			string newImagePath = Path.Combine(OpenDirectory, assetFilename);
-			// File.Copy and File.Move throw if a file of the same name already exists, which can
-			// happen for two images added within the same second.
+			// File.Copy and File.Move throw if a file of the same name already exists, so a free
+			// name is chosen above.
 			if (copy)
 			{
 				File.Copy(path, newImagePath);
@@ -150,7 +150,7 @@ namespace Mirotix.Shared.Report.Version1
 			{
 				throw new DirectoryNotFoundException(string.Format("Reports: Could not find open directory \"{0}\"", OpenDirectory ?? ""));
 			}
-			string assetFilename = string.Format(AssetFilenameFormat, "image", DateTime.Now, ext);
+			string assetFilename = GetFreeAssetBase("image", DateTime.Now, ext) + "." + ext;
 			string newImagePath = Path.Combine(OpenDirectory, assetFilename);
 			using (Stream newStream = new FileStream(newImagePath, FileMode.Create))
 			{
@@ -171,8 +171,9 @@ namespace Mirotix.Shared.Report.Version1
 			// One timestamp is used for both names so the PNG and CSV differ only by extension,
 			// which the merge code relies on to find the CSV.
 			DateTime time0 = DateTime.Now;
-			string pngFilename = string.Format(AssetFilenameFormat, "plot", time0, "png");
-			string csvFilename = string.Format(AssetFilenameFormat, "plot", time0, "csv");
+			string plotBase = GetFreeAssetBase("plot", time0, "png", "csv");
+			string pngFilename = plotBase + ".png";
+			string csvFilename = plotBase + ".csv";
 			DeviceDetail deviceDetail = GetDeviceDetail(serialNumber, model, softwareVersions, calibrationDueDate);
 			State uniqueState = GetUniqueState(state);
 			PlotImage img = new PlotImage { DeviceDetail = deviceDetail, State = uniqueState, Tags = tags, Location = location, Time = time, Comment = comment, Filename = pngFilename, CSVFilename = csvFilename, PlotData = plotData, Mode = mode };
@@ -258,6 +259,22 @@ namespace Mirotix.Shared.Report.Version1
 			}
 			States.Add(s);
 			return s;
+		}
+
+		/// <summary>
+		/// Gets an asset base name for the given time that is not yet taken with any of the given extensions.
+		/// </summary>
+		private string GetFreeAssetBase(string prefix, DateTime time, params string[] extensions)
+		{
+			string baseName = Path.GetFileNameWithoutExtension(string.Format(AssetFilenameFormat, prefix, time, "x"));
+			string name = baseName;
+			int i = 0;
+			while (Directory.Exists(OpenDirectory) && extensions.Any(e => File.Exists(Path.Combine(OpenDirectory, name + "." + e))))
+			{
+				++i;
+				name = baseName + "_" + i;
+			}
+			return name;
 		}
 
 		/// <summary>
@@ -500,6 +517,10 @@ namespace Mirotix.Shared.Report.Version1
 						catch { }
 					}
 					asset.Filename = (newFilename + ext);
+					if (asset is PlotImage)
+					{
+						((PlotImage)asset).CSVFilename = newFilename + ".csv";
+					}
 				}
 				Reports.First().Items.Add(item);
 			}
