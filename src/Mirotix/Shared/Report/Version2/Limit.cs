@@ -110,7 +110,7 @@ namespace Mirotix.Shared.Report.Version2 {
                 case LimitType.Maximum:
                     return this.Reference.HasValue;
                 case LimitType.Ripple:
-                    return this.Tolerance.HasValue;
+                    return this.Ripple.HasValue;
                 case LimitType.Tolerance:
                     return this.Reference.HasValue && this.Tolerance.HasValue;
                 default:
