@@ -233,7 +233,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
                      if (plot != null)
                      {
                         var plotTable = style.CreateTable(columnWeights);
-                        var rows = 1;
+                        var rows = 2;
 
                         if (!String.IsNullOrWhiteSpace(plot.Comment))
                            rows++;
