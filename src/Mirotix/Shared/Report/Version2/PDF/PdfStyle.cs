@@ -220,8 +220,8 @@ namespace Mirotix.Shared.Report.Version2.PDF
 
     /// <summary>
     /// Throws when widths are given and their count differs from the column count. The title row,
-    /// if any, and the grey header row are added here, but only the last of these rows is repeated
-    /// as a header on later pages.
+    /// if any, and the grey header row are added here, and both are repeated as a header on later
+    /// pages.
     /// </summary>
     public PdfPTable CreateTable(string title, object[] columns, float[] relativeWidths = null)
     {
@@ -274,7 +274,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
         table.AddCell(cell);
       }
 
-      table.HeaderRows = 1;
+      table.HeaderRows = string.IsNullOrWhiteSpace(title) ? 1 : 2;
 
       return table;
     }
@@ -437,9 +437,9 @@ namespace Mirotix.Shared.Report.Version2.PDF
         phrase.Add(Chunk.Newline);
 
         // The shown coordinates use the N6 format with the document culture, but the map query
-        // uses plain ToString, so the two may be formatted differently.
+        // uses the invariant culture, so the two may be formatted differently.
         Chunk link = new Chunk(string.Format("({0:N6},{1:N6})", location.Latitude, location.Longitude), Subscript);
-        link.SetAction(new PdfAction(string.Format("http://maps.google.com/?q={0}%2C{1}", location.Latitude, location.Longitude)));
+        link.SetAction(new PdfAction(string.Format(CultureInfo.InvariantCulture, "http://maps.google.com/?q={0}%2C{1}", location.Latitude, location.Longitude)));
 
         phrase.Add(link);
       }
