@@ -180,12 +180,12 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 						if (!maxFreq.HasValue || state.F2_kHz.FirstOrDefault().End > maxFreq.Value)
 							maxFreq = state.F2_kHz.FirstOrDefault().End;
 
-						// The first test always seeds the maximum, even when its power is null;
-						// the HasValue check guards only later comparisons.
+						// A test whose power is null leaves the maximum unset, so a later test
+						// seeds it; the HasValue check guards the comparisons.
 						if (!maxTx1Dbm.HasValue || (state.P1SP_dBm.HasValue && state.P1SP_dBm.Value > maxTx1Dbm.Value))
-							maxTx1Dbm = state.P1SP_dBm.Value;
+							maxTx1Dbm = state.P1SP_dBm;
 						if (!maxTx2Dbm.HasValue || (state.P2SP_dBm.HasValue && state.P2SP_dBm.Value > maxTx2Dbm.Value))
-							maxTx2Dbm = state.P2SP_dBm.Value;
+							maxTx2Dbm = state.P2SP_dBm;
 
 						if (!lowestOrder.HasValue || state.Product.Order < lowestOrder.Value)
 							lowestOrder = state.Product.Order;
@@ -216,7 +216,7 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 				var tx1Max = m_sf.FormatPower(maxTx1Dbm, Unit.dBm, Mirotix.Shared.TestType.PIM, Unit.dBm, true);
 				var tx2Max = m_sf.FormatPower(maxTx2Dbm, Unit.dBm, Mirotix.Shared.TestType.PIM, Unit.dBm, true);
 				var loPimOrder = lowestOrder.HasValue ? lowestOrder.Value.ToString() : "---";
-				var peakPim = m_sf.FormatPim(peakLevel.Value, Unit.dBm, maxState, Unit.dBm, true, maxResult);
+				var peakPim = m_sf.FormatPim(peakLevel, Unit.dBm, maxState, Unit.dBm, true, maxResult);
 
 				// Output Summary Table
 				var sumNoOfStepsPhrase = new Phrase(m_sf.T("Report_NumberOfTestSteps"), m_style.TH);
