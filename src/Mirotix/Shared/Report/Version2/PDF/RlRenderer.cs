@@ -33,9 +33,11 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 		protected override object[] GetStateData(State state, PdfStyle style, StringFormatter sf, Limit limit, HashSet<Unit> limitUnits, object[] columns) {
 			var data = new List<object>();
 
-			// Without limits a single sweep-range cell is produced, with neither band nor
+			// Without limits the row holds the band, when shown, and the sweep range, with no
 			// threshold.
 			if (state.Limits.Count == 0) {
+				if (ShowBandColumn(state))
+					data.Add(state.Band);
 				data.Add(sf.FormatRxFrequency(null, state, null));
 			} else {
 				if (ShowBandColumn(state))
