@@ -165,6 +165,10 @@ namespace Mirotix.Shared.Report.Version2.PDF
             if (!pMax.HasValue)
             {
                 // Time, peak RL
+                if (lResult == null)
+                {
+                    return new object[] { sf.FormatDateTime(test.Time, " "), string.Empty };
+                }
                 return new object[] { sf.FormatDateTime(test.Time, " "), $"{sf.FormatRefCo(lMax, lResult.Unit, state.TestType, lResult.Unit, true)}\n{sf.FormatDistance(lMax)}" };
             }
             else if (!lMax.HasValue)
@@ -216,8 +220,8 @@ namespace Mirotix.Shared.Report.Version2.PDF
         }
 
         /// <summary>
-        /// Reuses the portrait cells: result[0] is the time, result[1] and result[2] the peak
-        /// values.
+        /// Reuses the portrait cells: result[0] is the time, the remaining cells the peak values
+        /// that the run has.
         /// </summary>
         protected override object[,] GetTestData_Landscape(State state, PdfStyle style, StringFormatter sf, Test test, object[] columns)
         {
@@ -225,10 +229,13 @@ namespace Mirotix.Shared.Report.Version2.PDF
             TestResult pResult = test.Results.FirstOrDefault(r => r.MeasurementType == MeasurementType.Power);
             TestResult lResult = test.Results.FirstOrDefault(r => r.MeasurementType == MeasurementType.LossGain);
             var result = GetTestData(state, style, sf, test, columns);
+            PointD? pMax = pResult?.Maximum;
 
-            // result[2] only exists when the run has both power and loss/gain results; with fewer
-            // cells the indexer throws.
-            var data = new List<object>() { result[0], state.Band, sf.FormatToneFrequencies(state, "\n"), sf.FormatPowerSetpoints(state, pResult.Unit, "\n"), sf.FormatRxFrequency(null, state, "\n"), sf.FormatVelocityFactor(state.VF), sf.FormatDistance(state), result[1], result[2] };
+            // result[2] only exists when the run has both power and loss/gain results; otherwise
+            // the missing peak is left empty.
+            var peakPim = pMax.HasValue ? result[1] : string.Empty;
+            var peakRl = pMax.HasValue ? (result.Length > 2 ? result[2] : string.Empty) : result[1];
+            var data = new List<object>() { result[0], state.Band, sf.FormatToneFrequencies(state, "\n"), sf.FormatPowerSetpoints(state, pResult != null ? pResult.Unit : Unit.dBm, "\n"), sf.FormatRxFrequency(null, state, "\n"), sf.FormatVelocityFactor(state.VF), sf.FormatDistance(state), peakPim, peakRl };
 
             if (!state.VF.HasValue)
             {
