@@ -118,10 +118,9 @@ namespace Mirotix.Shared.Report.Version2
                         foreach (var trace in plotData.Traces)
                         {
                             var maximum = trace.Maximum;
-                            // Keeps the trace maximum with the highest Y, but a trace with no
-                            // maximum resets the running value, so it wins and later traces start
-                            // over. For example, peaks -90, none, -95 end at -95.
-                            if (!testResult.Maximum.HasValue || !maximum.HasValue || maximum.Value.Y > testResult.Maximum.Value.Y) testResult.Maximum = maximum;
+                            // Keeps the trace maximum with the highest Y; a trace with no
+                            // maximum is skipped. For example, peaks -90, none, -95 end at -90.
+                            if (maximum.HasValue && (!testResult.Maximum.HasValue || maximum.Value.Y > testResult.Maximum.Value.Y)) testResult.Maximum = maximum;
                         }
                     }
                     // Pass is judged only against the first limit and only when it has a
