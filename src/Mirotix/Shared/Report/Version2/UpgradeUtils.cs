@@ -127,12 +127,12 @@ namespace Mirotix.Shared.Report.Version2 {
 
 				Unit xUnit;
 				if (measurementType == Mirotix.Platform.MeasurementType.DTF || measurementType == Mirotix.Platform.MeasurementType.DTP) {
-					// Guesses feet or metres by which of distance_m, read as feet or converted to
-					// metres, lies nearer the last X. With no distance both compare against 0. An
+					// Guesses feet or metres by which of distance_m, read as metres or converted to
+					// feet, lies nearer the last X. With no distance both compare against 0. An
 					// empty trace gives X of 0.
 					var lastFreq_Mhz = trace.Points.LastOrDefault().X;
-					var feet = distance_m ?? 0;
-					var meter = Unit.ft.Convert(feet, Unit.m);
+					var meter = distance_m ?? 0;
+					var feet = Unit.ft.Convert(meter, Unit.m);
 					var feetDist = Math.Abs(lastFreq_Mhz - feet);
 					var meterDist = Math.Abs(lastFreq_Mhz - meter);
 					xUnit = feetDist <= meterDist ? Unit.ft : Unit.m;
