@@ -62,7 +62,7 @@ namespace SpectralAnalysis.Processing
       // unsubscribes from another thread waits until the loop ends.
       lock (m_observers)
       {
-        foreach (IObserver<T> observer in m_observers)
+        foreach (IObserver<T> observer in m_observers.ToArray())
         {
           observer.OnError(error);
         }
@@ -77,7 +77,7 @@ namespace SpectralAnalysis.Processing
       Value = value;
       lock (m_observers)
       { 
-        foreach (IObserver<T> observer in m_observers)
+        foreach (IObserver<T> observer in m_observers.ToArray())
         {
           observer.OnNext(value);
         }
