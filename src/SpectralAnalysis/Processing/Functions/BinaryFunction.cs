@@ -143,7 +143,7 @@ namespace SpectralAnalysis.Processing.Functions
     public static BinarySourceCompatibility DetermineCompatibility(TraceData traceA, TraceData traceB)
     {
       if (traceA == null || traceB == null ||
-        (traceA.Type != traceB.Type && (!traceA.XUnit.CanConvert(traceB.XUnit) || !IsMathCompatible(traceA.YUnit, traceB.YUnit))))
+        !traceA.XUnit.CanConvert(traceB.XUnit) || !IsMathCompatible(traceA.YUnit, traceB.YUnit))
       {
         return BinarySourceCompatibility.Nill;
       }
