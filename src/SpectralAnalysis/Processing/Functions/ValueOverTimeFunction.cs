@@ -25,10 +25,13 @@ namespace SpectralAnalysis.Processing.Functions
             get { return m_maxBufferSize; }
             set
             {
-                m_maxBufferSize = value;
-                // Shrinking the size trims the oldest points at once. This call does not take the
-                // lock used by Process.
-                TrimToBufferSize();
+                lock (m_points)
+                {
+                    m_maxBufferSize = value;
+                    // Shrinking the size trims the oldest points at once. This call takes the
+                    // lock used by Process.
+                    TrimToBufferSize();
+                }
             }
         }
 
