@@ -301,7 +301,8 @@ namespace IVAApp
                     {
                         // An invalid stop is not sent to the model; the model's end is kept.
                         double stop_kHz = StopFrequencyValidator.IsValid ? m_stopFrequency_kHz : Model.Range_kHz.End;
-                        Model.Range_kHz = new Mirotix.Platform.Range(value_kHz, stop_kHz);
+                        if (value_kHz < stop_kHz)
+                            Model.Range_kHz = new Mirotix.Platform.Range(value_kHz, stop_kHz);
                     }
                 }
             }
@@ -322,7 +323,8 @@ namespace IVAApp
                     if (StopFrequencyValidator.IsValid)
                     {
                         double start_kHz = StartFrequencyValidator.IsValid ? m_startFrequency_kHz : Model.Range_kHz.Start;
-                        Model.Range_kHz = new Mirotix.Platform.Range(start_kHz, value_kHz);
+                        if (start_kHz < value_kHz)
+                            Model.Range_kHz = new Mirotix.Platform.Range(start_kHz, value_kHz);
                     }
                 }
             }
