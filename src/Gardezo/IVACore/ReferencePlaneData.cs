@@ -164,7 +164,7 @@ namespace Gardezo.IVACore
             // A file of another version is ignored, leaving the current data untouched.
             if (version != Version) return;
             // The stored date is converted to UTC to match the UTC times compared in Validate.
-            CalDate = DateTime.Parse(root.Attribute("calDate").Value).ToUniversalTime();
+            CalDate = DateTime.Parse(root.Attribute("calDate").Value, CultureInfo.InvariantCulture).ToUniversalTime();
             var temperatureAttribute = root.Attribute("temperature");
             // Files without a temperature attribute fall back to 28.
             Temperature = temperatureAttribute != null ? Convert.ToInt32(temperatureAttribute.Value) : 28;

@@ -104,7 +104,7 @@ namespace Mirotix.Shared.Report.Version2 {
             element.TryAdd("DUTSerialNumber", this.DUTSerialNumber);
             // Written to the minute in UTC, so seconds are dropped and a report saved and reloaded
             // loses them.
-            element.TryAdd("Date", this.Date.HasValue ? this.Date.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm") : null);
+            element.TryAdd("Date", this.Date.HasValue ? this.Date.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) : null);
             return element;
         }
         /// <summary>

@@ -97,7 +97,7 @@ namespace Mirotix.Shared.Report.Version2
 
             // Stored to the minute in UTC, so seconds are lost on a round trip. An unspecified
             // Kind is treated as local by ToUniversalTime.
-            element.TryAdd("Time", Time == null ? null : Time.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm"));
+            element.TryAdd("Time", Time == null ? null : Time.Value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture));
             element.TryAdd("Location", Location);
             element.TryAdd("Comment", Comment);
 
