@@ -141,6 +141,10 @@ namespace IVAApp.Tests.App
             nvm.ClearCommand.Execute(null);
             Assert.DoesNotContain(Nm.Notifications, x => x.IsClearable);
             Assert.DoesNotContain(nvm.Notifications, x => x.Summary == message);
+            // a time not marked as UTC is shown as UTC
+            var unmarked = new NotificationViewModel(new Notification("unmarked", new DateTime(2024, 1, 2, 3, 4, 0), NotificationType.Error, "t", "s", null)).Created;
+            Assert.StartsWith("2024-01-02", unmarked);
+            Assert.EndsWith("(UTC)", unmarked);
         }
 
         [Fact]
@@ -261,6 +265,47 @@ namespace IVAApp.Tests.App
             }
             Assert.Equal(AppResources.FeatureManager.LatestFeatures, features);
             Assert.Contains("Newtonsoft.Json", legal);
+
+            // the program's own version lists the features that came with it
+            var before = Mirotix.Platform.SoftwareInfo.Assembly;
+            Mirotix.Platform.SoftwareInfo.Assembly = typeof(FeatureManager).Assembly;
+            try
+            {
+                Assert.Equal(FeatureInfo.All.Keys.Where(f => f.GetInfo().FirstVersion == new Version(1, 6, 0)), new FeatureManager().LatestFeatures);
+            }
+            finally { Mirotix.Platform.SoftwareInfo.Assembly = before; }
+        }
+
+        [Fact]
+        public void Repository_Version2MaximumLimit_StaysLevelAfterTheRootIsRestamped()
+        {
+            string file = Path.Combine(Home, "v2-" + Guid.NewGuid().ToString("N") + ".db");
+            var state = new UserStateModel();
+            state.Stimulus = new StimulusModel(state);
+            var limit = new Mirotix.Platform.Plots.Limit(ConfigurationManager.NewId()) { Type = Mirotix.Platform.Plots.LimitType.Maximum, Label = "old", X1 = 1, X2 = 2, Y1 = -10, Y2 = -20, XUnit = Mirotix.Platform.Units.Unit.GHz, YUnit = Mirotix.Platform.Units.Unit.dB };
+            state.AddLimit(limit);
+            using (var repo = new Repository(file, false)) { repo.PutLimit(limit); repo.PutStimulus(state.Stimulus); repo.PutUserState(state); repo.UserState = state.Id; }
+            using (var store = new Store(file, false))
+                store.Put("root", new JObject(new JProperty("version", 2), new JProperty("appState", null), new JProperty("state", state.Id), new JProperty("notifications", new JArray())));
+            using (var repo = new Repository(file, false)) { repo.GetUserState(Cm.AppState, repo.UserState); repo.ClearNotifications(); }
+            using (var repo = new Repository(file, true))
+            {
+                Assert.Equal(Repository.LATEST_VERSION, repo.Version);
+                Assert.Equal(-10, repo.GetUserState(Cm.AppState, repo.UserState).Limits.Single().Y2);
+            }
+        }
+
+        [Fact]
+        public void LimitDecorator_Disposed_LeavesThePlot_AndALimitTypeChangeDoesNotThrow()
+        {
+            var plot = new OxyPlot.PlotModel();
+            var decorator = new OxyPlotDecorator(plot, "x", "y");
+            var limit = new Mirotix.Platform.Plots.Limit("review-limit") { Type = Mirotix.Platform.Plots.LimitType.Maximum, XUnit = Mirotix.Platform.Units.Unit.kHz, YUnit = Mirotix.Platform.Units.Unit.dB, X1 = 600000, X2 = 700000, Y1 = -10, Y2 = -10 };
+            decorator.BindLimitResult(new Mirotix.Platform.Plots.LimitResult(limit));
+            Assert.NotEmpty(plot.Annotations);
+            decorator.Dispose();
+            Assert.Empty(plot.Annotations);
+            limit.Type = Mirotix.Platform.Plots.LimitType.Minimum;
         }
     }
 }

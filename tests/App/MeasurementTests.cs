@@ -120,6 +120,12 @@ namespace IVAApp.Tests.App
             Assert.Equal(1100000.0, Trace.Range_kHz.Start, 3);
             Assert.Equal(2100000.0, Trace.Range_kHz.End, 3);
             Assert.Equal(Units.Convert(unit, 1100000, Unit.kHz), Ch.StartFrequency, 6);
+            // a start past the range's end while the typed stop is refused leaves the range in order
+            Ch.StopFrequency = Units.Convert(unit, 3000000, Unit.kHz);
+            Ch.StartFrequency = Units.Convert(unit, 2200000, Unit.kHz);
+            Assert.Equal(2100000.0, Ch.Model.Range_kHz.End, 3);
+            Assert.True(Ch.Model.Range_kHz.Start < Ch.Model.Range_kHz.End);
+            Assert.True(Trace.Range_kHz.Start < Trace.Range_kHz.End);
         }
 
         [Fact]
@@ -325,6 +331,34 @@ namespace IVAApp.Tests.App
             Assert.False(vm.ToggleTriggerStateCommand.CanExecute(null));
             Trace.ClearTraceMath();
             Assert.False(Tr.IsConfigurationFeatureLocked);
+        }
+
+        [Fact]
+        public void Limit_InVswr_IsRecordedInTheTraceFormat()
+        {
+            var page = AppResources.LimitsViewModel;
+            page.AddCommand.Execute(null);
+            var limit = page.SelectedLimit;
+            try
+            {
+                Trace.Type = MeasurementType.ReturnLoss;
+                Trace.Format = Unit.dB;
+                limit.Model.YUnit = Unit.VSWR;
+                limit.Y1 = 1.5;     // a reflection of 0.2: -13.98 dB
+                Assert.Single(Tr.LimitsConfigurationVM.Limits, l => l.Model == limit.Model).IsSelected = true;
+                Tr.LimitsConfigurationVM.ApplyCommand.Execute(null);
+                Sweep(MeasurementType.ReturnLoss);
+                AppResources.ReportModel.Clear();
+                vm.RecordCommand.Execute(null);
+                var bundle = AppResources.ReportModel.Bundle;
+                var test = (Mirotix.Shared.Report.Version2.Test)bundle.Report.Items.Single();
+                Assert.Equal(-13.98, bundle.FindState(test.StateId).Limits.Single().Reference.Value, 2);
+            }
+            finally
+            {
+                page.SelectedLimit = limit;
+                page.RemoveCommand.Execute(null);
+            }
         }
 
         [Fact]

@@ -326,6 +326,11 @@ namespace IVAApp.Tests.App
                 Assert.Equal("T-Renamed", trace.Tags.Single());
                 Assert.DoesNotContain("T-Trace", Cm.UserState.Tagset);
                 Assert.Equal("T-Renamed", Report.Items.Single().Tags.Single().Tag);
+                // renamed to its own name, the tag stays where it was
+                tags.SelectedTag = tags.Tags.First(t => t.Tag == "T-Renamed");
+                Assert.True(Task.Run(() => tags.EditTagCommand.Execute(null)).Wait(10000));
+                Assert.Equal("T-Renamed", trace.Tags.Single());
+                Assert.Equal("T-Renamed", Report.Items.Single().Tags.Single().Tag);
 
                 tags.SelectedTag = tags.Tags.First(t => t.Tag == "T-Channel");
                 tags.RemoveTagCommand.Execute(null);

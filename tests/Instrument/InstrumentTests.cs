@@ -70,7 +70,11 @@ namespace IVAApp.Tests.Instrument
         {
             var tx = m_fx.Connect(SimulationFixture.Cable);
             var rx = m_fx.Connect(SimulationFixture.Jumper);
+            var adc = new ADCParams();
+            rx.ADCParams = adc;
             var progress = await new FilterAlignment(tx, rx).Start(tx.Configuration.Reflectometer.ADC, null, CancellationToken.None).ToList();
+            // the receiver's own ADC settings are back before the caller's next step
+            Assert.Same(adc, rx.ADCParams);
             Assert.Equal(Enumerable.Range(1, 10).Select(i => i * 10.0), progress.Select(p => Math.Round(p.Percentage, 6)).Distinct());
             var last = progress.Last();
             Assert.InRange(last.Offset, last.MinOffset, last.MaxOffset);
@@ -97,6 +101,9 @@ namespace IVAApp.Tests.Instrument
             Assert.Throws<ArgumentException>(() => iva.Transometer.SetupMeasurementSweep(false, band, new List<AbstractIVA>(), 15));
             var mixed = new List<PowerMeasurement> { new PowerMeasurement("cw", new Range(1e6, 1.1e6)) { Type = PowerMeasurementType.CW }, new PowerMeasurement("mod", new Range(2e6, 2.1e6)) { Type = PowerMeasurementType.Modulated } };
             Assert.Throws<Exception>(() => iva.Spectrometer.SetupMeasurementSweep(false, band, 101, false, mixed));
+            // a zero-span CW sweep of many points is set up, not stepped through for ever
+            var cw = new List<PowerMeasurement> { mixed[0] };
+            Assert.True(Task.Run(() => iva.Spectrometer.SetupMeasurementSweep(false, new Range(1.05e6, 1.05e6), 101, false, cw)).Wait(5000));
         }
 
         [Fact]

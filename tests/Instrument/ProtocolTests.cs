@@ -61,6 +61,53 @@ namespace IVAApp.Tests.Instrument
             var client = ProtoManFactory.CreateClient("Stream=simulated;Host=tinstr-old");
             Assert.Equal(0x83, Assert.Throws<VersionException>(() => client.Open()).Version);
             Assert.False(client.IsOpen());
+            // closing the refused client, or a server that no client reached, is safe and withdraws the host
+            client.Close();
+            var unpaired = new SimulatedStream(new ConnectionParameters("Host=tinstr-none"));
+            unpaired.Open();
+            unpaired.Close();
+            var server = new SimulatedStream(new ConnectionParameters("Host=tinstr-closed"));
+            server.Accept();
+            server.Close();
+            Assert.DoesNotContain("tinstr-closed", SimulatedStream.GetDiscoverableHosts());
+        }
+
+        private class StrayReplyDevice : ProtoManDevice
+        {
+            public void SendStraySerialNumber(string serial) { GetSerialNumberReturn(serial); }
+        }
+
+        [Fact]
+        public void AStrayReplyIsReportedOnceAndTheNextRequestWaitsForItsOwnReply()
+        {
+            var device = ProtoManFactory.CreateServer<StrayReplyDevice>("Stream=simulated;Host=tinstr-stray");
+            var accept = Task.Run(() => device.Accept());
+            WaitForHost("tinstr-stray");
+            var client = ProtoManFactory.CreateClient("Stream=simulated;Host=tinstr-stray");
+            try
+            {
+                client.Open();
+                Assert.True(accept.Wait(5000));
+                Assert.Equal("iVA-SIM-0", client.GetPartNumber());
+                device.SendStraySerialNumber("STRAY");
+                Thread.Sleep(500);
+                Assert.ThrowsAny<System.Exception>(() => client.GetPartNumber());
+                Assert.Equal("iVA-SIM-0", client.GetPartNumber());
+            }
+            finally
+            {
+                client.Close();
+            }
+        }
+
+        [Fact]
+        public void Crc64TellsANonZeroBlockFromZeros()
+        {
+            var zeros = new Gardezo.IVACore.CRC64();
+            zeros.Update(new byte[9], 9);
+            var block = new Gardezo.IVACore.CRC64();
+            block.Update(new byte[] { 0xEA, 0xA5, 0xDA, 0x8D, 0x18, 0x41, 0x14, 0x01, 0x00 }, 9);
+            Assert.NotEqual(zeros.CRC, block.CRC);
         }
     }
 }

@@ -29,6 +29,10 @@ namespace IVAApp.Tests.Maths
             var result = estimator.GetRangeProfile(FreqkHz, Fault);
             Assert.Equal(10.0, result.DistanceToFault_m, 1);
             Assert.Equal(-20.0, result.MagnitudeOfFault_logMag, 1);
+            // a fault in the first bin is kept as found, not fitted against the far end
+            var edge = estimator.GetRangeProfile(FreqkHz, SimulatedSignals.ReflectionCoefficientVsFreq(FreqMHz, new[] { 0.0 }, new[] { -10.0 }, Vf));
+            Assert.Equal(0.0, edge.DistanceToFault_m, 1);
+            Assert.Equal(-10.0, edge.MagnitudeOfFault_logMag, 1);
 
             var pim = new PeriodogramEstimator(DataType.PIM, Vf, 50).GetRangeProfile(FreqkHz, SimulatedSignals.PIMVsFreq(FreqMHz, new[] { 12.0 }, new[] { -90.0 }, 50, Vf));
             Assert.Equal(12.0, pim.DistanceToFault_m, 1);
@@ -139,6 +143,11 @@ namespace IVAApp.Tests.Maths
             Assert.Equal(22, sink.Last.Points[200].Real, 9);
             b.OnNext(Scalar(2, Unit.MHz, Unit.dB, (300, 1), (400, 1)));
             Assert.Null(sink.Last);
+            // traces of one type whose units don't mix give no result rather than throwing
+            a.OnNext(Scalar(3, Unit.MHz, Unit.deg, (100, 10), (200, 20)));
+            b.OnNext(Scalar(3, Unit.MHz, Unit.dB, (100, -3), (200, -4)));
+            Assert.Equal(BinarySourceCompatibility.Nill, BinaryFunction.DetermineCompatibility(a.Value, b.Value));
+            Assert.Null(sink.Last);
         }
 
         [Fact]
@@ -180,6 +189,12 @@ namespace IVAApp.Tests.Maths
             upstream.OnNext(7);
             Assert.Equal(7, buffer.Value);
             Assert.Equal(new[] { 5, 7 }, relayed);
+
+            // an observer that unsubscribes while it is notified leaves the others theirs
+            IDisposable first = null;
+            first = buffer.Subscribe(System.Reactive.Observer.Create<int>(v => first.Dispose()));
+            upstream.OnNext(9);
+            Assert.Equal(new[] { 5, 7, 9 }, relayed);
         }
     }
 }

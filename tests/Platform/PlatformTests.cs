@@ -44,6 +44,7 @@ namespace IVAApp.Tests.Platform
             Assert.Equal("1.5:2", Range.Parse("1,5:2").ToString());
             Assert.Equal(new Range(5, 10, 3), range.Intersect(new Range(5, 20)));
             Assert.Equal(Range.Empty, range.Intersect(new Range(11, 20)));
+            Assert.Equal(10.0, new Range(0, 10, 6).GetClosestValueInRange(9.5));
         }
 
         [Fact]
@@ -133,6 +134,23 @@ namespace IVAApp.Tests.Platform
         }
 
         [Fact]
+        public void DbcLimitsJudgeADbmTraceWithTheCarrierPowers()
+        {
+            var tolerance = Make(LimitType.Tolerance, -57);
+            tolerance.YUnit = Unit.dBc;
+            tolerance.Tolerance = 3;
+            var result = new LimitResult(tolerance);
+            result.Update(Trace, Unit.MHz, Unit.dBm, 40, 40);
+            Assert.True(result.IsPassing);
+            var ripple = Make(LimitType.Ripple, 0);
+            ripple.YUnit = Unit.dBc;
+            ripple.Ripple = 7;
+            result = new LimitResult(ripple);
+            result.Update(Trace, Unit.MHz, Unit.dBm, 40, 40);
+            Assert.True(result.IsPassing);
+        }
+
+        [Fact]
         public void PassIsUndeterminedUntilTheTraceCoversTheLimit()
         {
             Assert.Null(Run(Make(LimitType.Maximum, -10, 100, 400)));
@@ -170,6 +188,21 @@ namespace IVAApp.Tests.Platform
             measured.Remove(OSLStandard.Load);
             Assert.Throws<ArgumentException>(() => RefCalUtilities.CalculateConstants(standards, measured));
         }
+
+        [Fact]
+        public void TablesOfTwoPointsOrOneColumnInterpolate()
+        {
+            var zero = new ComplexNumber(0, 0);
+            var refCal = RefCalUtilities.Interpolate(1.5, new List<double> { 1, 2 }, new List<RefCalConstants> { new RefCalConstants(zero, new ComplexNumber(1, 0), zero), new RefCalConstants(new ComplexNumber(0.2, 0), new ComplexNumber(3, 0), zero) });
+            Assert.Equal(0.1, refCal.A.Real, 9);
+            Assert.Equal(2.0, refCal.B.Real, 9);
+            var sixPort = SixPortUtilities.Interpolate(1.5, new List<double> { 1, 2 }, new List<SixPortConstants> { new SixPortConstants { Kpwr = 1 }, new SixPortConstants { Kpwr = 3 } });
+            Assert.Equal(2.0, sixPort.Kpwr, 9);
+            var rx = new Gardezo.IVACore.RxData();
+            rx.AddPoint(Gardezo.IVACommon.LOInjectionSide.Low, 1e6, -10, 1000);
+            rx.AddPoint(Gardezo.IVACommon.LOInjectionSide.Low, 1e6, -20, 100);
+            Assert.Equal(-15, rx.GetCalibratedPoint(Gardezo.IVACommon.LOInjectionSide.Low, 2e6, 550, null), 6);
+        }
     }
 
     public class PimProductTests
@@ -185,6 +218,20 @@ namespace IVAApp.Tests.Platform
             Assert.Equal(935, im3l.GetTxSweptFrequency_kHz(TransmitterID.Tx1, 960, 910));
             Assert.Equal(1920, Product.ByName("F2H2").GetRxFrequency_kHz(935, 960));
             Assert.Null(Product.ByOrderAndSide(4, ProductSide.Low));
+        }
+
+        [Fact]
+        public void SweepsKeepTheirGridAndSinglePoints()
+        {
+            Func<string, Measurement> measure = p => new Measurement(Product.ByName(p), default(FrontPort), default(FrontPort), default(RxSwitch));
+            Assert.Equal(1, new PIMSweep(TransmitterID.Tx2, measure("F1H2"), 1, 900, new Range(1800, 1800), 1).PointCount);
+            var im3 = new PIMSweep(TransmitterID.Tx1, measure("IM3L"), 4, 1000, new Range(800, 905), 10, null);
+            Assert.Equal(new Range(600, 808), im3.RxRange_kHz);
+            var harmonic = new PIMSweep(TransmitterID.Tx2, measure("F1H2"), 1, 900, new Range(950, 1000), 1, null);
+            Assert.True(System.Threading.Tasks.Task.Run(() => Assert.Throws<PIMSweep.TxRangeException>(() => harmonic.AvoidTxCollisions(100))).Wait(5000));
+            // exactly one guard band away is no collision
+            harmonic.AvoidTxCollisions(50);
+            Assert.Equal(new Range(950, 950), harmonic.TxRange_kHz);
         }
     }
 }

@@ -132,6 +132,32 @@ namespace IVAApp.Tests.Reports
             }
             AssertPdfHolds(P("production.pdf"), "PT-1", "SN-OLD", "935 MHz", "960 MHz", "43 dBm", "-104 dBm", "FAIL", "Stamp Co");
         }
+
+        [Fact]
+        public void ProductionTestReportOfAnEmptyReportShowsNoPeak()
+        {
+            var b = new Bundle(P("b"));
+            b.Report.TestName = "PT-0";
+            using (var stream = File.Create(P("production.pdf")))
+            {
+                new ProductionTestReport(b, b.Report, Orientation.Portrait, GB, "Europe/London", 2, null, Unit.s, Unit.MHz, Unit.m).Write(stream);
+            }
+            AssertPdfHolds(P("production.pdf"), "PT-0", "--- dBm", "PASS");
+        }
+
+        [Fact]
+        public async Task LandscapeSiteReportTakesAnUpgradedRtfTestWithoutPeaks()
+        {
+            var v1 = new V1.ReportBundle(P("v1"));
+            var plot = new V1.Plotting.Plot("p", new V1.Plotting.XAxis("F", "MHz"), new V1.Plotting.YAxis("PIM", "dBm", Color.Red, true), new V1.Plotting.YAxis("R", "dB", Color.Blue, true));
+            var state = new V1.State { Tx1FrequencyRange_kHz = new Mirotix.Platform.Range(935000, 935000), Tx2FrequencyRange_kHz = new Mirotix.Platform.Range(960000, 960000), RTFRange_m = 10 };
+            v1.AddPlot(v1.Reports[0], "SN-9", "iQA", "3.1", "2025-01-01", state, "DTP", Tags, null, Now, null, Bundle.CreatePlot(new List<PlotModel> { new PlotModel() }, 40, 30), plot);
+            v1.Save(P("v1.zip"), null);
+            var b = new Bundle(P("b"));
+            await b.OpenAsync(P("v1.zip"), () => Task.FromResult(true));
+            b.GenerateSiteTestReport(0, P("site.pdf"), Orientation.Landscape, GB, "Europe/London", 2, null, Unit.s, Unit.MHz, Unit.m);
+            Assert.True(File.Exists(P("site.pdf")));
+        }
     }
 
     public class UpgradeTests : ReportTest
@@ -170,6 +196,56 @@ namespace IVAApp.Tests.Reports
         }
 
         [Fact]
+        public async Task AVersion1PlotSavedUnderADecimalCommaUpgradesItsPoints()
+        {
+            var saved = System.Globalization.CultureInfo.CurrentCulture;
+            try
+            {
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                var v1 = new V1.ReportBundle(P("v1"));
+                var plot = new V1.Plotting.Plot("p", new V1.Plotting.XAxis("F", "MHz"), new V1.Plotting.YAxis("PIM", "dBm", Color.Red, true), new V1.Plotting.YAxis("R", "dB", Color.Blue, true));
+                var trace = new V1.Plotting.Trace("PIM", Color.Red);
+                for (int i = 0; i < 5; i++) trace.AddPoint(905.5 + i, -115.25 - i);
+                plot.LeftYAxis.AddTrace(trace);
+                v1.AddPlot(v1.Reports[0], "SN-9", "iQA", "3.1", "2025-01-01", new V1.State(), "Rx", Tags, null, Now, null, Bundle.CreatePlot(new List<PlotModel> { new PlotModel() }, 40, 30), plot);
+                v1.Save(P("v1.zip"), null);
+                var b = new Bundle(P("b"));
+                await b.OpenAsync(P("v1.zip"), () => Task.FromResult(true));
+                var points = b.FindPlotData(b.Report, b.Report.Items[0].ID).Traces[0].Data.Points;
+                Assert.Equal(905500, points.Keys[0]);
+                Assert.Equal(-115.25, points.Values[0].Real);
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = saved; }
+        }
+
+        [Fact]
+        public void Version1AssetsAddedWithinOneSecondKeepTheirOwnFiles()
+        {
+            var v1 = new V1.ReportBundle(P("v1"));
+            File.WriteAllBytes(P("a.png"), new byte[] { 1 });
+            var images = Enumerable.Range(0, 3).Select(i => v1.AddImage(v1.Reports[0], "SN", "iQA", "1", null, new V1.State(), Tags, null, Now, null, P("a.png"), true).Filename).ToList();
+            Assert.Equal(3, images.Distinct().Count());
+            Assert.All(images, n => Assert.True(File.Exists(Path.Combine(P("v1"), n))));
+            var plot = new V1.Plotting.Plot("p", new V1.Plotting.XAxis("F", "MHz"), new V1.Plotting.YAxis("PIM", "dBm", Color.Red, true), new V1.Plotting.YAxis("R", "dB", Color.Blue, true));
+            var plots = Enumerable.Range(0, 3).Select(i => v1.AddPlot(v1.Reports[0], "SN", "iQA", "1", null, new V1.State(), "Rx", Tags, null, Now, null, new byte[] { (byte)i }, plot)).ToList();
+            Assert.Equal(3, plots.Select(p => p.CSVFilename).Distinct().Count());
+        }
+
+        [Fact]
+        public void UpgradedPlotKeepsTheHighestPeakPastAnEmptyTrace()
+        {
+            var data = new PlotData();
+            foreach (var ys in new[] { new double[] { -95, -90 }, new double[0], new double[] { -99, -95 } })
+            {
+                var points = new SortedList<double, ComplexNumber>();
+                for (int i = 0; i < ys.Length; i++) points.Add(905000 + i, new ComplexNumber(ys[i], 0));
+                data.Traces.Add(new Mirotix.Platform.Plots.Trace(new TraceData(0, MT.Spectrum, Unit.kHz, Unit.dBm, points, true, true)));
+            }
+            var test = new Test(new State(TestType.Rx), new List<DeviceDetails>(), new V1.PlotImage { Mode = "Rx", Filename = "p.png" }, data);
+            Assert.Equal(-90, test.Results[0].Maximum.Value.Y);
+        }
+
+        [Fact]
         public void ReadCsvReadsTheExportedLayouts()
         {
             var csv = ",,,,,\nFrequency,Return Loss,Frequency,Return Loss,Time,Return Loss\n700.5,-20.1,2.4,-21.1,0,-22\n701.5,-20.2,2.5,-21.2,1,-23\n";
@@ -183,6 +259,11 @@ namespace IVAApp.Tests.Reports
             traces = UpgradeUtils.ReadCsv(csv, TestType.RTF, Unit.dBm, 10, null, null).Traces.Select(t => t.Data).ToList();
             Assert.Equal(new[] { MT.DTP, MT.DTF }, traces.Select(t => t.Type));
             Assert.Equal(new Unit?[] { Unit.dBm, Unit.dB }, traces.Select(t => t.YUnit));
+
+            // a trace whose last X is the distance in feet is in feet
+            csv = "PIM,,RL,\nDistance,PIM,Distance,RL\n0,-100,0,-20\n10,-110,32.81,-25\n";
+            traces = UpgradeUtils.ReadCsv(csv, TestType.RTF, Unit.dBm, 10, null, null).Traces.Select(t => t.Data).ToList();
+            Assert.Equal(new[] { Unit.m, Unit.ft }, traces.Select(t => t.XUnit));
         }
     }
 
@@ -216,6 +297,25 @@ namespace IVAApp.Tests.Reports
             Assert.Equal(5, read.Tests[0].Product);
             Assert.Equal(-107, read.Tests[0].PIMThreshold_dBm);
             Assert.Equal(-116.5, read.Tests[0].Results[0].PIMPeak_dBm);
+
+            // an order label other than fifth, seventh or ninth is third order
+            option = new Orig.BinaryIQAReportModel.OptionAndResult(935, 960, 910, "ThirdOrder", 43, 43, "dBm", -107);
+            option._testRecordList.Add(new Orig.BinaryIQAReportModel.OptionAndResult.TestRecord("rec2", Now, -120, -119.5m, "dBm", true));
+            old._optionAndResultsList[0] = option;
+            Assert.Equal(3, old.ToReportModel().Tests[0].Product);
+        }
+
+        [Fact]
+        public void ReadsAStoredReportDateWhateverTheCalendar()
+        {
+            var saved = System.Globalization.CultureInfo.CurrentCulture;
+            try
+            {
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+                var read = new Report(new System.Xml.Linq.XElement("Report", new System.Xml.Linq.XElement("Items"), new System.Xml.Linq.XAttribute("Date", "2024-05-06 07:08")));
+                Assert.Equal(Now, read.Date);
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = saved; }
         }
 
         /// <summary>Writes the type and assembly names of the legacy iQA program.</summary>
