@@ -353,8 +353,8 @@ namespace IVAApp
         /// </summary>
         public void UpdatePlot(OxyPlot.PlotModel plotModel, PlotData plotData)
         {
-            var ativities = new List<OxyPlot.PlotModel> { plotModel };
-            Bundle.UpdateAssets(Bundle.Report, Item.ID, ativities, plotData);
+            var plots = new List<OxyPlot.PlotModel> { plotModel };
+            Bundle.UpdateAssets(Bundle.Report, Item.ID, plots, plotData);
 
             if (Item.Assets.ContainsKey("Plot"))
             {

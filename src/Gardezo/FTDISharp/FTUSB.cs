@@ -96,12 +96,12 @@ namespace Gardezo.FTDISharp
 			// The deadline is taken from TickCount, in milliseconds; opening is retried every 100
 			// ms until it succeeds or the deadline passes, and the first try never waits.
 			var msTimeout = Environment.TickCount + timeout_ms;
-			bool doop = false;
+			bool retrying = false;
 			do {
-				if (doop)
+				if (retrying)
 					Thread.Sleep(100);
 				else
-					doop = true;
+					retrying = true;
 
 				// A negative device index means open by serial number; otherwise the index picks
 				// the device.

@@ -1,5 +1,4 @@
 using System;
-using kpc = Gardezo.IVACore.ProtoMan;
 
 using Gardezo.IVACore.ProtoMan;
 namespace Gardezo.IVACore
@@ -32,38 +31,38 @@ namespace Gardezo.IVACore
 
         public override void PollInfo()
         {
-            m_info = new SynthInfo(m_iva.Client.SynthPoll((kpc.Synth)m_synth));
+            m_info = new SynthInfo(m_iva.Client.SynthPoll((ProtoMan.Synth)m_synth));
         }
 
         public override double Frequency_kHz
         {
             get { return Info.Frequency_Hz / 1E3; }
             // The value is converted to whole hertz, so 1.0004 kHz is sent as 1000 Hz.
-            set { m_iva.Client.SetSynthFrequency((kpc.Synth)m_synth, (ulong)Math.Round(value * 1E3)); }
+            set { m_iva.Client.SetSynthFrequency((ProtoMan.Synth)m_synth, (ulong)Math.Round(value * 1E3)); }
         }
 
         public override double Resolution_kHz
         {
             get { return Info.Resolution_Hz / 1E3; }
-            set { m_iva.Client.SetSynthResolution((kpc.Synth)m_synth, (uint)Math.Round(value * 1E3)); }
+            set { m_iva.Client.SetSynthResolution((ProtoMan.Synth)m_synth, (uint)Math.Round(value * 1E3)); }
         }
 
         public override SynthPower Power
         {
             get { return Info.Power; }
-            set { m_iva.Client.SetSynthPower((kpc.Synth)m_synth, (kpc.SynthPower)value); }
+            set { m_iva.Client.SetSynthPower((ProtoMan.Synth)m_synth, (ProtoMan.SynthPower)value); }
         }
 
         public override SynthMode Mode
         {
             get { return Info.Mode; }
-            set { m_iva.Client.SetSynthMode((kpc.Synth)m_synth, (kpc.SynthMode)value); }
+            set { m_iva.Client.SetSynthMode((ProtoMan.Synth)m_synth, (ProtoMan.SynthMode)value); }
         }
 
         public override SynthAlgorithm Algorithm
         {
             get { return Info.Algorithm; }
-            set { m_iva.Client.SetSynthAlgorithm((kpc.Synth)m_synth, (kpc.SynthAlgorithm)value); }
+            set { m_iva.Client.SetSynthAlgorithm((ProtoMan.Synth)m_synth, (ProtoMan.SynthAlgorithm)value); }
         }
 
         public override bool Lock
@@ -82,7 +81,7 @@ namespace Gardezo.IVACore
                 uint[] regvals = new uint[6];
                 for (byte i = 0; i < regvals.Length; i++)
                 {
-                    regvals[i] = m_iva.Client.GetSynthRegVal((kpc.Synth)m_synth, i);
+                    regvals[i] = m_iva.Client.GetSynthRegVal((ProtoMan.Synth)m_synth, i);
                 }
                 return regvals;
             }

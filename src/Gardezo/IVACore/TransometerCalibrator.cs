@@ -114,7 +114,7 @@ namespace Gardezo.IVACore
                 await AbstractTransometer.SetDriftCompensation(false);
 
                 // Initial clock-sync error when Cal sequence begins
-                double terrorStart = -1;
+                double clockErrorStart = -1;
                 Exception syncException = null;
                 var ivas = new List<AbstractIVA>();
                 ivas.Add(IVA0);
@@ -149,8 +149,8 @@ namespace Gardezo.IVACore
                         // clockError is the timeClockError variable in Ctr and Rcv FW
                         var clockError = await AbstractTransometer.VerifySyncAsync(ivas, 1600);
                         verifyEnd = DateTime.Now;
-                        terrorStart = clockError;
-                        if (Math.Abs(terrorStart) > 2)
+                        clockErrorStart = clockError;
+                        if (Math.Abs(clockErrorStart) > 2)
                         {
                             AbstractTransometer.Synced = false;
                         }
@@ -170,7 +170,7 @@ namespace Gardezo.IVACore
                     if (syncException != null)
                         throw syncException;
                     else
-                        throw new IVAException(String.Format("Clock sync failed. Clock error is {0} ms.", terrorStart));
+                        throw new IVAException(String.Format("Clock sync failed. Clock error is {0} ms.", clockErrorStart));
                 }
                 //
                 // The IVA0 transometer is common to both sweeps. As such, the drift calibration between
@@ -218,7 +218,7 @@ namespace Gardezo.IVACore
                 //
                 // Check drift correction
                 //
-                var timeClockErrorDiff = timeClockError - terrorStart;
+                var timeClockErrorDiff = timeClockError - clockErrorStart;
                 var dtm = (new TimeSpan(DateTime.Now.Ticks - verifyEnd.Ticks).TotalMinutes);
                 var driftDiff = (float)(timeClockErrorDiff / dtm);
                 Console.WriteLine("{0}, {1}, {2}ms/min", timeClockErrorDiff, dtm, driftDiff);

@@ -24,9 +24,9 @@ namespace IVAApp.Sources
 		{
 			// A single-point trace is keyed by a zero-width range at its start, so single-point
 			// traces with different end frequencies still share one sweep.
-			var np = trace.NumPoints == 1 ? new Range(trace.Range_kHz.Start, trace.Range_kHz.Start) : trace.Range_kHz;
+			var range_kHz = trace.NumPoints == 1 ? new Range(trace.Range_kHz.Start, trace.Range_kHz.Start) : trace.Range_kHz;
 			if (trace.Type == MeasurementType.Transmission && trace.Port1 != trace.Port2 &&
-				TxPort == trace.Port1 && Range_kHz.Equals(np) && NumPoints == trace.NumPoints && Group == trace.Group)
+				TxPort == trace.Port1 && Range_kHz.Equals(range_kHz) && NumPoints == trace.NumPoints && Group == trace.Group)
 			{
 				RxPort port;
 				// Traces on an already known receive port share its buffer instead of adding a

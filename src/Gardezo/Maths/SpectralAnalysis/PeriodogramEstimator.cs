@@ -343,8 +343,8 @@ namespace Gardezo.Maths.SpectralAnalysis
                     // For even N, entries from N/2 up to index N - 2 have their sign flipped. For
                     // example, with N = 8 the flip covers indices 4 to 6.
                     int s32Index = N / 2 - 1;	
-                    int aaaa = N - s32Index - 1;
-                    for ( int n = aaaa; n < N_less_one; n++ )
+                    int flipStart = N - s32Index - 1;
+                    for ( int n = flipStart; n < N_less_one; n++ )
                         w[n, 0] *= -1;					
             }
 

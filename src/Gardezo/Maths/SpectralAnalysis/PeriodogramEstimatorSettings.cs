@@ -170,10 +170,10 @@ namespace Gardezo.Maths.SpectralAnalysis
             // Apply the spectral resolution correction to make sure we can see all of the lobes in the window function
             // we chose.  (Note that due to the methodology employed in this algorithm, we should expect an artificial 
             // doubling of the main lobe, which actually aids in discriminating true faults from sidelobes.)
-            int aa = m_pointsPerSidelobe - 1;
+            int minZeroPadFactor = m_pointsPerSidelobe - 1;
             // With the default of 7 points per sidelobe the floor is 6, so the example above
             // yields 6.
-            m_zeroPadFactor = Math.Max( (int) Math.Ceiling(ZeroPadFactor), aa );
+            m_zeroPadFactor = Math.Max( (int) Math.Ceiling(ZeroPadFactor), minZeroPadFactor );
         }
     }
 }

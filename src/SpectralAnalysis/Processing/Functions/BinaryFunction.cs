@@ -18,7 +18,7 @@ namespace SpectralAnalysis.Processing.Functions
 
     private Buffer<TraceData> m_sourceA = new Buffer<TraceData>();
     private Buffer<TraceData> m_sourceB = new Buffer<TraceData>();
-    private BinarySourceCompatibility m_sourceCongruence;
+    private BinarySourceCompatibility m_sourceCompatibility;
 
     protected Buffer<TraceData> m_inputA = new Buffer<TraceData>();
     protected Buffer<TraceData> m_inputB = new Buffer<TraceData>();
@@ -45,14 +45,14 @@ namespace SpectralAnalysis.Processing.Functions
 
     public BinarySourceCompatibility SourceCompatibility 
     {
-      get { return m_sourceCongruence; }
+      get { return m_sourceCompatibility; }
       private set 
       {
-        if (m_sourceCongruence != value)
+        if (m_sourceCompatibility != value)
         {
-          m_sourceCongruence = value;
+          m_sourceCompatibility = value;
           var handler = SourceCompatibilityChanged;
-          EventArgs<BinarySourceCompatibility> e = new EventArgs<BinarySourceCompatibility>(m_sourceCongruence);
+          EventArgs<BinarySourceCompatibility> e = new EventArgs<BinarySourceCompatibility>(m_sourceCompatibility);
           if (handler != null) handler(this, e);
         }
       }

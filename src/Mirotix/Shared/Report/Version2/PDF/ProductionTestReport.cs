@@ -224,7 +224,7 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 				var sumMaxTx1Phrase = new Phrase(m_sf.T("Report_Transmitter1MaximumPower_dBm"), m_style.TH);
 				var sumMaxFreqPhrase = new Phrase(m_sf.T("Report_Transmitter2MaximumFrequency_MHz"), m_style.TH);
 				var sumMaxTx2Phrase = new Phrase(m_sf.T("Report_Transmitter2MaximumPower_dBm"), m_style.TH);
-				var sumMinVoltPorPhrase = new Phrase(m_sf.T("Report_LowestPIMOrder"), m_style.TH);
+				var sumLowestPimOrderPhrase = new Phrase(m_sf.T("Report_LowestPIMOrder"), m_style.TH);
 				var sumPeakPimPhrase = new Phrase(m_sf.T("PeakPIM"), m_style.TH);
 
 				var summaryTable = m_style.CreateTable(m_sf.T("Report_TestSummary").ToUpper(m_sf.Culture), 2);
@@ -234,7 +234,7 @@ namespace Mirotix.Shared.Report.Version2.PDF {
 				m_style.AddTableRow(summaryTable, new object[] { sumMaxTx1Phrase, tx1Max });
 				m_style.AddTableRow(summaryTable, new object[] { sumMaxFreqPhrase, m_sf.FormatFrequency(maxFreq) });
 				m_style.AddTableRow(summaryTable, new object[] { sumMaxTx2Phrase, tx2Max });
-				m_style.AddTableRow(summaryTable, new object[] { sumMinVoltPorPhrase, loPimOrder });
+				m_style.AddTableRow(summaryTable, new object[] { sumLowestPimOrderPhrase, loPimOrder });
 				m_style.AddTableRow(summaryTable, new object[] { sumPeakPimPhrase, peakPim });
 
 				m_document.Add(summaryTable);

@@ -80,7 +80,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
             // header and the row then both have three cells.
             bool hasLocation = m_report.Location != null || !string.IsNullOrWhiteSpace(m_report.LocationDescription);
             object site = !string.IsNullOrWhiteSpace(m_report.Site) ? (object)m_report.Site : new Phrase(m_sf.T("Report_SiteNotSet"), m_style.I);
-            object provider = !string.IsNullOrWhiteSpace(m_report.Operator) ? (object)m_report.Operator : new Phrase(m_sf.T("Report_OperatorNotSet"), m_style.I);
+            object op = !string.IsNullOrWhiteSpace(m_report.Operator) ? (object)m_report.Operator : new Phrase(m_sf.T("Report_OperatorNotSet"), m_style.I);
             // An absent description is passed as an empty string so that only the coordinate is
             // shown.
             object loc = hasLocation ? m_style.CreateLocationPhrase(m_report.LocationDescription ?? "", m_report.Location) : null;
@@ -89,7 +89,7 @@ namespace Mirotix.Shared.Report.Version2.PDF
             PdfPTable table = m_style.CreateTable(m_sf.T("Report_ReportDetails").ToUpper(m_sf.Culture),
                 hasLocation ? new object[] { m_sf.T("Site"), m_sf.T("Operator"), m_sf.T("Location") } : new object[] { m_sf.T("Site"), m_sf.T("Operator") },
                 null);
-            m_style.AddTableRow(table, hasLocation ? new object[] { site, provider, loc } : new object[] { site, provider }, null, null);
+            m_style.AddTableRow(table, hasLocation ? new object[] { site, op, loc } : new object[] { site, op }, null, null);
             m_document.Add(table);
 
             if (!string.IsNullOrEmpty(m_report.Comment))
