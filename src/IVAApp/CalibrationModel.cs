@@ -200,7 +200,7 @@ namespace IVAApp
             {
                 get
                 {
-                    return m_iva != null ? (DateTime?) m_iva.Calibration.ReferencePlane.CalDate : null;
+                    return m_iva != null ? m_iva.Calibration.ReferencePlane.CalDate : null;
                 }
             }
 

@@ -834,7 +834,7 @@ namespace Gardezo.IVACore
                     data.Offset += dataOffset;
                     dataOffset = 0;
 
-                    FireStatusUpdate(status, (int)(100 * i / fileBytes.Length));
+                    FireStatusUpdate(status, 100 * i / fileBytes.Length);
                 }
             }
 

@@ -64,8 +64,8 @@ namespace Gardezo.IVACore
 
                 for (int port = 0; port < numPorts; port++)
                 {
-                    adcs[port] = ComplexMath.Interpolate(frequency_kHz - tone_kHz, recording.Frequencies_kHz, recording.RawADCValues, r => ((double[])r)[port]);
-                    powers[port] = ComplexMath.Interpolate(frequency_kHz - tone_kHz, recording.Frequencies_kHz, recording.Powers_dBm, p => ((double[])p)[port]);
+                    adcs[port] = ComplexMath.Interpolate(frequency_kHz - tone_kHz, recording.Frequencies_kHz, recording.RawADCValues, r => r[port]);
+                    powers[port] = ComplexMath.Interpolate(frequency_kHz - tone_kHz, recording.Frequencies_kHz, recording.Powers_dBm, p => p[port]);
                 }
 
                 // Four injection-side entries per point, whatever the port count, each the side asked for.

@@ -11,7 +11,7 @@ namespace IVAApp.Data
 			var str = (string)token;
 			// Parsing is case-sensitive; a null or unknown string throws ArgumentException.
 			if (Enum.TryParse(str, out result))
-				return (TEnum)result;
+				return result;
 			throw new ArgumentException(string.Format("Requested value '{0}' was not found.", str));
 		}
 

@@ -857,7 +857,7 @@ namespace IVAApp.Data
 
 			if (root.TryGetValue("measurementtype", out token))
 			{
-				limit.MeasurementType = (MeasurementType)token.ToEnum<MeasurementType>();
+				limit.MeasurementType = token.ToEnum<MeasurementType>();
 			}
 			else
 			{

@@ -428,8 +428,7 @@ namespace Gardezo.IVACore.ProtoMan
 				_Event.WaitOne();
 
 				CheckForErrors();
-				CalData retVal1 = new CalData().Read(this._Core);
-				return retVal1;
+				return new CalData().Read(this._Core);
 			}
 		}
 
@@ -1337,7 +1336,7 @@ namespace Gardezo.IVACore.ProtoMan
 				_ResponseID = 41;
 				_Core.WriteMessageBegin(41);
 				_Core.WriteByte((byte)device);
-				_Core.WriteByte((byte)reg);
+				_Core.WriteByte(reg);
 				_Core.WriteMessageEnd();
 
 				_Event.WaitOne();
