@@ -32,12 +32,12 @@ namespace IVAApp
         {
         }
 
-        public readonly Mirotix.Platform.Range AbsoluteFrequencyRange_kHz = new Mirotix.Platform.Range(560000, 2750000);
-        public readonly Mirotix.Platform.Range SpectrumFrequencyRange_kHz = new Mirotix.Platform.Range(560000, 2750000);
-        public readonly Mirotix.Platform.Range MeasurementPointsRange = new Mirotix.Platform.Range(1, 2151);
-        public readonly Mirotix.Platform.Range AbsoluteDTFRange_m = new Mirotix.Platform.Range(1, 1000);
-        public readonly Mirotix.Platform.Range DTFVelocityFactorRange = new Mirotix.Platform.Range(0.01, 1.0);
-        public readonly Mirotix.Platform.Range DTFCableLossRange = new Mirotix.Platform.Range(0.0, 100.0);
+        public readonly Mirotix.Platform.Range AbsoluteFrequencyRange_kHz = new Mirotix.Platform.Range(ChannelRange.MIN_FREQ_kHz, ChannelRange.MAX_FREQ_kHz);
+        public readonly Mirotix.Platform.Range SpectrumFrequencyRange_kHz = new Mirotix.Platform.Range(ChannelRange.SPECTRUM_MIN_FREQ_kHz, ChannelRange.SPECTRUM_MAX_FREQ_kHz);
+        public readonly Mirotix.Platform.Range MeasurementPointsRange = new Mirotix.Platform.Range(ChannelRange.MIN_NUM_POINTS, ChannelRange.MAX_NUM_POINTS);
+        public readonly Mirotix.Platform.Range AbsoluteDTFRange_m = new Mirotix.Platform.Range(ChannelRange.MIN_DTF_RANGE_m, ChannelRange.MAX_DTF_RANGE_m);
+        public readonly Mirotix.Platform.Range DTFVelocityFactorRange = new Mirotix.Platform.Range(ChannelRange.MIN_VELOCITY_FACTOR, ChannelRange.MAX_VELOCITY_FACTOR);
+        public readonly Mirotix.Platform.Range DTFCableLossRange = new Mirotix.Platform.Range(ChannelRange.MIN_CABLE_LOSS_dB_per_m, ChannelRange.MAX_CABLE_LOSS_dB_per_m);
 
         public ChannelModel(IChannelParent mode, string id, Mirotix.Platform.Range range_kHz, int numPoints, int subplots)
         {
@@ -415,7 +415,7 @@ namespace IVAApp
             {
                 // Clamped to 1..2151, the same bounds as MeasurementPointsRange, so 0 becomes 1
                 // and 5000 becomes 2151.
-                var newNumPoints = Math.Max(1, Math.Min(2151, value));
+                var newNumPoints = Math.Max(ChannelRange.MIN_NUM_POINTS, Math.Min(ChannelRange.MAX_NUM_POINTS, value));
                 Set(NumPointsPropertyName, ref m_numPoints, newNumPoints);
             }
         }
@@ -532,8 +532,8 @@ namespace IVAApp
         /// </summary>
         public void SetRangeByCenterFrequency_kHz(double value)
         {
-            double min = Math.Max(560000, value - Range_kHz.Span / 2);
-            double max = Math.Min(2750000, value + Range_kHz.Span / 2);
+            double min = Math.Max(ChannelRange.MIN_FREQ_kHz, value - Range_kHz.Span / 2);
+            double max = Math.Min(ChannelRange.MAX_FREQ_kHz, value + Range_kHz.Span / 2);
             double span = Math.Min(value - min, max - value) * 2;
             Range_kHz = new Mirotix.Platform.Range(min, min + span);
         }
@@ -545,8 +545,8 @@ namespace IVAApp
         public void SetRangeBySpan_kHz(double value)
         {
             double cf = Range_kHz.Start + Range_kHz.Span / 2;
-            double start = Math.Max(560000, cf - value / 2);
-            double end = Math.Min(2750000, start + value);
+            double start = Math.Max(ChannelRange.MIN_FREQ_kHz, cf - value / 2);
+            double end = Math.Min(ChannelRange.MAX_FREQ_kHz, start + value);
             Range_kHz = new Mirotix.Platform.Range(start, end);
         }
 

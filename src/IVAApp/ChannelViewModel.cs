@@ -187,7 +187,7 @@ namespace IVAApp
             get
             {
                 return m_traceAddCommand ?? (m_traceAddCommand = new RelayCommand(
-                    AddTrace, () => m_channelModel.Traces.Count < 4));
+                    AddTrace, () => m_channelModel.Traces.Count < ChannelModel.MAX_TRACES));
             }
         }
 

@@ -338,7 +338,7 @@ namespace IVAApp
 		{
 			// Default sweep range 560000 to 2750000 with 201 points; the units of the range come
 			// from Range and ChannelModel.
-			ChannelModel channel = new ChannelModel(mode, new Range(560000, 2750000), 201, 1);
+			ChannelModel channel = new ChannelModel(mode, new Range(ChannelRange.MIN_FREQ_kHz, ChannelRange.MAX_FREQ_kHz), 201, 1);
 			mode.AddChannel(channel);
 			return channel;
 		}

@@ -28,8 +28,8 @@ namespace IVAApp
                     {
                         Type = LimitType.Maximum,
                         Label = Strings.T("Limits_NewLimit"),
-                        X1 = AppState.FrequencyUnit.Convert(560000.0, Unit.kHz),
-                        X2 = AppState.FrequencyUnit.Convert(2750000.0, Unit.kHz),
+                        X1 = AppState.FrequencyUnit.Convert(ChannelRange.MIN_FREQ_kHz, Unit.kHz),
+                        X2 = AppState.FrequencyUnit.Convert(ChannelRange.MAX_FREQ_kHz, Unit.kHz),
                         Y1 = -20.0,
                         Y2 = -10.0,
                         MeasurementType = MeasurementType.ReturnLoss,

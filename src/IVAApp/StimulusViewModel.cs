@@ -129,9 +129,8 @@ namespace IVAApp {
 					if (m_frequencyValidator == null)
 						m_frequencyValidator = new LambdaValidator(emitError => {
 							// Limits are in kHz: 560e3 kHz to 2.75e6 kHz, both ends allowed. The
-							// same numbers are repeated in GenerateErrorMessages and must be
-							// changed together.
-							if (m_frequency_kHz > 2.75e6 || m_frequency_kHz < 560e3)
+							// same limits are shown in GenerateErrorMessages.
+							if (m_frequency_kHz > ChannelRange.MAX_FREQ_kHz || m_frequency_kHz < ChannelRange.MIN_FREQ_kHz)
 								emitError(ValidationError.FrequencyOutOfRange);
 						}) {
 							ErrorMessageFormatter = (errors) => GenerateErrorMessages(errors)
@@ -173,8 +172,8 @@ namespace IVAApp {
 						// matches what the user typed; with the unit set to kHz the message shows
 						// 560000 and 2750000.
 						messages.Add(Strings.T("Error_FrequencyOutOfRange",
-							  Units.Convert(FrequencyUnit, 5.6e5, Unit.kHz),
-							  Units.Convert(FrequencyUnit, 2.75e6, Unit.kHz),
+							  Units.Convert(FrequencyUnit, ChannelRange.MIN_FREQ_kHz, Unit.kHz),
+							  Units.Convert(FrequencyUnit, ChannelRange.MAX_FREQ_kHz, Unit.kHz),
 							  FrequencyUnit.ToString()
 						));
 					}

@@ -729,14 +729,14 @@ namespace IVAApp {
 
 		#region DTF
 
-		double m_dtfVelocityFactor = 0.82;
+		double m_dtfVelocityFactor = ChannelRange.DEFAULT_VELOCITY_FACTOR;
 
 		public double DTFVelocityFactor {
 			get { return m_dtfVelocityFactor; }
 			set {
 				// Velocity factor is clamped to 0.01..1. The lower bound keeps the DTFNumPoints
 				// spacing above zero.
-				double finalValue = Math.Max(0.01, Math.Min(1, value));
+				double finalValue = Math.Max(ChannelRange.MIN_VELOCITY_FACTOR, Math.Min(ChannelRange.MAX_VELOCITY_FACTOR, value));
 
 				if (Set(DTFVelocityFactorPropertyName, ref m_dtfVelocityFactor, finalValue)) {
 					// A manual velocity factor or loss no longer matches the chosen cable, so the
@@ -759,8 +759,8 @@ namespace IVAApp {
 		public double DTFCableLoss_dB_per_m {
 			get { return m_dtfCableLoss_dB_per_m; }
 			set {
-				// Cable loss is clamped to 0 and to the same ceiling as MAX_VSWR.
-				double finalValue = Math.Max(0, Math.Min(MAX_VSWR, value));
+				// Cable loss is clamped to 0..100 dB per metre.
+				double finalValue = Math.Max(ChannelRange.MIN_CABLE_LOSS_dB_per_m, Math.Min(ChannelRange.MAX_CABLE_LOSS_dB_per_m, value));
 
 				if (Set(DTFCableLossPropertyName, ref m_dtfCableLoss_dB_per_m, finalValue)) {
 					CableType = null;
@@ -773,7 +773,7 @@ namespace IVAApp {
 			}
 		}
 
-		double m_dtfRange_m = 100d;
+		double m_dtfRange_m = ChannelRange.DEFAULT_DTF_RANGE_m;
 
 		public double DTFRange_m {
 			get { return m_dtfRange_m; }
@@ -922,7 +922,7 @@ namespace IVAApp {
 			set {
 				// Stored counts are clamped to 1..2151. A count of 1 in continuous mode switches
 				// the X axis to time.
-				int trimmedValue = Math.Max(1, Math.Min(2151, value));
+				int trimmedValue = Math.Max(ChannelRange.MIN_NUM_POINTS, Math.Min(ChannelRange.MAX_NUM_POINTS, value));
 
 				if (Set(NumPointsPropertyName, ref m_numPoints, trimmedValue)) {
 					UpdateXAxis();
@@ -1870,7 +1870,7 @@ namespace IVAApp {
 						case LimitType.Maximum:
 							{
 								double v = format.Convert(limit.Y1, limitYUnit, PowerSetpoint1_dBm, PowerSetpoint2_dBm);
-								limitIsValid = !double.IsNaN(v) && !double.IsInfinity(v) && !(format == Unit.VSWR && (v < 1 || MAX_VSWR < v));
+								limitIsValid = !double.IsNaN(v) && !double.IsInfinity(v) && !(format == Unit.VSWR && (v < MIN_VSWR || MAX_VSWR < v));
 								break;
 							}
 

@@ -24,10 +24,10 @@ namespace Gardezo.IVACore
 		DateTime m_calDate;
 		public DateTime CalibrationDate { get { return m_calDate; } set { m_calDate = value; } }
 
-		double m_calTemp=28;
+		double m_calTemp=BaseCalibration.DEFAULT_TEMPERATURE;
 		public double CalibrationTemperature { get { return m_calTemp; } set { m_calTemp = value; } }
 
-		double m_fpTemp=28;
+		double m_fpTemp=BaseCalibration.DEFAULT_TEMPERATURE;
 		public double ForwardPowerCalibrationTemperature { get { return m_fpTemp; } set { m_fpTemp = value; } }
 
 		bool m_forwardPower; 
@@ -87,9 +87,9 @@ namespace Gardezo.IVACore
 		public ReflectometerData()
 		{
 			m_lowTemps = new SerializableSortedList<double, double> ();
-			m_lowTemps.Add (0, 60.5);
+			m_lowTemps.Add (0, BaseCalibration.FORWARD_POWER_DEFAULT_COEFFICIENT_LOW);
 			m_highTemps = new SerializableSortedList<double, double> ();
-			m_highTemps.Add (0, 60.5);
+			m_highTemps.Add (0, BaseCalibration.FORWARD_POWER_DEFAULT_COEFFICIENT_HIGH);
 		}
 
 		/// <summary>
@@ -235,8 +235,8 @@ namespace Gardezo.IVACore
 			// Defaults are set first so older versions, which lack some fields, still load with
 			// defined values.
 			m_calDate=Serializer.Deserialize<DateTime>(bytes, ref index, 0);
-			m_calTemp = 28;
-			m_fpTemp = 28;
+			m_calTemp = BaseCalibration.DEFAULT_TEMPERATURE;
+			m_fpTemp = BaseCalibration.DEFAULT_TEMPERATURE;
 			m_lowTemps = new SerializableSortedList<double, double> ();
 			m_lowTemps.Add (0, 0);
 			m_highTemps = new SerializableSortedList<double, double> ();
