@@ -300,7 +300,7 @@ namespace IVAApp.Tests.App
         {
             var plot = new OxyPlot.PlotModel();
             var decorator = new OxyPlotDecorator(plot, "x", "y");
-            var limit = new Mirotix.Platform.Plots.Limit("review-limit") { Type = Mirotix.Platform.Plots.LimitType.Maximum, XUnit = Mirotix.Platform.Units.Unit.kHz, YUnit = Mirotix.Platform.Units.Unit.dB, X1 = 600000, X2 = 700000, Y1 = -10, Y2 = -10 };
+            var limit = new Mirotix.Platform.Plots.Limit("limit") { Type = Mirotix.Platform.Plots.LimitType.Maximum, XUnit = Mirotix.Platform.Units.Unit.kHz, YUnit = Mirotix.Platform.Units.Unit.dB, X1 = 600000, X2 = 700000, Y1 = -10, Y2 = -10 };
             decorator.BindLimitResult(new Mirotix.Platform.Plots.LimitResult(limit));
             Assert.NotEmpty(plot.Annotations);
             decorator.Dispose();

@@ -20,7 +20,7 @@ using static IVAApp.Tests.TestHost;
 
 namespace IVAApp.Tests.App
 {
-    /// <summary>Issue 8's jobs through the view models, from the program's start; each puts back what it changed.</summary>
+    /// <summary>The states, stimulus, calibration, report, tags, notification and settings jobs through the view models, from the program's start; each puts back what it changed.</summary>
     public class StatesCalibrationReportTests
     {
         const string Cable = "SM0000000001", Jumper = "SM0000000002";
