@@ -47,11 +47,7 @@ namespace Gardezo.Communication
                 Discovering = true;
                 // StartDiscovery does not take m_lock, unlike the other state changes, so the
                 // Discovering check and set here are not atomic against the handlers.
-                if (!m_inquiryRunning)
-                {
-                    m_bluetooth.DiscoverDevicesAsync(255, true, false, true, true, null);
-                    m_inquiryRunning = true;
-                }
+                StartInquiry();
             }
         }
 
@@ -91,11 +87,7 @@ namespace Gardezo.Communication
             lock (m_lock)
             {
                 Discovering = true;
-                if (!m_inquiryRunning)
-                {
-                    m_bluetooth.DiscoverDevicesAsync(255, true, false, true, true, null);
-                    m_inquiryRunning = true;
-                }
+                StartInquiry();
             }
         }
 
@@ -191,13 +183,23 @@ namespace Gardezo.Communication
                 {
                     lock (m_lock)
                     {
-                        if (Discovering && !m_inquiryRunning)
-                        {
-                            m_bluetooth.DiscoverDevicesAsync(255, true, false, true, true, null);
-                            m_inquiryRunning = true;
-                        }
+                        if (Discovering)
+                            StartInquiry();
                     }
                 });
+            }
+        }
+
+        /// <summary>
+        /// Starts an inquiry unless one is still running. The flag is set once the start has
+        /// returned, so a start that throws leaves a later one free to try again.
+        /// </summary>
+        private void StartInquiry()
+        {
+            if (!m_inquiryRunning)
+            {
+                m_bluetooth.DiscoverDevicesAsync(255, true, false, true, true, null);
+                m_inquiryRunning = true;
             }
         }
 
