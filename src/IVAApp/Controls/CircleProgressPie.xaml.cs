@@ -99,15 +99,14 @@ namespace IVAApp.Controls {
       }
 
       void OnProgressChanged(DependencyPropertyChangedEventArgs e) {
-         // With no Progress value nothing runs, not even starting or stopping the spinner, so
-         // IsIndeterminate alone has no effect until Progress is set.
-         if (!Progress.HasValue) return;
-
          if (IsIndeterminate) {
             IndeterminateImageRotationStoryboard.Begin();
          } else {
             IndeterminateImageRotationStoryboard.Stop();
          }
+
+         // With no Progress value the spinner is started or stopped, and the arc is left as it is.
+         if (!Progress.HasValue) return;
 
          // Progress is a percentage mapped to a full turn: 25 gives pi/2 radians.
          double radians = Progress.Value / 100.0 * 2 * Math.PI;
