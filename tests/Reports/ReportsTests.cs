@@ -158,6 +158,20 @@ namespace IVAApp.Tests.Reports
             b.GenerateSiteTestReport(0, P("site.pdf"), Orientation.Landscape, GB, "Europe/London", 2, null, Unit.s, Unit.MHz, Unit.m);
             Assert.True(File.Exists(P("site.pdf")));
         }
+
+        [Fact]
+        public async Task PortraitSiteReportSkipsAnUpgradedPlotWhoseImageIsGone()
+        {
+            var v1 = new V1.ReportBundle(P("v1"));
+            var plot = new V1.Plotting.Plot("p", new V1.Plotting.XAxis("F", "MHz"), new V1.Plotting.YAxis("PIM", "dBm", Color.Red, true), new V1.Plotting.YAxis("R", "dB", Color.Blue, true));
+            v1.AddPlot(v1.Reports[0], "SN-9", "iQA", "3.1", "2025-01-01", new V1.State(), null, Tags, null, Now, "gone plot", Bundle.CreatePlot(new List<PlotModel> { new PlotModel() }, 40, 30), plot);
+            v1.Save(P("v1.zip"), null);
+            var b = new Bundle(P("b"));
+            await b.OpenAsync(P("v1.zip"), () => Task.FromResult(true));
+            File.Delete(Path.Combine(b.Root, Assert.IsType<Mirotix.Shared.Report.Version2.Plot>(Assert.Single(b.Report.Items)).Assets["Plot"]));
+            b.GenerateSiteTestReport(0, P("site.pdf"), Orientation.Portrait, GB, "Europe/London", 2, null, Unit.s, Unit.MHz, Unit.m);
+            Assert.True(File.Exists(P("site.pdf")));
+        }
     }
 
     public class UpgradeTests : ReportTest

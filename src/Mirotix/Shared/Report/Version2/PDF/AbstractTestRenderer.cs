@@ -230,7 +230,8 @@ namespace Mirotix.Shared.Report.Version2.PDF
                   else
                   {
                      Plot plot = testPoint as Plot;
-                     if (plot != null)
+                     // A plot without its image on disk is skipped, as in landscape.
+                     if (plot != null && plot.Assets.ContainsKey("Plot") && File.Exists(Path.Combine(assetPath, plot.Assets["Plot"])))
                      {
                         var plotTable = style.CreateTable(columnWeights);
                         var rows = 2;
@@ -244,8 +245,6 @@ namespace Mirotix.Shared.Report.Version2.PDF
 
                         Paragraph p = new Paragraph();
                         p.Font = style.P;
-                        // There is no existence check here, unlike Test plots: a Plot must carry
-                        // an existing "Plot" asset, or GetInstance is reached with a missing file.
                         iTextSharp.text.Image pi = iTextSharp.text.Image.GetInstance(Path.Combine(assetPath, plot.Assets["Plot"]));
                         pi.ScaleToFit(310F, 800F);
 
