@@ -261,7 +261,8 @@ namespace IVAApp
 				{
 					// Transmission sources need synced devices: drift compensation is off during
 					// the sync and on again after it. The message is cleared even if the sync
-					// throws or is cancelled.
+					// throws or is cancelled; a failed sync is reported and ends the run as a
+					// faulted source does, and a cancelled one ends it as a pause or stop.
 					if (!AbstractTransometer.Synced)
 					{
 						Message = Strings.T("Syncing");
@@ -271,6 +272,11 @@ namespace IVAApp
 							await AbstractTransometer.SyncAsync(AppResources.DeviceManager.ConnectedDevices, m_cts.Token, 10);
 							await AbstractTransometer.SetDriftCompensation(true, AppResources.DeviceManager.ConnectedDevices, true);
 						} 
+						catch (Exception ex)
+						{
+							if (!m_cts.IsCancellationRequested) AppResources.NotificationManager.AddSystemExceptonNotification(ex, false);
+							m_cts.Cancel();
+						}
 						finally
 						{
 							Message = null;
