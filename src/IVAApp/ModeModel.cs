@@ -230,7 +230,8 @@ namespace IVAApp
 			List<Sources.Source> queuedSources;
 			lock (m_lock)
 			{
-				if (m_state == ModeState.Running) return;
+				// A start while a stop or pause is still ending is dropped; a pause starts again once it has ended.
+				if (m_state != ModeState.Stopped && m_state != ModeState.Paused) return;
 				// A start while the sources are rebuilt waits for them: OnUpdateSources starts a paused mode.
 				if (m_updatingSources)
 				{
