@@ -180,8 +180,7 @@ namespace IVAApp
 			{
 				if (Set(TriggerPropertyName, ref m_trigger, value))
 				{
-					UpdateSources();
-					Restart();
+					OnUpdateSources(this, EventArgs.Empty);
 				}
 			}
 		}
@@ -201,8 +200,7 @@ namespace IVAApp
 				m_selectedTrace = value;
 				if (Trigger == Trigger.SelectedContinuous || Trigger == Trigger.SelectedSingle)
 				{
-					UpdateSources();
-					Restart();
+					OnUpdateSources(this, EventArgs.Empty);
 				}
 			}
 		}

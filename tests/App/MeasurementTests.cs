@@ -21,6 +21,7 @@ namespace IVAApp.Tests.App
     {
         static ConfigurationManager Cm => AppResources.ConfigurationManager;
         static NavigationViewModel Nav => AppResources.NavigationViewModel;
+        static NotificationManager Nm => AppResources.NotificationManager;
         readonly DeviceViewModel device;
         readonly ModeModel mode;
         readonly ModeViewModel vm;
@@ -162,6 +163,32 @@ namespace IVAApp.Tests.App
             }
             Assert.True(WaitFor(() => !vm.TriggerStateIsRunning && Trace.OutputData != null, 60000));
             Assert.Equal(Trace.NumPoints, Trace.Points.Count);
+        }
+
+        [Fact]
+        public void SelectedTrigger_WhileRunning_DropsTheOtherSource_AndCanStartFollowsTheSelectedTrace()
+        {
+            Assert.True(WaitFor(() => vm.ToggleTriggerStateCommand.CanExecute(null), 5000));
+            var returnLoss = Tr;
+            Ch.TraceAddCommand.Execute(null);       // a spectrum trace on the same port, with a source of its own
+            Trace.Type = MeasurementType.Spectrum;
+            var spectrum = Tr;
+            var errors = Nm.Notifications.Count(n => n.Type == NotificationType.Error);
+            vm.TriggerMode = Trigger.AllContinuous;
+            Assert.True(WaitFor(() => vm.ToggleTriggerStateCommand.CanExecute(null), 5000));
+            vm.ToggleTriggerStateCommand.Execute(null);
+            Assert.True(WaitFor(() => spectrum.Progress != null));
+            Ch.SelectedTrace = returnLoss;
+            vm.TriggerMode = Trigger.SelectedContinuous;    // the spectrum's source is dropped while it sweeps
+            Assert.True(WaitFor(() => spectrum.Progress == null && returnLoss.Progress != null));
+            vm.ToggleTriggerStateCommand.Execute(null);
+            Assert.True(WaitFor(() => !vm.TriggerStateIsRunning));
+            Assert.Equal(errors, Nm.Notifications.Count(n => n.Type == NotificationType.Error));
+            Ch.SelectedTrace = spectrum;            // moved to a port with no instrument
+            Trace.Port1 = Cm.UserState.Ports.First(p => p.Device == null);
+            Assert.True(WaitFor(() => !mode.CanStart));
+            vm.TriggerMode = Trigger.AllSingle;
+            Assert.True(WaitFor(() => mode.CanStart));
         }
 
         [Fact]

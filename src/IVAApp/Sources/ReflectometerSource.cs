@@ -64,11 +64,18 @@ namespace IVAApp.Sources
             {
                 iva.Reflectometer.SetupMeasurementSweep(continuous, Range_kHz, NumPoints);
                 // DefaultIfEmpty lets the await finish when the sweep yields no result; Finalize
-                // runs on completion, error or cancellation.
-                await iva.Reflectometer.Sweep(cancellationToken)
-                    .Do(result => Process(continuous, result))
-                    .Finally(Finalize)
-                    .DefaultIfEmpty();
+                // runs on completion, error or cancellation, before the task ends, so the mode
+                // disposes the source only once Finalize is done with it.
+                try
+                {
+                    await iva.Reflectometer.Sweep(cancellationToken)
+                        .Do(result => Process(continuous, result))
+                        .DefaultIfEmpty();
+                }
+                finally
+                {
+                    Finalize();
+                }
             }
         }
 

@@ -63,11 +63,18 @@ namespace IVAApp.Sources
             {
                 iva.Spectrometer.SetupMeasurementSweep(continuous, Range_kHz, NumPoints, PreampMode, null);
                 // DefaultIfEmpty lets the await finish on an empty sweep; Finalize always
-                // publishes a last trace and raises the stop event.
-                await iva.Spectrometer.Sweep(cancellationToken)
-                    .Do(result => Process(continuous, result))
-                    .Finally(Finalize)
-                    .DefaultIfEmpty();
+                // publishes a last trace and raises the stop event, before the task ends, so the
+                // mode disposes the source only once Finalize is done with it.
+                try
+                {
+                    await iva.Spectrometer.Sweep(cancellationToken)
+                        .Do(result => Process(continuous, result))
+                        .DefaultIfEmpty();
+                }
+                finally
+                {
+                    Finalize();
+                }
             }
         }
 

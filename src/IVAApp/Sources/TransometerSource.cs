@@ -65,11 +65,19 @@ namespace IVAApp.Sources
 				var averages = (byte) Math.Max(100/NumPoints, 10);
 				iva.Transometer.SetupMeasurementSweep(continuous, Range_kHz, rxIVAs, averages, NumPoints);
 				// DefaultIfEmpty lets the await finish when the sweep emits nothing, since
-				// awaiting an empty observable throws.
-				await iva.Transometer.Sweep(cancellationToken).Do((result) =>
+				// awaiting an empty observable throws. Finalize runs before the task ends, so the
+				// mode disposes the source only once Finalize is done with it.
+				try
 				{
-					Process(continuous, result, false);
-				}).Finally(Finalize).DefaultIfEmpty();
+					await iva.Transometer.Sweep(cancellationToken).Do((result) =>
+					{
+						Process(continuous, result, false);
+					}).DefaultIfEmpty();
+				}
+				finally
+				{
+					Finalize();
+				}
 			}
 		}
 
